@@ -1,0 +1,35 @@
+using System;
+using System.Collections.Generic;
+using System.Web;
+using Jitbit.Utils;
+
+namespace HelpDesk.Controllers
+{
+    public class UpdateTrackerForTicketsGrid
+    {
+        private static Dictionary<int, DateTime> _instanceUpdates = new Dictionary<int, DateTime>();
+
+        public static void LogUpdate(int instanceId)
+        {
+            _instanceUpdates[instanceId] = DateTime.Now;
+        }
+
+        public static bool IsUpdated(int instanceId)
+        {
+            var sessionVariable = HttpContext.Current.Session["LastUpdateCheck"] as DateTime?;
+
+            DateTime lastUpdateVisible = sessionVariable??DateTime.Now;
+
+            HttpContext.Current.Session["LastUpdateCheck"] = DateTime.Now;
+
+            if (!_instanceUpdates.ContainsKey(instanceId)) return false;
+
+            return _instanceUpdates[instanceId] > lastUpdateVisible;
+        }
+
+        public static void ResetUpdateDateForCurrentSession()
+        {
+            HttpContext.Current.Session["LastUpdateCheck"] = DateTime.Now;
+        }
+    }
+}
