@@ -110,7 +110,7 @@ namespace Jitbit.Utils
         /// <summary>
         /// Lets a null value be sent as SQL NULL, which ADO.NET parameters need DBNull for.
         /// </summary>
-        public static object NullToDBNull(object value)
+        public static object NullToDBNull(this object value)
 		{
 			return value ?? DBNull.Value;
 		}

@@ -8,7 +8,7 @@ namespace Jitbit.Utils
         /// Checks the JPEG signature bytes
         /// </summary>
         /// <returns>True if the array is a JPEG</returns>
-        public static bool IsJpeg(byte[]? array) => array != null && array.Length >= 2 && array[0] == 0xFF && array[1] == 0xD8;
+        public static bool IsJpeg(this byte[]? array) => array != null && array.Length >= 2 && array[0] == 0xFF && array[1] == 0xD8;
 
         public static bool IsJpeg(MemoryStream stream)
         {
