@@ -30,7 +30,7 @@ namespace HelpDesk.BLL.Text
 
             text = SimpleTagRegex().Replace(text, m => "<" + m.Groups[1].Value + m.Groups[2].Value.ToLowerInvariant() switch { "quote" => "blockquote", "code" => "pre", var t => t } + ">");
             text = SimpleUrlRegex().Replace(text, m => IsSafeUrl(m.Groups[1].Value) ? $"<a href=\"{m.Groups[1].Value}\"{_linkAttributes}>{m.Groups[1].Value}</a>" : m.Groups[1].Value);
-            text = LinkStartRegex().Replace(text, m => IsSafeUrl(m.Groups[1].Value) ? $"<a href=\"{m.Groups[1].Value}\"{_linkAttributes}>" : "");
+            text = LinkStartRegex().Replace(text, m => IsSafeUrl(m.Groups[1].Value) ? $"<a href=\"{m.Groups[1].Value}\"{_linkAttributes}>" : "<a>");
             text = LinkEndRegex().Replace(text, "</a>");
             text = DecodeImages(text);
             text = ColorRegex().Replace(text, m => Regex.IsMatch(m.Groups[2].Value, @"^#?\w+$") ? $"<font color=\"{m.Groups[2].Value}\">" : "");
