@@ -10,8 +10,7 @@ using System.Threading.Tasks;
 
 namespace HelpDesk.Models
 {
-	[Serializable]
-	public class SummaryReportModel : ReportByPeriod
+	public partial class SummaryReportModel : ReportByPeriod
 	{
 		public async Task Search(Dictionary<int, object> customFieldValues)
 		{

@@ -7,8 +7,6 @@ namespace HelpDesk.Models
 {
     public static partial class YearReviewModel
     {
-        private static Dictionary<int, GeneralStats> _statsForInstances;
-
         public static string GenerateModel(int instanceId)
         {
             using (var conn = DBUtils.GetNewOpenReportsConnection())
@@ -131,6 +129,20 @@ namespace HelpDesk.Models
                 conn.Execute("INSERT INTO YearInReviewReport (InstanceID, Json) VALUES(@InstanceId, @json)", new { InstanceId = instanceId, json = json });
 
                 return json;
+            }
+        }
+
+        private static void InitGeneralStatsForInstances()
+        {
+            using (var conn = DBUtils.GetNewOpenReportsConnection())
+            {
+                _statsForInstances = conn.Query<int, GeneralStats, (int InstanceID, GeneralStats Stats)>(@"SELECT hdIssues.InstanceID, count(*) as TicketsCount,
+										cast(isnull(AVG(cast(dbo.GetWorkingMinutesDiff(hdIssues.IssueDate, hdIssues.StartDate, WorkHourFrom, WorkHourTo) as bigint)), 0) as int) as AvgResponseTime,
+										cast(isnull(AVG(cast(dbo.GetWorkingMinutesDiff(hdIssues.IssueDate, hdIssues.ResolvedDate, WorkHourFrom, WorkHourTo) as bigint)), 0) as int) as AvgResolutionTime
+										from hdIssues  with (nolock)
+										join hdSettings on hdSettings.InstanceID = hdIssues.InstanceID
+										where hdIssues.IssueDate between '2020-01-01' and  '2021-01-01'
+										group by hdIssues.InstanceID", (id, stats) => (id, stats), splitOn: "TicketsCount").ToDictionary(x => x.InstanceID, x => x.Stats);
             }
         }
 
