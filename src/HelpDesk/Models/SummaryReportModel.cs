@@ -57,7 +57,7 @@ namespace HelpDesk.Models
 		public TimeSpan TotalDuration = TimeSpan.Zero;
 		
 		[System.Xml.Serialization.XmlIgnore]
-		public List<object> Tickets { get; set; }
+		public List<dynamic> Tickets { get; set; }
 		
 		public int InstanceID
 		{

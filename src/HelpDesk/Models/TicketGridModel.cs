@@ -9,7 +9,7 @@ namespace HelpDesk.Models
         /// Tickets hold Dapper dynamic rows, which the XML serializer cannot handle.
         /// </summary>
         [System.Xml.Serialization.XmlIgnore]//XmlIgnore for soaptickets because they are Dapper's ExpandoObj
-        public List<object> Tickets { get; set; }
+        public List<dynamic> Tickets { get; set; }
         public List<CustomFieldInfo> CustomFields { get; set; }
         public bool ShowLastComments { get; set; }
         public int NumberOfCommentsToShow { get; set; }
