@@ -6,6 +6,7 @@ using TimeZoneConverter;
 using System.Text;
 using HelpDesk.BusinessLayer;
 using System.Linq;
+using HelpDesk.Models;
 using static HelpDesk.BusinessLayer.Settings;
 using Nager.Date.Model;
 using static HelpDesk.BusinessLayer.UserUtils;
