@@ -55,7 +55,7 @@ namespace HelpDesk.Controllers
 
             // Internal agent notes and system comments are filtered out so the visitor sees only
             // public replies, in the order they were added.
-            var comments = TicketCommentsModel.GetComments(ticketId).Where(c => !c.ForTechsOnly && !c.IsSystem).OrderBy(c => c.CommentID).ToList();
+            var comments = TicketCommentsModel.GetComments(ticketId, false).Where(c => !c.ForTechsOnly && !c.IsSystem).OrderBy(c => c.CommentID).ToList();
 
             submitterUserID = info.UserID;
 
