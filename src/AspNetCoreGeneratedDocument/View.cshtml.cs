@@ -1,3 +1,4 @@
+[assembly: global::Microsoft.AspNetCore.Razor.Hosting.RazorCompiledItemAttribute(typeof(AspNetCoreGeneratedDocument.Views_KB_View), @"mvc.1.0.view", @"/Views/KB/View.cshtml")]
 namespace AspNetCoreGeneratedDocument
 {
     using System;

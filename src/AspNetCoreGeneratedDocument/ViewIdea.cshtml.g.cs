@@ -1,5 +1,6 @@
 #pragma warning disable 1591
 
+[assembly: global::Microsoft.AspNetCore.Razor.Hosting.RazorCompiledItemAttribute(typeof(AspNetCoreGeneratedDocument.Views_Ideas_ViewIdea), @"mvc.1.0.view", @"/Views/Ideas/ViewIdea.cshtml")]
 namespace AspNetCoreGeneratedDocument
 {
     using HelpDesk;

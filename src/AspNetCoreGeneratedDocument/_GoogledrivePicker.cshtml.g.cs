@@ -1,5 +1,6 @@
 #pragma warning disable 1591
 
+[assembly: global::Microsoft.AspNetCore.Razor.Hosting.RazorCompiledItemAttribute(typeof(AspNetCoreGeneratedDocument.Views_Shared__GoogledrivePicker), @"mvc.1.0.view", @"/Views/Shared/_GoogledrivePicker.cshtml")]
 namespace AspNetCoreGeneratedDocument
 {
     #line default

@@ -1,5 +1,6 @@
 #pragma warning disable 1591
 
+[assembly: global::Microsoft.AspNetCore.Razor.Hosting.RazorCompiledItemAttribute(typeof(AspNetCoreGeneratedDocument.Views_Ticket__TicketDetails), @"mvc.1.0.view", @"/Views/Ticket/_TicketDetails.cshtml")]
 namespace AspNetCoreGeneratedDocument
 {
     using System;

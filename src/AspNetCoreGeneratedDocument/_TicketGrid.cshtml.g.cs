@@ -1,5 +1,6 @@
 #pragma warning disable 1591
 
+[assembly: global::Microsoft.AspNetCore.Razor.Hosting.RazorCompiledItemAttribute(typeof(AspNetCoreGeneratedDocument.Views_Tickets__TicketGrid), @"mvc.1.0.view", @"/Views/Tickets/_TicketGrid.cshtml")]
 namespace AspNetCoreGeneratedDocument
 {
     #line default

@@ -1,5 +1,6 @@
 #pragma warning disable 1591
 
+[assembly: global::Microsoft.AspNetCore.Razor.Hosting.RazorCompiledItemAttribute(typeof(AspNetCoreGeneratedDocument.Views_Tickets__TicketRow), @"mvc.1.0.view", @"/Views/Tickets/_TicketRow.cshtml")]
 namespace AspNetCoreGeneratedDocument
 {
     using System;
