@@ -290,7 +290,7 @@ namespace HelpDesk
 					)
 				{
 					KeepAlive.Start(context.Request.GetApplicationURL() + "api/ping");
-					VariousUtils.GetApplicationURL();
+					VariousUtils.GetApplicationURL(Jitbit.Utils.Instance.CurrentInstanceID);
 				}
 
 				return next.Invoke(context);
@@ -377,7 +377,7 @@ namespace HelpDesk
 					if (Jitbit.Utils.Instance.IsMultiInstanceApp)
 					{
 						PeriodicTask.Run("KB AI Reindex", async t => await AIUtils.KBGPTReindexJob(t), TimeSpan.FromMinutes(15), true, TimeSpan.FromMinutes(5));
-						PeriodicTask.Run("Email pinger", SendMail.PingEmailJob, TimeSpan.FromMinutes(5), isRunImmediately: false);
+						PeriodicTask.Run("Email pinger", SendMail.PingEmailJob, TimeSpan.FromMinutes(5), initialDelay: TimeSpan.FromMinutes(5));
 
 						PeriodicTask.Run("Purge S3", Attachments.PurgeS3DeletedInstancesJob, TimeSpan.FromHours(2));
 					}

@@ -254,7 +254,7 @@ namespace HelpDesk.BusinessLayer
 						ticketId = ticketId
 					});
 				return Task.CompletedTask;
-			});
+			}, 500);
 
 
             // Clears the cached value for this field so the rules below read the new one.

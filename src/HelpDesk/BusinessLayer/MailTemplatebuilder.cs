@@ -132,7 +132,7 @@ namespace HelpDesk.BusinessLayer
 			output = output.Replace("#TimeSpent#", _timeSpent);
 			output = output.Replace("#Via#", _ticket.Origin.GetEnumDescription());
 
-			var baseUrl = _ticket.InstanceID.GetApplicationURL();
+			var baseUrl = VariousUtils.GetApplicationURL(_ticket.InstanceID);
 
 			//build graphical rating links
 			//works like #RatingLinks(Please rate your experience:)#

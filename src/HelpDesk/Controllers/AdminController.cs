@@ -688,7 +688,7 @@ namespace HelpDesk.Controllers
                     string line;
                     while ((line = file.ReadLine()) != null)
                     {
-                        CustomFields.AddFieldOption(fieldId, line.Replace(",", ""));
+                        CustomFields.AddFieldOption(fieldId, line.Replace(",", ""), false);
                     }
                 }
             }
