@@ -1115,7 +1115,7 @@ namespace HelpDesk.BusinessLayer
 					}
 				}
 
-				if (!deleteFromTicket && !TicketUtils.TicketExists(findTicketId, attachment.InstanceID, includeMerged: false))
+				if (!deleteFromTicket && !TicketUtils.TicketExists(findTicketId, attachment.InstanceID, returnDeleted: false))
 				{
 					deleteFromTicket = true;
 				}

@@ -118,7 +118,7 @@ namespace HelpDesk.BusinessLayer
 		}
 
 
-		public static async Task<int> CreateKBArticleAsync(int instanceId, int userId, int categoryId, string subject, string body, bool forTechsOnly, int fromTicketId = 0)
+		public static async Task<int> CreateKBArticleAsync(int instanceId, int userId, int categoryId, string subject, string body, bool forTechsOnly = false, int fromTicketId = 0)
 		{
 			// The subject is capped at 1000 characters and angle brackets are encoded, because it
 			// is later placed into email HTML and URLs unescaped.

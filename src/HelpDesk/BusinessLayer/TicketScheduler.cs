@@ -207,7 +207,7 @@ namespace HelpDesk.BusinessLayer {
 						TicketUtils.LinkTickets(originalTicketId, newTicketId);
 
 						//copy tags from the original ticket to the new one
-						await TagUtils.MultitagTicket(TagUtils.GetTicketTags(originalTicketId), instanceId, newTicketId, multitag: true, performCommit: true);
+						await TagUtils.MultitagTicket(TagUtils.GetTicketTags(originalTicketId), instanceId, newTicketId, true, true);
 					}
 					// Runs for both reopen and new-ticket paths, so LastRecurrenceDate blocks
 					// repeats by the checks above.

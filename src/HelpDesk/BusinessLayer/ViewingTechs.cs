@@ -46,7 +46,7 @@ public static class ViewingTechs
         if (userWasAdded)
         {
             await HelpdeskSignalrHub.GetGridSubs(instanceId).SendCoreAsync("updateViewingTechs", new object[] { ticketId, usersCopy });
-            await HelpdeskSignalrHub.GetTicketSubs(ticketId, viewer: true).SendCoreAsync("updateViewingTechs", new object[] { ticketId, usersCopy });
+            await HelpdeskSignalrHub.GetTicketSubs(ticketId, techsOnly: true).SendCoreAsync("updateViewingTechs", new object[] { ticketId, usersCopy });
         }
     }
 
@@ -74,7 +74,7 @@ public static class ViewingTechs
                 }
             }
 
-            await HelpdeskSignalrHub.GetTicketSubs(ticketId, viewer: true).SendCoreAsync("updateViewingTechs", new object[] { ticketId, usersCopy });
+            await HelpdeskSignalrHub.GetTicketSubs(ticketId, techsOnly: true).SendCoreAsync("updateViewingTechs", new object[] { ticketId, usersCopy });
             await HelpdeskSignalrHub.GetGridSubs(instanceId).SendCoreAsync("updateViewingTechs", new object[] { ticketId, usersCopy });
         }
     }
