@@ -13,7 +13,7 @@ namespace HelpDesk.BusinessLayer
 		public static void Log(string description)
 		{
 			//log only user actions
-			if (HttpContext.Current == null) return;
+			if (HttpContextHelper.Current == null) return;
 
 			description = StringUtils.Left(description, 500);
 

@@ -188,6 +188,14 @@ namespace HelpDesk.BusinessLayer
 				return UserUtils.GetUserFullName(Username, FirstName, LastName, false, false);
 			}
 		}
+
+		/// <summary>
+		/// The greeting name in the page header: the first name, or the login when there is none.
+		/// </summary>
+		public string GetFirstnameOrLogin()
+		{
+			return string.IsNullOrWhiteSpace(FirstName) ? Username : FirstName;
+		}
 		#endregion
 
 		/// <summary>
