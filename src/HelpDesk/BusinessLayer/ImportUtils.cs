@@ -1,6 +1,5 @@
 using Dapper;
 using HelpDesk.Controllers;
-using HelpDesk.DataLayer;
 using HelpDesk.Models;
 using Jitbit.Utils;
 using nietras.SeparatedValues;
