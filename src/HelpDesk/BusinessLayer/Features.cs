@@ -1,0 +1,10 @@
+namespace HelpDesk.BusinessLayer
+{
+	/// <summary>
+	/// Plan features checked through Instance.PlanInfo.IsFeatureAvailable, one at a time.
+	/// </summary>
+	public enum Features
+	{
+		HidePoweredBy
+	}
+}
