@@ -273,7 +273,7 @@ public class ViewCompanyModel
 		// company COF fields
 		this.Fields = CustomFields.GetFieldValuesForObject(companyId, onlyWithValues: true, instanceId: instanceId, CustomFieldUsageType.Company);
 
-		var model = new TicketsModel(instanceId, ListMode.ShowAll, companyId: companyId);
+		var model = new TicketsModel(instanceId, ListMode.ShowAll, null, null, null, null, companyId, null, null, null, null);
 		if (model.Grid.Tickets.Count > 10)
 		{
 			this.Tickets = model.Grid.Tickets.Take(10);
@@ -315,7 +315,7 @@ public class ViewDepartmentModel
 				new { instanceId, departmentId }).Single();
 		}
 
-		var model = new TicketsModel(instanceId, ListMode.Standard, null, null, null, null, null, null, null, null, null, -1, departmentId: departmentId);
+		var model = new TicketsModel(instanceId, ListMode.Standard, null, null, null, null, null, null, null, null, null, -1, fromDepartmentId: departmentId);
 		if (model.Grid.Tickets.Count > 10)
 		{
 			this.Tickets = model.Grid.Tickets.Take(10);

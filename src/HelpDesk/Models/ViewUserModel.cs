@@ -56,7 +56,7 @@ public class ViewUserModel
 		}
 
 		// Load recent tickets
-		var tm = new TicketsModel(instanceId, ListMode.ForUser, forUserId: ViewedUser.UserID, take: 8);
+		var tm = new TicketsModel(instanceId, ListMode.ForUser, null, null, null, ViewedUser.UserID, null, null, null, null, null, limit: 8);
 		// Eight tickets are loaded so that an eighth one signals there are more; only seven are
 		// shown with a link to the full list.
 		if (tm.Grid.Tickets.Count > 7)
