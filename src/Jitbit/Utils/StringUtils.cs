@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Globalization;
 using System.Net;
 using System.Text;
 using System.Text.RegularExpressions;
@@ -259,6 +260,8 @@ public static partial class StringUtils
     /// Digits only.
     /// </summary>
     public static bool IsNumeric(this string text) => text != null && IsNumericSpan(text);
+
+    public static bool IsNumeric(object value) => IsNumeric(Convert.ToString(value, CultureInfo.InvariantCulture));
 
     public static bool IsNumericSpan(ReadOnlySpan<char> text)
     {
