@@ -8,10 +8,12 @@ namespace Jitbit.Utils;
 public static class CryptoUtils
 {
     /// <summary>
-    /// AES with a key made from <paramref name="key"/> (any length, null allowed); a random IV leads the Base64 result.
+    /// AES with a key made from <paramref name="key"/> (any length, null allowed); a random IV leads the Base64 result. No password (null) stays null.
     /// </summary>
     public static string Encrypt(this string text, string key)
     {
+        if (text == null)
+            return null;
         using var aes = Aes.Create();
         aes.Key = SHA256.HashData(Encoding.UTF8.GetBytes(key ?? ""));
         var iv = RandomNumberGenerator.GetBytes(16);
