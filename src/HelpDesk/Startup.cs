@@ -10,7 +10,7 @@ using System.Threading.Tasks;
 using HelpDesk.BusinessLayer;
 using HelpDesk.Controllers;
 using Jitbit.Utils;
-using Jitbit.Utils.WAF;
+using static Jitbit.Utils.WAF;
 using Microsoft.AspNetCore.Builder;
 using Microsoft.AspNetCore.DataProtection;
 using Microsoft.AspNetCore.Hosting;

@@ -6,7 +6,6 @@ using Jitbit.Utils;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.AspNetCore.Mvc.Filters;
-using static HelpDesk.BusinessLayer.Utils;
 
 namespace HelpDesk.Controllers;
 

@@ -11,13 +11,12 @@ namespace Jitbit.Utils
     using System.Collections.Generic;
     using System.Text.Json;
     using System.Text.Json.Serialization;
-    using System.Text.Json.Serialization.Converters;
     using System.Text.Json.Serialization.Metadata;
     using System.Runtime.CompilerServices;
     using HelpDesk.BusinessLayer;
-    using HelpDesk.BusinessLayer.AIUtils;
+    using static HelpDesk.BusinessLayer.AIUtils;
     using HelpDesk.Models;
-    using Office365Utils;
+    using static Office365Utils;
 
     internal partial class HdJsonContext : JsonSerializerContext, IJsonTypeInfoResolver
     {

@@ -1,5 +1,5 @@
 using HelpDesk.BusinessLayer;
-using HelpDesk.BusinessLayer.Integrations.ZapierIntegration;
+using static HelpDesk.BusinessLayer.Integrations.ZapierIntegration;
 using HelpDesk.Models;
 using Riok.Mapperly.Abstractions;
 
