@@ -107,8 +107,8 @@ public static partial class EmailProcessingHelpers
 		if (!ForwardSubjectRegex().IsMatch(subject ?? ""))
 			return false;
 
-		var text = WebUtility.HtmlDecode(Regex.Replace(body ?? "", @"<br\s*/?>|</(p|div)>", "\n", RegexOptions.IgnoreCase));
-		var match = FromLineRegex().Match(Regex.Replace(text, "<[^>]+>", ""));
+		var text = Regex.Replace(body ?? "", @"<br\s*/?>|</(p|div)>", "\n", RegexOptions.IgnoreCase);
+		var match = FromLineRegex().Match(WebUtility.HtmlDecode(Regex.Replace(text, "<[^>]+>", "")));
 		if (match.Success && MailAddress.TryCreate(match.Groups[2].Value, match.Groups[1].Value.Trim(), out var address))
 			originalSender = address;
 
@@ -135,7 +135,7 @@ public static partial class EmailProcessingHelpers
 		var subjectCore = Regex.Replace(subject ?? "", @"^\s*((re|aw|fwd?)\s*:\s*)*", "", RegexOptions.IgnoreCase).Trim();
 		if (subjectCore.Length > 0)
 		{
-			var header = Regex.Match(body, @"(<[^>]+>\s*)*(From|Von|De):[\s\S]{0,600}?Subject:(\s*<[^>]+>)*[^<\n]*" + Regex.Escape(WebUtility.HtmlEncode(subjectCore)), RegexOptions.IgnoreCase);
+			var header = Regex.Match(body, @"(<[a-z][^>]*>\s*)*(From|Von|De):[\s\S]{0,600}?Subject:(\s*<[^>]+>)*[^<\n]*" + Regex.Escape(WebUtility.HtmlEncode(subjectCore)), RegexOptions.IgnoreCase);
 			if (header.Success && header.Index < cut)
 				cut = header.Index;
 		}

@@ -1,0 +1,87 @@
+using System.Text;
+using Jitbit.Utils;
+using MimeKit;
+using Xunit;
+
+namespace HelpDesk.Tests
+{
+	public class EmailProcessingHelpersTests
+	{
+		private static MimeMessage Load(string raw) => MimeMessage.Load(new MemoryStream(Encoding.ASCII.GetBytes(raw.ReplaceLineEndings("\r\n"))));
+
+		[Fact]
+		public void OnlyWellFormedAddressesAreValid()
+		{
+			Assert.True("john.doe@example.com".IsValidEmail());
+			Assert.True(" a+b@sub.example.co.uk ".IsValidEmail());
+			Assert.False("john@example".IsValidEmail());
+			Assert.False("john doe@example.com".IsValidEmail());
+			Assert.False("@example.com".IsValidEmail());
+			Assert.False(((string)null).IsValidEmail());
+			Assert.Equal("example.com", "john@example.com".ExtractDomainFromEmail());
+		}
+
+		[Fact]
+		public void EmptyMessagesAndBouncesMakeNoTickets()
+		{
+			var empty = Load("From: a@example.com\nTo: support@example.com\nSubject: \n\n");
+			Assert.True(EmailProcessingHelpers.IsUselessMessage(empty, null, out var bounces, out _));
+			Assert.Null(bounces);
+			Assert.False(EmailProcessingHelpers.IsUselessMessage(empty, "x.org; example.com", out _, out _));
+
+			var bounce = Load(@"From: mailer-daemon@example.com
+To: support@example.com
+Subject: Undelivered Mail
+MIME-Version: 1.0
+Content-Type: multipart/report; report-type=delivery-status; boundary=""b""
+
+--b
+Content-Type: text/plain
+
+Delivery failed.
+--b
+Content-Type: message/delivery-status
+
+Reporting-MTA: dns; mx.example.com
+
+Final-Recipient: rfc822; gone@example.org
+Action: failed
+Status: 5.1.1
+Diagnostic-Code: smtp; 550 5.1.1 User unknown
+--b--
+");
+			Assert.True(EmailProcessingHelpers.IsUselessMessage(bounce, null, out bounces, out _));
+			Assert.Equal(new[] { "gone@example.org" }, bounces.RecipientEmails);
+			Assert.Equal("5.1.1", bounces.StatusCode);
+			Assert.Contains("User unknown", bounces.Reason);
+
+			var normal = Load("From: a@example.com\nTo: support@example.com\nSubject: Printer\n\nIt is broken.\n");
+			Assert.False(EmailProcessingHelpers.IsUselessMessage(normal, null, out _, out _));
+		}
+
+		[Fact]
+		public void RepliesLoseTheQuotedEarlierMessages()
+		{
+			var gmail = "<div dir=\"ltr\">Thanks, fixed.</div><br><div class=\"gmail_quote\"><div class=\"gmail_attr\">On Mon, Jan 1 wrote:</div><blockquote>old text</blockquote></div>";
+			Assert.Equal("<div dir=\"ltr\">Thanks, fixed.</div><br>", EmailProcessingHelpers.RemoveQuotedReplyFromHTMLEmail(gmail, "Re: Printer"));
+
+			var outlook = "<p>Done.</p><p><b>From:</b> Help Desk<br><b>Sent:</b> Monday<br><b>Subject:</b> RE: Printer [#12]</p><p>old text</p>";
+			Assert.Equal("<p>Done.</p>", EmailProcessingHelpers.RemoveQuotedReplyFromHTMLEmail(outlook, "RE: Printer [#12]"));
+
+			var plain = "Works now<br>\nOn 2 Jan 2024, Help Desk wrote:<br>\n&gt; old text";
+			Assert.Equal("Works now<br>\n", EmailProcessingHelpers.RemoveQuotedReplyFromHTMLEmail(plain, "Printer"));
+
+			Assert.Equal("<p>No quote here</p>", EmailProcessingHelpers.RemoveQuotedReplyFromHTMLEmail("<p>No quote here</p>", "Printer"));
+		}
+
+		[Fact]
+		public void ForwardsNameTheOriginalSender()
+		{
+			Assert.True(EmailProcessingHelpers.IsForwardedMessage("Fwd: Printer",
+				"<p>see below</p><div>---------- Forwarded message ---------<br>From: <b>John Smith</b> &lt;john@example.com&gt;<br>Date: Mon</div>", out var sender));
+			Assert.Equal("john@example.com", sender.Address);
+			Assert.False(EmailProcessingHelpers.IsForwardedMessage("Printer", "From: john@example.com", out sender));
+			Assert.Null(sender);
+		}
+	}
+}
