@@ -3,14 +3,10 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Runtime.Caching;
 using Dapper;
+using HelpDesk.BusinessLayer;
 using MimeKit;
 
 namespace Jitbit.Utils;
-
-public enum Features
-{
-	HidePoweredBy
-}
 
 /// <summary>
 /// Which instance a request, host name or e-mail belongs to, and what its record in the Instances table says.
@@ -111,7 +107,7 @@ public static class Instance
 		sanitizedTo = null;
 
 		var recipients = msg.To.Mailboxes.Concat(msg.Cc.Mailboxes).Select(m => m.Address)
-			.Concat(msg.Headers.Where(h => h.Id == HeaderId.DeliveredTo).Select(h => h.Value.Trim()));
+			.Concat(msg.Headers.Where(h => h.Field.Equals("Delivered-To", StringComparison.OrdinalIgnoreCase)).Select(h => h.Value.Trim()));
 
 		foreach (var address in recipients)
 		{
