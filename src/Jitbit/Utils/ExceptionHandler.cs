@@ -1,6 +1,5 @@
 using System;
 using System.Collections.Generic;
-using System.IO;
 using System.Linq;
 using System.Threading.Tasks;
 using MailKit.Net.Smtp;
@@ -24,21 +23,11 @@ public static class ExceptionHandler
 	public static void LogDebugInfo(string message) => Log("INFO", message);
 
 	/// <summary>
-	/// Logs a message about an incoming e-mail; sendReport also mails the report with the e-mail attached.
+	/// Logs a message about an incoming e-mail; includeMessage adds the whole e-mail source, to look into it later.
 	/// </summary>
-	public static void LogEmailInfo(string message, MimeMessage email, bool sendReport = false)
-	{
-		var text = $"{message}\nFrom: {email?.From}\nTo: {email?.To}\nSubject: {email?.Subject}\nMessage-ID: {email?.MessageId}";
-		Log("INFO", text);
-
-		if (sendReport && email != null)
-		{
-			var eml = new MemoryStream();
-			email.WriteTo(eml);
-			eml.Position = 0;
-			Send(null, ErrorReportAddress, "Email error report", text, new MimePart("message", "rfc822") { Content = new MimeContent(eml), FileName = "email.eml" });
-		}
-	}
+	public static void LogEmailInfo(string message, MimeMessage email, bool includeMessage = false) =>
+		Log("INFO", $"{message}\nFrom: {email?.From}\nTo: {email?.To}\nSubject: {email?.Subject}\nMessage-ID: {email?.MessageId}"
+			+ (includeMessage && email != null ? "\n" + email : ""));
 
 	public static string GetExceptionMessages(Exception ex)
 	{
@@ -55,7 +44,7 @@ public static class ExceptionHandler
 		var url = HttpContextHelper.Current?.Request.GetDisplayUrl();
 		var text = string.Join("\n\n", new[] { message, url == null ? null : "URL: " + url, ex?.ToString() }.Where(s => s != null));
 		Log("ERROR", text);
-		Send(null, ErrorReportAddress, "Error report: " + (ex?.Message ?? message), text);
+		Send(null, ErrorReportAddress, "Error report: " + (ex?.Message ?? message), System.Net.WebUtility.HtmlEncode(text));
 	}
 
 	/// <summary>
@@ -76,7 +65,7 @@ public static class ExceptionHandler
 
 	private static void Log(string level, string text) => Console.WriteLine($"{DateTime.UtcNow:u} {level} {text}");
 
-	private static void Send(string fromName, string to, string subject, string body, MimeEntity attachment = null)
+	private static void Send(string fromName, string to, string subject, string body)
 	{
 		var host = StaticConfiguration["EmailErrorSMTPHost"];
 		var from = StaticConfiguration["EmailErrorFrom"];
@@ -87,8 +76,7 @@ public static class ExceptionHandler
 		msg.From.Add(new MailboxAddress(fromName ?? "", from));
 		msg.To.Add(MailboxAddress.Parse(to));
 		msg.Subject = subject?.ReplaceLineEndings(" ");
-		var text = new TextPart("html") { Text = body?.Replace("\n", "<br>\n") };
-		msg.Body = attachment == null ? text : new Multipart("mixed") { text, attachment };
+		msg.Body = new TextPart("html") { Text = body?.Replace("\n", "<br>\n") };
 
 		Task.Run(async () =>
 		{
