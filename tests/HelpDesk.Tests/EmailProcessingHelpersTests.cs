@@ -83,5 +83,13 @@ Diagnostic-Code: smtp; 550 5.1.1 User unknown
 			Assert.False(EmailProcessingHelpers.IsForwardedMessage("Printer", "From: john@example.com", out sender));
 			Assert.Null(sender);
 		}
+
+		[Fact]
+		public void RecipientsToSubscribeLeaveOutTheHelpDeskMailboxesAndRepeats()
+		{
+			var msg = Load("From: a@example.com\nTo: Support <Support@helpdesk.example>, b@example.com\nCc: B@example.com, c@example.com, undisclosed-recipients:;\nSubject: x\n\nx\n");
+			var list = EmailProcessingHelpers.DeriveRecipientList(msg.To.Mailboxes, msg.Cc.Mailboxes, new[] { "support@helpdesk.example", null });
+			Assert.Equal(new[] { "b@example.com", "c@example.com" }, list.Select(m => m.Address));
+		}
 	}
 }
