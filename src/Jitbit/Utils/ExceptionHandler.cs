@@ -72,16 +72,16 @@ public static class ExceptionHandler
 		if (string.IsNullOrEmpty(host) || string.IsNullOrEmpty(from) || string.IsNullOrWhiteSpace(to))
 			return;
 
-		var msg = new MimeMessage();
-		msg.From.Add(new MailboxAddress(fromName ?? "", from));
-		msg.To.Add(MailboxAddress.Parse(to));
-		msg.Subject = subject?.ReplaceLineEndings(" ");
-		msg.Body = new TextPart("html") { Text = body?.Replace("\n", "<br>\n") };
-
 		Task.Run(async () =>
 		{
 			try
 			{
+				var msg = new MimeMessage();
+				msg.From.Add(new MailboxAddress(fromName ?? "", from));
+				msg.To.Add(MailboxAddress.Parse(to));
+				msg.Subject = subject?.ReplaceLineEndings(" ");
+				msg.Body = new TextPart("html") { Text = body?.Replace("\n", "<br>\n") };
+
 				using var client = new SmtpClient();
 				int.TryParse(StaticConfiguration["EmailErrorSMTPPort"], out var port);
 				await client.ConnectAsync(host, port, StaticConfiguration["EmailErrorUseSSL"] == "true" ? SecureSocketOptions.Auto : SecureSocketOptions.None);
