@@ -1,5 +1,4 @@
 using Dapper;
-using FastCache;
 using HelpDesk.Models;
 using Jitbit.Utils;
 using Microsoft.Data.SqlClient;

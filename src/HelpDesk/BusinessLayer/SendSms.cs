@@ -1,7 +1,7 @@
 using System;
 using Jitbit.Utils;
 using System.Web;
-using System.Configuration;
+using ConfigurationManager = System.Configuration.ConfigurationManager;
 
 namespace HelpDesk.BusinessLayer
 {

@@ -1,5 +1,4 @@
 using Dapper;
-using FastCache.Services;
 using Jitbit.Utils;
 using MapDataReader;
 using MimeKit;

@@ -3,7 +3,6 @@ using HelpDesk.BusinessLayer;
 using System.ComponentModel.DataAnnotations;
 using Microsoft.Data.SqlClient;
 using Microsoft.AspNetCore.Http;
-using FastCache;
 
 namespace HelpDesk.Models
 {

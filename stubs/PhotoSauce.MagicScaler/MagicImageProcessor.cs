@@ -1,0 +1,65 @@
+// Stands in for the PhotoSauce.MagicScaler package: scales an image with SkiaSharp.
+using System;
+using System.Collections.Generic;
+using System.IO;
+using SkiaSharp;
+
+namespace PhotoSauce.MagicScaler
+{
+	public sealed class InterpolationSettings
+	{
+		internal SKSamplingOptions Sampling { get; }
+		private InterpolationSettings(SKSamplingOptions sampling) => Sampling = sampling;
+		public static InterpolationSettings NearestNeighbor { get; } = new InterpolationSettings(new SKSamplingOptions(SKFilterMode.Nearest, SKMipmapMode.None));
+	}
+
+	public class ProcessImageSettings
+	{
+		/// <summary>With both Width and Height the image is scaled to cover the box and cropped to it; 0 keeps the aspect ratio.</summary>
+		public int Width { get; set; }
+		public int Height { get; set; }
+		public InterpolationSettings Interpolation { get; set; }
+	}
+
+	/// <summary>The image formats that can be read and written.</summary>
+	public class CodecCollection
+	{
+		internal HashSet<SKEncodedImageFormat> Formats { get; } = new HashSet<SKEncodedImageFormat>();
+	}
+
+	public static class CodecManager
+	{
+		internal static CodecCollection Codecs { get; } = new CodecCollection();
+
+		public static void Configure(Action<CodecCollection> configure) => configure(Codecs);
+	}
+
+	public static class MagicImageProcessor
+	{
+		/// <summary>Writes the scaled image to outStream, as JPEG when the input is JPEG, else as PNG.</summary>
+		public static void ProcessImage(Stream inStream, Stream outStream, ProcessImageSettings settings)
+		{
+			using var codec = SKCodec.Create(inStream) ?? throw new InvalidDataException("Unknown image format");
+			var format = codec.EncodedFormat;
+			if (!CodecManager.Codecs.Formats.Contains(format))
+				throw new NotSupportedException($"No codec configured for {format}");
+			if (format != SKEncodedImageFormat.Jpeg) format = SKEncodedImageFormat.Png;
+
+			using var src = SKBitmap.Decode(codec);
+			int w = settings.Width, h = settings.Height;
+			if (w == 0) w = (int)Math.Round((double)src.Width * h / src.Height);
+			if (h == 0) h = (int)Math.Round((double)src.Height * w / src.Width);
+			w = Math.Max(w, 1); h = Math.Max(h, 1);
+
+			// crop the centre of the source to the target's aspect ratio
+			double scale = Math.Max((double)w / src.Width, (double)h / src.Height);
+			int cw = Math.Min(src.Width, (int)Math.Round(w / scale)), ch = Math.Min(src.Height, (int)Math.Round(h / scale));
+			using var cropped = new SKBitmap();
+			src.ExtractSubset(cropped, SKRectI.Create((src.Width - cw) / 2, (src.Height - ch) / 2, cw, ch));
+
+			var sampling = settings.Interpolation?.Sampling ?? new SKSamplingOptions(SKCubicResampler.Mitchell);
+			using var result = cropped.Resize(new SKImageInfo(w, h), sampling);
+			result.Encode(outStream, format, 85);
+		}
+	}
+}
