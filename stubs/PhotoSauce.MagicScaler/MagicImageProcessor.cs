@@ -39,7 +39,7 @@ namespace PhotoSauce.MagicScaler
 		/// <summary>Writes the scaled image to outStream, as JPEG when the input is JPEG, else as PNG.</summary>
 		public static void ProcessImage(Stream inStream, Stream outStream, ProcessImageSettings settings)
 		{
-			using var codec = SKCodec.Create(inStream) ?? throw new InvalidDataException("Unknown image format");
+			using var codec = SKCodec.Create(new SKManagedStream(inStream, false)) ?? throw new InvalidDataException("Unknown image format");
 			var format = codec.EncodedFormat;
 			if (!CodecManager.Codecs.Formats.Contains(format))
 				throw new NotSupportedException($"No codec configured for {format}");
@@ -59,7 +59,8 @@ namespace PhotoSauce.MagicScaler
 
 			var sampling = settings.Interpolation?.Sampling ?? new SKSamplingOptions(SKCubicResampler.Mitchell);
 			using var result = cropped.Resize(new SKImageInfo(w, h), sampling);
-			result.Encode(outStream, format, 85);
+			using var data = result.Encode(format, 85);
+			data.SaveTo(outStream);
 		}
 	}
 }
