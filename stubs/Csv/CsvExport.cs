@@ -38,9 +38,7 @@ namespace Csv
 		public static string MakeValueCsvFriendly(object value)
 		{
 			if (value == null || value is DBNull) return "";
-			var s = value is DateTime d
-				? (d.TimeOfDay.Ticks == 0 ? d.ToString("yyyy-MM-dd") : d.ToString("yyyy-MM-dd HH:mm:ss"))
-				: Convert.ToString(value, CultureInfo.InvariantCulture);
+			var s = value is DateTime d ? d.ToString("yyyy-MM-dd HH:mm:ss") : Convert.ToString(value, CultureInfo.InvariantCulture);
 			if (s.IndexOfAny(new[] { ',', ';', '\t', '"', '\r', '\n' }) >= 0 || s.Trim() != s)
 				return "\"" + s.Replace("\"", "\"\"") + "\"";
 			return s;
