@@ -1,0 +1,372 @@
+// Stand-in for SQL Server: rewrites one T-SQL statement (ScriptDom tokens) into PostgreSQL.
+using System.Text;
+using System.Text.RegularExpressions;
+using Microsoft.SqlServer.TransactSql.ScriptDom;
+using T = Microsoft.SqlServer.TransactSql.ScriptDom.TSqlTokenType;
+
+namespace SqlServerStandIn;
+
+record Tok(T Type, string Text, bool Space)
+{
+	public string U => Text.ToUpperInvariant();
+	public bool Is(string word) => string.Equals(Text, word, StringComparison.OrdinalIgnoreCase);
+}
+
+sealed partial class Translator
+{
+	static readonly HashSet<string> Hints = new(StringComparer.OrdinalIgnoreCase)
+		{ "NOLOCK", "READUNCOMMITTED", "READPAST", "UPDLOCK", "ROWLOCK", "HOLDLOCK", "PAGLOCK", "TABLOCK", "TABLOCKX", "XLOCK", "SERIALIZABLE", "READCOMMITTED", "REPEATABLEREAD", "INDEX", "FORCESEEK", "NOWAIT" };
+	static readonly HashSet<string> PgReserved = new(StringComparer.OrdinalIgnoreCase)
+		{ "all", "analyse", "analyze", "and", "any", "array", "as", "asc", "asymmetric", "both", "case", "cast", "check", "collate", "column", "constraint",
+		  "create", "current_date", "current_role", "current_time", "current_timestamp", "current_user", "default", "deferrable", "desc", "distinct", "do",
+		  "else", "end", "except", "false", "fetch", "for", "foreign", "from", "grant", "group", "having", "in", "initially", "intersect", "into", "lateral",
+		  "leading", "limit", "localtime", "localtimestamp", "not", "null", "offset", "on", "only", "or", "order", "placing", "primary", "references",
+		  "returning", "select", "session_user", "some", "symmetric", "table", "then", "to", "trailing", "true", "union", "unique", "user", "using",
+		  "variadic", "when", "where", "window", "with", "authorization", "binary", "collation", "concurrently", "cross", "freeze", "full", "ilike",
+		  "inner", "is", "join", "left", "like", "natural", "notnull", "outer", "overlaps", "right", "similar", "tablesample", "verbose" };
+	// Words that T-SQL's tokenizer leaves as identifiers but are syntax here, never quoted when written bare.
+	static readonly HashSet<string> BareSyntax = new(StringComparer.OrdinalIgnoreCase) { "offset", "only", "using", "isnull", "left", "right", "limit" };
+	static readonly HashSet<string> DatePartFns = new(StringComparer.OrdinalIgnoreCase) { "DATEADD", "DATEDIFF", "DATEPART", "DATENAME" };
+
+	readonly List<Tok> t;
+	readonly Func<string, string> variable;
+	readonly bool ddl;
+
+	/// <summary>variable maps "@name" (or "@@NAME") to the text that stands for it.</summary>
+	public Translator(IList<TSqlParserToken> stream, int first, int last, Func<string, string> variable, ISet<int> skip = null)
+	{
+		this.variable = variable;
+		t = [];
+		bool space = false;
+		for (int i = first; i <= last; i++)
+		{
+			var k = stream[i];
+			if (k.TokenType is T.WhiteSpace or T.SingleLineComment or T.MultilineComment || skip?.Contains(i) == true) { space = true; continue; }
+			if (k.TokenType is T.EndOfFile or T.Semicolon) continue;
+			t.Add(new Tok(k.TokenType, k.Text, space));
+			space = false;
+		}
+		ddl = t.Count > 1 && (t[0].Type is T.Create or T.Alter) && t[1].Type == T.Table;
+	}
+
+	public static readonly Dictionary<string, string> Names = new(StringComparer.OrdinalIgnoreCase);
+
+	/// <summary>The identifiers as written (lower-case key), so result columns keep the case the code wrote.</summary>
+	public void CollectNames(Dictionary<string, string> into)
+	{
+		foreach (var k in t)
+			if (k.Type is T.Identifier or T.QuotedIdentifier) into.TryAdd(Unquote(k).ToLowerInvariant(), Unquote(k));
+	}
+
+	public string Translate()
+	{
+		RemoveHints();
+		ForXmlPath();
+		string returning = Output();
+		JoinedUpdateDelete();
+		var sb = new StringBuilder();
+		Emit(0, t.Count - 1, sb);
+		return sb.Append(returning).ToString().Trim();
+	}
+
+	static string Unquote(Tok k) => k.Type == T.QuotedIdentifier ? k.Text[1..^1].Replace("]]", "]").Replace("\"\"", "\"") : k.Text;
+
+	int Close(int open)
+	{
+		for (int d = 0, i = open; i < t.Count; i++)
+		{
+			if (t[i].Type == T.LeftParenthesis) d++;
+			else if (t[i].Type == T.RightParenthesis && --d == 0) return i;
+		}
+		return t.Count - 1;
+	}
+
+	static Tok W(string text, T type = T.None) => new(type, text, true);
+
+	void RemoveHints()
+	{
+		for (int i = 0; i < t.Count - 2; i++)
+		{
+			if (t[i].Type != T.LeftParenthesis || !Hints.Contains(t[i + 1].Text) || i == 0) continue;
+			bool with = t[i - 1].Type == T.With;
+			if (!with && t[i - 1].Type is not (T.Identifier or T.QuotedIdentifier)) continue;
+			int c = Close(i);
+			int from = with ? i - 1 : i;
+			t.RemoveRange(from, c - from + 1);
+			i = from - 1;
+		}
+		// OPTION (...) query hints at the end
+		for (int i = 0; i < t.Count - 1; i++)
+			if (t[i].Type == T.Option && t[i + 1].Type == T.LeftParenthesis) { t.RemoveRange(i, Close(i + 1) - i + 1); break; }
+	}
+
+	/// <summary>(SELECT x FROM ... FOR XML PATH('')) concatenates the rows: string_agg.</summary>
+	void ForXmlPath()
+	{
+		for (int i = 0; i + 5 < t.Count; i++)
+		{
+			if (!(t[i].Type == T.For && t[i + 1].Is("XML") && t[i + 2].Is("PATH"))) continue;
+			int end = Close(i + 3);
+			t.RemoveRange(i, end - i + 1);
+			int depth = 0, sel = -1, from = -1;
+			for (int j = i - 1; j >= 0; j--)
+			{
+				if (t[j].Type == T.RightParenthesis) depth++;
+				else if (t[j].Type == T.LeftParenthesis) { if (depth-- == 0) break; }
+				else if (depth == 0 && t[j].Type == T.From) from = j;
+				else if (depth == 0 && t[j].Type == T.Select) sel = j;
+			}
+			if (sel < 0 || from < 0) continue;
+			t.Insert(from, W(")::text, '')"));
+			t.Insert(sel + 1, W("string_agg(("));
+		}
+	}
+
+	/// <summary>OUTPUT INSERTED.x / DELETED.x becomes RETURNING x.</summary>
+	string Output()
+	{
+		int i = t.FindIndex(k => k.Is("OUTPUT"));
+		if (i < 0 || t[0].Type is not (T.Insert or T.Update or T.Delete)) return "";
+		int j = i + 1, depth = 0;
+		for (; j < t.Count; j++)
+		{
+			if (t[j].Type == T.LeftParenthesis) depth++;
+			else if (t[j].Type == T.RightParenthesis) depth--;
+			else if (depth == 0 && (t[j].Type is T.Values or T.Select or T.From or T.Where or T.Default)) break;
+		}
+		var cols = t.GetRange(i + 1, j - i - 1).Where(k => !(k.Is("INSERTED") || k.Is("DELETED") || k.Type == T.Dot)).Select(k => k with { Space = true }).ToList();
+		t.RemoveRange(i, j - i);
+		var sb = new StringBuilder(" RETURNING");
+		var sub = new Translator([], 0, -1, variable);
+		sub.t.AddRange(cols);
+		sub.Emit(0, cols.Count - 1, sb);
+		return sb.ToString();
+	}
+
+	/// <summary>UPDATE t SET .. FROM t JOIN x ON c WHERE w, DELETE t FROM t JOIN x ON c and DELETE TOP (n) FROM t.</summary>
+	void JoinedUpdateDelete()
+	{
+		if (t.Count < 4) return;
+		if (t[0].Type == T.Delete && t[1].Type == T.Top)
+		{
+			int c = Close(2);
+			var n = t.GetRange(3, c - 3);
+			t.RemoveRange(1, c);
+			// DELETE FROM tbl rest -> DELETE FROM tbl WHERE ctid IN (SELECT ctid FROM tbl rest LIMIT n)
+			var tbl = t[2];
+			var rest = t.GetRange(3, t.Count - 3);
+			t.RemoveRange(3, t.Count - 3);
+			t.AddRange([W("WHERE", T.Where), W("ctid"), W("IN", T.In), W("(", T.LeftParenthesis), W("SELECT", T.Select), W("ctid"), W("FROM", T.From), tbl]);
+			t.AddRange(rest); t.Add(W("LIMIT")); t.AddRange(n.Select(k => k with { Space = true })); t.Add(W(")", T.RightParenthesis));
+			return;
+		}
+		int target = 1;
+		if (t[0].Type == T.Delete && t[1].Type != T.From)
+		{
+			// DELETE a FROM tbl a JOIN ... -> DELETE FROM tbl a JOIN ...
+			if (t[2].Type != T.From) return;
+			t.RemoveAt(1);
+		}
+		else if (t[0].Type != T.Update) return;
+		int from = -1, depth = 0;
+		for (int i = 2; i < t.Count; i++)
+		{
+			if (t[i].Type == T.LeftParenthesis) depth++;
+			else if (t[i].Type == T.RightParenthesis) depth--;
+			else if (depth == 0 && t[i].Type == T.From && (t[0].Type == T.Update || i > 1)) { from = i; break; }
+		}
+		if (t[0].Type == T.Delete)
+		{
+			// DELETE FROM tbl [alias] JOIN x ON c [WHERE w] -> DELETE FROM tbl [alias] USING x WHERE c AND w
+			int j = 3; if (t[j].Type is T.Identifier or T.QuotedIdentifier) j++; else if (t[j].Type == T.As) j += 2;
+			MoveJoin(j, T.Delete);
+			return;
+		}
+		if (from < 0 || !t[from + 1].Is(t[target].Text)) return;
+		// UPDATE tbl SET .. FROM tbl JOIN x ON c [WHERE w] -> UPDATE tbl SET .. FROM x WHERE c AND w
+		t.RemoveAt(from + 1);
+		MoveJoin(from + 1, T.Update);
+	}
+
+	void MoveJoin(int j, T kind)
+	{
+		if (j >= t.Count) return;
+		int join = j;
+		while (join < t.Count && t[join].Type is T.Inner or T.Left or T.Outer) join++;
+		if (join >= t.Count || t[join].Type != T.Join) return;
+		t.RemoveRange(j, join - j + 1);
+		if (kind == T.Delete) t.Insert(j, W("USING", T.Identifier));
+		int on = -1, end = t.Count, depth = 0;
+		for (int i = j; i < t.Count; i++)
+		{
+			if (t[i].Type == T.LeftParenthesis) depth++;
+			else if (t[i].Type == T.RightParenthesis) depth--;
+			else if (depth == 0 && on < 0 && t[i].Type == T.On) on = i;
+			else if (depth == 0 && on >= 0 && (t[i].Type is T.Where or T.Join or T.Inner or T.Left or T.Right or T.Cross or T.Full)) { end = i; break; }
+		}
+		if (on < 0) return;
+		var cond = t.GetRange(on + 1, end - on - 1);
+		t.RemoveRange(on, end - on);
+		int where = t.FindIndex(j, k => k.Type == T.Where);
+		cond.Insert(0, W("(", T.LeftParenthesis)); cond.Add(W(")", T.RightParenthesis));
+		if (where < 0) { t.Add(W("WHERE", T.Where)); t.AddRange(cond); }
+		else { cond.Add(W("AND", T.And)); t.InsertRange(where + 1, cond); }
+	}
+
+	static readonly Regex Simple = new("^[A-Za-z_][A-Za-z0-9_]*$");
+
+	static string Ident(string name, bool quoted)
+	{
+		var low = name.ToLowerInvariant();
+		if (low.StartsWith('#') || !Simple.IsMatch(low) || (quoted ? PgReserved.Contains(low) : PgReserved.Contains(low) && !BareSyntax.Contains(low)))
+			return "\"" + low.Replace("\"", "\"\"") + "\"";
+		return low;
+	}
+
+	public static string MapType(string name, string args)
+	{
+		switch (name.ToLowerInvariant())
+		{
+			case "int": case "integer": return "integer";
+			case "bigint": return "bigint";
+			case "smallint": case "tinyint": return "smallint";
+			case "bit": return "boolean";
+			case "datetime": case "datetime2": case "smalldatetime": return "timestamp(3)";
+			case "date": return "date";
+			case "time": return "time";
+			case "datetimeoffset": return "timestamptz";
+			case "decimal": case "numeric": return "numeric" + args;
+			case "money": case "smallmoney": return "numeric(19,4)";
+			case "float": return "double precision";
+			case "real": return "real";
+			case "uniqueidentifier": return "uuid";
+			case "varbinary": case "binary": case "image": case "rowversion": case "timestamp": return "bytea";
+			case "xml": return "text";
+			default: return "citext";
+		}
+	}
+
+	/// <summary>Type tokens at i: name [(args)]; returns the index after them.</summary>
+	int Type(int i, StringBuilder sb, bool column = false)
+	{
+		string args = "";
+		int next = i + 1;
+		if (next < t.Count && t[next].Type == T.LeftParenthesis)
+		{
+			int c = Close(next);
+			args = string.Concat(t.GetRange(next, c - next + 1).Select(k => k.Text));
+			next = c + 1;
+		}
+		var type = MapType(t[i].Text, args);
+		// bit and tinyint columns are stored as smallint: the code compares them with 0 and 1
+		if (column && type == "boolean") type = "smallint";
+		sb.Append(' ').Append(type);
+		return next;
+	}
+
+	void Emit(int from, int to, StringBuilder sb)
+	{
+		string limit = null;
+		for (int i = from; i <= to; i++)
+		{
+			var k = t[i];
+			var prev = i > from ? t[i - 1] : null;
+			if (k.Space && sb.Length > 0) sb.Append(' ');
+			if (k.Text.StartsWith('#'))
+			{
+				if (prev?.Type == T.Into && t.FindIndex(x => x.Type == T.Insert) < 0) sb.Append("TEMP ");
+				sb.Append(Ident(k.Text, false));
+				continue;
+			}
+			if (k.Type == T.Convert && i < to && t[i + 1].Type == T.LeftParenthesis) { sb.Append("CAST"); continue; }
+			switch (k.Type)
+			{
+				case T.LeftParenthesis:
+				{
+					int c = Math.Min(Close(i), to);
+					var fn = prev?.U;
+					if (fn == "CONVERT" || fn == "CAST")
+					{
+						var args = Split(i + 1, c - 1, fn == "CAST" ? T.As : T.Comma);
+						sb.Append('(');
+						var (expr, type) = fn == "CAST" ? (args[0], args[1]) : (args[1], args[0]);
+						Emit(expr.a, expr.b, sb);
+						sb.Append(" AS");
+						Type(type.a, sb);
+						sb.Append(')');
+					}
+					else if (fn != null && DatePartFns.Contains(fn) && t[i + 1].Type is T.Identifier or T.QuotedIdentifier or T.AsciiStringLiteral)
+					{
+						sb.Append("('").Append(Unquote(t[i + 1]).Trim('\'')).Append('\'');
+						Emit(i + 2, c - 1, sb);
+						sb.Append(')');
+					}
+					else
+					{
+						sb.Append('(');
+						Emit(i + 1, c - 1, sb);
+						sb.Append(')');
+					}
+					i = c;
+					break;
+				}
+				case T.Top:
+					if (t[i + 1].Type == T.LeftParenthesis)
+					{
+						int c = Close(i + 1);
+						var lb = new StringBuilder();
+						Emit(i + 2, c - 1, lb);
+						limit = " LIMIT " + lb.ToString().Trim();
+						i = c;
+					}
+					else limit = " LIMIT " + t[++i].Text;
+					if (i + 1 <= to && t[i + 1].Is("PERCENT")) i++;
+					break;
+				case T.Variable:
+					if (k.Text.Equals("@@IDENTITY", StringComparison.OrdinalIgnoreCase)) sb.Append("scope_identity()");
+					else sb.Append(variable(k.Text));
+					break;
+				case T.UnicodeStringLiteral:
+					sb.Append(k.Text[1..]);
+					break;
+				case T.Identity when ddl:
+					sb.Append("GENERATED BY DEFAULT AS IDENTITY");
+					if (i + 1 <= to && t[i + 1].Type == T.LeftParenthesis) i = Close(i + 1);
+					break;
+				case T.Table when i == from + 1 && prev?.Type == T.Create && t[i + 1].Text.StartsWith('#'):
+					sb.Append("TEMP TABLE");
+					break;
+				case T.Identifier or T.QuotedIdentifier:
+				{
+					if (ddl && prev != null && i >= 2 && (prev.Type is T.Identifier or T.QuotedIdentifier) && (t[i - 2].Type is T.LeftParenthesis or T.Comma || t[i - 2].Is("ADD")) && k.Type == T.Identifier)
+					{
+						sb.Length -= k.Space ? 1 : 0;
+						i = Type(i, sb, true) - 1;
+						break;
+					}
+					bool fnCall = i + 1 <= to && t[i + 1].Type == T.LeftParenthesis && k.Type == T.Identifier;
+					sb.Append(fnCall ? k.Text : Ident(Unquote(k), k.Type == T.QuotedIdentifier));
+					break;
+				}
+				default:
+					sb.Append(k.Text);
+					break;
+			}
+		}
+		if (limit != null) sb.Append(limit);
+	}
+
+	List<(int a, int b)> Split(int from, int to, T sep)
+	{
+		var r = new List<(int, int)>();
+		int start = from, depth = 0;
+		for (int i = from; i <= to; i++)
+		{
+			if (t[i].Type == T.LeftParenthesis) depth++;
+			else if (t[i].Type == T.RightParenthesis) depth--;
+			else if (depth == 0 && t[i].Type == sep && (sep != T.As || r.Count == 0)) { r.Add((start, i - 1)); start = i + 1; }
+		}
+		r.Add((start, to));
+		return r;
+	}
+}
