@@ -192,17 +192,19 @@ sealed partial class Translator
 	{
 		if (j >= t.Count) return;
 		int join = j;
-		while (join < t.Count && t[join].Type is T.Inner or T.Left or T.Outer) join++;
+		while (join < t.Count && t[join].Type is T.Inner or T.Left or T.Outer or T.Cross) join++;
 		if (join >= t.Count || t[join].Type != T.Join) return;
+		bool cross = t[j].Type == T.Cross;
 		t.RemoveRange(j, join - j + 1);
-		if (kind == T.Delete) t.Insert(j, W("USING", T.Identifier));
+		if (cross) { if (kind == T.Delete) t.Insert(j, W("USING")); return; }
+		if (kind == T.Delete) t.Insert(j, W("USING"));
 		int on = -1, end = t.Count, depth = 0;
 		for (int i = j; i < t.Count; i++)
 		{
 			if (t[i].Type == T.LeftParenthesis) depth++;
 			else if (t[i].Type == T.RightParenthesis) depth--;
 			else if (depth == 0 && on < 0 && t[i].Type == T.On) on = i;
-			else if (depth == 0 && on >= 0 && (t[i].Type is T.Where or T.Join or T.Inner or T.Left or T.Right or T.Cross or T.Full)) { end = i; break; }
+			else if (depth == 0 && on >= 0 && (t[i].Type is T.Where or T.Join or T.Inner or T.Cross || t[i].Type is T.Left or T.Right or T.Full && t[i + 1].Type is T.Join or T.Outer)) { end = i; break; }
 		}
 		if (on < 0) return;
 		var cond = t.GetRange(on + 1, end - on - 1);
@@ -230,7 +232,7 @@ sealed partial class Translator
 			case "int": case "integer": return "integer";
 			case "bigint": return "bigint";
 			case "smallint": case "tinyint": return "smallint";
-			case "bit": return "boolean";
+			case "bit": return "smallint";
 			case "datetime": case "datetime2": case "smalldatetime": return "timestamp(3)";
 			case "date": return "date";
 			case "time": return "time";
@@ -247,7 +249,7 @@ sealed partial class Translator
 	}
 
 	/// <summary>Type tokens at i: name [(args)]; returns the index after them.</summary>
-	int Type(int i, StringBuilder sb, bool column = false)
+	int Type(int i, StringBuilder sb)
 	{
 		string args = "";
 		int next = i + 1;
@@ -257,10 +259,8 @@ sealed partial class Translator
 			args = string.Concat(t.GetRange(next, c - next + 1).Select(k => k.Text));
 			next = c + 1;
 		}
-		var type = MapType(t[i].Text, args);
-		// bit and tinyint columns are stored as smallint: the code compares them with 0 and 1
-		if (column && type == "boolean") type = "smallint";
-		sb.Append(' ').Append(type);
+		// bit and tinyint are stored as smallint (the code compares bits with 0 and 1); result columns get their type back by name
+		sb.Append(' ').Append(MapType(t[i].Text, args));
 		return next;
 	}
 
@@ -278,6 +278,7 @@ sealed partial class Translator
 				sb.Append(Ident(k.Text, false));
 				continue;
 			}
+			if (k.Is("dbo") && i < to && t[i + 1].Type == T.Dot) { i++; continue; }
 			if (k.Type == T.Convert && i < to && t[i + 1].Type == T.LeftParenthesis) { sb.Append("CAST"); continue; }
 			switch (k.Type)
 			{
@@ -341,7 +342,7 @@ sealed partial class Translator
 					if (ddl && prev != null && i >= 2 && (prev.Type is T.Identifier or T.QuotedIdentifier) && (t[i - 2].Type is T.LeftParenthesis or T.Comma || t[i - 2].Is("ADD")) && k.Type == T.Identifier)
 					{
 						sb.Length -= k.Space ? 1 : 0;
-						i = Type(i, sb, true) - 1;
+						i = Type(i, sb) - 1;
 						break;
 					}
 					bool fnCall = i + 1 <= to && t[i + 1].Type == T.LeftParenthesis && k.Type == T.Identifier;
