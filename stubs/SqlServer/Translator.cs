@@ -33,6 +33,9 @@ sealed partial class Translator
 	readonly bool ddl;
 
 	/// <summary>variable maps "@name" (or "@@NAME") to the text that stands for it.</summary>
+	/// <summary>The columns a query returns; PIVOT needs them.</summary>
+	public Func<string, string[]> ColumnsOf;
+
 	public Translator(IList<TSqlParserToken> stream, int first, int last, Func<string, string> variable, ISet<int> skip = null)
 	{
 		this.variable = variable;
@@ -62,6 +65,7 @@ sealed partial class Translator
 	{
 		RemoveHints();
 		ForXmlPath();
+		Pivot();
 		string returning = Output();
 		JoinedUpdateDelete();
 		var sb = new StringBuilder();
@@ -120,6 +124,27 @@ sealed partial class Translator
 			t.Insert(from, W(")::text, '')"));
 			t.Insert(sel + 1, W("string_agg(("));
 		}
+	}
+
+	/// <summary>(query) src PIVOT (agg(v) FOR c IN ([a], [b])) becomes grouping by the other columns with agg(CASE WHEN c = 'a' THEN v END) AS "a".</summary>
+	void Pivot()
+	{
+		int p = t.FindIndex(k => k.Is("PIVOT"));
+		if (p < 3 || ColumnsOf == null || t[p - 2].Type != T.RightParenthesis) return;
+		int o = t.FindLastIndex(p - 2, k => k.Type == T.LeftParenthesis && Close(t.IndexOf(k)) == p - 2);
+		int end = Close(p + 1);
+		var inner = new Translator([], 0, -1, variable);
+		inner.t.AddRange(t.GetRange(o + 1, p - 3 - o));
+		var innerSql = inner.Translate();
+		string agg = t[p + 2].Text, val = Ident(Unquote(t[p + 4]), t[p + 4].Type == T.QuotedIdentifier);
+		int f = t.FindIndex(p, k => k.Type == T.For);
+		string col = Ident(Unquote(t[f + 1]), t[f + 1].Type == T.QuotedIdentifier);
+		var values = t.GetRange(f + 4, Close(f + 3) - f - 4).Where(k => k.Type != T.Comma).Select(Unquote).ToList();
+		var others = string.Join(", ", ColumnsOf(innerSql).Where(c => c != val && c != col).Select(c => Ident(c, true)));
+		var sql = $"(SELECT {others}{(others == "" ? "" : ", ")}" + string.Join(", ", values.Select(v => $"{agg}(CASE WHEN CAST({col} AS text) = '{v.Replace("'", "''")}' THEN {val} END) AS \"{v}\""))
+			+ $" FROM ({innerSql}) {t[p - 1].Text}{(others == "" ? "" : " GROUP BY " + others)})";
+		t.RemoveRange(o, end - o + 1);
+		t.Insert(o, W(sql));
 	}
 
 	/// <summary>OUTPUT INSERTED.x / DELETED.x becomes RETURNING x.</summary>
