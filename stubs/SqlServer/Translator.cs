@@ -99,6 +99,9 @@ sealed partial class Translator
 			t.RemoveRange(from, c - from + 1);
 			i = from - 1;
 		}
+		t.RemoveAll(k => k.Is("CLUSTERED") || k.Is("NONCLUSTERED"));
+		int nocheck = t.FindIndex(k => k.Is("NOCHECK"));
+		if (nocheck > 0 && t[nocheck - 1].Type == T.With) t.RemoveRange(nocheck - 1, 2);
 		// OPTION (...) query hints at the end
 		for (int i = 0; i < t.Count - 1; i++)
 			if (t[i].Type == T.Option && t[i + 1].Type == T.LeftParenthesis) { t.RemoveRange(i, Close(i + 1) - i + 1); break; }
