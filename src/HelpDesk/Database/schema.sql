@@ -171,7 +171,7 @@ CREATE TABLE hdCategorySubmitPermissionsByCompany (
 )
 
 CREATE TABLE hdChangeLog (
-	id int IDENTITY(1,1) NOT NULL PRIMARY KEY,
+	ID int IDENTITY(1,1) NOT NULL PRIMARY KEY,
 	Type int NOT NULL DEFAULT (0),
 	IsImportant bit NOT NULL DEFAULT (0),
 	Body nvarchar(max) NULL,
@@ -517,7 +517,7 @@ CREATE TABLE hdUserLogonHistory (
 
 CREATE TABLE hdUsers (
 	UserID int IDENTITY(1,1) NOT NULL PRIMARY KEY,
-	UserName nvarchar(max) NULL,
+	Username nvarchar(max) NULL,
 	Password nvarchar(max) NULL,
 	Email nvarchar(max) NULL,
 	IsAdministrator bit NOT NULL DEFAULT (0),
@@ -535,7 +535,7 @@ CREATE TABLE hdUsers (
 	AvatarURL nvarchar(max) NULL,
 	Signature nvarchar(max) NULL,
 	Greeting nvarchar(max) NULL,
-	CompanyID int NULL,
+	CompanyId int NULL,
 	DepartmentID int NULL,
 	DarkMode bit NOT NULL DEFAULT (0),
 	SendEmail bit NOT NULL DEFAULT (0),
@@ -681,7 +681,7 @@ CREATE TABLE IssueEmailMessageID (
 )
 
 CREATE TABLE KBArticles (
-	ArticleID int IDENTITY(1,1) NOT NULL PRIMARY KEY,
+	ArticleId int IDENTITY(1,1) NOT NULL PRIMARY KEY,
 	Subject nvarchar(max) NULL,
 	Body nvarchar(max) NULL,
 	ForTechsOnly bit NOT NULL DEFAULT (0),
