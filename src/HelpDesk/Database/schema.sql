@@ -674,7 +674,7 @@ CREATE TABLE IntegrationTicketData (
 
 CREATE TABLE IssueEmailMessageID (
 	IssueID int NULL,
-	MessageID int NULL
+	MessageID nvarchar(max) NULL
 )
 
 CREATE TABLE KBArticles (
@@ -738,7 +738,7 @@ CREATE TABLE NonupdatedAutomationLog (
 )
 
 CREATE TABLE OneTimeChecks (
-	CheckID int NULL
+	CheckID nvarchar(max) NULL
 )
 
 CREATE TABLE OverdueAutomationLog (
@@ -828,3 +828,6 @@ INSERT INTO hdCategories (InstanceID, Name) VALUES (0, N'General')
 
 INSERT INTO hdUsers (InstanceID, UserName, Password, Email, FirstName, LastName, IsAdministrator, SendEmail)
 VALUES (0, N'admin', '21232f297a57a5a743894a0e4a801fc3', N'admin@localhost', N'Admin', N'', 1, 1)
+
+-- The one-time data migrations have nothing to migrate in a fresh database.
+INSERT INTO OneTimeChecks (CheckID) VALUES (N'RefactorAccessTypes'), (N'ExtractCompaniesFromDomains'), (N'CopyCFOptionsToValues'), (N'DeleteScheduledOnceTickets')
