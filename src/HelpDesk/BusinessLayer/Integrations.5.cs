@@ -264,7 +264,7 @@ namespace HelpDesk.BusinessLayer
 
                                     if (ticketId != 0)
                                     {
-                                        await TicketComments.AddCommentToTicketAsync(ticketId, userId, msgText, false);
+                                        await TicketComments.AddCommentToTicketAsync(ticketId, userId, msgText, false, false, null, false);
                                     }
                                     else
                                     {

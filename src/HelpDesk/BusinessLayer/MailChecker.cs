@@ -581,13 +581,13 @@ namespace HelpDesk.BusinessLayer
 					await TicketComments.AddCommentToTicketAsync(ticket, userInfo.UserID, body,
 						IsForTechsOnly(msg.Subject) || (instanceSettings.TechOnlyEmailReplies && !commentingTech),
 						fromEmail.Contains(".jitbit.com"), //forceSilent - if from .com or some other ticket-sync system
-						ccList: ticketIdInRefHeaders // this fixes reply-to-self thread-sync tickets
+						recipientIds: ticketIdInRefHeaders // this fixes reply-to-self thread-sync tickets
 							? TicketSubscribers.GetTicketSubscribersWithTechStatus(issueId, ticket.CategoryID).Where(u => u.IsTech).Select(u => u.UserID).ToList()
 							// skip this step for people who manually CC a ticket agent into an email/reply
 							: null,
-						skipAttachmentProcessing: false, fileAttachments: attachments,
-						emailRecipients: emailRecipients, emailHeaders: mailHeaders,
-						replyToAll: false, isInternal: commentingTech, skipCatPermissionCheck: true, sender: userInfo
+						suppressLastUpdatedWrite: false, attachments: attachments,
+						incomingEmailRecipients: emailRecipients, emailHeaders: mailHeaders,
+						fromUserInfo: userInfo
 					);
 
 					//add new subscribers (they're emailed on the next comment-posted round (if enabled))

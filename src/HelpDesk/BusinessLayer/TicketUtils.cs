@@ -130,7 +130,7 @@ public static class TicketUtils
 		// deleted.
 		var commentBody = "<!--html--><b>" + ticket.Subject + "</b><br><br>\n" + StringUtils.BBCode2HTML(ticket.Body, "", false);
 
-		var commentToUpdate = await TicketComments.AddCommentToTicketAsync(ticketToId, ticket.UserID, commentBody);
+		var commentToUpdate = await TicketComments.AddCommentToTicketAsync(ticketToId, ticket.UserID, commentBody, false, false, null, false);
 		// If the comment could not be added, the source ticket is kept, so no content is lost.
 		if (commentToUpdate == null)
 			return;
@@ -500,8 +500,8 @@ public static class TicketUtils
 
 		//create a system comment, the ticket description/body comment
 		var ticketBodyComment = await TicketComments.AddCommentToTicketAsync(newTicketInfo, userId, TicketEventDescription.GetEventDescription(TicketEvents.NewTicket, instanceId) + originStr + strSubmittedByText + assigneeStr + extraCommentToAdd,
-			hideFromTickets: false, isSystemComment: true, notifyTechsInCategory: true, emailHeaders: emailHeaders, listPreProcessCommentAttachments: null, latestCommentBody: null,
-			submitterUserInfo: submitterUserInfo);
+			forTechsOnly: false, isSystem: true, suppressNotification: true, emailHeaders: emailHeaders, attachments: null, recipientIds: null, suppressLastUpdatedWrite: false,
+			fromUserInfo: submitterUserInfo);
 		var newCommentId = ticketBodyComment?.CommentID ?? 0;
 
 		//link up the selected tags
@@ -993,7 +993,7 @@ public static class TicketUtils
 
 			TicketStats.ResetAllStats(instanceId);
 			// A single summary comment lists every merged id, for example "##5, ##9".
-			await TicketComments.AddCommentToTicketAsync(minTicketInfo, userId, "ticket was combined with " + string.Join(", ", ticketIds.Where(t => t != minTicketId).Select(t => "##" + t)), true, true, null, skipWatcherToCC: true);
+			await TicketComments.AddCommentToTicketAsync(minTicketInfo, userId, "ticket was combined with " + string.Join(", ", ticketIds.Where(t => t != minTicketId).Select(t => "##" + t)), true, true, null, false);
 		}
 		catch (Exception exception)
 		{
@@ -1135,7 +1135,7 @@ WHERE hdIssues.IssueID=@IssueIDNew and i2.IssueID = @IssueIDOld", new { bodyNew 
 			}
 
 			if (addComment)
-				await TicketComments.AddCommentToTicketAsync(tNew, userId, "ticket was combined with ##" + ticketIdOld, hideFromTickets: true, isSystemComment: true, skipWatcherToCC: true);
+				await TicketComments.AddCommentToTicketAsync(tNew, userId, "ticket was combined with ##" + ticketIdOld, forTechsOnly: true, isSystem: true, suppressNotification: true, recipientIds: null, suppressLastUpdatedWrite: false);
 
 			// The old ticket is soft-deleted, not removed. UnmergeTicket can restore it because it
 			// stays at status -1.
@@ -1335,7 +1335,7 @@ WHERE hdIssues.IssueID=@IssueIDNew and i2.IssueID = @IssueIDOld", new { bodyNew 
 
 		await TicketComments.AddCommentToTicketAsync(ticketId, userId,
 													 "Shared ticket via a readonly link",
-													 askUserToCallPhone: false, hideFromTickets: true);
+													 forTechsOnly: true, suppressNotification: false, recipientIds: null, suppressLastUpdatedWrite: false);
 
 		// The cache is updated after the DB write, so IsTicketShared shows the change at once.
 		_isSharedCache.AddOrUpdate(ticketId, true, TimeSpan.FromHours(1));

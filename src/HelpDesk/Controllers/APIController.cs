@@ -1906,7 +1906,7 @@ namespace HelpDesk.Controllers
                 recipientsIdList = model.recipientIds.Split(',').Select(x => int.Parse(x)).ToList();
             }
 
-            var commentId = (await TicketComments.AddCommentToTicketAsync(ticket, model.fromUserId, model.body, model.forTechsOnly, model.isSystem, recipientsIdList, suppressWorkflow: false, model.isSystem, attachmentToAdd, customRecipientEmails: null, fromEmail: null, reopenTicket: !canReopenIfClosed, sendChatApiAlert: true, triggerEvent: true, senderUserInfo: authorInfo, adjustedDateTime: model.date))?.CommentID;
+            var commentId = (await TicketComments.AddCommentToTicketAsync(ticket, model.fromUserId, model.body, model.forTechsOnly, model.isSystem, recipientsIdList, suppressLastUpdatedWrite: false, model.isSystem, attachmentToAdd, doNotReopen: !canReopenIfClosed, fromUserInfo: authorInfo, commentDate: model.date))?.CommentID;
 
             return Content((commentId ?? 0).ToString());
         }

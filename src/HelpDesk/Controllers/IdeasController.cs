@@ -82,7 +82,7 @@ public class IdeasController : BaseController
             if (model.TicketId != 0)
             {
                 //log comment it that ticket, saying the ID was converted to an idea
-                await TicketComments.AddCommentToTicketAsync(model.TicketId, User.UserID, "<!--html-->Published to <a href='" + Url.Content("~/Ideas/" + ideaId) + "'>ideas</a>", false, true);
+                await TicketComments.AddCommentToTicketAsync(model.TicketId, User.UserID, "<!--html-->Published to <a href='" + Url.Content("~/Ideas/" + ideaId) + "'>ideas</a>", false, true, null, false);
             }
 
             ClearIdeasCache();

@@ -686,19 +686,14 @@ public class TicketsController : BaseController
 							{
 								await TicketComments.AddCommentToTicketAsync(
 									t,
-									currentUserID: curUserId,
+									fromUserId: curUserId,
 									comment: form["comment"],
-									isBillable: false, //not important here
-									isLog: false,
-									attList: null,
-									isPrivate: false,
-									isReminder: false,
-									files: null,
-									recipientsCc: null,
-									recipientsBcc: null
-									,
-									silent: false,
-									sendEmailAccordingToSettingsAndCurrentUser: true);
+									isSystem: false,
+									attachments: null,
+									forTechsOnly: false,
+									recipientIds: null,
+									suppressNotification: false,
+									suppressLastUpdatedWrite: false);
 							}
 
 							await TicketUtils.CloseIssue(ticketId, curUserInfo, form["closeSilently"] == "1", false, null, false, false, t);
@@ -715,17 +710,14 @@ public class TicketsController : BaseController
 					tickets.ForEachWithPause(
 						ticketId => TicketComments.AddCommentToTicketAsync(
 							ticketId,
-							currentUserID: curUserId,
+							fromUserId: curUserId,
 							comment: form["reply"],
-							isBillable: false, //not important here
-							isLog: false,
-							attList: null,
-							isPrivate: false,
-							isReminder: false,
-							files: null,
-							recipientsCc: null,
-							recipientsBcc: null,
-							silent: false),
+							isSystem: false,
+							attachments: null,
+							forTechsOnly: false,
+							recipientIds: null,
+							suppressNotification: false,
+							suppressLastUpdatedWrite: false),
 						1000,
 						instanceId);
 

@@ -82,7 +82,7 @@ namespace HelpDesk.Controllers
 
             var ticket = TicketUtils.GetTicketInfoWithBody(ticketId);
             // The comment is posted as the ticket's submitter, not as a signed-in user.
-            await TicketComments.AddCommentToTicketAsync(ticket, ticket.UserID, comment, false, ViewingTechs.IsTechLookingAtTicket(ticketId, ticket.InstanceID));
+            await TicketComments.AddCommentToTicketAsync(ticket, ticket.UserID, comment, false, ViewingTechs.IsTechLookingAtTicket(ticketId, ticket.InstanceID), null, false);
 
             //send notiff to tech
             if (ticket.AssignedToUserID != null)

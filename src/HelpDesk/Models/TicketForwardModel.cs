@@ -170,9 +170,9 @@ namespace HelpDesk.Models
                UserUtils.CurrentUserID,
                LangStringsUtils.Get(LangStrings.ResourceManager, "Forward_ticket_by_email", instanceId) + " : " + to.StringJoin(','),
                isSystem: true,
-               sendNotificationEmails: true,
-               resetSlaAfterThisComment: false,
-               ownerIsInvisible: true,
+               suppressNotification: false,
+               suppressLastUpdatedWrite: true,
+               forTechsOnly: false, recipientIds: null,
                attachments: [attachmentForComment]);
         }
 
