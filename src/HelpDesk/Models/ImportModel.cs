@@ -3,7 +3,6 @@ using System.Collections.Generic;
 using System.Linq;
 using System.Web;
 using System.Threading;
-using System.Web.Hosting;
 using HelpDesk.BusinessLayer;
 using Jitbit.Utils;
 using System.IO;
@@ -104,14 +103,14 @@ namespace HelpDesk.Models
 				throw new Exception("Another import is in progress. Please wait until it's completed and try again");
 			}
 
-			HostingEnvironment.QueueBackgroundWorkItem(cancellationToken=> BackgroundImportFromCSV(csv, instanceId, currentUserEmail));
+			BackgroundLauncherService.QueueBackgroundWorkItem(cancellationToken=> BackgroundImportFromCSV(csv, instanceId, currentUserEmail));
 		}
 
 		/// <summary>
 		/// Expected columns: subject, body, requester email or username, category, then optional
 		/// company, assignee username, date, and custom field values from column 8 onward.
 		/// </summary>
-		private static void BackgroundImportFromCSV(string csv, int instanceId, string currentUserEmail)
+		private static async Task BackgroundImportFromCSV(string csv, int instanceId, string currentUserEmail)
 		{
 			//get all users in current helpdesk
 			var model = new AdminUsersModel
@@ -129,7 +128,7 @@ namespace HelpDesk.Models
 			var allCategories = TicketCategories.GetCategories(instanceId).ToList();
 
 			//custom fields for this instance
-			var customFields = CustomFields.GetCustomFields(instanceId, true, false, 0, CustomFieldUsageType.Ticket);
+			var customFields = CustomFields.GetCustomFields(instanceId, AccessType.ForAdminsOnly, false, 0, CustomFieldUsageType.Ticket);
 
 			// Selection-combo options are loaded up front so CSV text can be matched to an option
 			// ID.
@@ -251,8 +250,8 @@ namespace HelpDesk.Models
 							}
 
 							//finally create a ticket
-							int ticketID = TicketUtils.AddNewTicket(userID, categoryID, subj, body, default(TicketPriority),
-									instanceId, null, null, null, cfItems, assigneeId, null, true);
+							int ticketID = await TicketUtils.AddNewTicketAsync(userID, categoryID, subj, body, (int)PriorityLevel.Normal,
+									instanceId, null, null, cfItems, assigneeId, null);
 							
 							//manipulate the date if required
 							if (dateUtc != null)
@@ -261,7 +260,7 @@ namespace HelpDesk.Models
 							}
 
 							//close the ticket
-							TicketUtils.CloseIssue(ticketID, UserUtils.CurrentUserID, true, true, null, false, false);
+							await TicketUtils.CloseIssue(ticketID, UserUtils.GetUserInfoById(UserUtils.CurrentUserID), true, true, null, false, false);
 						}
 						catch(Exception ex)
 						{
@@ -289,11 +288,11 @@ namespace HelpDesk.Models
 						errorMessage = errorMessage + message+"\n";
 					}
 
-					SendMail.Send(new[]{currentUserEmail}, "Ticket import completed with errors", errorMessage, null, instanceId);
+					await SendMail.SendAsync(new[]{currentUserEmail}, "Ticket import completed with errors", errorMessage, instanceId, null);
 				}
 				else
 				{
-					SendMail.Send(new[]{currentUserEmail}, "Ticket import completed", "Ticket import has been successfully completed", null, instanceId);
+					await SendMail.SendAsync(new[]{currentUserEmail}, "Ticket import completed", "Ticket import has been successfully completed", instanceId, null);
 				}
 
 			}
@@ -318,9 +317,9 @@ namespace HelpDesk.Models
 				throw new Exception("Another import is in progress. Please wait until it's completed and try again");
 			}
 
-			HostingEnvironment.QueueBackgroundWorkItem(cancellationToken =>
+			BackgroundLauncherService.QueueBackgroundWorkItem(async cancellationToken =>
 			{
-				var allCategories = new CategoriesModel().Categories.ToList();
+				var allCategories = new CategoriesModel(currentInstanceId).Categories.ToList();
 				var errorMessages = new List<string>();
 
 				using (var parser = new TextFieldParser(new StringReader(csv)))
@@ -359,7 +358,7 @@ namespace HelpDesk.Models
 
 
 							// Angle brackets are escaped in the title and body before storage.
-							KBUtils.CreateKBArticle(Instance.CurrentInstanceID,
+							await KBUtils.CreateKBArticleAsync(Instance.CurrentInstanceID,
 								UserUtils.CurrentUserID,
 								categoryID,
 								title.Replace("<", "&lt;").Replace(">", "&gt;"),
@@ -383,11 +382,11 @@ namespace HelpDesk.Models
 							errorMessage = errorMessage + message+"\n";
 						}
 
-						SendMail.Send(new[] {currentUserEmail}, "KB import completed with errors", errorMessage, null, currentInstanceId);
+						await SendMail.SendAsync(new[] {currentUserEmail}, "KB import completed with errors", errorMessage, currentInstanceId, null);
 					}
 					else
 					{
-						SendMail.Send(new[] {currentUserEmail}, "KB import completed", "KB import has been successfully completed", null, currentInstanceId);
+						await SendMail.SendAsync(new[] {currentUserEmail}, "KB import completed", "KB import has been successfully completed", currentInstanceId, null);
 					}
 				}
 
@@ -414,7 +413,7 @@ namespace HelpDesk.Models
 				throw new Exception("Another import is in progress. Please wait until it's completed and try again");
 			}
 				
-			HostingEnvironment.QueueBackgroundWorkItem(cancellationToken =>
+			BackgroundLauncherService.QueueBackgroundWorkItem(async cancellationToken =>
 			{
 				var importErrors = new List<string>();
 
@@ -487,11 +486,11 @@ namespace HelpDesk.Models
 							errorMessage = errorMessage + message+"\n";
 						}
 
-						SendMail.Send(new[] {currentUserEmail}, "User import completed with errors", errorMessage, null, instanceId);
+						await SendMail.SendAsync(new[] {currentUserEmail}, "User import completed with errors", errorMessage, instanceId, null);
 					}
 					else
 					{
-						SendMail.Send(new[] {currentUserEmail}, "User import completed", "User import has been successfully completed", null, instanceId);
+						await SendMail.SendAsync(new[] {currentUserEmail}, "User import completed", "User import has been successfully completed", instanceId, null);
 					}
 				} // parser
 
