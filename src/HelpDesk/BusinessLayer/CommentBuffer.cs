@@ -20,7 +20,7 @@ namespace HelpDesk.BusinessLayer
         private int _fromUserID;
         private bool _forTechsOnly;
 
-        public static void AddSystemComment(TicketBasicInfoWithBody ticket, int fromUserId, string comment, bool forTechsOnly, bool suppressLastUpdatedWrite = false, IEnumerable<FileAttachment> attachments = null, Action<Models.TicketComment> finishCallback = null)
+        public static void AddSystemComment(TicketBasicInfoWithBody ticket, int fromUserId, string comment, bool forTechsOnly = false, bool suppressLastUpdated = false, IEnumerable<FileAttachment> attachments = null, Action<Models.TicketComment> finishCallback = null)
         {
             if (ticket == null)
                 return;
@@ -30,7 +30,7 @@ namespace HelpDesk.BusinessLayer
 
             // The key joins ticket, author and visibility, so notes that differ in any of these
             // land in separate buffers and separate comments.
-            _commentBuffers.GetOrAdd($"{ticket.TicketID}:{fromUserId}:{forTechsOnly}", _ => new CommentBuffer(ticket, fromUserId, forTechsOnly)).Add(comment, attachments, finishCallback, suppressLastUpdatedWrite);
+            _commentBuffers.GetOrAdd($"{ticket.TicketID}:{fromUserId}:{forTechsOnly}", _ => new CommentBuffer(ticket, fromUserId, forTechsOnly)).Add(comment, attachments, finishCallback, suppressLastUpdated);
         }
 
         private string _comment = "";
