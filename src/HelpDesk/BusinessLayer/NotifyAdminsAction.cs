@@ -22,9 +22,8 @@ namespace HelpDesk.BusinessLayer
 				NotificationType.AutomationRule,
 				originatorUserId,
 				false,
-				recepientUsers: UserUtils.GetAdminUsers(ticket.InstanceID).Where(x => x.SendEmail),
-				subject: NotificationSubject,
-				needToUpdateBadges: false);
+				recipients: UserUtils.GetAdminUsers(ticket.InstanceID).Where(x => x.SendEmail),
+				explicitSubject: NotificationSubject);
 		}
 	}
 }

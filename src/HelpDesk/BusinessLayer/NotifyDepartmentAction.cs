@@ -30,7 +30,7 @@ namespace HelpDesk.BusinessLayer
 				// work.
 				cn.Close();
 
-                return SendNotifications.SendAsync(ticket, NotificationText, NotificationType.AutomationRule, originatorUserId, false, users, subject: NotificationSubject, needToUpdateBadges: true);
+                return SendNotifications.SendAsync(ticket, NotificationText, NotificationType.AutomationRule, originatorUserId, false, users, explicitSubject: NotificationSubject);
             }			
 		}
 	}

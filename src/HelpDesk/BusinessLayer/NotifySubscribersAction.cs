@@ -33,9 +33,8 @@ namespace HelpDesk.BusinessLayer
 				NotificationType.AutomationRule,
 				originatorUserId,
 				false,
-				recepientUsers: subscribers,
-				subject: NotificationSubject,
-				needToUpdateBadges: false);
+				recipients: subscribers,
+				explicitSubject: NotificationSubject);
 		}
 	}
 }

@@ -36,10 +36,9 @@ namespace HelpDesk.BusinessLayer
 				NotificationType.AutomationRule,
 				originatorUserId,
 				false,
-				recepientUsers: techUsers.Where(x => x.SendEmail),
+				recipients: techUsers.Where(x => x.SendEmail),
 				attachments: attachments,
-				subject: NotificationSubject,
-				needToUpdateBadges: true);
+				explicitSubject: NotificationSubject);
 		}
 	}
 }

@@ -457,7 +457,7 @@ namespace HelpDesk.BusinessLayer
 			// this reply.
 			SaveRecentlySentCommentIdForEmail(recipienstEmails, commentId);
 
-			await SendNotifications.SendAsync(TicketUtils.GetTicketInfoWithBody(comment.IssueID), comment.Body, NotificationType.NewReply, fromUserId: comment.UserID ?? 0, forTechsOnly: comment.ForTechsOnly, customRecipients: recipients);
+			await SendNotifications.SendAsync(TicketUtils.GetTicketInfoWithBody(comment.IssueID), comment.Body, NotificationType.NewReply, originatorUserId: comment.UserID ?? 0, techsOnly: comment.ForTechsOnly, recipients: recipients);
 		}
 
 		static void SaveRecentlySentCommentIdForEmail(IEnumerable<string> emails, int commentId)
