@@ -46,7 +46,7 @@ public static class Ideas
                 var emailTo = UserUtils.GetAdminUsers(instanceId).Where(a => a.SendEmail && a.UserID != userId).Select(a => a.Email).ToArray();
                 var userName = UserUtils.GetUserFullName(userId);
                 var link = VariousUtils.GetApplicationURL(instanceId) + "Ideas/" + newIdeaId;
-                await SendMail.SendAsync(emailTo, instanceInfo.Title + ": new idea posted", $"A new idea has been posted to the forum - <b>{WebUtility.HtmlEncode(subject)}</b> by <b>{WebUtility.HtmlEncode(userName)}</b> - please review it here: <a href='{link}'>{link}</a>", instanceId, ignoreThrottling: true);
+                await SendMail.SendAsync(emailTo, instanceInfo.Title + ": new idea posted", $"A new idea has been posted to the forum - <b>{WebUtility.HtmlEncode(subject)}</b> by <b>{WebUtility.HtmlEncode(userName)}</b> - please review it here: <a href='{link}'>{link}</a>", instanceId);
             }
         }
 
@@ -110,7 +110,7 @@ public static class Ideas
                 .Select(u => u.Email).ToArray();
 
             var fullIdeaLink = VariousUtils.GetApplicationURL(instanceId) + "Ideas/" + ideaId;
-            await SendMail.SendAsync(allEmails, instanceInfo.Title + ": idea updated", $"The idea you're following on our forum - <b>{WebUtility.HtmlEncode(idea.Subject)}</b> - has just been updated, please review the new comment here: <a href='{fullIdeaLink}'>{fullIdeaLink}</a>", instanceId, ignoreThrottling: true);
+            await SendMail.SendAsync(allEmails, instanceInfo.Title + ": idea updated", $"The idea you're following on our forum - <b>{WebUtility.HtmlEncode(idea.Subject)}</b> - has just been updated, please review the new comment here: <a href='{fullIdeaLink}'>{fullIdeaLink}</a>", instanceId);
         }
 
         return commentId;
@@ -190,7 +190,7 @@ public static class Ideas
                 .Select(u => u.Email).ToArray();
 
             var fullIdeaLink = VariousUtils.GetApplicationURL(idea.InstanceID) + "Ideas/" + ideaId;
-            await SendMail.SendAsync(allEmails, instanceInfo.Title + ": idea status update", $"The idea you're following has changed its status. <b>{WebUtility.HtmlEncode(idea.Subject)}</b> - has been moved to <b>{status.GetEnumDescription()}</b> <a href='{fullIdeaLink}'>{fullIdeaLink}</a>", idea.InstanceID, ignoreThrottling: true);
+            await SendMail.SendAsync(allEmails, instanceInfo.Title + ": idea status update", $"The idea you're following has changed its status. <b>{WebUtility.HtmlEncode(idea.Subject)}</b> - has been moved to <b>{status.GetEnumDescription()}</b> <a href='{fullIdeaLink}'>{fullIdeaLink}</a>", idea.InstanceID);
         }
     }
 

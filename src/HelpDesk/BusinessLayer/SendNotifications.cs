@@ -223,7 +223,7 @@ namespace HelpDesk.BusinessLayer
                     // no autologin link. Closed tickets skip this so the submitter still gets
                     // their own copy with the rating link.
                     await SendMail.SendAsync(recipientsEmails.ToArray(), mailsubj, mailbody, ticketInfo.InstanceID, fromName,
-                        sendAsync: true, attachments: attachments,
+                        sendInBackground: true, attachments: attachments,
                         category.FromAddress, category.FromAddressInReplyTo,
                         ticketInfo, ticketInfo.Priority == 2,
                         false, extraErrorHandler, extraMailHeaders);
@@ -235,7 +235,7 @@ namespace HelpDesk.BusinessLayer
                 // separate copy below. That copy may carry an autologin link, which must never
                 // reach techs.
                 await SendMail.SendAsync(recipientsEmails.Distinct().Except(new[] { issueUserEmail }).ToArray(), mailsubj, mailbody, ticketInfo.InstanceID, fromName,
-                    sendAsync: true, attachments: attachments,
+                    sendInBackground: true, attachments: attachments,
                     category.FromAddress, category.FromAddressInReplyTo,
                     ticketInfo, ticketInfo.Priority == 2,
                     false, extraErrorHandler, extraMailHeaders);
@@ -254,7 +254,7 @@ namespace HelpDesk.BusinessLayer
 
                     mailbody = await mailBuilder.ProcessStringEmailTemplate(bodytemplate, whatHappened, whatHappenedShort, url, notificationtype, false, true);
                     await SendMail.SendAsync(new string[] { issueUserEmail }, mailsubj, mailbody, ticketInfo.InstanceID, fromName,
-                        sendAsync: true, attachments: attachments,
+                        sendInBackground: true, attachments: attachments,
                         category.FromAddress, category.FromAddressInReplyTo,
                         ticketInfo, ticketInfo.Priority == 2,
                         false, extraErrorHandler, extraMailHeaders);
@@ -267,7 +267,7 @@ namespace HelpDesk.BusinessLayer
                 if (!IsTemplateEmpty(subjtemplate, bodytemplate)) //if user totally disabled some mail templates
 
                     await SendMail.SendAsync(recipientsEmails.Distinct().Except(new[] { issueUserEmail }).ToArray(), mailsubj, mailbody, ticketInfo.InstanceID, fromName,
-                            sendAsync: true, attachments: attachments,
+                            sendInBackground: true, attachments: attachments,
                             category.FromAddress, category.FromAddressInReplyTo,
                             ticketInfo, ticketInfo.Priority == 2,
                             false, extraErrorHandler, extraMailHeaders);
@@ -303,7 +303,7 @@ namespace HelpDesk.BusinessLayer
                     mailbody = await mailBuilder.ProcessStringEmailTemplate(bodytemplate, whatHappened, whatHappenedShort, url, notificationtype, false, false);
 
                     await SendMail.SendAsync(new string[] { issueUserEmail }, mailsubj, mailbody, ticketInfo.InstanceID, (string.IsNullOrWhiteSpace(category.FromName)) ? settings.FromName : category.FromName,
-                            sendAsync: true, attachments: attachments,
+                            sendInBackground: true, attachments: attachments,
                             category.FromAddress, category.FromAddressInReplyTo,
                             ticketInfo, ticketInfo.Priority == 2,
                             true, extraErrorHandler, extraMailHeaders);

@@ -136,9 +136,9 @@ namespace HelpDesk.Models
 
             //we're sending to one-to-many emails
             await SendMail.SendAsync(to, Subject, Body, instanceId, fromName
-               , true, attachments, fromAddressOverride: fromaddress,
-               fromAddressInReplyTo: fromaddressInReplyTo,
-               ticketInfoForQueue: ticketInfo);
+               , true, attachments, nonStandardFromAddress: fromaddress,
+               useNonStandardFromAsReplyto: fromaddressInReplyTo,
+               ticketInfo: ticketInfo);
 
             var bodyForComment = $"<b>Forwarded to:</b> {to.StringJoin(',')}<br>\r\n" +
                                 $"<b>Subject:</b> {Subject}" + "<br>\r\n" +
