@@ -174,7 +174,7 @@ namespace HelpDesk.BusinessLayer
             // of the rule.
             var newIssueId = await TicketUtils.AddNewTicketAsync(
                 ticket.UserID, CategoryId, newSubject, newBody, 0, ticket.InstanceID,
-                assignedTo: AssigneeUserId
+                assigneeUserId: AssigneeUserId
             );
 
             TicketUtils.AddSubTicket(ticket.TicketID, newIssueId, ticket.InstanceID);

@@ -269,7 +269,7 @@ namespace HelpDesk.BusinessLayer
                                     else
                                     {
                                         await TicketUtils.AddNewTicketAsync(userId, 0, "WhatsApp ticket from " + from, msgText, 0, instanceId, null, null, null, null, null,
-                                            ticketOrigin: TicketOrigin.WhatsApp);
+                                            origin: TicketOrigin.WhatsApp);
                                     }
                                 }
                             }

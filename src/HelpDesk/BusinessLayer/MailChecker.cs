@@ -732,7 +732,7 @@ namespace HelpDesk.BusinessLayer
 			// Create Ticket
 			var (processedBody, attachments) = await ExtractAttachments(body, msg, instanceId);
 			body = processedBody;
-			var ticketId = await TicketUtils.AddNewTicketAsync(userInfo.UserID, newIssuesCategoryId ?? instanceSettings.MailCheckerNewIssuesCategoryID, msg.Subject, body, priority, instanceId, attachments, forwarderId, null, null, mailHeaders, null, null, TicketOrigin.Email, subscribers: subscribers, suppressUserNotification: suppressUserNotification, sender: userInfo, skipCatPermissionCheck: skipCatPermissionCheck, extraComment: extraComment);
+			var ticketId = await TicketUtils.AddNewTicketAsync(userInfo.UserID, newIssuesCategoryId ?? instanceSettings.MailCheckerNewIssuesCategoryID, msg.Subject, body, priority, instanceId, attachments, forwarderId, null, null, mailHeaders, null, null, TicketOrigin.Email, subscribers: subscribers, suppressUserConfirmation: suppressUserNotification, submitterUserInfo: userInfo, skipCatPermissionCheck: skipCatPermissionCheck, extraCommentToAdd: extraComment);
 
 			if (ticketId == 0) // Failed to add new ticket (either UserID not found, or the user's cat deleted via automation rule just after creation) 
 			{

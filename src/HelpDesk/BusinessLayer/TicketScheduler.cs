@@ -194,11 +194,11 @@ namespace HelpDesk.BusinessLayer {
 					if (reopenOriginal) {
 						await TicketUtils.ReOpenTicket(originalTicketId, userId);
 					} else {
-						var fieldValues = CustomFields.GetFieldValues(originalTicketId, instanceId: instanceId, withHidden: false, categoryId, AccessType.ForAdminsOnly)
+						var fieldValues = CustomFields.GetFieldValues(originalTicketId, instanceId: instanceId, returnUnsetFields: false, categoryId, AccessType.ForAdminsOnly)
 							.SafeToDictionary(f => f.FieldID, f => f.Value);
 
 						newTicketId = await TicketUtils.AddNewTicketAsync(userId, categoryId, subject, body, priority, instanceId,
-							customFieldsValues: fieldValues, dueDate: dueDate, origin: TicketOrigin.Scheduler);
+							customFieldValues: fieldValues, dueDate: dueDate, origin: TicketOrigin.Scheduler);
 
 						// A failed creation leaves the counter and LastRecurrenceDate unchanged.
 						if (newTicketId == 0)

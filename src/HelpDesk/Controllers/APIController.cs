@@ -795,16 +795,16 @@ namespace HelpDesk.Controllers
                         userId = UserUtils.CurrentUserID;
                     }
                     
-                    newticketId = await TicketUtils.AddNewTicketAsync(userId.Value, model.categoryId, model.subject, model.body, model.priorityId, CurrentInstanceID, attachmentToAdd, UserUtils.CurrentUserID, customFieldsSerialized, model.assignedToUserId, originalSource: origin, tags: model.tags, suppressConfirmation: model.suppressConfirmation);
+                    newticketId = await TicketUtils.AddNewTicketAsync(userId.Value, model.categoryId, model.subject, model.body, model.priorityId, CurrentInstanceID, attachmentToAdd, UserUtils.CurrentUserID, customFieldsSerialized, model.assignedToUserId, origin: origin, tagString: model.tags, suppressUserConfirmation: model.suppressConfirmation);
                 }
                 else //regular request
                 {
-                    newticketId = await TicketUtils.AddNewTicketAsync(UserUtils.CurrentUserID, model.categoryId, model.subject, model.body, model.priorityId, CurrentInstanceID, attachmentToAdd, customFields: customFieldsSerialized, assignedToUserId: model.assignedToUserId, originalSource: origin, tags: model.tags, suppressConfirmation: model.suppressConfirmation);
+                    newticketId = await TicketUtils.AddNewTicketAsync(UserUtils.CurrentUserID, model.categoryId, model.subject, model.body, model.priorityId, CurrentInstanceID, attachmentToAdd, customFieldValues: customFieldsSerialized, assigneeUserId: model.assignedToUserId, origin: origin, tagString: model.tags, suppressUserConfirmation: model.suppressConfirmation);
                 }
             }
             else
             {
-                newticketId = await TicketUtils.AddNewTicketAsync(UserUtils.CurrentUserID, model.categoryId, model.subject, model.body, model.priorityId, CurrentInstanceID, attachmentToAdd, customFields: customFieldsSerialized, assignedToUserId: model.assignedToUserId, originalSource: origin, tags: model.tags, suppressConfirmation: model.suppressConfirmation);
+                newticketId = await TicketUtils.AddNewTicketAsync(UserUtils.CurrentUserID, model.categoryId, model.subject, model.body, model.priorityId, CurrentInstanceID, attachmentToAdd, customFieldValues: customFieldsSerialized, assigneeUserId: model.assignedToUserId, origin: origin, tagString: model.tags, suppressUserConfirmation: model.suppressConfirmation);
             }
 
 
