@@ -98,7 +98,7 @@ namespace HelpDesk.Controllers
 				DepartmentId = departmentId
 			};
 
-			var cfDict = CustomFields.ReadCustomFieldsFromPostBack(this, useCustomFieldNamesAsKeys: false, CustomFieldUsageType.Ticket, model.CustomFields);
+			var cfDict = CustomFields.ReadCustomFieldsFromPostBack(this, includeEmptyValues: false, CustomFieldUsageType.Ticket, model.CustomFields);
 
 			// With an invalid date range the search is skipped, so the view or CSV is built from a
 			// model that was never searched.

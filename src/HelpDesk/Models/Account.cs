@@ -189,7 +189,7 @@ public class EditUserModel : UserInfo
 					new { SectionID = grp.First().SectionID, Section = grp.First().Section, Cats = grp.ToArray() });
 
 		model.SecondaryEmails = UserUtils.GetSecondaryEmails(userId).Select(e => $"{e}|0").StringJoin(',');
-		model.Fields = CustomFields.GetFieldValuesForObject(userId, onlyWithValues: true, instanceId: instanceId, fieldUsageType: CustomFieldUsageType.User);
+		model.Fields = CustomFields.GetFieldValuesForObject(userId, returnUnsetFields: false, instanceId: instanceId, usageType: CustomFieldUsageType.User);
 		model.IsTech = model.IsAdministrator || model.AllowedCategories.Any();
 
 		return model;
@@ -271,7 +271,7 @@ public class ViewCompanyModel
 		}
 
 		// company COF fields
-		this.Fields = CustomFields.GetFieldValuesForObject(companyId, onlyWithValues: true, instanceId: instanceId, CustomFieldUsageType.Company);
+		this.Fields = CustomFields.GetFieldValuesForObject(companyId, returnUnsetFields: false, instanceId: instanceId, CustomFieldUsageType.Company);
 
 		var model = new TicketsModel(instanceId, ListMode.ShowAll, null, null, null, null, companyId, null, null, null, null);
 		if (model.Grid.Tickets.Count > 10)

@@ -40,7 +40,7 @@ public class AdminCompanyEditModel
 				Notes = company.Notes,
 				Id = companyId,
 				EmailDomain = string.Join(";", conn.Query<string>("SELECT Domain FROM CompanyDomains WHERE CompanyID=@companyId", new { companyId })),
-				Fields = CustomFields.GetFieldValuesForObject(companyId, forEdit: true, instanceId, CustomFieldUsageType.Company)
+				Fields = CustomFields.GetFieldValuesForObject(companyId, returnUnsetFields: true, instanceId, CustomFieldUsageType.Company)
 			};
 		}
 	}

@@ -66,7 +66,7 @@ public class ViewUserModel
 		}
 		else Tickets = tm.Grid.Tickets;
 
-		Fields = CustomFields.GetFieldValuesForObject(userId, forEdit: true, instanceId, CustomFieldUsageType.User);
+		Fields = CustomFields.GetFieldValuesForObject(userId, returnUnsetFields: true, instanceId, CustomFieldUsageType.User);
 
 		//load latest comments
 		const string commentsQuery = @"
