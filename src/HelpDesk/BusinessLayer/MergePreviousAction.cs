@@ -30,7 +30,7 @@ namespace HelpDesk.BusinessLayer
 				// Proceed only when a previous ticket was found.
 				if (previousTicketId != 0) //no previous ticket found
 				{
-					await TicketUtils.MergeTickets(new List<int>() { ticket.TicketID, previousTicketId }, primaryTicketId: 0, ticket.InstanceID).ConfigureAwait(false);
+					await TicketUtils.MergeTickets(new List<int>() { ticket.TicketID, previousTicketId }, userId: 0, ticket.InstanceID).ConfigureAwait(false);
 					// After the merge, TicketID 0 marks the ticket as gone for later actions.
 					ticket.TicketID = 0;
 				}

@@ -649,7 +649,7 @@ public class TicketsController : BaseController
 			case "delete":
 				{
 					tickets.ForEachWithPause(
-						ticketId => TicketUtils.DeleteTicketAsync(ticketId, false, false, deleteUserId: curUserId),
+						ticketId => TicketUtils.DeleteTicketAsync(ticketId, false, false, deleterUserId: curUserId),
 						100,
 						instanceId);
 					break;

@@ -424,7 +424,7 @@ public class ViewTicketModel : TicketBasicInfoWithBody
 
 	public Task ChangeStatus(int newStatusID)
 	{
-		return TicketUtils.ChangeStatus(this.TicketID, newStatusID, fromUserId: UserUtils.CurrentUserID, ignoreEqStatus: false, currentTicket: this);
+		return TicketUtils.ChangeStatus(this.TicketID, newStatusID, changerUserId: UserUtils.CurrentUserID, ticket: this);
 	}
 }
 
