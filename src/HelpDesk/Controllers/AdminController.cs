@@ -834,7 +834,7 @@ namespace HelpDesk.Controllers
         public async Task<IActionResult> DeleteCat(int id, int newCatId = 0)
         {
             //first, check if we have any kb-articles in this category. disable the delete
-            var kbModel = new KBModel(CurrentInstanceID, catId: id);
+            var kbModel = new KBModel(CurrentInstanceID, categoryId: id);
             if (kbModel.Articles.Count > 0)
                 return Content("error");
 

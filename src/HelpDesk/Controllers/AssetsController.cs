@@ -232,7 +232,7 @@ public class AssetsController : BaseController
 		//get file from database
 		var fileToDelete = await Attachments.GetAttachmentAsync(fileId, CurrentInstanceID);
 		if (fileToDelete != null)
-			await Attachments.DeleteAttachmentAsync(fileToDelete, UserUtils.CurrentUserID,isAsset:true);
+			await Attachments.DeleteAttachmentAsync(fileToDelete, UserUtils.CurrentUserID);
 	}
 
 	[HttpGet]
@@ -290,7 +290,7 @@ public class AssetsController : BaseController
 
 	public IActionResult ExportCsv()
 	{
-		var m = new AssetsModel(CurrentInstanceID, showAll: true);
+		var m = new AssetsModel(CurrentInstanceID);
 
 		var csv = m.Grid.GetCSV();
 		return File(csv, "text/csv; charset=UTF-8", "assets.csv");

@@ -116,7 +116,7 @@ public class IdeasController : BaseController
     {
         var model = ViewIdeaModel.Create(ideaId, CurrentInstanceID);
         if (model == null)
-            return ErrorPage(LangStrings.NotFound, httpStatus: 404);
+            return ErrorPage(LangStrings.NotFound, statusCode: 404);
 
         return View(model);
     }

@@ -16,7 +16,7 @@ namespace HelpDesk.Models
 
         public CategoriesModel(int instanceId)
         {
-            Categories = TicketCategories.GetCategories(instanceId, CategoriesListType.AllCategories, onlyShownInList: true);
+            Categories = TicketCategories.GetCategories(instanceId, CategoriesListType.AllCategories, null, includeKbOnly: false);
             Sections = TicketCategories.GetSections(instanceId, false);
             _instanceId = instanceId;
         }

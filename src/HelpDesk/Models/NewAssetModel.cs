@@ -45,7 +45,7 @@ namespace HelpDesk.Models
 			using (var conn = Jitbit.Utils.DBUtils.GetNewOpenConnection())
 			{
 				return Assets.AddAssetItem(ModelName, ManufacturerID, TypeID, SupplierID, Quantity, SerialNumber,
-					Location, Comments, Jitbit.Utils.Instance.CurrentInstanceID);
+					Location, Comments, Jitbit.Utils.Instance.CurrentInstanceID, null);
 			}
 		}
 	}
