@@ -180,7 +180,7 @@ WriteAttributeValue("", 1444, HelpDesk.Resources.LangStrings.Build, 1444, 18, fa
                // repeat: 0 is passed through to StatusSelect as it stands. The rendered select
                // gets the id "statusId", which the multiselect setup and the status chart click
                // handler both look up.
-               Write(Html.StatusSelect(Model.Statuses, new Jitbit.Utils.Params() { { "style", "width:100%" } }, repeat: 0));
+               Write(Html.StatusSelect(Model.Statuses, new Jitbit.Utils.Params() { { "style", "width:100%" } }));
 
 #line default
 #line hidden
@@ -365,7 +365,7 @@ Write(Model.DepartmentId==dep.DepartmentID ? "selected='selected'" : "");
 #line 82 "D:\ProdWork\Helpdesk\Help Desk\hdfull_app\Views\Reporting\Summary.cshtml"
                // Tags go into the "tagString" field. The tag links in the results set this same
                // field to "name|id".
-               Write(Html.TagBox("tagString", Model.Tags, hintTxt: HelpDesk.Resources.LangStrings.TypeTag, url: Url.Content("~/File/TagSearch")));
+               Write(Html.TagBox("tagString", Model.Tags, null, null, null, null, promptText: HelpDesk.Resources.LangStrings.TypeTag, autoCompleteUrl: Url.Content("~/File/TagSearch")));
 
 #line default
 #line hidden

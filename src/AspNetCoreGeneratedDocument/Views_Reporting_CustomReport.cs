@@ -90,8 +90,8 @@ WriteAttributeValue("", 329, ExtensionOverrides.Action(Url, "Index", "Reporting"
 #line 41 "D:\Inetpub\helpdeskwebapp\Views\Reporting\CustomReport.cshtml"
   
 	// Admins get the custom fields they can edit, other users the ones they can view. Because
-	// onlyVisible is false, hidden fields are also offered as groupings.
-	var fields = CustomFields.GetCustomFields(CurrentInstanceID, UserUtils.IsCurrentUserAdmin() ? AccessType.Edit : AccessType.View, onlyVisible: false);
+	// considerGridVisibility is false, hidden fields are also offered as groupings.
+	var fields = CustomFields.GetCustomFields(CurrentInstanceID, UserUtils.IsCurrentUserAdmin() ? AccessType.Edit : AccessType.View, considerGridVisibility: false);
 
 #line default
 #line hidden
@@ -143,7 +143,7 @@ WriteAttributeValue("", 935, Resources.LangStrings.Build, 935, 18, false);
                 WriteLiteral("</label>\r\n\t\t\t");
 #nullable restore
 #line 60 "D:\Inetpub\helpdeskwebapp\Views\Reporting\CustomReport.cshtml"
-       Write(Html.UserBox("fromUserId", Model.FromUserId, htmlAttributes: new Jitbit.Utils.Params { { "placeholder", Resources.LangStrings.Email_or_username } }));
+       Write(Html.UserBox("fromUserId", Model.FromUserId, null, inputHtmlAttributes: new Jitbit.Utils.Params { { "placeholder", Resources.LangStrings.Email_or_username } }));
 
 #line default
 #line hidden
