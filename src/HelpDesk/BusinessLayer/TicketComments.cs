@@ -625,7 +625,7 @@ namespace HelpDesk.BusinessLayer
 							template.CategoryIDs.Add(catId.Value);
 
 						return template;
-					}, new { InstanceId = instanceId, categoryId }, true, splitOn: "CategoryID");
+					}, new { InstanceId = instanceId, categoryId }, buffered: true, splitOn: "CategoryID");
 
 				//in case someone didn't set a name
 				foreach (var tpl in lookup.Values.Where(tpl => string.IsNullOrEmpty(tpl.Name)))
