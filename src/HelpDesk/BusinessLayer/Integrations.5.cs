@@ -264,12 +264,12 @@ namespace HelpDesk.BusinessLayer
 
                                     if (ticketId != 0)
                                     {
-                                        await TicketComments.AddCommentToTicketAsync(ticketId, userId, msgText, false);
+                                        await TicketComments.AddCommentToTicketAsync(ticketId, userId, msgText, false, false, null, false);
                                     }
                                     else
                                     {
                                         await TicketUtils.AddNewTicketAsync(userId, 0, "WhatsApp ticket from " + from, msgText, 0, instanceId, null, null, null, null, null,
-                                            ticketOrigin: TicketOrigin.WhatsApp);
+                                            origin: TicketOrigin.WhatsApp);
                                     }
                                 }
                             }
