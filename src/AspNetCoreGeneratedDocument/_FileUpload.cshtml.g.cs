@@ -69,49 +69,42 @@ using HelpDesk.BusinessLayer;
 #nullable disable
     #nullable restore
     #line 9 "/Views/Shared/_FileUpload.cshtml"
-using HelpDesk.BusinessLayer.Models;
 
 #line default
 #line hidden
 #nullable disable
     #nullable restore
     #line 10 "/Views/Shared/_FileUpload.cshtml"
-using HelpDesk.BusinessLayer.Models.Templates;
 
 #line default
 #line hidden
 #nullable disable
     #nullable restore
     #line 11 "/Views/Shared/_FileUpload.cshtml"
-using HelpDesk.BusinessLayer.Reporting;
 
 #line default
 #line hidden
 #nullable disable
     #nullable restore
     #line 12 "/Views/Shared/_FileUpload.cshtml"
-using HelpDesk.BusinessLayer.Reporting.Views;
 
 #line default
 #line hidden
 #nullable disable
     #nullable restore
     #line 13 "/Views/Shared/_FileUpload.cshtml"
-using HelpDesk.BusinessLayer.Helpers;
 
 #line default
 #line hidden
 #nullable disable
     #nullable restore
     #line 14 "/Views/Shared/_FileUpload.cshtml"
-using Microsoft.EntityFrameworkCore;
 
 #line default
 #line hidden
 #nullable disable
     #nullable restore
     #line 15 "/Views/Shared/_FileUpload.cshtml"
-using HelpDesk.BusinessLayer.Helpers.Updater;
 
 #line default
 #line hidden
@@ -152,14 +145,12 @@ using HelpDesk.BusinessLayer;
 #nullable disable
     #nullable restore
     #line 21 "/Views/Shared/_FileUpload.cshtml"
-using HelpDesk.BusinessLayer.Services.Api;
 
 #line default
 #line hidden
 #nullable disable
     #nullable restore
     #line 22 "/Views/Shared/_FileUpload.cshtml"
-using HelpDesk.Api.EntityFramework;
 
 #line default
 #line hidden

@@ -15,14 +15,9 @@ namespace AspNetCoreGeneratedDocument
     using Microsoft.AspNetCore.Mvc.ViewFeatures;
     using System.IO;
     using Jitbit.Utils;
-    using Jitbit.Utils.Network;
     using HelpDesk.BusinessLayer;
-    using HelpDesk.BusinessLayer.Machines;
     using HelpDesk.Models;
-    using HelpDesk.Models.Shared;
     using HelpDesk.Resources;
-    using HelpDesk.Resources.Email;
-    using HelpDesk.BusinessLayer.Reports;
 
     [global::Microsoft.AspNetCore.Razor.Hosting.RazorCompiledItemMetadataAttribute("Identifier", "/Views/Ticket/_TicketDetails.cshtml")]
     [global::System.Runtime.CompilerServices.CreateNewOnMetadataUpdateAttribute]

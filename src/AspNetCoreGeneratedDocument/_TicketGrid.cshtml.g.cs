@@ -50,7 +50,6 @@ namespace AspNetCoreGeneratedDocument
     using Microsoft.AspNetCore.Razor;
     using Microsoft.AspNetCore.Razor.TagHelpers;
     using Microsoft.AspNetCore.WebUtilities;
-    using Microsoft.Exchange.WebServices.Data;
     using Microsoft.IO;
     using Microsoft.Extensions.Primitives;
     using Microsoft.AspNetCore.Razor.Runtime;
@@ -74,11 +73,8 @@ namespace AspNetCoreGeneratedDocument
     using Microsoft.AspNetCore.Session;
     using Riok.Mapperly.Abstractions;
     using HelpDesk;
-    using HelpDesk.Services;
     using HelpDesk.BusinessLayer;
-    using HelpDesk.BusinessLayer.Reporting;
     using HelpDesk.Models;
-    using HelpDesk.Classes;
     using HelpDesk.Controllers;
     using HelpDesk.Resources;
     using Jitbit;

@@ -1,6 +1,5 @@
 using Dapper;
-using HelpDesk.BusinessLayer.Extensions;
-using HelpDesk.BusinessLayer.Integrations;
+using static HelpDesk.BusinessLayer.Integrations;
 using HelpDesk.BusinessLayer.Integrations.Api;
 using Jitbit.Utils;
 using Microsoft.AspNetCore.Mvc.TagHelpers;

@@ -1,7 +1,4 @@
 using Dapper;
-using HelpDesk.BusinessLayer.Extensions;
-using HelpDesk.BusinessLayer.Helpers;
-using HelpDesk.BusinessLayer.TicketNotifications;
 using Jitbit.Utils;
 using System.ComponentModel;
 using System.ComponentModel.DataAnnotations;

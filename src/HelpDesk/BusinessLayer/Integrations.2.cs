@@ -1,7 +1,5 @@
-using HelpDesk.DataLayer;
 using HtmlAgilityPack;
 using Jitbit.Utils;
-using Microsoft.Exchange.WebServices.Data;
 using MimeKit;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;

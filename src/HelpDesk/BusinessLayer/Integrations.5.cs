@@ -1,5 +1,4 @@
 using Dapper;
-using HelpDesk.BusinessLayer.Models;
 using Jitbit.Utils;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.AspNetCore.Mvc.Rendering;

@@ -1,6 +1,5 @@
 using Dapper;
 using HelpDesk.BusinessLayer;
-using HelpDesk.BusinessLayer.NotificationStrategies;
 using Jitbit.Utils;
 using Microsoft.Data.SqlClient;
 

@@ -9,7 +9,6 @@ using System.Threading.Tasks;
 using Dapper;
 using HelpDesk.Models;
 using HelpDesk.Resources;
-using HelpDesk.Services;
 using HtmlAgilityPack;
 using Jitbit.Utils;
 using Microsoft.AspNetCore.Http;

@@ -1,7 +1,7 @@
 using Jitbit.Utils;
 using MailKit.Security;
 using HelpDesk.BusinessLayer;
-using HelpDesk.BusinessLayer.Settings;
+using static HelpDesk.BusinessLayer.Settings;
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -23,7 +23,6 @@ using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.AspNetCore.Mvc.Filters;
 using Microsoft.AspNetCore.StaticFiles;
-using Microsoft.Exchange.WebServices.Data;
 using Microsoft.Extensions.DependencyInjection;
 using Task = System.Threading.Tasks.Task;
 using Microsoft.Data.SqlClient;

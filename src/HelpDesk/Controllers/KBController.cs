@@ -5,7 +5,6 @@ using HelpDesk.BusinessLayer;
 using HelpDesk.Models;
 using HelpDesk.Resources;
 using Jitbit.Utils;
-using Jitbit.Utils.Attributes;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.AspNetCore.Mvc.Filters;

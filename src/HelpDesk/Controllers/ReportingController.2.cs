@@ -1,5 +1,4 @@
 using HelpDesk.BusinessLayer;
-using HelpDesk.Db.Models;
 using HelpDesk.Models;
 using Csv;
 using HelpDesk.Resources;

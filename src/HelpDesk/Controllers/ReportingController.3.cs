@@ -1,8 +1,5 @@
 using System.Collections.Generic;
 using Csv;
-using HelpDesk.Attributes;
-using HelpDesk.Attributes.Auth;
-using HelpDesk.Attributes.Validation;
 using HelpDesk.Models;
 using Microsoft.AspNetCore.Mvc;
 

@@ -8,7 +8,6 @@ using HelpDesk.BusinessLayer;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Mvc;
-using HelpDesk.BusinessLayer.Extensions;
 using HelpDesk.Models;
 using HelpDesk.Resources;
 using Jitbit.Utils;

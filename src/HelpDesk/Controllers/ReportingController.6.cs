@@ -5,16 +5,13 @@ using System.Linq;
 
 using HelpDesk.Models;
 using Microsoft.AspNetCore.Mvc;
-using HelpDesk.Extensions;
 using HelpDesk.BusinessLayer;
 using Jitbit.Utils;
 using System;
 
 using System.Text.Json;
 using HelpDesk.Resources;
-using HelpDesk.Lib;
 using Microsoft.AspNetCore.Authorization;
-using HelpDesk.BusinessLayer.API.Models;
 using Microsoft.AspNetCore.Http;
 using System.Runtime.Caching;
 

@@ -7,7 +7,6 @@ using System.Threading.Tasks;
 using Dapper;
 using HelpDesk.BusinessLayer;
 using HelpDesk.Models;
-using HelpDesk.Settings;
 using Jitbit.Utils;
 using Microsoft.AspNetCore.Mvc;
 

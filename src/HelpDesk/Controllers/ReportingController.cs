@@ -8,7 +8,6 @@ using HelpDesk.BusinessLayer;
 using HelpDesk.Models;
 using HelpDesk.Resources;
 using Jitbit.Utils;
-using Jitbit.DBUtils;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.AspNetCore.Mvc.Filters;

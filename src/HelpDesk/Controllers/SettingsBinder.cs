@@ -1,5 +1,5 @@
 using HelpDesk.BusinessLayer;
-using HelpDesk.BusinessLayer.Settings;
+using static HelpDesk.BusinessLayer.Settings;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Mvc.ModelBinding;
 using Microsoft.AspNetCore.Mvc.ModelBinding.Binders;

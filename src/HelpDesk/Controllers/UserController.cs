@@ -6,7 +6,7 @@ using System.Text.Json.Serialization;
 using System.Text.Json.Nodes;
 using Dapper;
 using HelpDesk.BusinessLayer;
-using HelpDesk.BusinessLayer.Integrations;
+using static HelpDesk.BusinessLayer.Integrations;
 using HelpDesk.Models;
 using Jitbit.Utils;
 using Jose;

@@ -1,6 +1,6 @@
-using HelpDesk.BusinessLayer.CustomFields;
+using static HelpDesk.BusinessLayer.CustomFields;
 using HelpDesk.BusinessLayer;
-using HelpDesk.BusinessLayer.AuditLog;
+using static HelpDesk.BusinessLayer.AuditLog;
 using System;
 using System.Collections.Generic;
 using System.Web;
@@ -10,7 +10,6 @@ using System.ComponentModel.DataAnnotations;
 using Dapper;
 using Microsoft.Data.SqlClient;
 using Jitbit.Utils;
-using HelpDesk.BusinessLayer.Reports;
 
 namespace HelpDesk.Models
 {

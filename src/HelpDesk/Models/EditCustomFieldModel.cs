@@ -2,7 +2,6 @@ using System.Linq;
 using System.Collections.Generic;
 using Dapper;
 using HelpDesk.BusinessLayer;
-using HelpDesk.code;
 using Jitbit.Utils;
 
 namespace HelpDesk.Models

@@ -2,7 +2,6 @@ using System.Collections.Generic;
 using Dapper;
 using Microsoft.Data.SqlClient;
 using HelpDesk.BusinessLayer;
-using HelpDesk.Migrations;
 
 namespace HelpDesk.Models
 {

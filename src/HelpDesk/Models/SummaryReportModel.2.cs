@@ -1,6 +1,5 @@
 using Dapper;
 using HelpDesk.BusinessLayer;
-using HelpDesk.Reports;
 using Jitbit.Utils;
 using System;
 using System.Collections.Generic;
