@@ -19,6 +19,7 @@ namespace Jitbit.Utils
 		/// of an existing target.
 		/// </summary>
 		public static partial void CopyTo(ViewTicketModel source, TicketDetailsModel dest);
+		public static partial void CopyTo(TicketBasicInfo source, TicketBasicInfo dest);
 		public static partial void CopyTo(UserInfo source, EditUserModel dest);
 		public static partial void CopyTo(EmailTemplates source, EmailTemplates dest);
 
