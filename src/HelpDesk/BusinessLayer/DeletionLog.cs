@@ -19,7 +19,7 @@ namespace HelpDesk.BusinessLayer
 
 			using (var conn = DBUtils.GetNewOpenConnection())
 				conn.Execute("INSERT INTO DeletionLog (InstanceID, UserID, Description, Date) VALUES(@instanceId, @userId, @description, @date)",
-					new { instanceId = Jitbit.Utils.Instance.CurrentInstanceID, userId = UserUtils.CurrentUserID, description = description, date = VariousUtils.GetCurrTime(Jitbit.Utils.Instance.CurrentInstanceID) });
+					new { instanceId = Jitbit.Utils.Instance.CurrentInstanceID, userId = UserUtils.CurrentUserID, description = description, date = DateTimeUtils.GetCurrTime(Jitbit.Utils.Instance.CurrentInstanceID) });
 		}
 
 

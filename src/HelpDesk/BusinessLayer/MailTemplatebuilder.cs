@@ -104,7 +104,7 @@ namespace HelpDesk.BusinessLayer
 			output = output.Replace("#Latest_messages#", "#Recent_messages#");
 
 			//"cheap" replacements first
-			output = output.Replace("#Category#", _ticketCategory);
+			output = output.Replace("#Category#", _ticketCategory.Value);
 			output = output.Replace("#Subject#", _ticket.Subject?.Replace("<", "&lt;")?.Replace(">", "&gt;"));
 			output = output.Replace("#From#", EscapeTags(_submitterUserInfo.FullName));
 			output = output.Replace("#FirstName#", EscapeTags(_submitterUserInfo.FirstName));

@@ -18,7 +18,7 @@ namespace HelpDesk.Models
 			Types = Assets.GetAssetTypes(Jitbit.Utils.Instance.CurrentInstanceID);
 			Manufacturers = Assets.GetAssetManufacturers(Jitbit.Utils.Instance.CurrentInstanceID);
 			Suppliers = Assets.GetAssetSuppliers(Jitbit.Utils.Instance.CurrentInstanceID);
-			Fields = CustomFields.GetCustomFields(Jitbit.Utils.Instance.CurrentInstanceID, true, false, 0, CustomFieldUsageType.Asset);
+			Fields = CustomFields.GetCustomFields(Jitbit.Utils.Instance.CurrentInstanceID, AccessType.ForAdminsOnly, false, 0, CustomFieldUsageType.Asset);
 		}
 
 		/// <summary>
