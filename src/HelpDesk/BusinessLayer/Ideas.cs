@@ -28,7 +28,7 @@ public static class Ideas
                 instanceId,
                 subject,
                 body,
-                IdeaDate = instanceId.GetCurrTime()
+                IdeaDate = DateTimeUtils.GetCurrTime(instanceId)
             });
         }
 
@@ -92,7 +92,7 @@ public static class Ideas
                 ideaId,
                 userId,
                 body,
-                CommentDate = instanceId.GetCurrTime(),
+                CommentDate = DateTimeUtils.GetCurrTime(instanceId),
                 forTechsOnly
             });
         }
