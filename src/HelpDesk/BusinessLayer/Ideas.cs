@@ -1,4 +1,5 @@
 using System.Net;
+using Dapper;
 
 namespace HelpDesk.BusinessLayer;
 

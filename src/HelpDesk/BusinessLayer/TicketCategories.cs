@@ -91,7 +91,7 @@ namespace HelpDesk.BusinessLayer
 				if (s.CategorySpecificEmailTemplates.TryGetValue(originalCatId, out prevEmailTemplate))
 				{
 					var newTemplate = new EmailTemplates();
-					prevEmailTemplate.CopyTo(newTemplate);
+					PropMapper.CopyTo(prevEmailTemplate, newTemplate);
 					newTemplate.CategoryID = newCategoryId;
 					newTemplate.SaveToDb();
 					// Both the database row and the in-memory Settings dictionary are updated, so

@@ -1594,7 +1594,7 @@ namespace HelpDesk.Controllers
         public async Task<IActionResult> SetCustomFields(int ticketId)
         {
             //Zapier/PowerAutomate send all the passed params via query-string. Other automations can pass via body. Support both.
-            IEnumerable<KeyValuePair<string, StringValues>> allParamsEnumerable;
+            IEnumerable<System.Collections.Generic.KeyValuePair<string, StringValues>> allParamsEnumerable;
             if (Request.HasFormContentType) {               
                 allParamsEnumerable = Request.Query.Concat(Request.Form);
             }

@@ -66,7 +66,7 @@ public abstract class ReportByPeriod
 
         if (PeriodType != ReportPeriod.AllTime) //calculated other, "dynamic" periods (e.g. "current week")
         {
-            var range = GetCurrTime().GetDateRangeFromPeriod(PeriodType);
+            var range = DateTimeUtils.GetDateRangeFromPeriod(GetCurrTime(), PeriodType);
             DateFrom = range.From;
             DateTo = range.To;
         }

@@ -47,6 +47,17 @@ public static class LinqUtils
 
     public static bool IsSubsetOf<T>(this IEnumerable<T> items, IEnumerable<T> of) => !items.Except(of).Any();
 
+    /// <summary>
+    /// ToDictionary that does not throw on a repeated key: the last item with that key wins.
+    /// </summary>
+    public static Dictionary<TKey, TValue> SafeToDictionary<T, TKey, TValue>(this IEnumerable<T> items, Func<T, TKey> key, Func<T, TValue> value)
+    {
+        var result = new Dictionary<TKey, TValue>();
+        foreach (var item in items)
+            result[key(item)] = value(item);
+        return result;
+    }
+
     public static string StringJoin<T>(this IEnumerable<T> items, string separator) => string.Join(separator, items);
 
     public static string StringJoin<T>(this IEnumerable<T> items, char separator) => string.Join(separator, items);
