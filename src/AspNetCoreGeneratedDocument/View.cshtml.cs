@@ -11,6 +11,7 @@ namespace AspNetCoreGeneratedDocument
     using Jitbit.Utils;
     using HelpDesk.BusinessLayer;
     using HelpDesk.Resources;
+    using HelpDesk.Models;
     using HelpDesk;
     
     /// <summary>

@@ -699,7 +699,7 @@ WriteAttributeValue("", 5557, Jitbit.Utils.WebHelpers.ContentCDN(Url, "~/Scripts
                          // use the numeric iSUM, not the formatted SUM. Html.Raw stops the JSON
                          // quotes from being HTML-encoded inside the script. For example, two rows
                          // give "{name: "Open", value: 5 },{name: "Closed", value: 12 }".
-                         Write(Html.Raw(string.Join(",", Model.Results.Select(o => $"{{name: {global::System.Text.Json.JsonSerializer.Serialize(o.DataName)}, value: {o.iSUM} }}"))));
+                         Write(Html.Raw(string.Join(",", Model.Results.Select(o => $"{{name: {(global::System.Text.Json.JsonSerializer.Serialize(o.DataName))}, value: {o.iSUM} }}"))));
 
 #line default
 #line hidden

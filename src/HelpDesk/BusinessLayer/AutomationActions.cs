@@ -1,6 +1,5 @@
 using Dapper;
 using static HelpDesk.BusinessLayer.Integrations;
-using HelpDesk.BusinessLayer.Integrations.Api;
 using Jitbit.Utils;
 using Microsoft.AspNetCore.Mvc.TagHelpers;
 using System.ComponentModel;

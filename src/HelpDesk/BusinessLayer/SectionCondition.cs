@@ -1,6 +1,6 @@
 using System;
 using System.ComponentModel;
-using System.Data.SqlClient;
+using Microsoft.Data.SqlClient;
 using System.Linq;
 using Dapper;
 using HelpDesk.Models;
@@ -27,7 +27,7 @@ namespace HelpDesk.BusinessLayer
 			SectionId = Convert.ToInt32(obj.SectionId);
 		}
 
-		public override bool CheckCondition(TicketBasicInfo ticket, object extraTicketData = null)
+		protected override bool CheckConditionInternal(AutomationTicketInfo ticket, AutomationRule.ExtraTicketData extraTicketData = null)
 		{
 			using (SqlConnection conn = Jitbit.Utils.DBUtils.GetNewOpenConnection())
 			{

@@ -497,7 +497,7 @@ namespace HelpDesk.Controllers
             TicketsModel.CF customFields = TicketsModel.CF.None;
             if (includeCustomFields)
             {
-                customFields = TicketsModel.CF.MultipleFields;
+                customFields = TicketsModel.CF.All;
             }
 
             if (count > 300)

@@ -147,13 +147,13 @@ namespace HelpDesk.Controllers
 			{
 				var csv = new Csv.CsvExport();
 
-				foreach (var r in model.Results)
+				foreach (dynamic r in model.Results)
 				{
 					csv.AddRow();
-					csv["Date"] = r.DateName;
-					csv["Response time (mins)"] = r.ResponseTime;
-					csv["Resolution time (mins)"] = r.ResolutionTime;
-					csv["# times reopened"] = r.TimesReopened;
+					csv["Date"] = r.Day;
+					csv["Response time (mins)"] = r.AvgFirstResponseTime;
+					csv["Resolution time (mins)"] = r.AvgResolutionTime;
+					csv["# times reopened"] = r.AvgTimesReopened;
 				}
 				return File(csv.ExportToBytes(), "text/csv", "export.csv");
 			}

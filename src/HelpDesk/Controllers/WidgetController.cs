@@ -46,7 +46,7 @@ namespace HelpDesk.Controllers
                 return Redirect("NewWidget?resetCurrentChat=true");
 
            var info = TicketUtils.GetTicketInfoWithBody(ticketId);
-            if (info == null || info.StatusID == ticketstatus.Deleted || info.StatusID == ticketstatus.LiveChat)
+            if (info == null || info.StatusID == TicketStatus.Deleted || info.StatusID == TicketStatus.LiveChat)
                 return Redirect("NewWidget?resetCurrentChat=true");
 
             //click on chat

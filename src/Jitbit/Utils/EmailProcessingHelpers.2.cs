@@ -53,7 +53,6 @@ public static partial class EmailProcessingHelpers
 				return await Office365Utils.GetMessages(server, cancellationToken);
 
 			case ServerType.EWS:
-			case ServerType.Exchange:
 				return await Ews.GetNext5Emails(server.HostName, server.Login, server.Password, server.EwsImpersonatedUserEmail, fetchreadEmails, cancellationToken);
 
 			case ServerType.IMAP:
