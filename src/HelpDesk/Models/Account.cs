@@ -157,7 +157,7 @@ public class EditUserModel : UserInfo
 
 	public static EditUserModel CreateModel(int userId, int instanceId)
 	{
-		EditUserModel model = UserUtils.GetUserInfoById(userId, instanceId).From();
+		EditUserModel model = PropMapper.From(UserUtils.GetUserInfoById(userId, instanceId));
 		if (model == null)
 			return null;
 
@@ -467,6 +467,6 @@ public class EditTicketModel : ViewTicketModel
 			return null;
 		await vtm.EnsureOffloadedTicketBody(null);
 
-		return vtm.From();
+		return PropMapper.From(vtm);
 	}
 }
