@@ -1,11 +1,13 @@
 // Stands in for the FastCache package: a thread-safe cache whose items expire after their own TTL.
 using System;
+using System.Collections;
 using System.Collections.Concurrent;
+using System.Collections.Generic;
 using System.Threading;
 
 namespace Jitbit.Utils
 {
-	public class FastCache<TKey, TValue> : IDisposable
+	public class FastCache<TKey, TValue> : IEnumerable<KeyValuePair<TKey, TValue>>, IDisposable
 	{
 		private readonly ConcurrentDictionary<TKey, (TValue Value, long ExpiresAt)> _dict = new ConcurrentDictionary<TKey, (TValue, long)>();
 		private readonly Timer _cleanUpTimer;
@@ -59,5 +61,16 @@ namespace Jitbit.Utils
 		public void Clear() => _dict.Clear();
 
 		public void Dispose() => _cleanUpTimer.Dispose();
+
+		/// <summary>The items that have not expired.</summary>
+		public IEnumerator<KeyValuePair<TKey, TValue>> GetEnumerator()
+		{
+			var now = Environment.TickCount64;
+			foreach (var p in _dict)
+				if (p.Value.ExpiresAt > now)
+					yield return new KeyValuePair<TKey, TValue>(p.Key, p.Value.Value);
+		}
+
+		IEnumerator IEnumerable.GetEnumerator() => GetEnumerator();
 	}
 }
