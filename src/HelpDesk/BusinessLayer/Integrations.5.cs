@@ -1,5 +1,4 @@
 using Dapper;
-using HelpDesk.BusinessLayer.Models;
 using Jitbit.Utils;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.AspNetCore.Mvc.Rendering;
@@ -264,12 +263,12 @@ namespace HelpDesk.BusinessLayer
 
                                     if (ticketId != 0)
                                     {
-                                        await TicketComments.AddCommentToTicketAsync(ticketId, userId, msgText, false);
+                                        await TicketComments.AddCommentToTicketAsync(ticketId, userId, msgText, false, false, null, false);
                                     }
                                     else
                                     {
                                         await TicketUtils.AddNewTicketAsync(userId, 0, "WhatsApp ticket from " + from, msgText, 0, instanceId, null, null, null, null, null,
-                                            ticketOrigin: TicketOrigin.WhatsApp);
+                                            origin: TicketOrigin.WhatsApp);
                                     }
                                 }
                             }

@@ -581,13 +581,13 @@ namespace HelpDesk.BusinessLayer
 					await TicketComments.AddCommentToTicketAsync(ticket, userInfo.UserID, body,
 						IsForTechsOnly(msg.Subject) || (instanceSettings.TechOnlyEmailReplies && !commentingTech),
 						fromEmail.Contains(".jitbit.com"), //forceSilent - if from .com or some other ticket-sync system
-						ccList: ticketIdInRefHeaders // this fixes reply-to-self thread-sync tickets
+						recipientIds: ticketIdInRefHeaders // this fixes reply-to-self thread-sync tickets
 							? TicketSubscribers.GetTicketSubscribersWithTechStatus(issueId, ticket.CategoryID).Where(u => u.IsTech).Select(u => u.UserID).ToList()
 							// skip this step for people who manually CC a ticket agent into an email/reply
 							: null,
-						skipAttachmentProcessing: false, fileAttachments: attachments,
-						emailRecipients: emailRecipients, emailHeaders: mailHeaders,
-						replyToAll: false, isInternal: commentingTech, skipCatPermissionCheck: true, sender: userInfo
+						suppressLastUpdatedWrite: false, attachments: attachments,
+						incomingEmailRecipients: emailRecipients, emailHeaders: mailHeaders,
+						fromUserInfo: userInfo
 					);
 
 					//add new subscribers (they're emailed on the next comment-posted round (if enabled))
@@ -732,7 +732,7 @@ namespace HelpDesk.BusinessLayer
 			// Create Ticket
 			var (processedBody, attachments) = await ExtractAttachments(body, msg, instanceId);
 			body = processedBody;
-			var ticketId = await TicketUtils.AddNewTicketAsync(userInfo.UserID, newIssuesCategoryId ?? instanceSettings.MailCheckerNewIssuesCategoryID, msg.Subject, body, priority, instanceId, attachments, forwarderId, null, null, mailHeaders, null, null, TicketOrigin.Email, subscribers: subscribers, suppressUserNotification: suppressUserNotification, sender: userInfo, skipCatPermissionCheck: skipCatPermissionCheck, extraComment: extraComment);
+			var ticketId = await TicketUtils.AddNewTicketAsync(userInfo.UserID, newIssuesCategoryId ?? instanceSettings.MailCheckerNewIssuesCategoryID, msg.Subject, body, priority, instanceId, attachments, forwarderId, null, null, mailHeaders, null, null, TicketOrigin.Email, subscribers: subscribers, suppressUserConfirmation: suppressUserNotification, submitterUserInfo: userInfo, skipCatPermissionCheck: skipCatPermissionCheck, extraCommentToAdd: extraComment);
 
 			if (ticketId == 0) // Failed to add new ticket (either UserID not found, or the user's cat deleted via automation rule just after creation) 
 			{

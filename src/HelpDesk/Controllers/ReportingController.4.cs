@@ -8,7 +8,6 @@ using HelpDesk.BusinessLayer;
 using Microsoft.AspNetCore.Authorization;
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Mvc;
-using HelpDesk.BusinessLayer.Extensions;
 using HelpDesk.Models;
 using HelpDesk.Resources;
 using Jitbit.Utils;
@@ -98,7 +97,7 @@ namespace HelpDesk.Controllers
 				DepartmentId = departmentId
 			};
 
-			var cfDict = CustomFields.ReadCustomFieldsFromPostBack(this, useCustomFieldNamesAsKeys: false, CustomFieldUsageType.Ticket, model.CustomFields);
+			var cfDict = CustomFields.ReadCustomFieldsFromPostBack(this, includeEmptyValues: false, CustomFieldUsageType.Ticket, model.CustomFields);
 
 			// With an invalid date range the search is skipped, so the view or CSV is built from a
 			// model that was never searched.
