@@ -1,8 +1,9 @@
 -- Helpers that the translated T-SQL calls; run by the stand-in on every start.
 CREATE EXTENSION IF NOT EXISTS citext;
-DO $$ BEGIN
-  CREATE OPERATOR + (LEFTARG = text, RIGHTARG = text, FUNCTION = textcat);
-EXCEPTION WHEN duplicate_function THEN NULL; END $$;
+-- + between strings; the result compares ignoring case, as the columns do
+CREATE OR REPLACE FUNCTION tsql_concat(text, text) RETURNS citext LANGUAGE sql IMMUTABLE AS 'SELECT ($1 || $2)::citext';
+DROP OPERATOR IF EXISTS + (text, text);
+CREATE OPERATOR + (LEFTARG = text, RIGHTARG = text, FUNCTION = tsql_concat);
 CREATE OR REPLACE FUNCTION isnull(anycompatible, anycompatible) RETURNS anycompatible LANGUAGE sql IMMUTABLE AS 'SELECT coalesce($1, $2)';
 CREATE OR REPLACE FUNCTION getdate() RETURNS timestamp(3) LANGUAGE sql AS 'SELECT localtimestamp(3)';
 CREATE OR REPLACE FUNCTION getutcdate() RETURNS timestamp(3) LANGUAGE sql AS $$SELECT (now() AT TIME ZONE 'utc')::timestamp(3)$$;
