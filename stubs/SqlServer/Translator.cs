@@ -66,6 +66,7 @@ sealed partial class Translator
 		RemoveHints();
 		ForXmlPath();
 		Pivot();
+		Merge();
 		string returning = Output();
 		JoinedUpdateDelete();
 		var sb = new StringBuilder();
@@ -148,6 +149,24 @@ sealed partial class Translator
 			+ $" FROM ({innerSql}) {t[p - 1].Text}{(others == "" ? "" : " GROUP BY " + others)})";
 		t.RemoveRange(o, end - o + 1);
 		t.Insert(o, W(sql));
+	}
+
+	/// <summary>MERGE [INTO]: INTO is required, "BY TARGET" is the default, and SET names the target's columns unqualified.</summary>
+	void Merge()
+	{
+		if (t.Count < 2 || t[0].Type != T.Merge) return;
+		if (t[1].Type != T.Into) t.Insert(1, W("INTO"));
+		for (int i = 2; i + 1 < t.Count; i++)
+		{
+			if (t[i].Type == T.By && t[i + 1].Is("TARGET") && t[i - 1].Is("MATCHED")) t.RemoveRange(i, 2);
+			if (t[i].Type == T.Set)
+				for (int j = i + 1, depth = 0; j + 3 < t.Count && t[j].Type != T.When; j++)
+				{
+					if (t[j].Type == T.LeftParenthesis) depth++;
+					else if (t[j].Type == T.RightParenthesis) depth--;
+					else if (depth == 0 && t[j - 1].Type is T.Set or T.Comma && t[j + 1].Type == T.Dot && t[j + 3].Type == T.EqualsSign) { t.RemoveRange(j, 2); t[j] = t[j] with { Space = true }; }
+				}
+		}
 	}
 
 	/// <summary>OUTPUT INSERTED.x / DELETED.x becomes RETURNING x.</summary>

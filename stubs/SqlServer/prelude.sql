@@ -49,3 +49,14 @@ DO $$ BEGIN
   CREATE OPERATOR + (LEFTARG = timestamp, RIGHTARG = integer, FUNCTION = ts_add_days);
   CREATE OPERATOR - (LEFTARG = timestamp, RIGHTARG = integer, FUNCTION = ts_sub_days);
 EXCEPTION WHEN duplicate_function THEN NULL; END $$;
+-- a citext column compared with a text value ignores case too
+CREATE OR REPLACE FUNCTION citext_text_eq(citext, text) RETURNS boolean LANGUAGE sql IMMUTABLE AS 'SELECT $1 = $2::citext';
+CREATE OR REPLACE FUNCTION text_citext_eq(text, citext) RETURNS boolean LANGUAGE sql IMMUTABLE AS 'SELECT $1::citext = $2';
+CREATE OR REPLACE FUNCTION citext_text_ne(citext, text) RETURNS boolean LANGUAGE sql IMMUTABLE AS 'SELECT $1 <> $2::citext';
+CREATE OR REPLACE FUNCTION text_citext_ne(text, citext) RETURNS boolean LANGUAGE sql IMMUTABLE AS 'SELECT $1::citext <> $2';
+DO $$ BEGIN
+  CREATE OPERATOR = (LEFTARG = citext, RIGHTARG = text, FUNCTION = citext_text_eq, COMMUTATOR = =, NEGATOR = <>);
+  CREATE OPERATOR = (LEFTARG = text, RIGHTARG = citext, FUNCTION = text_citext_eq, COMMUTATOR = =, NEGATOR = <>);
+  CREATE OPERATOR <> (LEFTARG = citext, RIGHTARG = text, FUNCTION = citext_text_ne, COMMUTATOR = <>, NEGATOR = =);
+  CREATE OPERATOR <> (LEFTARG = text, RIGHTARG = citext, FUNCTION = text_citext_ne, COMMUTATOR = <>, NEGATOR = =);
+EXCEPTION WHEN duplicate_function THEN NULL; END $$;
