@@ -14,6 +14,14 @@ CREATE TABLE AssetTags (
 	TagID int NULL
 )
 
+CREATE TABLE AuditLog (
+	LogID int IDENTITY(1,1) NOT NULL PRIMARY KEY,
+	Date datetime NULL,
+	Description nvarchar(max) NULL,
+	InstanceID int NOT NULL DEFAULT (0),
+	UserID int NULL
+)
+
 CREATE TABLE AutomationExecutionLog (
 	CommentID int NULL,
 	RuleID int NOT NULL DEFAULT (0)
@@ -27,6 +35,10 @@ CREATE TABLE AutomationQueue (
 CREATE TABLE AutomationRules (
 	RuleID int IDENTITY(1,1) NOT NULL PRIMARY KEY,
 	InstanceID int NOT NULL DEFAULT (0)
+)
+
+CREATE TABLE BannedEmails (
+	Email nvarchar(450) NOT NULL PRIMARY KEY
 )
 
 CREATE TABLE CommentTemplateCategories (
@@ -509,7 +521,9 @@ CREATE TABLE hdTags (
 
 CREATE TABLE hdUserLogonHistory (
 	LogonDate datetime NULL,
-	UserID int NULL
+	UserID int NULL,
+	InstanceID int NOT NULL DEFAULT (0),
+	IPAddress nvarchar(max) NULL
 )
 
 CREATE TABLE hdUsers (
@@ -546,7 +560,10 @@ CREATE TABLE hdUsers (
 	LastLogoutDate datetime NULL,
 	DateCreated datetime NULL DEFAULT (GETDATE()),
 	Domain nvarchar(max) NULL,
-	SendNewTicketTechEmail bit NULL
+	SendNewTicketTechEmail bit NULL,
+	IsManager bit NOT NULL DEFAULT (0),
+	IsDepartmentManager bit NOT NULL DEFAULT (0),
+	AdSid nvarchar(max) NULL
 )
 
 CREATE TABLE IdeaComments (
@@ -778,6 +795,11 @@ CREATE TABLE SecondaryAssignees (
 	UserID int NULL
 )
 
+CREATE TABLE SecondaryEmails (
+	UserID int NOT NULL,
+	Email nvarchar(max) NULL
+)
+
 CREATE TABLE StatusCategories (
 	CategoryID int NULL,
 	StatusID int NULL
@@ -788,6 +810,12 @@ CREATE TABLE TicketTemplates (
 	Body nvarchar(max) NULL,
 	CategoryID int NULL,
 	Subject nvarchar(max) NULL
+)
+
+CREATE TABLE UserAvatars (
+	UserID int NOT NULL PRIMARY KEY,
+	ImageData varbinary(max) NULL,
+	ImageUrl nvarchar(max) NULL
 )
 
 CREATE TABLE UserSavedFilters (
