@@ -1,4 +1,5 @@
 using System.Net;
+using Dapper;
 
 namespace HelpDesk.BusinessLayer;
 
@@ -28,7 +29,7 @@ public static class Ideas
                 instanceId,
                 subject,
                 body,
-                IdeaDate = instanceId.GetCurrTime()
+                IdeaDate = DateTimeUtils.GetCurrTime(instanceId)
             });
         }
 
@@ -92,7 +93,7 @@ public static class Ideas
                 ideaId,
                 userId,
                 body,
-                CommentDate = instanceId.GetCurrTime(),
+                CommentDate = DateTimeUtils.GetCurrTime(instanceId),
                 forTechsOnly
             });
         }
