@@ -1,6 +1,5 @@
 using Dapper;
-using HelpDesk.BusinessLayer.Extensions;
-using HelpDesk.BusinessLayer.Integrations;
+using static HelpDesk.BusinessLayer.Integrations;
 using HelpDesk.BusinessLayer.Integrations.Api;
 using Jitbit.Utils;
 using Microsoft.AspNetCore.Mvc.TagHelpers;
@@ -174,7 +173,7 @@ namespace HelpDesk.BusinessLayer
             // of the rule.
             var newIssueId = await TicketUtils.AddNewTicketAsync(
                 ticket.UserID, CategoryId, newSubject, newBody, 0, ticket.InstanceID,
-                assignedTo: AssigneeUserId
+                assigneeUserId: AssigneeUserId
             );
 
             TicketUtils.AddSubTicket(ticket.TicketID, newIssueId, ticket.InstanceID);

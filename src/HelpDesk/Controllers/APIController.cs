@@ -795,16 +795,16 @@ namespace HelpDesk.Controllers
                         userId = UserUtils.CurrentUserID;
                     }
                     
-                    newticketId = await TicketUtils.AddNewTicketAsync(userId.Value, model.categoryId, model.subject, model.body, model.priorityId, CurrentInstanceID, attachmentToAdd, UserUtils.CurrentUserID, customFieldsSerialized, model.assignedToUserId, originalSource: origin, tags: model.tags, suppressConfirmation: model.suppressConfirmation);
+                    newticketId = await TicketUtils.AddNewTicketAsync(userId.Value, model.categoryId, model.subject, model.body, model.priorityId, CurrentInstanceID, attachmentToAdd, UserUtils.CurrentUserID, customFieldsSerialized, model.assignedToUserId, origin: origin, tagString: model.tags, suppressUserConfirmation: model.suppressConfirmation);
                 }
                 else //regular request
                 {
-                    newticketId = await TicketUtils.AddNewTicketAsync(UserUtils.CurrentUserID, model.categoryId, model.subject, model.body, model.priorityId, CurrentInstanceID, attachmentToAdd, customFields: customFieldsSerialized, assignedToUserId: model.assignedToUserId, originalSource: origin, tags: model.tags, suppressConfirmation: model.suppressConfirmation);
+                    newticketId = await TicketUtils.AddNewTicketAsync(UserUtils.CurrentUserID, model.categoryId, model.subject, model.body, model.priorityId, CurrentInstanceID, attachmentToAdd, customFieldValues: customFieldsSerialized, assigneeUserId: model.assignedToUserId, origin: origin, tagString: model.tags, suppressUserConfirmation: model.suppressConfirmation);
                 }
             }
             else
             {
-                newticketId = await TicketUtils.AddNewTicketAsync(UserUtils.CurrentUserID, model.categoryId, model.subject, model.body, model.priorityId, CurrentInstanceID, attachmentToAdd, customFields: customFieldsSerialized, assignedToUserId: model.assignedToUserId, originalSource: origin, tags: model.tags, suppressConfirmation: model.suppressConfirmation);
+                newticketId = await TicketUtils.AddNewTicketAsync(UserUtils.CurrentUserID, model.categoryId, model.subject, model.body, model.priorityId, CurrentInstanceID, attachmentToAdd, customFieldValues: customFieldsSerialized, assigneeUserId: model.assignedToUserId, origin: origin, tagString: model.tags, suppressUserConfirmation: model.suppressConfirmation);
             }
 
 
@@ -1906,7 +1906,7 @@ namespace HelpDesk.Controllers
                 recipientsIdList = model.recipientIds.Split(',').Select(x => int.Parse(x)).ToList();
             }
 
-            var commentId = (await TicketComments.AddCommentToTicketAsync(ticket, model.fromUserId, model.body, model.forTechsOnly, model.isSystem, recipientsIdList, suppressWorkflow: false, model.isSystem, attachmentToAdd, customRecipientEmails: null, fromEmail: null, reopenTicket: !canReopenIfClosed, sendChatApiAlert: true, triggerEvent: true, senderUserInfo: authorInfo, adjustedDateTime: model.date))?.CommentID;
+            var commentId = (await TicketComments.AddCommentToTicketAsync(ticket, model.fromUserId, model.body, model.forTechsOnly, model.isSystem, recipientsIdList, suppressLastUpdatedWrite: false, model.isSystem, attachmentToAdd, doNotReopen: !canReopenIfClosed, fromUserInfo: authorInfo, commentDate: model.date))?.CommentID;
 
             return Content((commentId ?? 0).ToString());
         }

@@ -82,7 +82,7 @@ public class IdeasController : BaseController
             if (model.TicketId != 0)
             {
                 //log comment it that ticket, saying the ID was converted to an idea
-                await TicketComments.AddCommentToTicketAsync(model.TicketId, User.UserID, "<!--html-->Published to <a href='" + Url.Content("~/Ideas/" + ideaId) + "'>ideas</a>", false, true);
+                await TicketComments.AddCommentToTicketAsync(model.TicketId, User.UserID, "<!--html-->Published to <a href='" + Url.Content("~/Ideas/" + ideaId) + "'>ideas</a>", false, true, null, false);
             }
 
             ClearIdeasCache();
@@ -116,7 +116,7 @@ public class IdeasController : BaseController
     {
         var model = ViewIdeaModel.Create(ideaId, CurrentInstanceID);
         if (model == null)
-            return ErrorPage(LangStrings.NotFound, httpStatus: 404);
+            return ErrorPage(LangStrings.NotFound, statusCode: 404);
 
         return View(model);
     }
