@@ -1,8 +1,9 @@
 -- Helpers that the translated T-SQL calls; run by the stand-in on every start.
 CREATE EXTENSION IF NOT EXISTS citext;
-DO $$ BEGIN
-  CREATE OPERATOR + (LEFTARG = text, RIGHTARG = text, FUNCTION = textcat);
-EXCEPTION WHEN duplicate_function THEN NULL; END $$;
+-- + between strings; the result compares ignoring case, as the columns do
+CREATE OR REPLACE FUNCTION tsql_concat(text, text) RETURNS citext LANGUAGE sql IMMUTABLE AS 'SELECT ($1 || $2)::citext';
+DROP OPERATOR IF EXISTS + (text, text);
+CREATE OPERATOR + (LEFTARG = text, RIGHTARG = text, FUNCTION = tsql_concat);
 CREATE OR REPLACE FUNCTION isnull(anycompatible, anycompatible) RETURNS anycompatible LANGUAGE sql IMMUTABLE AS 'SELECT coalesce($1, $2)';
 CREATE OR REPLACE FUNCTION getdate() RETURNS timestamp(3) LANGUAGE sql AS 'SELECT localtimestamp(3)';
 CREATE OR REPLACE FUNCTION getutcdate() RETURNS timestamp(3) LANGUAGE sql AS $$SELECT (now() AT TIME ZONE 'utc')::timestamp(3)$$;
@@ -47,4 +48,15 @@ CREATE OR REPLACE FUNCTION ts_sub_days(timestamp, integer) RETURNS timestamp LAN
 DO $$ BEGIN
   CREATE OPERATOR + (LEFTARG = timestamp, RIGHTARG = integer, FUNCTION = ts_add_days);
   CREATE OPERATOR - (LEFTARG = timestamp, RIGHTARG = integer, FUNCTION = ts_sub_days);
+EXCEPTION WHEN duplicate_function THEN NULL; END $$;
+-- a citext column compared with a text value ignores case too
+CREATE OR REPLACE FUNCTION citext_text_eq(citext, text) RETURNS boolean LANGUAGE sql IMMUTABLE AS 'SELECT $1 = $2::citext';
+CREATE OR REPLACE FUNCTION text_citext_eq(text, citext) RETURNS boolean LANGUAGE sql IMMUTABLE AS 'SELECT $1::citext = $2';
+CREATE OR REPLACE FUNCTION citext_text_ne(citext, text) RETURNS boolean LANGUAGE sql IMMUTABLE AS 'SELECT $1 <> $2::citext';
+CREATE OR REPLACE FUNCTION text_citext_ne(text, citext) RETURNS boolean LANGUAGE sql IMMUTABLE AS 'SELECT $1::citext <> $2';
+DO $$ BEGIN
+  CREATE OPERATOR = (LEFTARG = citext, RIGHTARG = text, FUNCTION = citext_text_eq, COMMUTATOR = =, NEGATOR = <>);
+  CREATE OPERATOR = (LEFTARG = text, RIGHTARG = citext, FUNCTION = text_citext_eq, COMMUTATOR = =, NEGATOR = <>);
+  CREATE OPERATOR <> (LEFTARG = citext, RIGHTARG = text, FUNCTION = citext_text_ne, COMMUTATOR = <>, NEGATOR = =);
+  CREATE OPERATOR <> (LEFTARG = text, RIGHTARG = citext, FUNCTION = text_citext_ne, COMMUTATOR = <>, NEGATOR = =);
 EXCEPTION WHEN duplicate_function THEN NULL; END $$;
