@@ -7,6 +7,9 @@ namespace HelpDesk.BusinessLayer
 		public const int New = 1;
 		public const int InProgress = 2;
 		public const int Closed = 3;
+		//deleted tickets keep StatusID -1; no status row or SQL gives a ticket the live-chat status, so no ticket has it
+		public const int Deleted = -1;
+		public const int LiveChat = -2;
 
 		public int StatusID { get; set; }
 		public string Name { get; set; }

@@ -162,7 +162,7 @@ namespace Jitbit.Utils
         /// <summary>
         /// Fast int-to-hms-string conversion
         /// </summary>
-        public static string ToTimeString(int seconds)
+        public static string ToTimeString(this int seconds)
         {
             // 3725 seconds gives 1 hour with 125 left, then 2 minutes and 5 seconds: "01:02:05".
             // Hours of 100 or more print in full.
