@@ -2,6 +2,8 @@ using Dapper;
 using HelpDesk.Models;
 using Jitbit.Utils;
 using Microsoft.Data.SqlClient;
+using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
 using System;
 using System.DirectoryServices;
 using System.Net.Mail;
@@ -76,6 +78,12 @@ namespace HelpDesk.BusinessLayer
 		// When set, the final result is inverted, after both the sync and the async checks have
 		// run.
 		public bool NOT { get; set; }		
+
+		//takes the settings from the rule editor's JSON object (a JObject naming the properties)
+		public virtual void InitFromDynamicObj(dynamic obj)
+		{
+			JsonSerializer.CreateDefault().Populate(((JObject)obj).CreateReader(), this);
+		}
 
 		//inverts the check condition if selected
 		public async Task<bool> CheckCondition(AutomationTicketInfo ticket, ExtraTicketData extraTicketData = null)

@@ -34,7 +34,9 @@ CREATE TABLE AutomationQueue (
 
 CREATE TABLE AutomationRules (
 	RuleID int IDENTITY(1,1) NOT NULL PRIMARY KEY,
-	InstanceID int NOT NULL DEFAULT (0)
+	InstanceID int NOT NULL DEFAULT (0),
+	OrderByNumber int NOT NULL DEFAULT (0),
+	RuleXml nvarchar(max) NULL
 )
 
 CREATE TABLE BannedEmails (
@@ -504,6 +506,7 @@ CREATE TABLE hdStatus (
 	Color nvarchar(max) NULL,
 	InstanceID int NOT NULL DEFAULT (0),
 	Name nvarchar(max) NULL,
+	OrderByNumber int NOT NULL DEFAULT (0),
 	StopTimeSpent bit NOT NULL DEFAULT (0)
 )
 
