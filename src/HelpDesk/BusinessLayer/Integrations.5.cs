@@ -246,12 +246,12 @@ namespace HelpDesk.BusinessLayer
                                         new { instanceId, phoneNumber = from });
                                     // ExecuteScalar<int> yields 0 when no user has this phone, so
                                     // 0 means an unknown sender. The sender is registered with a
-                                    // random password and then set to role 0 and inactive.
+                                    // random password and then disabled.
                                     if (userId == 0)
                                     {
                                         userId = UserUtils.AddNewUser($"{from}@whatsapp", CryptoUtils.GenerateRandomCode(), "", "", "", from, null, null, instanceId,
                                             false);
-                                        UserUtils.UpdateUser(userId, roleId: 0, active: false);
+                                        UserUtils.UpdateUser(userId, disabled: true);
                                     }
 
                                     // Reuses the newest ticket from this sender that came in

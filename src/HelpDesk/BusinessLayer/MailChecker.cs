@@ -499,7 +499,7 @@ namespace HelpDesk.BusinessLayer
 					StringUtils.GetFirstLastNameFromFullName(realNameFromEmail, out firstName, out lastName);
 
 					userInfo = UserUtils.AddNewUserGetInfo(userName, CryptoUtils.GenerateRandomCode(15), fromEmail, firstName, lastName,
-						jobTitle, email, "", instanceId, false, departmentID: UserUtils.GetOrCreateDepartmentByName(instanceId, departmentName), forceCheckDomains: false, sendWelcome: true);
+						jobTitle, email, "", instanceId, departmentID: UserUtils.GetOrCreateDepartmentByName(instanceId, departmentName), forceCheckDomains: false, sendWelcome: true);
 
 					// This could block emails from being processed if the query runs too long due to huge amount of users or db performance
 					// later nightly job will populate SID properly		

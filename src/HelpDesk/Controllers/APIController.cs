@@ -1831,7 +1831,7 @@ namespace HelpDesk.Controllers
 
             try
             {
-                UserUtils.UpdateUser(userId, username, email, firstName, lastName, notes, phone, location, enableEmailNotifications: enableEmailNotifications, departmentID: 0, departmentID2: departmentId, disabled: disabled, outOfOffice: outOfOffice, signature: signature, greeting: greeting);
+                UserUtils.UpdateUser(userId, username, email, firstName, lastName, notes, phone, location, enableEmail: enableEmailNotifications, departmentId: departmentId, disabled: disabled, outOfOffice: outOfOffice, signature: signature, greeting: greeting);
             }
             catch (ArgumentException) //username already taken
             {

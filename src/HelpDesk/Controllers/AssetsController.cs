@@ -354,7 +354,7 @@ public class AssetsController : BaseController
 								userName,
 								Jitbit.Utils.CryptoUtils.GenerateRandomCode(),
 								userName,
-								instanceId: CurrentInstanceID);
+								"", "", "", "", "", CurrentInstanceID);
 						}
 						catch
 						{ }//exists

@@ -454,7 +454,7 @@ namespace HelpDesk.Models
 							
 							// A return value of 0 means no user has this email, so a new user is
 							// created. Otherwise the existing user is updated.
-							var userId = UserUtils.GetUserIdByEmail(email, instanceId);
+							var userId = UserUtils.GetUserIDByEmail(email, instanceId);
 
 							if (userId == 0)
 							{
