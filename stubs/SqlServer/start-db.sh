@@ -14,6 +14,8 @@ pg_lsclusters -h | grep -q "^$VER *main " || pg_createcluster "$VER" main >/dev/
 pg_lsclusters -h | grep -q "^$VER *main .*online" || pg_ctlcluster "$VER" main start
 for i in $(seq 30); do pg_isready -q -h 127.0.0.1 && break; sleep 1; done
 su postgres -c "psql -qc \"ALTER USER postgres PASSWORD 'helpdesk'\""
+#SQLSTANDIN_FRESH (CI): a new empty database, which the stand-in fills with the schema, unless one is serving already
+[ -z "${SQLSTANDIN_FRESH:-}" ] || (exec 3<>/dev/tcp/127.0.0.1/"$PORT") 2>/dev/null || su postgres -c "dropdb --if-exists helpdesk"
 su postgres -c "psql -tAc \"SELECT 1 FROM pg_database WHERE datname = 'helpdesk'\"" | grep -q 1 || su postgres -c "createdb helpdesk"
 
 if (exec 3<>/dev/tcp/127.0.0.1/"$PORT") 2>/dev/null; then echo "SQL Server stand-in already listening on 127.0.0.1,$PORT"; exit 0; fi

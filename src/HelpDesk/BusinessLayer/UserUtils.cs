@@ -118,7 +118,7 @@ namespace HelpDesk.BusinessLayer
 		public static UserInfo GetUserInfoById(int userId, int instanceId) =>
 			QueryUsers("SELECT * FROM hdUsers WHERE UserID=@userId AND InstanceID=@instanceId", new { userId, instanceId }).FirstOrDefault();
 
-		public static List<UserInfo> GetUserInfoById(IEnumerable<int> userIds) =>
+		public static IEnumerable<UserInfo> GetUserInfoById(IEnumerable<int> userIds) =>
 			!userIds.Any() ? new List<UserInfo>() : QueryUsers("SELECT * FROM hdUsers WHERE UserID IN @userIds", new { userIds });
 
 		public static List<UserInfo> GetUserInfoById(IEnumerable<int> userIds, int instanceId) =>
