@@ -1,5 +1,6 @@
 using Dapper;
 using HelpDesk.BusinessLayer;
+using HelpDesk.Models;
 using Jitbit.Utils;
 using Microsoft.AspNetCore.Mvc.Testing;
 using Xunit;
@@ -7,8 +8,8 @@ using Xunit;
 namespace HelpDesk.Tests
 {
 	/// <summary>
-	/// A "ticket created" rule, stored and loaded as the app does, runs on new tickets through TicketUtils
-	/// (the host is started for the database stand-in that .ci/run starts).
+	/// Automation rules and ticket statuses as the app stores and reads them (the host is started for the database
+	/// stand-in that .ci/run starts).
 	/// </summary>
 	public class AutomationRuleTests : IClassFixture<WebApplicationFactory<Program>>
 	{
@@ -46,6 +47,29 @@ namespace HelpDesk.Tests
 			finally
 			{
 				AutomationRule.DeleteRuleById(rule.RuleID, 0);
+			}
+		}
+
+		[Fact]
+		public async Task CustomStatusIsOfferedOnlyInItsCategories()
+		{
+			var token = Guid.NewGuid().ToString("N");
+			var otherCategoryId = TicketCategories.CreateCategory(token, 0);
+			var categoryId = TicketCategories.GetCategories(0).First(c => c.CategoryID != otherCategoryId).CategoryID;
+			var status = new EditCustomStatusModel { Name = token, ButtonCaption = token, Categories = { categoryId } };
+			status.SaveToDb(0);
+			try
+			{
+				Assert.Equal(token, TicketStatuses.GetStatus(status.StatusID, 0).Name);
+				Assert.Contains(TicketStatuses.GetStatuses(0, categoryId), s => s.StatusID == status.StatusID);
+				Assert.DoesNotContain(TicketStatuses.GetStatuses(0, otherCategoryId), s => s.StatusID == status.StatusID);
+				Assert.False(TicketStatuses.IsStatusAllowed(status.StatusID, otherCategoryId, 0));
+				Assert.True(TicketStatuses.IsStatusAllowed(TicketStatus.Closed, otherCategoryId, 0));
+			}
+			finally
+			{
+				TicketStatuses.DeleteCustomStatus(status.StatusID, 0);
+				await TicketCategories.DeleteCategory(otherCategoryId);
 			}
 		}
 	}
