@@ -62,6 +62,7 @@ namespace HelpDesk.BusinessLayer
 	[XmlInclude(typeof(AssignedToDisabledCondition))]
 	[XmlInclude(typeof(CreationDateCondition))]
 	[XmlInclude(typeof(DayOffCondition))]
+	[XmlInclude(typeof(SectionCondition))]
 	[XmlInclude(typeof(AddedTagCondition))]
 	public abstract class AutomationCondition
 	{

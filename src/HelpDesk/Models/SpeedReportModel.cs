@@ -139,8 +139,8 @@ namespace HelpDesk.Models
                         return new
                         {
                             Day = g.Key.ToShortDateString(),
-                            AvgResolutionTime = g.Average(r => (r?.ResponseTime ?? 0)),
-                            AvgFirstResponseTime = g.Average(r => (r?.ResolutionTime ?? 0)),
+                            AvgResolutionTime = g.Average(r => (r?.ResolutionTime ?? 0)),
+                            AvgFirstResponseTime = g.Average(r => (r?.ResponseTime ?? 0)),
                             AvgTimesReopened = g.Average(r => (r == null ? 0 : r.TimesReopened)),
                             AvgCommentCount = g.Average(r => (r == null ? 0 : r.CommentCount))
                         };
@@ -166,8 +166,8 @@ namespace HelpDesk.Models
                 .Select(g => new
                 {
                     Day = $"{g.Key:MMM d}-{g.Key.AddDays(7):MMM d}",
-                    AvgResolutionTime = g.Average(r => (r?.ResponseTime ?? 0)),
-                    AvgFirstResponseTime = g.Average(r => (r?.ResolutionTime ?? 0)),
+                    AvgResolutionTime = g.Average(r => (r?.ResolutionTime ?? 0)),
+                    AvgFirstResponseTime = g.Average(r => (r?.ResponseTime ?? 0)),
                     AvgTimesReopened = g.Average(r => (r == null ? 0 : r.TimesReopened)),
                     AvgCommentCount = g.Average(r => (r == null ? 0 : r.CommentCount))
                 });
@@ -187,8 +187,8 @@ namespace HelpDesk.Models
                 .Select(g => new
                 {
                     Day = $"Month {g.Key}",
-                    AvgResolutionTime = g.Average(r => (r?.ResponseTime ?? 0)),
-                    AvgFirstResponseTime = g.Average(r => (r?.ResolutionTime ?? 0)),
+                    AvgResolutionTime = g.Average(r => (r?.ResolutionTime ?? 0)),
+                    AvgFirstResponseTime = g.Average(r => (r?.ResponseTime ?? 0)),
                     AvgTimesReopened = g.Average(r => (r == null ? 0 : r.TimesReopened)),
                     AvgCommentCount = g.Average(r => (r == null ? 0 : r.CommentCount))
                 });
