@@ -751,8 +751,8 @@ namespace HelpDesk.Controllers
             if (xml)
             {
                 string xmlMode = string.Join("\n\n\n", rules.Select(r => r.ToString()));
-                xmlMode = xmlMode.Replace("<?xml version=\"1.0\" encoding=\"utf - 16\"?>", "");
-                xmlMode = "<?xml version=\"1.0\" encoding=\"utf - 16\"?><Rules>" + xmlMode + "</Rules>";
+                xmlMode = xmlMode.Replace("<?xml version=\"1.0\" encoding=\"utf-16\"?>", "");
+                xmlMode = "<?xml version=\"1.0\" encoding=\"utf-16\"?><Rules>" + xmlMode + "</Rules>";
 
                 return File(Encoding.UTF8.GetBytes(xmlMode), "text/plain", "AutomationRules.xml");
             }
