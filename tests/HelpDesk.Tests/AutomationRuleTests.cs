@@ -19,35 +19,38 @@ namespace HelpDesk.Tests
 		public async Task RuleRunsItsActionsWhenConditionsMatchAllOrAnyElseItsElseActions()
 		{
 			var token = Guid.NewGuid().ToString("N");
+			var conditions = $$"""[{"Type":"SubjectContainsCondition","Text":"{{token}}"},{"Type":"BodyContainsCondition","Text":"{{token}}"}]""";
 			var rule = new AutomationRule { RuleName = token, Type = TriggerType.TicketCreated, MatchType = ConditionsMatchType.All };
-			rule.UpdateActionsAndContidionsFromJson(
-				$$"""[{"Type":"SubjectContainsCondition","Text":"{{token}}"},{"Type":"PriorityCondition","Priority":2}]""",
-				"""[{"Type":"SetPriorityAction","Priority":-1}]""",
-				"""[{"Type":"SetPriorityAction","Priority":1}]""");
+			rule.UpdateActionsAndContidionsFromJson(conditions, """[{"Type":"SetPriorityAction","Priority":2}]""", null);
 			rule.SaveToDb();
+			int userId, categoryId;
+			using (var cn = DBUtils.GetNewOpenConnection())
+			{
+				userId = cn.ExecuteScalar<int>("SELECT TOP 1 UserID FROM hdUsers WHERE InstanceID=0 AND IsAdministrator=1");
+				categoryId = cn.ExecuteScalar<int>("SELECT TOP 1 CategoryID FROM hdCategories WHERE InstanceID=0");
+			}
+			Task<int> NewTicket(string body) => TicketUtils.AddNewTicketAsync(userId, categoryId, "Printer " + token, body, 0, 0, skipGettingKBSuggestions: true);
+			int ticketId;
 			try
 			{
-				int userId, categoryId;
-				using (var cn = DBUtils.GetNewOpenConnection())
-				{
-					userId = cn.ExecuteScalar<int>("SELECT TOP 1 UserID FROM hdUsers WHERE InstanceID=0 AND IsAdministrator=1");
-					categoryId = cn.ExecuteScalar<int>("SELECT TOP 1 CategoryID FROM hdCategories WHERE InstanceID=0");
-				}
-				async Task<int> NewTicketPriority(int priority) => TicketUtils.GetTicketBasicInfo(
-					await TicketUtils.AddNewTicketAsync(userId, categoryId, "Printer " + token, "body", priority, 0, skipGettingKBSuggestions: true)).Priority;
-
-				Assert.Equal(-1, await NewTicketPriority(2)); //all conditions hold
-				Assert.Equal(1, await NewTicketPriority(0)); //one fails: else-actions
+				Assert.Equal(2, TicketUtils.GetTicketBasicInfo(await NewTicket("It says " + token)).Priority); //all conditions hold
+				ticketId = await NewTicket("no code");
+				Assert.Equal(0, TicketUtils.GetTicketBasicInfo(ticketId).Priority); //one fails
 
 				rule = AutomationRule.GetRuleById(0, rule.RuleID);
 				rule.MatchType = ConditionsMatchType.Any;
 				rule.SaveToDb();
-				Assert.Equal(-1, await NewTicketPriority(0)); //one condition holds
+				Assert.Equal(2, TicketUtils.GetTicketBasicInfo(await NewTicket("no code")).Priority); //one holds
 			}
 			finally
 			{
 				AutomationRule.DeleteRuleById(rule.RuleID, 0);
 			}
+
+			rule.MatchType = ConditionsMatchType.All;
+			rule.UpdateActionsAndContidionsFromJson(conditions, null, """[{"Type":"SetPriorityAction","Priority":1}]""");
+			Assert.False(await rule.ProcessRuleAsync(AutomationTicketInfo.Create(TicketUtils.GetTicketBasicInfo(ticketId))));
+			Assert.Equal(1, TicketUtils.GetTicketBasicInfo(ticketId).Priority); //else-actions
 		}
 
 		[Fact]
