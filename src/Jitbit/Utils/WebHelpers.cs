@@ -70,7 +70,8 @@ public static partial class WebHelpers
 	public static void SetDateTime(this ISession session, string key, DateTime value) => session.SetString(key, value.ToBinary().ToString());
 
 	/// <summary>
-	/// Writes the script tag once per request and returns nothing to write.
+	/// Writes the script tag once per request and returns nothing to write. Views render before the layout's jQuery,
+	/// so every tag is deferred: it runs after jQuery, in the order written.
 	/// </summary>
 	public static IHtmlContent AddScriptFile(this IHtmlHelper html, string url, bool defer = false)
 	{
@@ -78,7 +79,7 @@ public static partial class WebHelpers
 			return HtmlString.Empty;
 
 		GetRequestList(html, "hdScripts").Add(url);
-		html.ViewContext.Writer.Write($"<script src=\"{url}\"{(defer ? " defer" : "")}></script>");
+		html.ViewContext.Writer.Write($"<script src=\"{url}\" defer></script>");
 		return HtmlString.Empty;
 	}
 

@@ -1,0 +1,43 @@
+// The project's own script helpers for the layout (search box, user menu, announcement bars).
+
+function DoSearch() {
+	window.location.href = globalRootAppUrl + "Tickets/Search?q=" + encodeURIComponent($("#tbQuery").val());
+}
+
+function ShowRecents() {
+	var div = $("#divRecent").toggle();
+	if (div.is(":visible"))
+		div.load(globalRootAppUrl + "User/GetRecentlyViewedTIckets");
+}
+
+// Conditions named by the bars' data-conditionfunction: a bar shows only when its condition is true.
+function areNotificationsDisabled() {
+	return "Notification" in window && Notification.permission != "granted";
+}
+
+function IsIE() {
+	return /MSIE |Trident\//.test(navigator.userAgent);
+}
+
+function isDarkMode() {
+	return window.matchMedia && window.matchMedia("(prefers-color-scheme: dark)").matches;
+}
+
+$(function () {
+	$("#tbQuery").keydown(function (e) {
+		if (e.which == 13 && $(this).val()) DoSearch();
+	});
+
+	// A dismissed bar stays hidden for its data-expiredays (a cookie per data-name).
+	$(".announcementbar").each(function () {
+		var bar = $(this), name = bar.data("name"), cond = bar.data("conditionfunction");
+		var show = !name || !$.cookie("announcement-" + name);
+		if (show && cond) show = typeof window[cond] == "function" && window[cond]();
+		bar.toggle(!!show);
+	});
+	$(".announcementClose").click(function () {
+		var bar = $(this).closest(".announcementbar").hide();
+		$.cookie("announcement-" + bar.data("name"), "1", { expires: bar.data("expiredays") || 5, path: "/" });
+		return false;
+	});
+});
