@@ -845,7 +845,8 @@ SET IDENTITY_INSERT Instances ON
 INSERT INTO Instances (InstanceID, InstanceName, IsTrial, ValidTill, IsActive) VALUES (0, N'helpdesk', 1, GETDATE(), 1)
 SET IDENTITY_INSERT Instances OFF
 
-INSERT INTO hdSettings (InstanceID, EmailNotificationsEnabled, AutoLoginSharedSecret, FromName) VALUES (0, 0, CONVERT(nvarchar(36), NEWID()), N'Support Team')
+INSERT INTO hdSettings (InstanceID, EmailNotificationsEnabled, AutoLoginSharedSecret, FromName, Title, HeaderBGColor, MenuBarBGColor, MenuBarTextColor, HeaderTextColor, ActiveTabTextColor)
+VALUES (0, 0, CONVERT(nvarchar(36), NEWID()), N'Support Team', N'Help Desk', N'34383E', N'4C5B6B', N'C7D4E2', N'FFFFFF', N'FFFFFF')
 
 SET IDENTITY_INSERT hdStatus ON
 INSERT INTO hdStatus (StatusID, InstanceID, Name, StopTimeSpent) VALUES (1, 0, N'New', 0), (2, 0, N'In progress', 0), (3, 0, N'Closed', 1)
