@@ -11,7 +11,7 @@ namespace HelpDesk.Tests
 		[Fact]
 		public async Task WhitelistedAddressIsBannedOnlyForFiveSeconds()
 		{
-			Startup.StaticConfiguration ??= new ConfigurationBuilder().AddInMemoryCollection().Build();
+			Startup.StaticConfiguration ??= new ConfigurationBuilder().AddJsonFile(Path.Combine(AppContext.BaseDirectory, "appsettings.json")).Build();
 			Startup.StaticConfiguration["WhitelistIP"] = "198.51.100.7";
 			var ctx = new DefaultHttpContext();
 			ctx.Request.Path = "/wp-login.php";
