@@ -398,7 +398,7 @@ namespace HelpDesk.BusinessLayer
 					WHERE hdCustomFields.FieldID = @fieldId";
 
             using (var cn = DBUtils.GetNewOpenConnection())
-                return cn.Query<TicketCustomField>(sql, new Params() { { "itemId", itemId }, { "fieldId ", fieldId } }).FirstOrDefault();
+                return cn.Query<TicketCustomField>(sql, new Params() { { "itemId", itemId }, { "fieldId", fieldId } }).FirstOrDefault();
         }
 
 
