@@ -262,7 +262,7 @@ Write(Html.Partial("_CategoriesList", new KBModel(CurrentInstanceID), new ViewDa
             WriteAttributeValue("", 1711, "document.location=\'", 1711, 19, true);
 #nullable restore
 #line 58 "Views\KB\Category.cshtml"
-WriteAttributeValue("", 1730, Url.Action("New", "KB", new { category = Model.CategoryID}), 1730, 63, false);
+WriteAttributeValue("", 1730, Url.Action("New", "KB", new { categoryId = Model.CategoryID}), 1730, 63, false);
 
 #line default
 #line hidden
