@@ -1,0 +1,83 @@
+using System.Net;
+using System.Text.RegularExpressions;
+using HelpDesk.BusinessLayer;
+using Microsoft.AspNetCore.Mvc.Testing;
+using Xunit;
+
+namespace HelpDesk.Tests
+{
+	/// <summary>
+	/// The user pages (new user form, user card, edit form), signed in as the seeded administrator.
+	/// </summary>
+	public class UserPagesTests : IClassFixture<WebApplicationFactory<Program>>
+	{
+		private readonly WebApplicationFactory<Program> _factory;
+
+		public UserPagesTests(WebApplicationFactory<Program> factory) => _factory = factory;
+
+		private async Task<HttpClient> AdminClient()
+		{
+			var client = _factory.CreateClient(new WebApplicationFactoryClientOptions { AllowAutoRedirect = false });
+			await client.PostAsync("/User/Login", new FormUrlEncodedContent(new Dictionary<string, string> { ["Username"] = "admin", ["Password"] = "admin" }));
+			return client;
+		}
+
+		// The page answers 200; returns its antiforgery token.
+		private static async Task<string> FormToken(HttpClient client, string url, string field)
+		{
+			var page = await client.GetAsync(url);
+			Assert.Equal(HttpStatusCode.OK, page.StatusCode);
+			var html = await page.Content.ReadAsStringAsync();
+			Assert.Contains($"name=\"{field}\"", html);
+			return Regex.Match(html, "name=\"__RequestVerificationToken\" type=\"hidden\" value=\"([^\"]+)\"").Groups[1].Value;
+		}
+
+		private static UserInfo NewUser(string token) =>
+			UserUtils.AddNewUserGetInfo("u" + token, "secret1", token + "@example.com", "Ann", "Lee", "", "", "", 0, sendWelcome: false);
+
+		[Fact]
+		public async Task NewUserFormCreatesTheUser()
+		{
+			var client = await AdminClient();
+			var token = Guid.NewGuid().ToString("N");
+			var post = await client.PostAsync("/User/New", new FormUrlEncodedContent(new Dictionary<string, string>
+			{
+				["__RequestVerificationToken"] = await FormToken(client, "/User/New", "Username"),
+				["Username"] = "u" + token, ["Email"] = token + "@example.com", ["Password"] = "secret1", ["FirstName"] = "Ann", ["SendWelcomeEmail"] = "false"
+			}));
+			Assert.Equal(HttpStatusCode.Redirect, post.StatusCode);
+			var user = UserUtils.GetUserInfoByEmail(token + "@example.com", 0);
+			Assert.Equal(("u" + token, "Ann"), (user.Username, user.FirstName));
+			Assert.EndsWith("/User/Edit/" + user.UserID, post.Headers.Location!.OriginalString);
+		}
+
+		[Fact]
+		public async Task UserCardShowsTheUser()
+		{
+			var client = await AdminClient();
+			var token = Guid.NewGuid().ToString("N");
+			var user = NewUser(token);
+			var page = await client.GetAsync("/User/View/" + user.UserID);
+			Assert.Equal(HttpStatusCode.OK, page.StatusCode);
+			var html = await page.Content.ReadAsStringAsync();
+			Assert.Contains(token + "@example.com", html);
+			Assert.Contains("/User/Edit/" + user.UserID, html);
+		}
+
+		[Fact]
+		public async Task EditFormChangesTheFirstName()
+		{
+			var client = await AdminClient();
+			var token = Guid.NewGuid().ToString("N");
+			var user = NewUser(token);
+			var post = await client.PostAsync("/User/Edit/" + user.UserID, new FormUrlEncodedContent(new Dictionary<string, string>
+			{
+				["__RequestVerificationToken"] = await FormToken(client, "/User/Edit/" + user.UserID, "FirstName"),
+				["Username"] = user.Username, ["Email"] = user.Email, ["FirstName"] = "Beth", ["LastName"] = "Lee", ["role"] = "user", ["SendEmail"] = "true"
+			}));
+			Assert.Equal(HttpStatusCode.Redirect, post.StatusCode);
+			var saved = UserUtils.GetUserInfoById(user.UserID);
+			Assert.Equal(("Beth", "Lee", user.Email), (saved.FirstName, saved.LastName, saved.Email));
+		}
+	}
+}
