@@ -1,4 +1,7 @@
 using System.Net;
+using Dapper;
+using HelpDesk.BusinessLayer;
+using Jitbit.Utils;
 using Microsoft.AspNetCore.Mvc.Testing;
 using Xunit;
 
@@ -29,6 +32,25 @@ namespace HelpDesk.Tests
 			Assert.Contains("href=\"/Reporting/TechnicianStat\"", html);
 			Assert.Contains("action=\"/Reporting/SavePermissions\"", html);
 			Assert.Contains("<select name=\"Summary\">", html);
+		}
+
+		[Fact]
+		public async Task TechnicianStatsCountTheAssigneesTickets()
+		{
+			var client = await SignedInClient();
+			int userId, categoryId;
+			using (var cn = DBUtils.GetNewOpenConnection())
+			{
+				userId = cn.ExecuteScalar<int>("SELECT TOP 1 UserID FROM hdUsers WHERE InstanceID=0 AND IsAdministrator=1");
+				categoryId = cn.ExecuteScalar<int>("SELECT TOP 1 CategoryID FROM hdCategories WHERE InstanceID=0");
+			}
+			await TicketUtils.AddNewTicketAsync(userId, categoryId, "Mouse " + Guid.NewGuid(), "It lags", 0, 0, assigneeUserId: userId, skipGettingKBSuggestions: true);
+
+			var page = await client.GetAsync("/Reporting/TechnicianStat");
+			Assert.Equal(HttpStatusCode.OK, page.StatusCode);
+			var html = await page.Content.ReadAsStringAsync();
+			Assert.Contains("name=\"periodType\"", html);
+			Assert.Matches("<tr><td>" + UserUtils.GetUserFullName(userId) + @"</td><td>\d+</td><td>[1-9]\d*</td>\s+<td>", html); //active tickets > 0
 		}
 	}
 }
