@@ -17,8 +17,7 @@ namespace HelpDesk.Tests
 
 		private async Task<HttpClient> SignIn()
 		{
-			var client = _factory.CreateClient(new WebApplicationFactoryClientOptions { AllowAutoRedirect = false });
-			await client.PostAsync("/User/Login", new FormUrlEncodedContent(new Dictionary<string, string> { ["Username"] = "admin", ["Password"] = "admin" }));
+			var client = await _factory.AdminClient();
 			return client;
 		}
 

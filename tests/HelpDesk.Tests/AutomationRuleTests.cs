@@ -1,7 +1,5 @@
-using Dapper;
 using HelpDesk.BusinessLayer;
 using HelpDesk.Models;
-using Jitbit.Utils;
 using Microsoft.AspNetCore.Mvc.Testing;
 using Xunit;
 
@@ -23,12 +21,7 @@ namespace HelpDesk.Tests
 			var rule = new AutomationRule { RuleName = token, Type = TriggerType.TicketCreated, MatchType = ConditionsMatchType.All };
 			rule.UpdateActionsAndContidionsFromJson(conditions, """[{"Type":"SetPriorityAction","Priority":2}]""", null);
 			rule.SaveToDb();
-			int userId, categoryId;
-			using (var cn = DBUtils.GetNewOpenConnection())
-			{
-				userId = cn.ExecuteScalar<int>("SELECT TOP 1 UserID FROM hdUsers WHERE InstanceID=0 AND IsAdministrator=1");
-				categoryId = cn.ExecuteScalar<int>("SELECT TOP 1 CategoryID FROM hdCategories WHERE InstanceID=0");
-			}
+			var (userId, categoryId) = TestApp.AdminAndCategory();
 			Task<int> NewTicket(string body) => TicketUtils.AddNewTicketAsync(userId, categoryId, "Printer " + token, body, 0, 0, skipGettingKBSuggestions: true);
 			int ticketId;
 			try

@@ -1,7 +1,5 @@
 using System.Net;
-using Dapper;
 using HelpDesk.BusinessLayer;
-using Jitbit.Utils;
 using Microsoft.AspNetCore.Mvc.Testing;
 using Xunit;
 
@@ -18,11 +16,8 @@ namespace HelpDesk.Tests
 
 		private async Task<(HttpClient, int, int)> SignIn()
 		{
-			var client = _factory.CreateClient(new WebApplicationFactoryClientOptions { AllowAutoRedirect = false });
-			await client.PostAsync("/User/Login", new FormUrlEncodedContent(new Dictionary<string, string> { ["Username"] = "admin", ["Password"] = "admin" }));
-			using var cn = DBUtils.GetNewOpenConnection();
-			return (client, cn.ExecuteScalar<int>("SELECT TOP 1 CategoryID FROM hdCategories WHERE InstanceID=0"),
-				cn.ExecuteScalar<int>("SELECT TOP 1 UserID FROM hdUsers WHERE InstanceID=0 AND IsAdministrator=1"));
+			var (userId, categoryId) = TestApp.AdminAndCategory();
+			return (await _factory.AdminClient(), categoryId, userId);
 		}
 
 		[Fact]

@@ -18,8 +18,7 @@ namespace HelpDesk.Tests
 		public async Task FormCreatesTheTicketWithItsCustomFieldValue()
 		{
 			var token = Guid.NewGuid().ToString("N");
-			var client = _factory.CreateClient(new WebApplicationFactoryClientOptions { AllowAutoRedirect = false });
-			await client.PostAsync("/User/Login", new FormUrlEncodedContent(new Dictionary<string, string> { ["Username"] = "admin", ["Password"] = "admin" }));
+			var client = await _factory.AdminClient();
 			var fieldId = CustomFields.AddField(token, CustomFieldType.Text, 0, AccessType.ForEveryone, false, false);
 			try
 			{

@@ -1,7 +1,5 @@
 using System.Net;
-using Dapper;
 using HelpDesk.BusinessLayer;
-using Jitbit.Utils;
 using Microsoft.AspNetCore.Mvc.Testing;
 using Xunit;
 
@@ -18,8 +16,7 @@ namespace HelpDesk.Tests
 
 		private async Task<HttpClient> SignedInClient()
 		{
-			var client = _factory.CreateClient(new WebApplicationFactoryClientOptions { AllowAutoRedirect = false });
-			await client.PostAsync("/User/Login", new FormUrlEncodedContent(new Dictionary<string, string> { ["Username"] = "admin", ["Password"] = "admin" }));
+			var client = await _factory.AdminClient();
 			return client;
 		}
 
@@ -38,12 +35,7 @@ namespace HelpDesk.Tests
 		public async Task TechnicianStatsCountTheAssigneesTickets()
 		{
 			var client = await SignedInClient();
-			int userId, categoryId;
-			using (var cn = DBUtils.GetNewOpenConnection())
-			{
-				userId = cn.ExecuteScalar<int>("SELECT TOP 1 UserID FROM hdUsers WHERE InstanceID=0 AND IsAdministrator=1");
-				categoryId = cn.ExecuteScalar<int>("SELECT TOP 1 CategoryID FROM hdCategories WHERE InstanceID=0");
-			}
+			var (userId, categoryId) = TestApp.AdminAndCategory();
 			await TicketUtils.AddNewTicketAsync(userId, categoryId, "Mouse " + Guid.NewGuid(), "It lags", 0, 0, assigneeUserId: userId, skipGettingKBSuggestions: true);
 
 			var page = await client.GetAsync("/Reporting/TechnicianStat");

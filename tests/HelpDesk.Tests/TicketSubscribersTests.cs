@@ -1,6 +1,4 @@
-using Dapper;
 using HelpDesk.BusinessLayer;
-using Jitbit.Utils;
 using Microsoft.AspNetCore.Mvc.Testing;
 using Xunit;
 
@@ -16,12 +14,7 @@ namespace HelpDesk.Tests
 		[Fact]
 		public async Task SubscriberIsAddedOnceAndRemoved()
 		{
-			int userId, categoryId;
-			using (var cn = DBUtils.GetNewOpenConnection())
-			{
-				userId = cn.ExecuteScalar<int>("SELECT TOP 1 UserID FROM hdUsers WHERE InstanceID=0 AND IsAdministrator=1");
-				categoryId = cn.ExecuteScalar<int>("SELECT TOP 1 CategoryID FROM hdCategories WHERE InstanceID=0");
-			}
+			var (userId, categoryId) = TestApp.AdminAndCategory();
 			var ticketId = await TicketUtils.AddNewTicketAsync(userId, categoryId, "Subscribers", "Who follows this ticket", 0, 0, skipGettingKBSuggestions: true);
 
 			TicketSubscribers.AddSubscriber(ticketId, userId);

@@ -1,7 +1,5 @@
 using System.Net;
-using Dapper;
 using HelpDesk.BusinessLayer;
-using Jitbit.Utils;
 using Microsoft.AspNetCore.Mvc.Testing;
 using Xunit;
 
@@ -19,14 +17,8 @@ namespace HelpDesk.Tests
 		[Fact]
 		public async Task ReplyPostedFromTheTicketPageShowsOnIt()
 		{
-			var client = _factory.CreateClient(new WebApplicationFactoryClientOptions { AllowAutoRedirect = false });
-			await client.PostAsync("/User/Login", new FormUrlEncodedContent(new Dictionary<string, string> { ["Username"] = "admin", ["Password"] = "admin" }));
-			int userId, categoryId;
-			using (var cn = DBUtils.GetNewOpenConnection())
-			{
-				userId = cn.ExecuteScalar<int>("SELECT TOP 1 UserID FROM hdUsers WHERE InstanceID=0 AND IsAdministrator=1");
-				categoryId = cn.ExecuteScalar<int>("SELECT TOP 1 CategoryID FROM hdCategories WHERE InstanceID=0");
-			}
+			var client = await _factory.AdminClient();
+			var (userId, categoryId) = TestApp.AdminAndCategory();
 			var token = Guid.NewGuid().ToString("N");
 			var ticketId = await TicketUtils.AddNewTicketAsync(userId, categoryId, "Scanner " + token, "It jams", 0, 0, skipGettingKBSuggestions: true);
 
