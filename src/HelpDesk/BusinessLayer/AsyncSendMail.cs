@@ -21,9 +21,17 @@ public class AsyncSendMail(string smtpServer, bool smtpAuthentication, string sm
 
 	public async Task SendAsyncTask()
 	{
-		var messages = new List<MimeMessage>();
-		foreach (var recipients in separateMessages ? to.Select(t => new[] { t }) : new[] { to })
-			messages.Add(await BuildMessage(recipients).ConfigureAwait(false));
+		//the files are read once, also when each recipient gets a message of their own
+		var files = new List<(string name, byte[] data)>();
+		foreach (var attachment in attachments ?? Enumerable.Empty<FileAttachment>())
+		{
+			using var stream = await attachment.GetStream().ConfigureAwait(false);
+			if (stream == null) continue; //the file is gone from every store
+			using var copy = new MemoryStream();
+			await stream.CopyToAsync(copy).ConfigureAwait(false);
+			files.Add((attachment.FileName, copy.ToArray()));
+		}
+		var messages = (separateMessages ? to.Select(t => new[] { t }) : new[] { to }).Select(recipients => BuildMessage(recipients, files)).ToList();
 
 		using var client = new SmtpClient();
 		await client.ConnectAsync(smtpServer, smtpPort, smtpUseSSL ? SecureSocketOptions.Auto : SecureSocketOptions.None).ConfigureAwait(false);
@@ -37,7 +45,7 @@ public class AsyncSendMail(string smtpServer, bool smtpAuthentication, string sm
 		await client.DisconnectAsync(true).ConfigureAwait(false);
 	}
 
-	private async Task<MimeMessage> BuildMessage(string[] recipients)
+	private MimeMessage BuildMessage(string[] recipients, List<(string name, byte[] data)> files)
 	{
 		var message = new MimeMessage { Subject = subject };
 		message.From.Add(new MailboxAddress(fromName ?? "", from));
@@ -71,14 +79,8 @@ public class AsyncSendMail(string smtpServer, bool smtpAuthentication, string sm
 			var part = builder.LinkedResources.Add(resource.FileName, resource.FileData, ContentType.Parse(resource.ContentType ?? "application/octet-stream"));
 			part.ContentId = resource.ContentId;
 		}
-		foreach (var attachment in attachments ?? Enumerable.Empty<FileAttachment>())
-		{
-			using var stream = await attachment.GetStream().ConfigureAwait(false);
-			if (stream == null) continue; //the file is gone from every store
-			using var copy = new MemoryStream();
-			await stream.CopyToAsync(copy).ConfigureAwait(false);
-			builder.Attachments.Add(attachment.FileName, copy.ToArray());
-		}
+		foreach (var (name, data) in files)
+			builder.Attachments.Add(name, data);
 		message.Body = builder.ToMessageBody();
 
 		if (dkimPk != null)
