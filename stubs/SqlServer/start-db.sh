@@ -1,9 +1,10 @@
 #!/usr/bin/env bash
 # Starts the database: PostgreSQL (Debian's package, installed when missing), then the SQL Server stand-in on
-# 127.0.0.1,${SQLSTANDIN_PORT:-14330} in the background; it applies src/HelpDesk/Database/schema.sql to an empty database.
+# 127.0.0.1,${SQLSTANDIN_PORT:-14330} (database ${SQLSTANDIN_DATABASE:-helpdesk}) in the background; it applies src/HelpDesk/Database/schema.sql to an empty database.
 set -euo pipefail
 cd "$(dirname "$0")"
 PORT=${SQLSTANDIN_PORT:-14330}
+DB=${SQLSTANDIN_DATABASE:-helpdesk}
 LOG=${SQLSTANDIN_LOG:-/tmp/sqlserver-standin.log}
 
 if ! command -v pg_ctlcluster >/dev/null; then
@@ -15,8 +16,8 @@ pg_lsclusters -h | grep -q "^$VER *main .*online" || pg_ctlcluster "$VER" main s
 for i in $(seq 30); do pg_isready -q -h 127.0.0.1 && break; sleep 1; done
 su postgres -c "psql -qc \"ALTER USER postgres PASSWORD 'helpdesk'\""
 #SQLSTANDIN_FRESH (CI): a new empty database, which the stand-in fills with the schema, unless one is serving already
-[ -z "${SQLSTANDIN_FRESH:-}" ] || (exec 3<>/dev/tcp/127.0.0.1/"$PORT") 2>/dev/null || su postgres -c "dropdb --if-exists helpdesk"
-su postgres -c "psql -tAc \"SELECT 1 FROM pg_database WHERE datname = 'helpdesk'\"" | grep -q 1 || su postgres -c "createdb helpdesk"
+[ -z "${SQLSTANDIN_FRESH:-}" ] || (exec 3<>/dev/tcp/127.0.0.1/"$PORT") 2>/dev/null || su postgres -c "dropdb --if-exists $DB"
+su postgres -c "psql -tAc \"SELECT 1 FROM pg_database WHERE datname = '$DB'\"" | grep -q 1 || su postgres -c "createdb $DB"
 
 if (exec 3<>/dev/tcp/127.0.0.1/"$PORT") 2>/dev/null; then echo "SQL Server stand-in already listening on 127.0.0.1,$PORT"; exit 0; fi
 dotnet build -nologo -v q -c Release -o bin/standin SqlServer.csproj >/dev/null

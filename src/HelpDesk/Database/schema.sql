@@ -842,7 +842,7 @@ CREATE TABLE ZapierSubscriptions (
 -- the built-in statuses (New 1, In progress 2, Closed 3) and priorities (Low -1, Normal 0, High 1, Critical 2),
 -- one category and the administrator (password "admin", stored in the legacy MD5 form that the first login upgrades).
 SET IDENTITY_INSERT Instances ON
-INSERT INTO Instances (InstanceID, InstanceName, IsTrial, ValidTill, IsActive) VALUES (0, N'helpdesk', 1, GETDATE(), 1)
+INSERT INTO Instances (InstanceID, InstanceName, IsTrial, ValidTill, IsActive, MaxTechs) VALUES (0, N'helpdesk', 1, GETDATE(), 1, 5)
 SET IDENTITY_INSERT Instances OFF
 
 INSERT INTO hdSettings (InstanceID, EmailNotificationsEnabled, AutoLoginSharedSecret, FromName, Title, HeaderBGColor, MenuBarBGColor, MenuBarTextColor, HeaderTextColor, ActiveTabTextColor)
