@@ -23,6 +23,41 @@ function isDarkMode() {
 	return window.matchMedia && window.matchMedia("(prefers-color-scheme: dark)").matches;
 }
 
+// Html.UserBox and Html.CompanyBox: the text input "<id>_txt" suggests from url; a pick puts its id into the hidden input
+// "<id>" and runs the page's script; clearing the text clears the id.
+function InitUserBox(id, onSelect, url) {
+	$("#" + id + "_txt").autocomplete(url).on("result", function (e, data) {
+		$("#" + id).val(data[1]).change();
+		if (onSelect) eval(onSelect);
+	}).on("change", function () {
+		if (!this.value) $("#" + id).val("");
+	});
+}
+
+// Drag-and-drop order of the admin lists: the list's children carry data-id; after a drag that changed the order, the ids
+// in their new order are posted to url as name[] (e.g. categories[]=3&categories[]=1).
+function SortableList(list, url, name) {
+	var dragged = null, before = "";
+	var order = function () { return $(list).children().map(function () { return $(this).data("id"); }).get(); };
+	$(list).children().attr("draggable", "true").on("dragstart", function (e) {
+		dragged = this;
+		before = order().join();
+		e.originalEvent.dataTransfer.setData("text/plain", "");
+	}).on("dragover", function (e) {
+		if (!dragged || dragged == this) return;
+		e.preventDefault();
+		if ($(dragged).index() < $(this).index()) $(this).after(dragged); else $(this).before(dragged);
+	}).on("drop", function (e) {
+		e.preventDefault();
+	}).on("dragend", function () {
+		var ids = order(), data = {};
+		dragged = null;
+		if (ids.join() == before) return;
+		data[name] = ids;
+		$.post(url, data);
+	});
+}
+
 $(function () {
 	$("#tbQuery").keydown(function (e) {
 		if (e.which == 13 && $(this).val()) DoSearch();
