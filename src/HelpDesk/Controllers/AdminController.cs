@@ -1102,7 +1102,7 @@ namespace HelpDesk.Controllers
                 if (testTicketId != 0 && !model.Rule.Nested)
                 {
                     await model.Rule.ProcessRuleAsync(AutomationTicketInfo.Create(TicketUtils.GetTicketBasicInfo(testTicketId.Value)), User.UserID);
-                    return RedirectToAction("ViewTicket", "Ticket", new { id = testTicketId.Value });
+                    return RedirectToAction("ViewTicket", "Ticket", new { ticketId = testTicketId.Value });
                 }
             }
 
