@@ -119,7 +119,7 @@ namespace HelpDesk.BusinessLayer
 			QueryUsers("SELECT * FROM hdUsers WHERE UserID=@userId AND InstanceID=@instanceId", new { userId, instanceId }).FirstOrDefault();
 
 		public static IEnumerable<UserInfo> GetUserInfoById(IEnumerable<int> userIds) =>
-			!userIds.Any() ? new List<UserInfo>() : QueryUsers("SELECT * FROM hdUsers WHERE UserID IN @userIds", new { userIds });
+			userIds == null ? null : !userIds.Any() ? new List<UserInfo>() : QueryUsers("SELECT * FROM hdUsers WHERE UserID IN @userIds", new { userIds });
 
 		public static List<UserInfo> GetUserInfoById(IEnumerable<int> userIds, int instanceId) =>
 			!userIds.Any() ? new List<UserInfo>() : QueryUsers("SELECT * FROM hdUsers WHERE UserID IN @userIds AND InstanceID=@instanceId", new { userIds, instanceId });
