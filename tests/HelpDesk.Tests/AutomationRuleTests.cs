@@ -1,5 +1,7 @@
+using Dapper;
 using HelpDesk.BusinessLayer;
 using HelpDesk.Models;
+using Jitbit.Utils;
 using Microsoft.AspNetCore.Mvc.Testing;
 using Xunit;
 
@@ -11,7 +13,19 @@ namespace HelpDesk.Tests
 	/// </summary>
 	public class AutomationRuleTests : IClassFixture<WebApplicationFactory<Program>>
 	{
-		public AutomationRuleTests(WebApplicationFactory<Program> factory) => factory.CreateClient();
+		private readonly WebApplicationFactory<Program> _factory;
+
+		public AutomationRuleTests(WebApplicationFactory<Program> factory) => (_factory = factory).CreateClient();
+
+		//what the rule editor posts to SaveRule: each setting as the string its input holds
+		private static FormUrlEncodedContent RuleForm(string name, TriggerType trigger, string conditions, string actions, params (string, string)[] more) =>
+			new(new Dictionary<string, string>
+			{
+				["id"] = "0", ["name"] = name, ["TriggerType"] = ((int)trigger).ToString(), ["NestedTriggerType"] = "-1", ["MatchType"] = "0",
+				["hdnConditions"] = conditions, ["hdnActions"] = actions, ["hdnElseActions"] = "[]"
+			}.Concat(more.Select(m => KeyValuePair.Create(m.Item1, m.Item2))));
+
+		private static AutomationRule RuleNamed(string name) => AutomationRule.GetRulesByInstanceId(0).Single(r => r.RuleName == name);
 
 		[Fact]
 		public async Task RuleRunsItsActionsWhenConditionsMatchAllOrAnyElseItsElseActions()
@@ -67,6 +81,109 @@ namespace HelpDesk.Tests
 				TicketStatuses.DeleteCustomStatus(status.StatusID, 0);
 				await TicketCategories.DeleteCategory(otherCategoryId);
 			}
+		}
+
+		[Fact]
+		public async Task RuleSavedFromTheEditorRunsWhenATicketIsUpdated()
+		{
+			var token = Guid.NewGuid().ToString("N");
+			var client = await _factory.AdminClient();
+			await client.PostAsync("/Admin/SaveRule", RuleForm(token, TriggerType.TicketUpdated,
+				$$"""[{"Type":"LatestCommentContainsCondition","NOT":false,"Text":"{{token}}","SubmitterRepliesOnly":false}]""",
+				$$"""[{"Type":"SetPriorityAction","Priority":"2"},{"Type":"AddTagAction","Tag":"{{token}}","Remove":false}]"""));
+			var rule = RuleNamed(token);
+			var (userId, categoryId) = TestApp.AdminAndCategory();
+			var ticketId = await TicketUtils.AddNewTicketAsync(userId, categoryId, "Fan " + token, "Loud", 0, 0, skipGettingKBSuggestions: true);
+			try
+			{
+				Assert.Contains($"value=\"{token}\"", await client.GetStringAsync("/Admin/EditRule/" + rule.RuleID));
+				await client.PostAsync("/Ticket/AddComment", new FormUrlEncodedContent(new Dictionary<string, string> { ["ticketId"] = ticketId.ToString(), ["tbNewComment"] = "Still loud" }));
+				Assert.Equal(0, TicketUtils.GetTicketBasicInfo(ticketId).Priority);
+				await client.PostAsync("/Ticket/AddComment", new FormUrlEncodedContent(new Dictionary<string, string> { ["ticketId"] = ticketId.ToString(), ["tbNewComment"] = "Code " + token }));
+				Assert.Equal(2, TicketUtils.GetTicketBasicInfo(ticketId).Priority);
+				Assert.Contains(token, TagUtils.GetTicketTags(ticketId).Select(t => t.Name));
+			}
+			finally
+			{
+				AutomationRule.DeleteRuleById(rule.RuleID, 0);
+			}
+		}
+
+		[Fact]
+		public async Task TimeTriggeredRuleActsOnceOnATicketNotUpdatedForAnHour()
+		{
+			var token = Guid.NewGuid().ToString("N");
+			var rule = new AutomationRule { RuleName = token, Type = TriggerType.TicketNotUpdated };
+			rule.UpdateActionsAndContidionsFromJson($$"""[{"Type":"NotUpdatedCondition","NotUpdatedHours":1},{"Type":"SubjectContainsCondition","Text":"{{token}}"}]""",
+				$$"""[{"Type":"AddReplyAction","NotificationText":"Any news?"},{"Type":"AddTagAction","Tag":"{{token}}"}]""", null);
+			rule.SaveToDb();
+			var (userId, categoryId) = TestApp.AdminAndCategory();
+			var ticketId = await TicketUtils.AddNewTicketAsync(userId, categoryId, "Heater " + token, "Cold", 0, 0, skipGettingKBSuggestions: true);
+			int Replies()
+			{
+				using var cn = DBUtils.GetNewOpenConnection();
+				return cn.ExecuteScalar<int>("SELECT COUNT(*) FROM hdComments WHERE IssueID=@ticketId AND Body LIKE '%Any news?%'", new { ticketId });
+			}
+			try
+			{
+				await AutomationJob.ProcessIssuesAsync(TriggerType.TicketNotUpdated, CancellationToken.None);
+				Assert.Equal(0, Replies()); //updated just now
+
+				using (var cn = DBUtils.GetNewOpenConnection())
+					cn.Execute("UPDATE hdIssues SET LastUpdated=@lastUpdated WHERE IssueID=@ticketId", new { lastUpdated = DateTimeUtils.GetCurrTime(0).AddHours(-2), ticketId });
+				await AutomationJob.ProcessIssuesAsync(TriggerType.TicketNotUpdated, CancellationToken.None);
+				await AutomationJob.ProcessIssuesAsync(TriggerType.TicketNotUpdated, CancellationToken.None);
+				Assert.Equal(1, Replies());
+				Assert.Contains(token, TagUtils.GetTicketTags(ticketId).Select(t => t.Name)); //the actions after the reply ran too
+			}
+			finally
+			{
+				AutomationRule.DeleteRuleById(rule.RuleID, 0);
+			}
+		}
+
+		[Fact]
+		public async Task TestRunOfAManualRuleActsOnTheTicketAndOpensIt()
+		{
+			var token = Guid.NewGuid().ToString("N");
+			var client = await _factory.AdminClient();
+			var (userId, categoryId) = TestApp.AdminAndCategory();
+			var ticketId = await TicketUtils.AddNewTicketAsync(userId, categoryId, "Door " + token, "Stuck", 0, 0, skipGettingKBSuggestions: true);
+			var test = await client.PostAsync("/Admin/SaveRule", RuleForm(token, TriggerType.TriggerManually, "[]", """[{"Type":"SetPriorityAction","Priority":"-1"}]""",
+				("testTicketId", ticketId.ToString()), ("test", "Test")));
+			AutomationRule.DeleteRuleById(RuleNamed(token).RuleID, 0);
+			Assert.Equal("/Ticket/" + ticketId, test.Headers.Location!.OriginalString);
+			Assert.Equal(-1, TicketUtils.GetTicketBasicInfo(ticketId).Priority);
+		}
+
+		[Fact]
+		public async Task RulesAreClonedDisabledOrderedExportedAndDeleted()
+		{
+			var token = Guid.NewGuid().ToString("N");
+			var client = await _factory.AdminClient();
+			await client.PostAsync("/Admin/SaveRule", RuleForm(token, TriggerType.TicketCreated, $$"""[{"Type":"SubjectContainsCondition","Text":"{{token}}"}]""", """[{"Type":"SetPriorityAction","Priority":"1"}]"""));
+			var original = RuleNamed(token).RuleID;
+			await client.GetAsync("/Admin/CloneRule/" + original);
+			var clone = AutomationRule.GetRulesByInstanceId(0).Single(r => r.RuleName == token && r.RuleID != original).RuleID;
+			try
+			{
+				await client.GetAsync("/Admin/DisableSwitchRule/" + original);
+				await client.GetAsync("/Admin/DisableSwitchRule/" + clone);
+				var (userId, categoryId) = TestApp.AdminAndCategory();
+				var ticketId = await TicketUtils.AddNewTicketAsync(userId, categoryId, "Sink " + token, "Drips", 0, 0, skipGettingKBSuggestions: true);
+				Assert.Equal(0, TicketUtils.GetTicketBasicInfo(ticketId).Priority); //both disabled
+
+				await client.PostAsync("/Admin/ChangeRulesOrder", new FormUrlEncodedContent(new Dictionary<string, string> { ["rules[]"] = $"{clone},{original}" }));
+				Assert.Equal([clone, original], AutomationRule.GetRulesByInstanceId(0).Select(r => r.RuleID).Where(id => id == clone || id == original));
+				var xml = await client.GetStringAsync("/Admin/Rules?xml=true");
+				Assert.Equal(2, System.Xml.Linq.XDocument.Parse(xml).Root!.Elements().Count(r => r.Element("RuleName")!.Value == token));
+			}
+			finally
+			{
+				await client.GetAsync("/Admin/DeleteRule/" + original);
+				await client.GetAsync("/Admin/DeleteRule/" + clone);
+			}
+			Assert.DoesNotContain(AutomationRule.GetRulesByInstanceId(0), r => r.RuleName == token);
 		}
 	}
 }
