@@ -61,6 +61,19 @@ sealed partial class Translator
 			if (k.Type is T.Identifier or T.QuotedIdentifier) into.TryAdd(Unquote(k).ToLowerInvariant(), Unquote(k));
 	}
 
+	/// <summary>CREATE FUNCTION f(@a type, ..) RETURNS type AS BEGIN RETURN expr END: a SQL function of $1, $2, ..</summary>
+	public static string Function(CreateFunctionStatement f)
+	{
+		var ps = f.Parameters.Select(p => p.VariableName.Value).ToList();
+		var st = f.StatementList.Statements.Single();
+		var body = ((ReturnStatement)(st is BeginEndBlockStatement b ? b.StatementList.Statements.Single() : st)).Expression;
+		var expr = new Translator(f.ScriptTokenStream, body.FirstTokenIndex, body.LastTokenIndex, v => "$" + (ps.FindIndex(p => p.Equals(v, StringComparison.OrdinalIgnoreCase)) + 1)).Translate();
+		string Type(DataTypeReference d) => MapType(d.Name.BaseIdentifier.Value, "");
+		var type = Type(((ScalarFunctionReturnType)f.ReturnType).DataType);
+		return $"CREATE OR REPLACE FUNCTION {Ident(f.Name.BaseIdentifier.Value, false)}({string.Join(", ", f.Parameters.Select(p => Type(p.DataType)))}) "
+			+ $"RETURNS {type} LANGUAGE sql STABLE AS $fn$SELECT CAST(({expr}) AS {type})$fn$";
+	}
+
 	public string Translate()
 	{
 		RemoveHints();
