@@ -77,6 +77,7 @@ sealed partial class Translator
 	public string Translate()
 	{
 		RemoveHints();
+		GenerateSeries();
 		ForXmlPath();
 		Pivot();
 		Merge();
@@ -119,6 +120,18 @@ sealed partial class Translator
 		// OPTION (...) query hints at the end
 		for (int i = 0; i < t.Count - 1; i++)
 			if (t[i].Type == T.Option && t[i + 1].Type == T.LeftParenthesis) { t.RemoveRange(i, Close(i + 1) - i + 1); break; }
+	}
+
+	/// <summary>FROM GENERATE_SERIES(..) [[AS] t]: its column is named value.</summary>
+	void GenerateSeries()
+	{
+		for (int i = 1; i + 1 < t.Count; i++)
+		{
+			if (!(t[i].Is("GENERATE_SERIES") && t[i - 1].Type is T.From or T.Join or T.Comma && t[i + 1].Type == T.LeftParenthesis)) continue;
+			int c = Close(i + 1), alias = c + 1 < t.Count && t[c + 1].Type == T.As ? c + 2 : c + 1;
+			if (alias < t.Count && t[alias].Type is T.Identifier or T.QuotedIdentifier) t.InsertRange(alias + 1, [W("(", T.LeftParenthesis), W("value"), W(")", T.RightParenthesis)]);
+			else t.InsertRange(c + 1, [W("AS", T.As), W("value")]);
+		}
 	}
 
 	/// <summary>(SELECT x FROM ... FOR XML PATH('')) concatenates the rows: string_agg.</summary>
