@@ -17,6 +17,10 @@ CREATE OR REPLACE FUNCTION stuff(text, integer, integer, text) RETURNS text LANG
 CREATE OR REPLACE FUNCTION isnumeric(text) RETURNS integer LANGUAGE sql IMMUTABLE AS $$SELECT CASE WHEN $1 ~ '^\s*[-+]?(\d+\.?\d*|\.\d+)([eE][-+]?\d+)?\s*$' THEN 1 ELSE 0 END$$;
 -- SUM over bigint is bigint, as in T-SQL (PostgreSQL's own is numeric); the stand-in's connections search public before pg_catalog
 CREATE OR REPLACE AGGREGATE public.sum(bigint) (SFUNC = int8pl, STYPE = bigint, COMBINEFUNC = int8pl, PARALLEL = SAFE);
+-- AVG over bigint is the truncated bigint, as in T-SQL (PostgreSQL's own is numeric)
+CREATE OR REPLACE FUNCTION tsql_avg_step(bigint[], bigint) RETURNS bigint[] LANGUAGE sql IMMUTABLE STRICT AS 'SELECT ARRAY[$1[1] + 1, $1[2] + $2]';
+CREATE OR REPLACE FUNCTION tsql_avg_final(bigint[]) RETURNS bigint LANGUAGE sql IMMUTABLE AS 'SELECT CASE WHEN $1[1] > 0 THEN $1[2] / $1[1] END';
+CREATE OR REPLACE AGGREGATE public.avg(bigint) (SFUNC = tsql_avg_step, STYPE = bigint[], FINALFUNC = tsql_avg_final, INITCOND = '{0,0}');
 CREATE OR REPLACE FUNCTION round(double precision, integer) RETURNS double precision LANGUAGE sql IMMUTABLE AS 'SELECT round($1::numeric, $2)::double precision';
 CREATE OR REPLACE FUNCTION datepart_unit(text) RETURNS text LANGUAGE sql IMMUTABLE AS $$
   SELECT CASE lower($1) WHEN 'yy' THEN 'year' WHEN 'yyyy' THEN 'year' WHEN 'qq' THEN 'quarter' WHEN 'q' THEN 'quarter'
