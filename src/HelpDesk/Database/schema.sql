@@ -828,7 +828,7 @@ CREATE TABLE UserSavedFilters (
 
 CREATE TABLE YearInReviewReport (
 	InstanceID int NOT NULL DEFAULT (0),
-	json int NULL
+	Json nvarchar(max) NULL
 )
 
 CREATE TABLE ZapierSubscriptions (
