@@ -838,6 +838,28 @@ CREATE TABLE ZapierSubscriptions (
 	TargetURL nvarchar(max) NULL
 )
 
+GO
+-- Working minutes from @start to @end: the minutes inside the daily work hours (@hourFrom to @hourTo, as HHMM; a shift may
+-- cross midnight) of the shifts that begin Monday to Friday. Without work hours (NULL or equal) every minute counts.
+CREATE FUNCTION dbo.GetWorkingMinutesDiff(@start datetime, @end datetime, @hourFrom int, @hourTo int)
+RETURNS int
+AS
+BEGIN
+	RETURN CASE
+		WHEN @start IS NULL OR @end IS NULL THEN NULL
+		WHEN @end <= @start THEN 0
+		WHEN @hourFrom IS NULL OR @hourTo IS NULL OR @hourFrom = @hourTo THEN DATEDIFF(minute, @start, @end)
+		ELSE (SELECT SUM(CASE WHEN ShiftEnd > ShiftStart THEN DATEDIFF(minute, ShiftStart, ShiftEnd) ELSE 0 END)
+			FROM (SELECT CASE WHEN DayStart > @start THEN DayStart ELSE @start END AS ShiftStart,
+					CASE WHEN DayEnd < @end THEN DayEnd ELSE @end END AS ShiftEnd
+				FROM (SELECT DayStart, DATEADD(minute, (@hourTo / 100 * 60 + @hourTo % 100 - @hourFrom / 100 * 60 - @hourFrom % 100 + 1440) % 1440, DayStart) AS DayEnd
+					FROM (SELECT DATEADD(minute, @hourFrom / 100 * 60 + @hourFrom % 100, DATEADD(day, value, CAST(CAST(@start AS date) AS datetime))) AS DayStart
+						FROM GENERATE_SERIES(-1, DATEDIFF(day, @start, @end)) AS Days) AS Shifts
+					WHERE DATEDIFF(day, '19000101', DayStart) % 7 < 5) AS WorkShifts) AS Worked)
+	END
+END
+GO
+
 -- Seed rows of a fresh install: the single instance (id 0, a trial until its record says otherwise), its settings,
 -- the built-in statuses (Deleted -1, New 1, In progress 2, Closed 3) and priorities (Low -1, Normal 0, High 1, Critical 2),
 -- one category and the administrator (password "admin", stored in the legacy MD5 form that the first login upgrades).
