@@ -53,20 +53,20 @@ public class CompanyReportModel : ReportByPeriod
 				into g
 				select new
 				       	{
-				       		// AvgResolve averages ResponseTime minutes only over tickets that have
+				       		// AverageResponseTime averages ResponseTime minutes only over tickets that have
 				       		// a StartDate. When there are none, DefaultIfEmpty makes the result 0.
 				       		g.Key.CompanyID,
 				       		g.Key.Name,
 
-				       		Open = g.Count(x => x.StatusID != 3),
+				       		ActiveIssues = g.Count(x => x.StatusID != 3),
 
-				       		Total = g.Count(x => (x.IssueDate > (DateTime)DateFrom.Value.Date) && (x.IssueDate < DateTo.Value)),
+				       		IssuesSubmitted = g.Count(x => (x.IssueDate > (DateTime)DateFrom.Value.Date) && (x.IssueDate < DateTo.Value)),
 
-				       		Resolved = g.Count(x => (x.StatusID == 3) && (x.ResolvedDate > DateFrom.Value.Date) && (x.ResolvedDate < DateTo.Value)),
+				       		IssuesClosed = g.Count(x => (x.StatusID == 3) && (x.ResolvedDate > DateFrom.Value.Date) && (x.ResolvedDate < DateTo.Value)),
 
-							AvgResponse = g.DefaultIfEmpty().Average(x => (int)x.TimeSpentInSeconds),
+							AverageTimeSpent = g.DefaultIfEmpty().Average(x => (int)x.TimeSpentInSeconds),
 
-							AvgResolve = g.Where(x => x.ResponseTime != null).DefaultIfEmpty().Average(x => (int)(x?.ResponseTime ?? 0))
+							AverageResponseTime = g.Where(x => x.ResponseTime != null).DefaultIfEmpty().Average(x => (int)(x?.ResponseTime ?? 0))
 						};
     }
 }
