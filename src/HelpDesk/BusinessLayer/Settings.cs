@@ -311,7 +311,8 @@ Login here: <a href='#URL#'>#URL#</a>";
                         try
                         {
                             _reportPermissionsDictionary = JsonSerializer.Deserialize<Dictionary<string, int>>(ReportPermissionsJson);
-                            return _reportPermissionsDictionary;
+                            if (_reportPermissionsDictionary.Any())
+                                return _reportPermissionsDictionary;
                         }
                         catch{ }
                     }
