@@ -1,5 +1,9 @@
+using System.IO.Compression;
 using System.Net;
+using System.Text.Json;
+using Dapper;
 using HelpDesk.BusinessLayer;
+using Jitbit.Utils;
 using Microsoft.AspNetCore.Mvc.Testing;
 using Xunit;
 
@@ -19,6 +23,18 @@ namespace HelpDesk.Tests
 			var client = await _factory.AdminClient();
 			return client;
 		}
+
+		// A category of the test's own, so that a report filtered by it counts only the test's tickets.
+		private static int NewCategory() => TicketCategories.CreateCategory("Reports " + Guid.NewGuid().ToString("N"), 0);
+
+		private static void Execute(string sql, object values)
+		{
+			using var cn = DBUtils.GetNewOpenConnection();
+			cn.Execute(sql, values);
+		}
+
+		private static Task<int> NewTicket(int userId, int categoryId, string subject, int? assigneeUserId = null, DateTime? dueDate = null) =>
+			TicketUtils.AddNewTicketAsync(userId, categoryId, subject, "Details", 0, 0, assigneeUserId: assigneeUserId, dueDate: dueDate, skipGettingKBSuggestions: true);
 
 		[Fact]
 		public async Task HomeListsTheReportsAndThePermissionsForm()
@@ -43,6 +59,117 @@ namespace HelpDesk.Tests
 			var html = await page.Content.ReadAsStringAsync();
 			Assert.Contains("name=\"periodType\"", html);
 			Assert.Matches("<tr><td>" + UserUtils.GetUserFullName(userId) + @"</td><td>\d+</td><td>[1-9]\d*</td>\s+<td>", html); //active tickets > 0
+		}
+
+		[Fact]
+		public async Task DynamicsCountsTodaysCreatedAndClosedTicketsOfTheCategory()
+		{
+			var client = await SignedInClient();
+			var (userId, _) = TestApp.AdminAndCategory();
+			var categoryId = NewCategory();
+			await NewTicket(userId, categoryId, "Fan is noisy");
+			await TicketUtils.ChangeStatus(await NewTicket(userId, categoryId, "Cable is loose"), TicketStatus.Closed, userId);
+
+			using var zip = new ZipArchive(await client.GetStreamAsync($"/Reporting/Dynamics?catSelect={categoryId}&btnExcel=CSV"));
+			string LastRow(string entry) => new StreamReader(zip.GetEntry(entry)!.Open()).ReadToEnd().TrimEnd().Split('\n')[^1];
+			Assert.EndsWith(",2,1", LastRow("TicketsPerPeriod.csv"));
+			Assert.EndsWith(",1", LastRow("ActiveTicketsPerPeriod.csv"));
+		}
+
+		[Fact]
+		public async Task DeletedTicketIsInTheRecycleBin()
+		{
+			var client = await SignedInClient();
+			var (userId, categoryId) = TestApp.AdminAndCategory();
+			var subject = "Spam " + Guid.NewGuid();
+			await TicketUtils.DeleteTicketAsync(await NewTicket(userId, categoryId, subject));
+
+			Assert.Contains(subject, await client.GetStringAsync("/Reporting/Deleted"));
+		}
+
+		[Fact]
+		public async Task CompanyStatsCsvCountsTheCompanysTickets()
+		{
+			var client = await SignedInClient();
+			var (adminId, categoryId) = TestApp.AdminAndCategory();
+			var token = Guid.NewGuid().ToString("N");
+			var companyId = UserUtils.CreateCompany(0, "Co " + token);
+			var userId = UserUtils.AddNewUser("u" + token, "secret1", token + "@example.com", "Ann", "Lee", "", "", "", 0, sendWelcome: false, companyId: companyId);
+			Execute("UPDATE hdIssues SET TimeSpentInSeconds=600 WHERE IssueID=@id", new { id = await NewTicket(userId, categoryId, "Mouse") });
+			await TicketUtils.ChangeStatus(await NewTicket(userId, categoryId, "Screen"), TicketStatus.Closed, adminId);
+
+			var csv = await client.GetStringAsync("/Reporting/CompanyStat?btnExcel=CSV");
+			Assert.Contains($"\nCo {token},2,1,1,0h 5m 0s,", csv); //submitted, closed, active, average time spent
+		}
+
+		[Fact]
+		public async Task TechnicianStatsCsvSumsTheTimeSpent()
+		{
+			var client = await SignedInClient();
+			var (userId, _) = TestApp.AdminAndCategory();
+			var categoryId = NewCategory();
+			foreach (var seconds in new[] { 1800, 1200 })
+				Execute("UPDATE hdIssues SET TimeSpentInSeconds=@seconds WHERE IssueID=@id", new { seconds, id = await NewTicket(userId, categoryId, "Disk full", userId) });
+
+			var csv = await client.GetStringAsync($"/Reporting/TechnicianStat?catSelect={categoryId}&btnExcel=CSV");
+			Assert.Matches("\n" + UserUtils.GetUserFullName(userId) + ",0,2,0,[^,]*,[^,]*,[^,]*,00:50:00,", csv); //closed, active, overdue, ..., time spent
+		}
+
+		[Fact]
+		public async Task AssetReportCountsTheTypesAssetsQuantityAndTickets()
+		{
+			var client = await SignedInClient();
+			var (userId, categoryId) = TestApp.AdminAndCategory();
+			var type = "Scanner " + Guid.NewGuid().ToString("N");
+			var typeId = Assets.AddType(type, 0);
+			Assets.AddAssetItem("S1", 0, typeId, 0, 2, "", "", "", 0, null);
+			Assets.AddAssetToTicket(Assets.AddAssetItem("S2", 0, typeId, 0, 3, "", "", "", 0, null), null, await NewTicket(userId, categoryId, "Scanner jams"), 0);
+
+			var html = await client.GetStringAsync("/Reporting/Assets?GroupByValue=0&btnBuild=1");
+			Assert.Contains($"<tr><td>{type}</td><td>2</td><td>5</td><td>1</td></tr>", html); //assets, quantity, tickets
+		}
+
+		[Fact]
+		public async Task DueCalendarFeedByItsSharedLinkListsTheDueTicket()
+		{
+			var client = await SignedInClient();
+			var (userId, _) = TestApp.AdminAndCategory();
+			var categoryId = NewCategory();
+			var due = DateTime.Today.AddDays(3).AddHours(10);
+			await NewTicket(userId, categoryId, "Renew the certificate", dueDate: due);
+
+			var link = await client.GetStringAsync($"/Reporting/DueCalendar?getSharedLink=1&CategoryId={categoryId}");
+			var anonymous = _factory.CreateClient();
+			var ics = await anonymous.GetStringAsync(link);
+			Assert.Contains("SUMMARY:Renew the certificate", ics);
+			Assert.Contains($"DTSTART:{due:yyyyMMdd}T", ics);
+			Assert.Equal(HttpStatusCode.Unauthorized, (await anonymous.GetAsync(link.Replace("&h=", "&h=0"))).StatusCode);
+		}
+
+		[Fact]
+		public async Task DashboardJsonGivesTheTicketsResponseTime()
+		{
+			var client = await SignedInClient();
+			var (userId, _) = TestApp.AdminAndCategory();
+			var categoryId = NewCategory();
+			var ticketId = await NewTicket(userId, categoryId, "Phone is dead");
+			var issued = DateTime.Now.Date.AddHours(DateTime.Now.Hour).AddHours(-2);
+			Execute("UPDATE hdIssues SET IssueDate=@issued, StartDate=@started WHERE IssueID=@ticketId", new { issued, started = issued.AddMinutes(75), ticketId });
+
+			using var json = JsonDocument.Parse(await client.GetStringAsync($"/Reporting/DashboardJson?categoryId={categoryId}"));
+			var ticket = json.RootElement.GetProperty("issuesData").EnumerateArray().Single();
+			Assert.Equal((ticketId, 75), (ticket.GetProperty("TicketID").GetInt32(), ticket.GetProperty("ResponseTime").GetInt32()));
+		}
+
+		[Fact]
+		public async Task PermissionsResetGivesBackTheDefaultLevels()
+		{
+			var client = await SignedInClient();
+			await client.PostAsync("/Reporting/SavePermissions", new FormUrlEncodedContent(new Dictionary<string, string> { ["Summary"] = "0" }));
+			Assert.Equal(0, Settings.Get(0).ReportPermissions["Summary"]);
+
+			await client.PostAsync("/Reporting/SavePermissions", new FormUrlEncodedContent(new Dictionary<string, string> { ["reset"] = "1" }));
+			Assert.Equal(2, Settings.Get(0).ReportPermissions["Summary"]); //technicians and managers
 		}
 	}
 }
