@@ -71,7 +71,7 @@ namespace HelpDesk.BusinessLayer
 	{
 		NewTicketCreated,
 		NewReply,
-		CommentAdded,
+		CommentAdded = NewReply, //the reply's notification: sent as NewReply, read as CommentAdded (recipients, template parts)
 		TechnicianAssigned,
 		TicketClosed,
 		EmailOtherTechsOnTakeover,
