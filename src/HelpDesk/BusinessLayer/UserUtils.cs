@@ -118,8 +118,9 @@ namespace HelpDesk.BusinessLayer
 		public static UserInfo GetUserInfoById(int userId, int instanceId) =>
 			QueryUsers("SELECT * FROM hdUsers WHERE UserID=@userId AND InstanceID=@instanceId", new { userId, instanceId }).FirstOrDefault();
 
+		//no ids give null: SendNotifications.SendAsync then picks the standard recipients
 		public static IEnumerable<UserInfo> GetUserInfoById(IEnumerable<int> userIds) =>
-			!userIds.Any() ? new List<UserInfo>() : QueryUsers("SELECT * FROM hdUsers WHERE UserID IN @userIds", new { userIds });
+			userIds == null || !userIds.Any() ? null : QueryUsers("SELECT * FROM hdUsers WHERE UserID IN @userIds", new { userIds });
 
 		public static List<UserInfo> GetUserInfoById(IEnumerable<int> userIds, int instanceId) =>
 			!userIds.Any() ? new List<UserInfo>() : QueryUsers("SELECT * FROM hdUsers WHERE UserID IN @userIds AND InstanceID=@instanceId", new { userIds, instanceId });
