@@ -378,7 +378,7 @@ namespace AspNetCoreGeneratedDocument
                 Write(Convert.ToDateTime(Model.DueDate).ToU(tz).ToString("g"));
                 WriteLiteral("\t\t\t\t\t\t<a");
                 BeginWriteAttribute("href", " href=\"", 13295, "\"", 13454, 1);
-                WriteAttributeValue("", 13302, Url.Action("DueDateCal", "Ticket", new { ticketId = Model.TicketID, subject = Model.Subject, whenString = Model.DueDate.Value.ToString("yyyy-MM-dd HH:mm:ss") }), 13302, 152, false);
+                WriteAttributeValue("", 13302, Url.Action("DueDateCal", "Ticket", new { id = Model.TicketID, subject = Model.Subject, dueDate = Model.DueDate.Value.ToString("yyyy-MM-dd HH:mm:ss") }), 13302, 152, false);
                 EndWriteAttribute();
                 WriteLiteral(" title=\"Save to my calendar (iCal)\" style=\"text-decoration:none;margin-left: 3px;\">\r\n\t\t\t\t\t\t\t<i class=\"fa fa-download grey2\" aria-hidden=\"true\"></i>\r\n\t\t\t\t\t\t</a>\r\n");
             }
