@@ -2,7 +2,7 @@
 # Fetches the third-party static files the layout and views link from the npm registry into src/wwwroot (kept out of git).
 set -euo pipefail
 cd "$(dirname "$0")/src/wwwroot"
-pkgs="jquery@3.7.1 @microsoft/signalr@10.0.0 font-awesome@4.7.0 @fontsource/open-sans@5.3.0 jquery.cookie@1.4.1 jquery-ajax-unobtrusive@3.2.6 jquery-tooltipster@3.3.0 jquery-tags-input@1.3.5"
+pkgs="jquery@3.7.1 @microsoft/signalr@10.0.0 font-awesome@4.7.0 @fontsource/open-sans@5.3.0 jquery.cookie@1.4.1 jquery-ajax-unobtrusive@3.2.6 jquery-tooltipster@3.3.0 jquery-tags-input@1.3.5 jquery-validation@1.22.1"
 [ "$(cat .npm-fetched 2>/dev/null)" = "$pkgs" ] && exit 0
 tmp=$(mktemp -d); trap 'rm -rf "$tmp"' EXIT
 for p in $pkgs; do
@@ -18,5 +18,5 @@ cat "$tmp/@fontsource/open-sans/400.css" "$tmp/@fontsource/open-sans/600.css" > 
 cp "$tmp"/@fontsource/open-sans/files/open-sans-*-[46]00-normal.woff* fonts/files/
 cp "$tmp/jquery.cookie/jquery.cookie.js" "$tmp/jquery-ajax-unobtrusive/dist/jquery.unobtrusive-ajax.min.js" \
 	"$tmp/jquery-tooltipster/js/jquery.tooltipster.min.js" "$tmp/jquery-tooltipster/css/tooltipster.css" \
-	"$tmp/jquery-tags-input/src/jquery.tagsinput.js" "$tmp/jquery-tags-input/src/jquery.tagsinput.css" js/
+	"$tmp/jquery-tags-input/src/jquery.tagsinput.css" "$tmp/jquery-validation/dist/jquery.validate.min.js" js/
 echo "$pkgs" > .npm-fetched
