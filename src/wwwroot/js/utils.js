@@ -41,3 +41,14 @@ $(function () {
 		return false;
 	});
 });
+
+// HtmlHelpers.UserBox and CompanyBox: a row picked in the autocomplete of id_txt puts its id into the hidden id field,
+// then runs the box's onSelect script.
+function InitUserBox(id, onSelect, url) {
+	$("#" + id + "_txt").autocomplete(url).on("result", function (e, data) {
+		$("#" + id).val(data[1]);
+		if (onSelect) eval(onSelect);
+	}).on("change", function () {
+		if (!this.value) $("#" + id).val("");
+	});
+}
