@@ -23,6 +23,17 @@ function isDarkMode() {
 	return window.matchMedia && window.matchMedia("(prefers-color-scheme: dark)").matches;
 }
 
+// The user and company boxes (HtmlHelpers.UserBox, CompanyBox): the text input autocompletes from url, the picked id goes
+// into the hidden input, then the box's onSelect script runs.
+function InitUserBox(id, onSelect, url) {
+	$("#" + id + "_txt").autocomplete(url).on("result", function (e, data) {
+		$("#" + id).val(data[1]);
+		if (onSelect) eval(onSelect);
+	}).on("change", function () {
+		if (!this.value) $("#" + id).val("");
+	});
+}
+
 $(function () {
 	$("#tbQuery").keydown(function (e) {
 		if (e.which == 13 && $(this).val()) DoSearch();
