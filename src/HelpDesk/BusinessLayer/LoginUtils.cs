@@ -36,6 +36,8 @@ namespace HelpDesk.BusinessLayer
 		/// </summary>
 		public static Task FormsAuthLogin(Controller controller, int userId, string username, bool rememberMe)
 		{
+			//a sign-in starts a new session, whose first request logs the logon (HDUserMiddleware)
+			controller.HttpContext.Session.Remove("initialized");
 			var identity = new ClaimsIdentity(new[] { new Claim(ClaimTypes.Name, username), new Claim(ClaimTypes.NameIdentifier, userId.ToString()) }, "Cookies");
 			return controller.HttpContext.SignInAsync("Cookies", new ClaimsPrincipal(identity),
 				new AuthenticationProperties { IsPersistent = rememberMe, IssuedUtc = DateTimeOffset.UtcNow });
