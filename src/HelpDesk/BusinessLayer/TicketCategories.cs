@@ -519,6 +519,7 @@ namespace HelpDesk.BusinessLayer
 			//reset cache
 			TicketsController.ResetGridCache(instanceId);
 			TicketsController.ResetTechsCache(instanceId);
+			Jitbit.Utils.Instance.PlanInfo.InvalidateCache(instanceId); //the tech count may have grown
 		}
 
 		public static void AddCategorySubmitPermission(int userId, int categoryId)
