@@ -1,0 +1,242 @@
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using System.Text.RegularExpressions;
+using System.Threading.Channels;
+using Dapper;
+using HelpDesk.BusinessLayer;
+using Jitbit.Utils;
+using Microsoft.AspNetCore.Mvc.Testing;
+using MimeKit;
+using Xunit;
+
+namespace HelpDesk.Tests
+{
+	/// <summary>
+	/// Accounts through the real Startup: self-registration, lost password, auto-login links, the admin's actions on users and the
+	/// technician allowance of the instance's plan. The mail they send goes to an SMTP listener of the test's own.
+	/// </summary>
+	public class UserAccountTests : IClassFixture<WebApplicationFactory<Program>>, IDisposable
+	{
+		private readonly WebApplicationFactory<Program> _factory;
+		private readonly MailSink _mail = new();
+		private readonly Settings.InstanceSettings _settings;
+		private readonly (string, int, string) _savedSmtp;
+
+		public UserAccountTests(WebApplicationFactory<Program> factory)
+		{
+			_factory = factory;
+			_ = factory.Services; //the host, with its connection string, starts before the settings are read
+			_settings = Settings.Get(0);
+			_savedSmtp = (_settings.SMTPServer, _settings.SMTPPort, _settings.FromAddress);
+			(_settings.SMTPServer, _settings.SMTPPort, _settings.FromAddress) = ("127.0.0.1", _mail.Port, "helpdesk@localhost");
+		}
+
+		public void Dispose()
+		{
+			(_settings.SMTPServer, _settings.SMTPPort, _settings.FromAddress) = _savedSmtp;
+			_mail.Dispose();
+		}
+
+		private HttpClient AnonymousClient() => _factory.CreateClient(new WebApplicationFactoryClientOptions { AllowAutoRedirect = false });
+
+		private static string NewName() => "u" + Guid.NewGuid().ToString("N")[..12];
+
+		private static UserInfo NewUser(string name) =>
+			UserUtils.AddNewUserGetInfo(name, "Secret123", name + "@example.com", "Ann", "Lee", "", "", "", 0, sendWelcome: false);
+
+		private static string Link(string mailHtml) => WebUtility.HtmlDecode(Regex.Match(mailHtml, "href='(http[^']+)'").Groups[1].Value);
+
+		private static string PathOf(string url) => new Uri(url).PathAndQuery;
+
+		[Fact]
+		public async Task RegistrationIsEnabledByTheLinkOfTheVerificationMail()
+		{
+			_settings.AllowUserRegistration = true;
+			try
+			{
+				var client = AnonymousClient();
+				var name = NewName();
+				async Task<string> Register(string username) => await (await client.PostAsync("/User/Register", new FormUrlEncodedContent(new Dictionary<string, string>
+				{
+					["__RequestVerificationToken"] = await client.FormToken("/User/Register"),
+					["Username"] = username, ["Email"] = name + "@example.com", ["Password"] = "Secret123", ["PasswordConfirm"] = "Secret123"
+				}))).Content.ReadAsStringAsync();
+
+				Assert.Contains("Username admin already exists", await Register("admin"));
+				Assert.Contains(name + "@example.com", await Register(name));
+				var user = UserUtils.GetUserInfoByUsername(name, 0);
+				Assert.True(user.Disabled);
+				Assert.Equal("false", await client.GetStringAsync("/User/CheckUserNameAvailability?Username=" + name));
+
+				var mail = await _mail.Next();
+				Assert.Equal(user.Email, mail.To.Mailboxes.Single().Address);
+				var link = PathOf(Link(mail.HtmlBody));
+				await client.GetAsync(Regex.Replace(link, "date=[0-9a-f]{4}", "date=0000"));
+				Assert.True(UserUtils.GetUserInfoById(user.UserID).Disabled);
+				Assert.EndsWith("/User/Login", (await client.GetAsync(link)).Headers.Location!.OriginalString);
+				Assert.False(UserUtils.GetUserInfoById(user.UserID).Disabled);
+			}
+			finally
+			{
+				_settings.AllowUserRegistration = false;
+			}
+		}
+
+		[Fact]
+		public async Task LostPasswordMailSignsInToSetANewPassword()
+		{
+			var user = NewUser(NewName());
+			var client = AnonymousClient();
+			var sent = await client.PostAsync("/User/LostPassword", new FormUrlEncodedContent(new Dictionary<string, string>
+			{
+				["__RequestVerificationToken"] = await client.FormToken("/User/LostPassword"), ["Email"] = user.Email
+			}));
+			Assert.Equal(HttpStatusCode.OK, sent.StatusCode);
+
+			var link = PathOf(Link((await _mail.Next()).HtmlBody));
+			var profile = (await client.GetAsync(link)).Headers.Location!.OriginalString;
+			Assert.StartsWith("/User/Profile?psw=1&resetHash=", profile);
+			Assert.Contains("expired", await client.GetStringAsync("/User/Profile?resetHash=0123"));
+
+			var change = await client.PostAsync("/User/ChangePassword", new FormUrlEncodedContent(new Dictionary<string, string>
+			{
+				["__RequestVerificationToken"] = await client.FormToken(profile), ["id"] = user.UserID.ToString(),
+				["resetHash"] = profile.Split("resetHash=")[1], ["Password"] = "NewSecret456", ["PasswordConfirm"] = "NewSecret456"
+			}));
+			Assert.Equal(HttpStatusCode.Redirect, change.StatusCode);
+			var signedIn = await _factory.SignedInClient(user.Username, "NewSecret456");
+			Assert.Equal(HttpStatusCode.OK, (await signedIn.GetAsync("/User/Profile")).StatusCode);
+		}
+
+		[Fact]
+		public async Task AutoLoginLinkSignsInAndCreatesAnUnknownUser()
+		{
+			var name = NewName();
+			var client = AnonymousClient();
+			var link = VariousUtils.GetAutoLoginUrl("", name, name + "@example.com", 0) + "&FirstName=Kim&CompanyName=" + name;
+
+			Assert.Contains("WRONG EMAIL OR HASH", await client.GetStringAsync(link.Replace("userHash=", "userHash=0")));
+			Assert.Null(UserUtils.GetUserInfoByUsername(name, 0));
+
+			Assert.Equal(link, (await client.GetAsync(link.Replace("/User/AutoLogin", "/AutoLogin.aspx"))).Headers.Location!.OriginalString);
+			Assert.Equal(HttpStatusCode.Redirect, (await client.GetAsync(link)).StatusCode);
+			var user = UserUtils.GetUserInfoByUsername(name, 0);
+			Assert.Equal(("Kim", name), (user.FirstName, user.CompanyName));
+			Assert.Contains($"value=\"{name}\"", await client.GetStringAsync("/User/Profile"));
+		}
+
+		[Fact]
+		public async Task AdminDisablesEnablesMergesDeletesAndImpersonatesUsers()
+		{
+			var admin = await _factory.AdminClient();
+			var (ann, bob) = (NewUser(NewName()), NewUser(NewName()));
+			var (_, categoryId) = TestApp.AdminAndCategory();
+			var ticketId = await TicketUtils.AddNewTicketAsync(bob.UserID, categoryId, "Merged", "Body", 0, 0, skipGettingKBSuggestions: true);
+			async Task<HttpResponseMessage> Post(string url, int id) => await admin.PostAsync(url, new FormUrlEncodedContent(new Dictionary<string, string>
+			{
+				["__RequestVerificationToken"] = await admin.FormToken("/User/Edit/" + id), ["id"] = id.ToString(), ["mergeWithUserId"] = ann.UserID.ToString()
+			}));
+
+			await Post("/User/Disable", ann.UserID);
+			Assert.Equal(HttpStatusCode.Redirect, (await (await _factory.SignedInClient(ann.Username, "Secret123")).GetAsync("/User/Profile")).StatusCode);
+			await Post("/User/Enable", ann.UserID);
+			Assert.Equal(HttpStatusCode.OK, (await (await _factory.SignedInClient(ann.Username, "Secret123")).GetAsync("/User/Profile")).StatusCode);
+
+			await admin.GetAsync("/User/Impersonate/" + ann.UserID);
+			Assert.Contains($"value=\"{ann.Username}\"", await admin.GetStringAsync("/User/Profile"));
+			await admin.GetAsync("/User/StopImpersonation");
+			Assert.Contains("value=\"admin\"", await admin.GetStringAsync("/User/Profile"));
+
+			await Post("/User/Merge", bob.UserID);
+			Assert.Null(UserUtils.GetUserInfoById(bob.UserID));
+			using (var cn = DBUtils.GetNewOpenConnection())
+				Assert.Equal(ann.UserID, cn.ExecuteScalar<int>("SELECT UserID FROM hdIssues WHERE IssueID=@ticketId", new { ticketId }));
+			Assert.Contains(bob.Email, UserUtils.GetSecondaryEmails(ann.UserID));
+
+			await Post("/User/Delete", ann.UserID);
+			Assert.Null(UserUtils.GetUserInfoById(ann.UserID));
+		}
+
+		[Fact]
+		public async Task CategoryMakesTechsUpToThePlansAllowance()
+		{
+			var admin = await _factory.AdminClient();
+			var (_, categoryId) = TestApp.AdminAndCategory();
+			Instance.PlanInfo.InvalidateCache(0);
+			var plan = Instance.PlanInfo.Get(0);
+			var users = Enumerable.Range(0, Math.Max(0, plan.MaxTechsAllowed - plan.CurrentTechCount) + 1).Select(_ => NewUser(NewName())).ToList();
+			Assert.True(users.Count > 1, "the plan leaves no room for a tech");
+			try
+			{
+				foreach (var u in users)
+					await admin.GetAsync($"/Admin/AddCategoryPermission?id={categoryId}&userId={u.UserID}");
+
+				Assert.All(users.SkipLast(1), u => Assert.True(TicketCategories.IsTechInCategory(u.UserID, categoryId)));
+				Assert.False(TicketCategories.IsTechInCategory(users[^1].UserID, categoryId));
+				Assert.Equal(Math.Max(plan.MaxTechsAllowed, plan.CurrentTechCount), Instance.PlanInfo.Get(0).CurrentTechCount);
+			}
+			finally
+			{
+				foreach (var u in users)
+					TicketCategories.DelCategoryPermission(u.UserID, categoryId, 0);
+				Instance.PlanInfo.InvalidateCache(0);
+			}
+		}
+
+		/// <summary>
+		/// A plain SMTP listener on a free port of this machine that keeps each message it is sent.
+		/// </summary>
+		private sealed class MailSink : IDisposable
+		{
+			private readonly TcpListener _listener = new(IPAddress.Loopback, 0);
+			private readonly Channel<MimeMessage> _messages = Channel.CreateUnbounded<MimeMessage>();
+
+			public int Port => ((IPEndPoint)_listener.LocalEndpoint).Port;
+
+			public MailSink()
+			{
+				_listener.Start();
+				_ = Task.Run(Accept);
+			}
+
+			private async Task Accept()
+			{
+				while (true)
+				{
+					using var client = await _listener.AcceptTcpClientAsync();
+					using var reader = new StreamReader(client.GetStream());
+					using var writer = new StreamWriter(client.GetStream()) { AutoFlush = true, NewLine = "\r\n" };
+					await writer.WriteLineAsync("220 sink");
+					StringBuilder data = null;
+					for (var line = await reader.ReadLineAsync(); line != null && !line.StartsWith("QUIT"); line = await reader.ReadLineAsync())
+					{
+						if (data == null)
+						{
+							if (line.StartsWith("DATA"))
+								data = new StringBuilder();
+							await writer.WriteLineAsync(data == null ? "250 ok" : "354 go on");
+						}
+						else if (line != ".")
+							data.Append(line.StartsWith("..") ? line[1..] : line).Append("\r\n");
+						else
+						{
+							await _messages.Writer.WriteAsync(MimeMessage.Load(new MemoryStream(Encoding.UTF8.GetBytes(data.ToString()))));
+							data = null;
+							await writer.WriteLineAsync("250 ok");
+						}
+					}
+					await writer.WriteLineAsync("221 bye");
+				}
+			}
+
+			public async Task<MimeMessage> Next()
+			{
+				using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(20));
+				return await _messages.Reader.ReadAsync(timeout.Token);
+			}
+
+			public void Dispose() => _listener.Stop();
+		}
+	}
+}
