@@ -135,7 +135,7 @@ sealed partial class Translator
 	{
 		int p = t.FindIndex(k => k.Is("PIVOT"));
 		if (p < 3 || ColumnsOf == null || t[p - 2].Type != T.RightParenthesis) return;
-		int o = t.FindLastIndex(p - 2, k => k.Type == T.LeftParenthesis && Close(t.IndexOf(k)) == p - 2);
+		int o = Enumerable.Range(0, p - 2).Last(i => t[i].Type == T.LeftParenthesis && Close(i) == p - 2);
 		int end = Close(p + 1);
 		var inner = new Translator([], 0, -1, variable);
 		inner.t.AddRange(t.GetRange(o + 1, p - 3 - o));
