@@ -18,5 +18,5 @@ cat "$tmp/@fontsource/open-sans/400.css" "$tmp/@fontsource/open-sans/600.css" > 
 cp "$tmp"/@fontsource/open-sans/files/open-sans-*-[46]00-normal.woff* fonts/files/
 cp "$tmp/jquery.cookie/jquery.cookie.js" "$tmp/jquery-ajax-unobtrusive/dist/jquery.unobtrusive-ajax.min.js" \
 	"$tmp/jquery-tooltipster/js/jquery.tooltipster.min.js" "$tmp/jquery-tooltipster/css/tooltipster.css" \
-	"$tmp/jquery-tags-input/src/jquery.tagsinput.js" "$tmp/jquery-tags-input/src/jquery.tagsinput.css" js/
+	"$tmp/jquery-tags-input/src/jquery.tagsinput.css" js/
 echo "$pkgs" > .npm-fetched

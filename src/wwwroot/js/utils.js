@@ -23,6 +23,15 @@ function isDarkMode() {
 	return window.matchMedia && window.matchMedia("(prefers-color-scheme: dark)").matches;
 }
 
+// UserBox and CompanyBox (HtmlHelpers): the text box offers url's "name|id" lines; picking one puts its id in the hidden
+// input and runs the box's onSelect script; emptying the text empties the id.
+function InitUserBox(id, onSelect, url) {
+	$("#" + id + "_txt").autocomplete(url).on("result", function (e, data) {
+		$("#" + id).val(data[1]);
+		if (onSelect) new Function(onSelect)();
+	}).on("change", function () { if (!this.value) $("#" + id).val(""); });
+}
+
 $(function () {
 	$("#tbQuery").keydown(function (e) {
 		if (e.which == 13 && $(this).val()) DoSearch();
