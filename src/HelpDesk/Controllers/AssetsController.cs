@@ -321,6 +321,8 @@ public class AssetsController : BaseController
 					{
 						if (!row[0].ToLower().StartsWith("sep="))
 							errors = true;
+						else
+							count--; // the "sep=" line is no row: the header after it is row zero
 
 						continue;
 					}
