@@ -23,15 +23,13 @@ function isDarkMode() {
 	return window.matchMedia && window.matchMedia("(prefers-color-scheme: dark)").matches;
 }
 
-// The user and company boxes (HtmlHelpers.UserBox, CompanyBox): the text input autocompletes from url, the picked id goes
-// into the hidden input, then the box's onSelect script runs.
+// UserBox and CompanyBox (HtmlHelpers): the text box offers url's "name|id" lines; picking one puts its id in the hidden
+// input and runs the box's onSelect script; emptying the text empties the id.
 function InitUserBox(id, onSelect, url) {
 	$("#" + id + "_txt").autocomplete(url).on("result", function (e, data) {
 		$("#" + id).val(data[1]);
-		if (onSelect) eval(onSelect);
-	}).on("change", function () {
-		if (!this.value) $("#" + id).val("");
-	});
+		if (onSelect) new Function(onSelect)();
+	}).on("change", function () { if (!this.value) $("#" + id).val(""); });
 }
 
 $(function () {
