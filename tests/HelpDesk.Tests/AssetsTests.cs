@@ -150,6 +150,7 @@ namespace HelpDesk.Tests
 			finally
 			{
 				settings.RestrictAssetsToAdmins = false;
+				TicketCategories.DelCategoryPermission(tech.UserID, categoryId, 0);
 			}
 		}
 	}
