@@ -86,8 +86,6 @@ function SaveTime() {
 
 function AddTag(tagId, tagName) { Post("AddTag", { tagId: tagId, tagName: tagName }); }
 function RemoveTag(tagId) { Post("RemoveTag", { tagId: tagId }); }
-function AddAsset(tagId, tagName) { Post("AddRelatedAsset", { tagId: tagId, tagName: tagName }); }
-function RemoveAsset(tagId) { Post("RemoveRelatedAsset", { tagId: tagId }); }
 
 function RemoveBadge(ticketId) {
 	$.post(TicketUrl("RemoveBadge"), { ticketId: ticketId }, function () { $("#ticketStatus .badge").remove(); });
@@ -277,12 +275,15 @@ $(function () {
 	});
 	$(".scrollToTop").click(function () { window.scrollTo(0, 0); });
 	$("#stickyHeader h3 a").first().attr("title", "double-click to edit").dblclick(EditSubject);
-	$(".uPopup, .cPopup").filter("#lnkFrom, #lnkFromCompany").hover(function () {
-		var company = $(this).hasClass("cPopup");
-		$(company ? "#companyToolTip" : "#userToolTip").load(TicketUrl("GetTicketsFromUser"), {
-			ticketid: HDApp.TicketId, userid: $("#lnkFrom").data("userid"), companyId: company ? $(this).data("userid") : null
-		}).show();
-	}, function () { $("#userToolTip, #companyToolTip").hide(); });
+	// the submitter's other tickets under the user card (_UserToolTip), the company's in the company one
+	$(document).on("mouseenter", ".uPopup", function () {
+		var box = $("#userTickets").length ? $("#userTickets") : $("<div id='userTickets'></div>").appendTo("#userToolTip");
+		box.empty();
+		if (this.id == "lnkFrom") box.load(TicketUrl("GetTicketsFromUser"), { ticketid: HDApp.TicketId, userid: $(this).data("userid") });
+	});
+	$("#lnkFromCompany").hover(function () {
+		$("#companyToolTip").load(TicketUrl("GetTicketsFromUser"), { ticketid: HDApp.TicketId, userid: $("#lnkFrom").data("userid"), companyId: $(this).data("userid") }).show();
+	}, function () { $("#companyToolTip").hide(); });
 	if (HDApp.AutoTimer) {
 		timeSpentTimer = setInterval(function () { $("#lblTimeSpent").text(FormatSeconds(HDApp.TimeSpent + ++timerSeconds)); }, 1000);
 		$(window).on("pagehide", SaveTimer);

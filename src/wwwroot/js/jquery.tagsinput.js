@@ -1,62 +1,36 @@
-// The project's own tag box behind HtmlHelpers.TagBox (the npm jquery-tags-input keeps no tag ids). The hidden input holds
-// "name|id,name2|id2,typed name" ("|" in a name as %7C); a tag picked from the autocomplete ("text|id" lines) keeps its id,
-// a typed one has none (refused with autocompleteonly). onAddTag(tagId, tagName) and onRemoveTag(tagId) get the tag's id
-// (0 for a typed one); linkFormat links each tag to linkFormat + id; $(input).addTag("name|id") adds one from script.
+// The project's own tag box for HtmlHelpers.TagBox: the hidden input holds "name|id" (or plain name) items joined by commas,
+// each shown as a tag (a link to linkFormat + id when it has an id) with an "x" to remove it. Picking a line of
+// autocomplete_url adds that name and id; Enter or a comma adds the typed name, unless autocompleteonly.
+// onAddTag(tagId, tagName) and onRemoveTag(tagId) run after each change.
 (function ($) {
-	function parse(tag) {
-		var i = tag.lastIndexOf("|");
-		return { name: (i < 0 ? tag : tag.substr(0, i)).replace(/%7C/g, "|"), id: i < 0 ? 0 : parseInt(tag.substr(i + 1)) || 0 };
-	}
-
 	$.fn.tagsInput = function (o) {
 		return this.each(function () {
-			var input = $(this).hide(), id = this.id;
-			var holder = $("<div class='tagsinput'></div>").attr("id", id + "_tagsinput").css({ width: o.width || "", height: "auto" }).insertAfter(input);
-			var fake = $("<input />").attr({ id: id + "_tag", type: o.newValuesInputType || "text", placeholder: o.defaultText || "" });
-			$("<div></div>").attr("id", id + "_addTag").append(fake).appendTo(holder);
-			holder.append("<div class='tags_clear'></div>");
-
-			function tags() { return $.grep(input.val().split(","), function (t) { return t; }); }
-
-			function show(tag) {
-				var t = parse(tag), label = o.linkFormat ? $("<a></a>").attr("href", o.linkFormat + (t.id || encodeURIComponent(t.name))) : $("<span></span>");
-				$("<span class='tag'></span>").append(label.text(t.name), " ", $("<a href='#'>x</a>").click(function () {
-					input.val($.grep(tags(), function (x) { return x != tag; }).join(","));
-					$(this).parent().remove();
-					if (o.onRemoveTag) o.onRemoveTag(t.id);
+			var real = $(this).hide(), id = real.attr("id");
+			var holder = $("<div class='tagsinput'></div>").attr("id", id + "_tagsinput").addClass(o.cssClass || "").css({ width: o.width || "auto", height: "auto" }).insertAfter(real);
+			var input = $("<input type='text' />").attr({ id: id + "_tag", placeholder: o.defaultText }).appendTo(holder);
+			function items() { return real.val() ? real.val().split(",") : []; }
+			function show(item) {
+				var p = item.split("|"), tag = $("<span class='tag'></span>").insertBefore(input);
+				(o.linkFormat && p[1] ? $("<a></a>").attr("href", o.linkFormat + p[1]) : $("<span></span>")).text(p[0]).appendTo(tag);
+				$("<a href='#'> x</a>").appendTo(tag).on("click", function () {
+					real.val($.grep(items(), function (i) { return i != item; }).join(","));
+					tag.remove();
+					if (o.onRemoveTag) o.onRemoveTag(p[1] || p[0]);
 					return false;
-				})).insertBefore(fake.parent());
+				});
 			}
-
-			input.data("addTag", function (name, tagId) {
-				name = $.trim(name);
-				var tag = name.replace(/\|/g, "%7C").replace(/,/g, " ") + (tagId ? "|" + tagId : "");
-				fake.val("");
-				if (!name || $.grep(tags(), function (x) { return parse(x).name.toLowerCase() == name.toLowerCase(); }).length) return;
-				input.val(tags().concat(tag).join(","));
-				show(tag);
+			function add(name, tagId) {
+				name = $.trim(name).replace(/[,|]/g, " ");
+				input.val("");
+				if (!name || $.grep(items(), function (i) { return i.split("|")[0] == name; }).length) return;
+				var item = tagId ? name + "|" + tagId : name;
+				real.val(items().concat(item).join(","));
+				show(item);
 				if (o.onAddTag) o.onAddTag(tagId || 0, name);
-			});
-
-			$.each(tags(), function (i, t) { show(t); });
-			if (o.autocomplete_url)
-				fake.autocomplete(o.autocomplete_url).on("result", function (e, data) { input.data("addTag")(data[0], data[1]); });
-			fake.on("keydown", function (e) {
-				if ((e.which == 13 || e.which == 188) && fake.val()) {
-					if (!o.autocompleteonly) input.data("addTag")(fake.val(), 0);
-					return false;
-				}
-			}).on("blur", function () {
-				if (fake.val() && !o.autocompleteonly) input.data("addTag")(fake.val(), 0);
-			});
-			holder.click(function () { fake.focus(); });
-		});
-	};
-
-	$.fn.addTag = function (tag) {
-		return this.each(function () {
-			var t = parse(tag);
-			if ($(this).data("addTag")) $(this).data("addTag")(t.name, t.id);
+			}
+			$.each(items(), function (i, item) { show(item); });
+			if (o.autocomplete_url) input.autocomplete(o.autocomplete_url).on("result", function (e, data) { add(data[0], data[1]); });
+			if (!o.autocompleteonly) input.on("keydown", function (e) { if (e.which == 13 || e.which == 188) { add(input.val()); return false; } });
 		});
 	};
 })(jQuery);
