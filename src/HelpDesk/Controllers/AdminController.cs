@@ -210,8 +210,6 @@ namespace HelpDesk.Controllers
             HdSettings.EmailTemplates.WelcomeEmailBody = StringUtils.SanitizeHtml(HdSettings.EmailTemplates.WelcomeEmailBody, true, true);
             HdSettings.EmailTemplates.UnregUserBounceBody = StringUtils.SanitizeHtml(HdSettings.EmailTemplates.UnregUserBounceBody, true, true);
 
-            HdSettings.EmailTemplates.ResetEmailTemplatesToDefault();
-            HdSettings.MailCheckerAllowUnregisteredUsers = false;
             HdSettings.UpdateSettings();
             HdSettings.EmailTemplates.SaveToDb();
 
@@ -311,28 +309,6 @@ namespace HelpDesk.Controllers
 
                 VariousUtils.ResetUrlCache(CurrentInstanceID);
             }
-
-            HdSettings.ResetDesign();
-
-            //reset legacy settings
-            HdSettings.Title = "helpdesk";
-            HdSettings.DaysToCloseAfter = 0;
-            HdSettings.DisableKB = false;
-            HdSettings.AutoLoginSharedSecret = "";
-            HdSettings.SameCompanyUserPermission = false;
-            HdSettings.NewTicketNote = "";
-            HdSettings.EnableSaml = false;
-            HdSettings.SamlCertificate = "";
-            HdSettings.SamlEndpoint = "";
-            HdSettings.KBTitle = "";
-            HdSettings.KBCss = "";
-            HdSettings.KBHeadCode = "";
-            HdSettings.EnableMultiAsssign = false;
-            HdSettings.RestrictPriority = false;
-            HdSettings.HidePoweredBy = false;
-            HdSettings.CustomCSS = "";
-            HdSettings.KBBotEnabled = false;
-            HdSettings.DisableRememberMe = false;
 
             // Hide "Powered By" if the user has paid
             // If he deactivates payment plan only then the Powered With is shown again
