@@ -2206,8 +2206,8 @@ namespace HelpDesk.Controllers
         public async Task<IActionResult> TestEmailServer(MailServerSettings model, bool Fetch = false)
         {
             var modelInSession = HdSettings.MailServers.Where(s => s.ServerID == model.ServerID).FirstOrDefault();
-            var (result, success) = modelInSession != null ? await EmailServersModel.TestEmailServer(modelInSession, CurrentInstanceID, Fetch) : await EmailServersModel.TestEmailServer(model, CurrentInstanceID, Fetch);
-            return Json(new { result = result, success = success });
+            var (result, isError) = modelInSession != null ? await EmailServersModel.TestEmailServer(modelInSession, CurrentInstanceID, Fetch) : await EmailServersModel.TestEmailServer(model, CurrentInstanceID, Fetch);
+            return Json(new { result = result, success = !isError });
         }
     }
 }
