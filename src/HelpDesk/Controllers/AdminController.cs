@@ -186,7 +186,7 @@ namespace HelpDesk.Controllers
 
                 try
                 {
-                    await SendMail.SendAsync([hiddenTestEmail], "test", "test", CurrentInstanceID);
+                    await SendMail.SendAsync([hiddenTestEmail], "test", "test", CurrentInstanceID, sendInBackground: false);
                     testResults += "Email sent successfully!";
                 }
                 catch (Exception ex)
