@@ -21,10 +21,12 @@ public static class CryptoUtils
     }
 
     /// <summary>
-    /// Throws when <paramref name="encrypted"/> was not made by <see cref="Encrypt"/> with the same key.
+    /// Throws when <paramref name="encrypted"/> was not made by <see cref="Encrypt"/> with the same key. No password (null) stays null.
     /// </summary>
     public static string Decrypt(string encrypted, string key)
     {
+        if (encrypted == null)
+            return null;
         var data = Convert.FromBase64String(encrypted);
         using var aes = Aes.Create();
         aes.Key = SHA256.HashData(Encoding.UTF8.GetBytes(key ?? ""));
