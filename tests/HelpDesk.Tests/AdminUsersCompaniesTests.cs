@@ -1,6 +1,5 @@
 using System.Net;
 using System.Text;
-using System.Text.RegularExpressions;
 using HelpDesk.BusinessLayer;
 using HelpDesk.Models;
 using Microsoft.AspNetCore.Mvc.Testing;
@@ -34,7 +33,7 @@ namespace HelpDesk.Tests
 			var (adminId, _) = TestApp.AdminAndCategory();
 			try
 			{
-				var antiforgery = Regex.Match(await client.GetStringAsync("/Admin/Users"), "name=\"__RequestVerificationToken\" type=\"hidden\" value=\"([^\"]+)\"").Groups[1].Value;
+				var antiforgery = await client.FormToken("/Admin/Users");
 				Task Bulk(string action, params (string, string)[] more) => client.PostAsync("/Admin/BulkActionUsers",
 					Form(new[] { ("__RequestVerificationToken", antiforgery), ("bulkaction", action), ("cbDel" + a, "1"), ("cbDel" + b, "1") }.Concat(more).ToArray()));
 				await Bulk("moveToCompany", ("selCompanyId", companyId.ToString()));
