@@ -23,6 +23,25 @@ function isDarkMode() {
 	return window.matchMedia && window.matchMedia("(prefers-color-scheme: dark)").matches;
 }
 
+// KB article page: an image of the body that is an attached file hides that file's thumbnail (lnkFile<id>), and an image
+// not in a link yet opens full size.
+function HideInlineImgThunmbsAndAddLink() {
+	$("#body img").each(function () {
+		var m = /File\/Get\/(\d+)/i.exec(this.src);
+		if (m) $("#lnkFile" + m[1]).hide();
+		if (!$(this).closest("a").length) $(this).wrap($("<a target='_blank'></a>").attr("href", this.src));
+	});
+}
+
+// Links to a YouTube or Vimeo video inside the container become the video's player.
+function ExpandYoutubeAndVimeo(container) {
+	$("a", container).each(function () {
+		var m = /(?:youtube\.com\/watch\?v=|youtu\.be\/)([\w-]+)/.exec(this.href), src = m && "https://www.youtube.com/embed/" + m[1];
+		if (!m && (m = /vimeo\.com\/(\d+)/.exec(this.href))) src = "https://player.vimeo.com/video/" + m[1];
+		if (src) $(this).replaceWith($("<iframe width='560' height='315' frameborder='0' allowfullscreen></iframe>").attr("src", src));
+	});
+}
+
 // UserBox and CompanyBox (HtmlHelpers): the text box offers url's "name|id" lines; picking one puts its id in the hidden
 // input and runs the box's onSelect script; emptying the text empties the id.
 function InitUserBox(id, onSelect, url) {
