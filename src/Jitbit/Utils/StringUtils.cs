@@ -66,10 +66,15 @@ public static partial class StringUtils
         return BBCode2HTML(text, "");
     }
 
+    /// <summary>
+    /// Encodes plain text as HTML with line breaks; a text marked as HTML (a stored, sanitized idea comment) is returned as is.
+    /// </summary>
     public static string PlainTextToHtml(this string text, bool linkify = false)
     {
         if (string.IsNullOrEmpty(text))
             return "";
+        if (text.StartsWith(HtmlMarker, StringComparison.Ordinal))
+            return text;
         text = WebUtility.HtmlEncode(text);
         if (linkify)
             text = ReplaceHttpWithLink(text);
