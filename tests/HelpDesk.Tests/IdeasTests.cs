@@ -20,13 +20,8 @@ namespace HelpDesk.Tests
 			new(fields.ToDictionary(f => f.Item1, f => f.Item2));
 
 		// A client signed in as a new user, who is no technician.
-		private async Task<HttpClient> UserClient(string token)
-		{
-			var user = UserUtils.AddNewUserGetInfo("u" + token, "secret1", token + "@example.com", "Ann", "Lee", "", "", "", 0, sendWelcome: false);
-			var client = _factory.CreateClient(new WebApplicationFactoryClientOptions { AllowAutoRedirect = false });
-			await client.PostAsync("/User/Login", Form(("Username", user.Username), ("Password", "secret1")));
-			return client;
-		}
+		private Task<HttpClient> UserClient(string token) => _factory.SignedInClient(
+			UserUtils.AddNewUserGetInfo("u" + token, "secret1", token + "@example.com", "Ann", "Lee", "", "", "", 0, sendWelcome: false).Username, "secret1");
 
 		private static int IdeaId(string subject)
 		{
