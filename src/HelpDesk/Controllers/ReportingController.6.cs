@@ -50,7 +50,7 @@ namespace HelpDesk.Controllers
 					csv["From"] = UserUtils.GetUserFullName(item.UserName, item.FirstName, item.LastName);
 					// Ratings 1 to 3 map to bad, okay and good; any other value, including 0, is
 					// exported as unrated.
-					switch ((int)item.Rating)
+					switch ((int?)item.Rating)
 					{
 						case 1:
 							csv["Rating"] = "bad";
