@@ -33,6 +33,13 @@ namespace HelpDesk.Tests
 			cn.Execute(sql, values);
 		}
 
+		// A user of a new company, named Ann Lee.
+		private static (int CompanyId, int UserId) NewCompanyUser(string token)
+		{
+			var companyId = UserUtils.CreateCompany(0, "Co " + token);
+			return (companyId, UserUtils.AddNewUser("u" + token, "secret1", token + "@example.com", "Ann", "Lee", "", "", "", 0, sendWelcome: false, companyId: companyId));
+		}
+
 		private static Task<int> NewTicket(int userId, int categoryId, string subject, int? assigneeUserId = null, DateTime? dueDate = null) =>
 			TicketUtils.AddNewTicketAsync(userId, categoryId, subject, "Details", 0, 0, assigneeUserId: assigneeUserId, dueDate: dueDate, skipGettingKBSuggestions: true);
 
@@ -93,13 +100,27 @@ namespace HelpDesk.Tests
 			var client = await SignedInClient();
 			var (adminId, categoryId) = TestApp.AdminAndCategory();
 			var token = Guid.NewGuid().ToString("N");
-			var companyId = UserUtils.CreateCompany(0, "Co " + token);
-			var userId = UserUtils.AddNewUser("u" + token, "secret1", token + "@example.com", "Ann", "Lee", "", "", "", 0, sendWelcome: false, companyId: companyId);
+			var (_, userId) = NewCompanyUser(token);
 			Execute("UPDATE hdIssues SET TimeSpentInSeconds=600 WHERE IssueID=@id", new { id = await NewTicket(userId, categoryId, "Mouse") });
 			await TicketUtils.ChangeStatus(await NewTicket(userId, categoryId, "Screen"), TicketStatus.Closed, adminId);
 
 			var csv = await client.GetStringAsync("/Reporting/CompanyStat?btnExcel=CSV");
 			Assert.Contains($"\nCo {token},2,1,1,0h 5m 0s,", csv); //submitted, closed, active, average time spent
+		}
+
+		[Fact]
+		public async Task SatisfactionCsvGivesTheCompanysRatedAndUnratedTickets()
+		{
+			var client = await SignedInClient();
+			var (_, categoryId) = TestApp.AdminAndCategory();
+			var (companyId, userId) = NewCompanyUser(Guid.NewGuid().ToString("N"));
+			var rated = await NewTicket(userId, categoryId, "Rated");
+			await TicketUtils.RateTicket(rated, TicketRating.Good, 0);
+			var unrated = await NewTicket(userId, categoryId, "Unrated");
+
+			var csv = await client.GetStringAsync($"/Reporting/Satisfaction?fromCompanyId={companyId}&btnExcel=CSV");
+			Assert.Contains($"\n{rated},Rated,Ann Lee,good", csv);
+			Assert.Contains($"\n{unrated},Unrated,Ann Lee,unrated", csv);
 		}
 
 		[Fact]
