@@ -849,7 +849,7 @@ INSERT INTO hdSettings (InstanceID, EmailNotificationsEnabled, AutoLoginSharedSe
 VALUES (0, 0, CONVERT(nvarchar(36), NEWID()), N'Support Team', N'Help Desk', N'34383E', N'4C5B6B', N'C7D4E2', N'FFFFFF', N'FFFFFF')
 
 SET IDENTITY_INSERT hdStatus ON
-INSERT INTO hdStatus (StatusID, InstanceID, Name, StopTimeSpent) VALUES (1, 0, N'New', 0), (2, 0, N'In progress', 0), (3, 0, N'Closed', 1)
+INSERT INTO hdStatus (StatusID, InstanceID, Name, StopTimeSpent) VALUES (1, 0, N'New', 0), (2, 0, N'In progress', 0), (3, 0, N'Closed', 1), (-1, 0, N'Deleted', 0)
 SET IDENTITY_INSERT hdStatus OFF
 
 SET IDENTITY_INSERT Priorities ON
