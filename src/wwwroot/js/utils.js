@@ -23,6 +23,15 @@ function isDarkMode() {
 	return window.matchMedia && window.matchMedia("(prefers-color-scheme: dark)").matches;
 }
 
+// The user and company pickers (Html.UserBox, Html.CompanyBox): the typed text is looked up at url, the picked line's id
+// goes into the hidden field #id, and onSelect (script text) runs; editing the text clears the id.
+function InitUserBox(id, onSelect, url) {
+	$("#" + id + "_txt").autocomplete(url).on("result", function (e, data) {
+		$("#" + id).val(data[1]);
+		if (onSelect) eval(onSelect);
+	}).on("input", function () { $("#" + id).val(""); });
+}
+
 $(function () {
 	$("#tbQuery").keydown(function (e) {
 		if (e.which == 13 && $(this).val()) DoSearch();
