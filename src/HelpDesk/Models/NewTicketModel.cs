@@ -62,7 +62,7 @@ public class NewTicketModel //post data for /tickets/create
         //1. form with email. create new user if such email doesn't exist
         //2. new TicketsController().create with logged-in agent/admin, "onBehalfOf" = true and new/existing user)
         issueUserID = 0;
-        var attachedFiles = new List<FileAttachment>();
+        var attachedFiles = await controller.GetAndClearAttachmentFromSession();
         var subscribers = new List<int>();
 
         if (UserUtils.CurrentUserID ==
