@@ -153,7 +153,7 @@ $(function () {
 	//the list page's filter form
 	if (!$("#filterForm").length) return;
 	$("#filterForm").submit(function () {
-		$("#noCategory").prop("disabled", $("#categoryId").val().length > 0);
+		$("#noCategory").prop("disabled", ($("#categoryId").val() || []).length > 0);
 	});
 	if ($("#handledByUserId").length) {
 		var techIds = String($("#handledByUserId").data("selected")).split(",");
