@@ -23,13 +23,13 @@ function isDarkMode() {
 	return window.matchMedia && window.matchMedia("(prefers-color-scheme: dark)").matches;
 }
 
-// The user and company pickers (Html.UserBox, Html.CompanyBox): the typed text is looked up at url, the picked line's id
-// goes into the hidden field #id, and onSelect (script text) runs; editing the text clears the id.
+// UserBox and CompanyBox (HtmlHelpers): the text box offers url's "name|id" lines; picking one puts its id in the hidden
+// input and runs the box's onSelect script; emptying the text empties the id.
 function InitUserBox(id, onSelect, url) {
 	$("#" + id + "_txt").autocomplete(url).on("result", function (e, data) {
 		$("#" + id).val(data[1]);
-		if (onSelect) eval(onSelect);
-	}).on("input", function () { $("#" + id).val(""); });
+		if (onSelect) new Function(onSelect)();
+	}).on("change", function () { if (!this.value) $("#" + id).val(""); });
 }
 
 $(function () {
