@@ -71,7 +71,8 @@ namespace HelpDesk.BusinessLayer
 	{
 		NewTicketCreated,
 		NewReply,
-		CommentAdded,
+		//a reply: the comments code sends NewReply, the notifications (recipients, templates, push) read CommentAdded
+		CommentAdded = NewReply,
 		TechnicianAssigned,
 		TicketClosed,
 		EmailOtherTechsOnTakeover,
