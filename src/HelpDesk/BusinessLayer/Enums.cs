@@ -71,8 +71,7 @@ namespace HelpDesk.BusinessLayer
 	{
 		NewTicketCreated,
 		NewReply,
-		//a reply: the comments code sends NewReply, the notifications (recipients, templates, push) read CommentAdded
-		CommentAdded = NewReply,
+		CommentAdded = NewReply, //the reply's notification: sent as NewReply, read as CommentAdded (recipients, template parts)
 		TechnicianAssigned,
 		TicketClosed,
 		EmailOtherTechsOnTakeover,
