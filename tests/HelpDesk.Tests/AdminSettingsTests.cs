@@ -1,138 +1,180 @@
 using System.Net;
 using HelpDesk.BusinessLayer;
-using HelpDesk.Models;
+using Jitbit.Utils;
+using Microsoft.AspNetCore.Builder;
+using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Mvc.Testing;
+using Microsoft.Extensions.DependencyInjection;
 using Xunit;
 
 namespace HelpDesk.Tests
 {
 	/// <summary>
-	/// Admin settings that change what the help desk offers: custom fields with options, statuses and priorities, tags,
-	/// category permissions (signed in as the seeded administrator, database stand-in of .ci/run).
+	/// The program with the client address taken from an X-Test-IP header (the test server sets none), for the IP allow-list.
 	/// </summary>
-	public class AdminSettingsTests : IClassFixture<WebApplicationFactory<Program>>
+	public class ClientIpFactory : WebApplicationFactory<Program>
 	{
-		private readonly WebApplicationFactory<Program> _factory;
+		protected override void ConfigureWebHost(IWebHostBuilder builder) =>
+			builder.ConfigureServices(s => s.AddTransient<IStartupFilter, ClientIpFilter>());
 
-		public AdminSettingsTests(WebApplicationFactory<Program> factory) => _factory = factory;
+		class ClientIpFilter : IStartupFilter
+		{
+			public Action<IApplicationBuilder> Configure(Action<IApplicationBuilder> next) => app =>
+			{
+				app.Use((ctx, go) =>
+				{
+					ctx.Connection.RemoteIpAddress = IPAddress.Parse(ctx.Request.Headers["X-Test-IP"].FirstOrDefault() ?? "127.0.0.1");
+					return go(ctx);
+				});
+				next(app);
+			};
+		}
+	}
 
-		private static FormUrlEncodedContent Form(params (string Key, string Value)[] fields) =>
-			new(fields.Select(f => KeyValuePair.Create(f.Key, f.Value)));
+	/// <summary>
+	/// Admin settings pages (general, e-mail, password policy, IP allow-list, holidays, mailboxes), signed in as the seeded administrator.
+	/// Each test puts back what it changed: the settings are the shared instance's.
+	/// </summary>
+	public class AdminSettingsTests : IClassFixture<ClientIpFactory>
+	{
+		private readonly ClientIpFactory _factory;
+
+		public AdminSettingsTests(ClientIpFactory factory) => _factory = factory;
+
+		private static FormUrlEncodedContent Form(params (string, string)[] fields) => new(fields.Select(f => KeyValuePair.Create(f.Item1, f.Item2)));
 
 		[Fact]
-		public async Task ComboFieldOptionsAreOfferedOnTheNewTicketFormInTheirOrder()
+		public async Task GeneralAndEmailSettingsKeepWhatTheFormPosted()
 		{
-			var token = Guid.NewGuid().ToString("N");
 			var client = await _factory.AdminClient();
-			var created = await client.PostAsync("/Admin/EditCustomField/0", Form(("FieldName", "Model " + token), ("Type", "3"), ("AccessType", "0"), ("UsageType", "1"), ("btnEditOptions", "1")));
-			var fieldId = int.Parse(created.Headers.Location!.OriginalString.Split('=').Last());
-			var parentId = CustomFields.AddField("Brand " + token, CustomFieldType.SelectionCombo, 0, AccessType.ForEveryone, false, false);
+			var s = Settings.Get(0);
+			var (title, secret, saml, subject, unreg) = (s.Title, s.AutoLoginSharedSecret, s.SamlEndpoint, s.EmailTemplates.EmailSubjectTemplate, s.MailCheckerAllowUnregisteredUsers);
+			var (server, port) = (s.SMTPServer, s.SMTPPort);
 			try
 			{
-				await client.PostAsync("/Admin/AddCustomFieldOption", Form(("fieldId", fieldId.ToString()), ("optionValue", "Beta" + token)));
-				var csv = new MultipartFormDataContent { { new StringContent(fieldId.ToString()), "fieldId" }, { new ByteArrayContent("Alpha\nGam,ma\n"u8.ToArray()), "csvFile", "options.csv" } };
-				await client.PostAsync("/Admin/UploadCustomFieldOptions", csv);
-				var options = CustomFields.GetFieldOptions(fieldId).ToDictionary(o => o.OptionValue.Replace(token, ""), o => o.OptionID);
-				Assert.Equal(["Alpha", "Beta", "Gamma"], options.Keys.Order());
+				var logo = Convert.FromBase64String("iVBORw0KGgoAAAANSUhEUgAAAAEAAAABCAIAAACQd1PeAAAADElEQVR4nGP4z8AAAAMBAQDJ/pLvAAAAAElFTkSuQmCC");
+				var form = new MultipartFormDataContent
+				{
+					{ new StringContent("Settings test desk"), "Title" }, { new StringContent("secret-for-test"), "AutoLoginSharedSecret" },
+					{ new StringContent("https://idp.test/sso"), "SamlEndpoint" }, { new ByteArrayContent(logo), "fileLogo", "logo.png" }
+				};
+				Assert.Equal(HttpStatusCode.OK, (await client.PostAsync("/Admin/GeneralSettings", form)).StatusCode);
+				Assert.Equal(("Settings test desk", "secret-for-test", "https://idp.test/sso"), (s.Title, s.AutoLoginSharedSecret, s.SamlEndpoint));
+				Assert.Equal(logo, await client.GetByteArrayAsync("/File/LogoImage"));
 
-				await client.PostAsync("/Admin/DeleteCustomFieldOption", Form(("optionId", options["Beta"].ToString())));
-				await client.PostAsync("/Admin/EditCustomFieldOption", Form(("fieldId", fieldId.ToString()), ("optionId", options["Gamma"].ToString()), ("optionValue", "Gamma2"), ("isDefault", "true")));
-				await client.PostAsync("/Admin/ChangeCustomFieldOptionsOrder?fieldId=" + fieldId, Form(("customFieldValues[]", options["Gamma"].ToString()), ("customFieldValues[]", options["Alpha"].ToString())));
-				await client.PostAsync("/Admin/SetParentFieldID", Form(("fieldId", fieldId.ToString()), ("parentFieldID", parentId.ToString())));
-
-				var form = await client.GetStringAsync("/Tickets/New");
-				Assert.Contains($"data-parentId='{parentId}'", form);
-				Assert.DoesNotContain("Beta" + token, form);
-				Assert.Contains($"<option value='{options["Gamma"]}'  selected >Gamma2</option><option value='{options["Alpha"]}' >Alpha</option>", form);
+				await client.PostAsync("/Admin/Email", Form(("EmailTemplates.EmailSubjectTemplate", "[Test] #Subject#"), ("MailCheckerAllowUnregisteredUsers", "true"), ("SmtpSettings", "custom")));
+				Assert.Equal(("[Test] #Subject#", true), (s.EmailTemplates.EmailSubjectTemplate, s.MailCheckerAllowUnregisteredUsers));
+				await client.PostAsync("/Admin/Email", Form(("btnResetTemplate", "1"), ("MailCheckerAllowUnregisteredUsers", "false"), ("SmtpSettings", "custom")));
+				Assert.Equal("RE: #Subject#", s.EmailTemplates.EmailSubjectTemplate);
+				var test = await client.PostAsync("/Admin/Email", Form(("testsmtp", "1"), ("hiddenTestEmail", "ops@example.com"), ("SMTPServer", "127.0.0.1"), ("SMTPPort", "1"), ("SmtpSettings", "custom")));
+				Assert.Contains("ERROR sending email", await test.Content.ReadAsStringAsync());
 			}
 			finally
 			{
-				CustomFields.DeleteField(fieldId);
-				CustomFields.DeleteField(parentId);
+				await client.PostAsync("/Admin/GeneralSettings", new MultipartFormDataContent
+				{
+					{ new StringContent(title ?? ""), "Title" }, { new StringContent(secret ?? ""), "AutoLoginSharedSecret" }, { new StringContent(saml ?? ""), "SamlEndpoint" }, { new StringContent("true"), "removeLogo" }
+				});
+				await client.PostAsync("/Admin/Email", Form(("EmailTemplates.EmailSubjectTemplate", subject), ("MailCheckerAllowUnregisteredUsers", unreg.ToString()),
+					("SMTPServer", server ?? ""), ("SMTPPort", port.ToString()), ("SmtpSettings", "custom")));
 			}
+			Assert.Null(s.LogoImage);
 		}
 
 		[Fact]
-		public async Task TicketTakesTheCustomStatusAndPriorityUntilTheyAreDeleted()
+		public async Task PasswordPolicyIsEnforcedWhenAPasswordIsSet()
 		{
-			var token = Guid.NewGuid().ToString("N");
 			var client = await _factory.AdminClient();
-			var (userId, categoryId) = TestApp.AdminAndCategory();
-			await client.PostAsync("/Admin/EditCustomStatus/0", Form(("Name", token), ("ButtonCaption", token), ("AccessType", "0"), ("catSelect", categoryId.ToString())));
-			await client.PostAsync("/Admin/AddCustomPriority", Form(("name", token)));
-			var statusId = TicketStatuses.GetAvailableStatuses(0).Single(s => s.Name == token).StatusID;
-			var priorityId = TicketPriority.GetPriorities(0, true).Single(p => p.Name == token).PriorityID;
-
-			var ticketId = await TicketUtils.AddNewTicketAsync(userId, categoryId, "Lamp " + token, "It flickers", priorityId, 0, skipGettingKBSuggestions: true);
-			await client.PostAsync("/Ticket/ChangeStatus", Form(("ticketId", ticketId.ToString()), ("newStatusId", statusId.ToString()), ("returnHtml", "false")));
-			Assert.Equal((statusId, priorityId), (TicketUtils.GetTicketBasicInfo(ticketId).StatusID, TicketUtils.GetTicketBasicInfo(ticketId).Priority));
-
-			await client.GetAsync("/Admin/DeleteCustomStatus?statusId=" + statusId);
-			await client.GetAsync("/Admin/DeleteCustomPriority?priorityId=" + priorityId);
-			Assert.Equal((TicketStatus.InProgress, TicketPriority.Normal), (TicketUtils.GetTicketBasicInfo(ticketId).StatusID, TicketUtils.GetTicketBasicInfo(ticketId).Priority));
-			Assert.DoesNotContain(token, await client.GetStringAsync("/Admin/CustomStatuses"));
-		}
-
-		[Fact]
-		public async Task TagsAreRenamedMergedAndDeleted()
-		{
-			var token = Guid.NewGuid().ToString("N");
-			var client = await _factory.AdminClient();
-			var (userId, categoryId) = TestApp.AdminAndCategory();
-			var ticketId = await TicketUtils.AddNewTicketAsync(userId, categoryId, "Desk " + token, "Wobbly", 0, 0, skipGettingKBSuggestions: true);
-			var (a, b, c) = (await TagUtils.TagTicket(0, "a" + token, ticketId, 0), await TagUtils.TagTicket(0, "b" + token, ticketId, 0), await TagUtils.TagTicket(0, "c" + token, ticketId, 0));
-
-			await client.PostAsync("/Admin/RenameTag", Form(("tagId", a.ToString()), ("name", "renamed" + token)));
-			await client.PostAsync("/Admin/RenameTag", Form(("tagId", c.ToString()), ("name", " ")));
-			await client.PostAsync("/Admin/BulkEditTags", Form(("bulkaction", "merge"), ("cbDel" + b, "1"), ("mergeTagId", a.ToString())));
-			await client.PostAsync("/Admin/BulkEditTags", Form(("bulkaction", "delete"), ("cbDel" + c, "1")));
-
-			Assert.Equal(["renamed" + token], TagUtils.GetTicketTags(ticketId).Select(t => t.Name).Where(n => n.EndsWith(token)));
-			Assert.Contains("renamed" + token, await client.GetStringAsync("/Admin/Tags"));
-		}
-
-		[Fact]
-		public async Task CategoryPermissionsDecideWhoWorksAndWhoSubmitsThere()
-		{
-			var token = Guid.NewGuid().ToString("N");
-			var client = await _factory.AdminClient();
-			var (adminId, otherCategoryId) = TestApp.AdminAndCategory();
-			var categoryId = TicketCategories.CreateCategory("Perm " + token, 0);
-			var companyId = UserUtils.CreateCompany(0, "Co " + token);
-			UserInfo NewUser(string name, int? company = null) => UserUtils.AddNewUserGetInfo(name + token, "secret1", name + token + "@example.com", name, "", "", "", "", 0, sendWelcome: false, companyId: company);
-			var (tech, submitter, colleague, outsider) = (NewUser("t"), NewUser("s"), NewUser("c", companyId), NewUser("o"));
-			async Task<bool> CanSubmit(UserInfo user)
-			{
-				var userClient = _factory.CreateClient();
-				await userClient.PostAsync("/User/Login", Form(("Username", user.Username), ("Password", "secret1")));
-				return (await userClient.GetStringAsync("/Tickets/New")).Contains($"<option value='{categoryId}'");
-			}
+			var (userId, _) = TestApp.AdminAndCategory();
 			try
 			{
-				await client.GetAsync($"/Admin/AddCategoryPermission?id={categoryId}&userId={tech.UserID}");
-				Assert.True(TicketCategories.IsTechInCategory(tech.UserID, categoryId));
-				await client.GetAsync($"/Admin/AddCategorySubmitPermission?id={categoryId}&userId={submitter.UserID}");
-				await client.GetAsync($"/Admin/AddCategorySubmitPermissionByCompany?id={categoryId}&companyId={companyId}");
-				Assert.True(new EditCategoryModel(categoryId, 0).ForSpecificUsers);
-				Assert.Equal((true, true, false), (await CanSubmit(submitter), await CanSubmit(colleague), await CanSubmit(outsider)));
-
-				await client.GetAsync($"/Admin/DelCategoryPermission?id={categoryId}&userId={tech.UserID}");
-				await client.GetAsync($"/Admin/DelCategorySubmitPermissionByCompany?id={categoryId}&companyId={companyId}");
-				Assert.False(TicketCategories.IsTechInCategory(tech.UserID, categoryId));
-				Assert.False(await CanSubmit(colleague));
-
-				Assert.Equal("false", await client.GetStringAsync("/Admin/IsCategoryWithTickets/" + categoryId));
-				var ticketId = await TicketUtils.AddNewTicketAsync(adminId, categoryId, "Chair " + token, "Squeaks", 0, 0, skipGettingKBSuggestions: true);
-				Assert.Equal("true", await client.GetStringAsync("/Admin/IsCategoryWithTickets/" + categoryId));
-				Assert.Equal("error", await (await client.PostAsync("/Admin/DeleteCat", Form(("id", categoryId.ToString())))).Content.ReadAsStringAsync());
-				Assert.Equal("ok", await (await client.PostAsync("/Admin/DeleteCat", Form(("id", categoryId.ToString()), ("newCatId", otherCategoryId.ToString())))).Content.ReadAsStringAsync());
-				Assert.Equal(otherCategoryId, TicketUtils.GetTicketBasicInfo(ticketId).CategoryID);
+				await client.PostAsync("/Admin/PswPolicy", Form(("MinLength", "12"), ("Lowercase", "true"), ("Uppercase", "false"), ("Numbers", "true"), ("SpecialChars", "true")));
+				Assert.Contains("value=\"12\"", await client.GetStringAsync("/Admin/PswPolicy"));
+				Assert.False(UserUtils.UpdatePassword(userId, 0, "short1!", false, false));
+				Assert.False(UserUtils.UpdatePassword(userId, 0, "longenough123", false, false));
+				Assert.True(UserUtils.UpdatePassword(userId, 0, "longenough123!", false, false));
 			}
 			finally
 			{
-				if (TicketCategories.GetCategories(0).Any(c => c.CategoryID == categoryId))
-					await TicketCategories.DeleteCategory(categoryId);
+				UserUtils.UpdatePassword(userId, 0, "admin", true, false);
+				await client.PostAsync("/Admin/PswPolicy", Form(("MinLength", "8"), ("Lowercase", "true"), ("Uppercase", "true"), ("Numbers", "true"), ("SpecialChars", "false")));
 			}
+		}
+
+		[Fact]
+		public async Task IpAllowListRefusesOtherAddressesUntilLifted()
+		{
+			var client = await _factory.AdminClient();
+			async Task<string> From(string ip)
+			{
+				var request = new HttpRequestMessage(HttpMethod.Get, "/Admin/IpRestrictions");
+				request.Headers.Add("X-Test-IP", ip);
+				return await (await client.SendAsync(request)).Content.ReadAsStringAsync();
+			}
+			try
+			{
+				await client.PostAsync("/Admin/IpRestrictions", Form(("IpRestrictions", "127.0.0.1\nnot an address\n10.0.0.0/8")));
+				Assert.Equal("127.0.0.1/32\n10.0.0.0/8", Settings.Get(0).IPRestrictions);
+				Assert.Equal("Your IP is not allowed in this helpdesk", await From("192.0.2.7"));
+				Assert.Contains("name=\"IpRestrictions\"", await From("10.1.2.3"));
+			}
+			finally
+			{
+				await client.PostAsync("/Admin/IpRestrictions", Form(("IpRestrictions", "")));
+			}
+			Assert.Contains("name=\"IpRestrictions\"", await From("192.0.2.7"));
+		}
+
+		[Fact]
+		public async Task CustomHolidayIsSkippedByTheDueDateUntilDeleted()
+		{
+			var client = await _factory.AdminClient();
+			var s = Settings.Get(0);
+			var (from, to) = (s.WorkHourFrom, s.WorkHourTo);
+			var friday = new DateTime(2031, 1, 3);
+			try
+			{
+				await client.PostAsync("/Admin/GeneralSettings", new MultipartFormDataContent { { new StringContent("900"), "WorkHourFrom" }, { new StringContent("1700"), "WorkHourTo" } });
+				await client.PostAsync("/Admin/CustomHolidays", Form(("date", "2031-01-06")));
+				Assert.Contains("2031-01-06", await client.GetStringAsync("/Admin/CustomHolidays"));
+				Assert.Equal(friday.AddDays(4), friday.AddWorkDays(1, s));
+			}
+			finally
+			{
+				await client.PostAsync("/Admin/DeleteHoliday", Form(("date", "2031-01-06")));
+				await client.PostAsync("/Admin/GeneralSettings", new MultipartFormDataContent { { new StringContent(from?.ToString() ?? ""), "WorkHourFrom" }, { new StringContent(to?.ToString() ?? ""), "WorkHourTo" } });
+			}
+			Assert.DoesNotContain(new DateTime(2031, 1, 6), s.CustomHolidays);
+			Assert.Equal(friday.AddDays(3), friday.AddWorkDays(1, s));
+		}
+
+		[Fact]
+		public async Task MailboxIsAddedEditedWithoutItsPasswordDisabledTestedAndDeleted()
+		{
+			var client = await _factory.AdminClient();
+			var token = Guid.NewGuid().ToString("N");
+			await client.PostAsync("/Admin/SaveEmailServer", Form(("InstanceID", "0"), ("Protocol", "0"), ("HostName", "127.0.0.1"), ("Port", "9"), ("Login", token), ("Password", "pop-secret")));
+			var server = Settings.Get(0).MailServers.Single(m => m.Login == token);
+			try
+			{
+				Assert.Contains(token, await client.GetStringAsync("/Admin/EmailServers"));
+				await client.PostAsync("/Admin/SaveEmailServer", Form(("InstanceID", "0"), ("ServerID", server.ServerID.ToString()!), ("Protocol", "1"), ("HostName", "127.0.0.1"), ("Port", "1"), ("Login", token), ("Password", "")));
+				server = Settings.Get(0).MailServers.Single(m => m.Login == token);
+				Assert.Equal((ServerType.IMAP, 1, "pop-secret", false), (server.Protocol, server.Port, server.Password, server.Disabled));
+
+				await client.PostAsync("/Admin/SaveEnabled", Form(("serverId", server.ServerID.ToString()!), ("enabled", "false")));
+				Assert.True(Settings.Get(0).MailServers.Single(m => m.Login == token).Disabled);
+
+				var test = await client.PostAsync("/Admin/TestEmailServer", Form(("ServerID", server.ServerID.ToString()!)));
+				var json = await test.Content.ReadAsStringAsync();
+				Assert.Contains("\"success\":false", json);
+				Assert.Contains("Error connecting to server", json);
+			}
+			finally
+			{
+				await client.GetAsync("/Admin/DeleteEmailServer?serverId=" + server.ServerID);
+			}
+			Assert.DoesNotContain(Settings.Get(0).MailServers, m => m.Login == token);
 		}
 	}
 }

@@ -23,39 +23,32 @@ function isDarkMode() {
 	return window.matchMedia && window.matchMedia("(prefers-color-scheme: dark)").matches;
 }
 
-// Html.UserBox and Html.CompanyBox: the text input "<id>_txt" suggests from url; a pick puts its id into the hidden input
-// "<id>" and runs the page's script; clearing the text clears the id.
-function InitUserBox(id, onSelect, url) {
-	$("#" + id + "_txt").autocomplete(url).on("result", function (e, data) {
-		$("#" + id).val(data[1]).change();
-		if (onSelect) eval(onSelect);
-	}).on("change", function () {
-		if (!this.value) $("#" + id).val("");
+// KB article page: an image of the body that is an attached file hides that file's thumbnail (lnkFile<id>), and an image
+// not in a link yet opens full size.
+function HideInlineImgThunmbsAndAddLink() {
+	$("#body img").each(function () {
+		var m = /File\/Get\/(\d+)/i.exec(this.src);
+		if (m) $("#lnkFile" + m[1]).hide();
+		if (!$(this).closest("a").length) $(this).wrap($("<a target='_blank'></a>").attr("href", this.src));
 	});
 }
 
-// Drag-and-drop order of the admin lists: the list's children carry data-id; after a drag that changed the order, the ids
-// in their new order are posted to url as name[] (e.g. categories[]=3&categories[]=1).
-function SortableList(list, url, name) {
-	var dragged = null, before = "";
-	var order = function () { return $(list).children().map(function () { return $(this).data("id"); }).get(); };
-	$(list).children().attr("draggable", "true").on("dragstart", function (e) {
-		dragged = this;
-		before = order().join();
-		e.originalEvent.dataTransfer.setData("text/plain", "");
-	}).on("dragover", function (e) {
-		if (!dragged || dragged == this) return;
-		e.preventDefault();
-		if ($(dragged).index() < $(this).index()) $(this).after(dragged); else $(this).before(dragged);
-	}).on("drop", function (e) {
-		e.preventDefault();
-	}).on("dragend", function () {
-		var ids = order(), data = {};
-		dragged = null;
-		if (ids.join() == before) return;
-		data[name] = ids;
-		$.post(url, data);
+// Links to a YouTube or Vimeo video inside the container become the video's player.
+function ExpandYoutubeAndVimeo(container) {
+	$("a", container).each(function () {
+		var m = /(?:youtube\.com\/watch\?v=|youtu\.be\/)([\w-]+)/.exec(this.href), src = m && "https://www.youtube.com/embed/" + m[1];
+		if (!m && (m = /vimeo\.com\/(\d+)/.exec(this.href))) src = "https://player.vimeo.com/video/" + m[1];
+		if (src) $(this).replaceWith($("<iframe width='560' height='315' frameborder='0' allowfullscreen></iframe>").attr("src", src));
 	});
+}
+
+// UserBox and CompanyBox (HtmlHelpers): the text box offers url's "name|id" lines; picking one puts its id in the hidden
+// input and runs the box's onSelect script; emptying the text empties the id.
+function InitUserBox(id, onSelect, url) {
+	$("#" + id + "_txt").autocomplete(url).on("result", function (e, data) {
+		$("#" + id).val(data[1]);
+		if (onSelect) new Function(onSelect)();
+	}).on("change", function () { if (!this.value) $("#" + id).val(""); });
 }
 
 $(function () {
