@@ -26,9 +26,9 @@ public class JitbitOutputCache : ActionFilterAttribute
       return next();
     }
 
-    // Key is the full URL plus the smartphone flag, so mobile and desktop renderings are cached
-    // apart.
-    var cachedContent = filterContext.HttpContext.Request.GetDisplayUrl() + WebHelpers.IsSmartphone(filterContext.HttpContext.Request);
+    // Key is the full URL plus the smartphone flag and the signed-in user, so mobile and desktop renderings are cached
+    // apart, and one user's answer is never replayed to another.
+    var cachedContent = filterContext.HttpContext.Request.GetDisplayUrl() + WebHelpers.IsSmartphone(filterContext.HttpContext.Request) + filterContext.HttpContext.User.Identity?.Name;
     var hostname = filterContext.HttpContext.Request.Host.Value; //there may be more than 1 hostname even in cloud mode, so cache per hostname
 
     var cachedResponse = CacheUtils.Get<ContentWithStatusCode>(MemoryCache.Default, cachedContent, GroupName + hostname);
