@@ -154,7 +154,10 @@ namespace HelpDesk.BusinessLayer
 							order by lastupdated desc", new { instanceId }).ToList();
 
 					foreach (var ticket in tickets)
+					{
+						ticket.id = ticket.TicketID;
 						ticket.TicketURL = TicketUtils.GetIssueUrl(ticket.TicketID, ticket.InstanceID, null, null);
+					}
 
 					return tickets;
 				}
