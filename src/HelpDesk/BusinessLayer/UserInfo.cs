@@ -19,7 +19,7 @@ namespace HelpDesk.BusinessLayer
 
 		public string Username { get; set; }
 
-		[JsonIgnore]
+		[JsonIgnore, Newtonsoft.Json.JsonIgnore]
 		public string Password { get; set; }
 
 		public string Email { get; set; }
