@@ -689,7 +689,19 @@ CREATE TABLE Integrations (
 )
 
 CREATE TABLE IntegrationTicketData (
-	IssueID int NULL
+	IssueID int NULL,
+	AsanaTaskUrl nvarchar(max) NULL,
+	BasecampTodoUrl nvarchar(max) NULL,
+	BitbucketIssueUrl nvarchar(max) NULL,
+	ClickUpTaskUrl nvarchar(max) NULL,
+	GitHubIssueUrl nvarchar(max) NULL,
+	GitLabIssueUrl nvarchar(max) NULL,
+	HarvestProjectUrl nvarchar(max) NULL,
+	JiraIssueUrl nvarchar(max) NULL,
+	LansweeperIds nvarchar(max) NULL,
+	SnipeItIds nvarchar(max) NULL,
+	TrelloCardUrl nvarchar(max) NULL,
+	VSOWorkItemUrl nvarchar(max) NULL
 )
 
 CREATE TABLE IssueEmailMessageID (
