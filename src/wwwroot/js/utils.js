@@ -32,6 +32,19 @@ function InitUserBox(id, onSelect, url) {
 	}).on("change", function () { if (!this.value) $("#" + id).val(""); });
 }
 
+// The Dropbox, OneDrive and Box pickers (_DropboxPicker...): a file of that drive is attached as its shared link, in the
+// gdFile and gdFileName fields that the upload form posts for the Google Drive picker too.
+function AddCloudFile(link, drive) {
+	var url = prompt(drive + " file link:");
+	if (!url) return;
+	var name = decodeURIComponent(url.split("?")[0].split("/").pop()) || url;
+	var el = $("<div><a href='javascript:void(0)' onclick='$(this).parent().remove()'><i class='fa fa-times'></i></a> <span></span><input type='hidden' name='gdFile' /><input type='hidden' name='gdFileName' /></div>");
+	el.find("span").text(name);
+	el.find("[name=gdFile]").val(url);
+	el.find("[name=gdFileName]").val(name);
+	$(link).after(el);
+}
+
 $(function () {
 	$("#tbQuery").keydown(function (e) {
 		if (e.which == 13 && $(this).val()) DoSearch();
