@@ -100,7 +100,7 @@ namespace HelpDesk.Tests
 			var categoryId = TicketCategories.CreateCategory("Perm " + token, 0);
 			var companyId = UserUtils.CreateCompany(0, "Co " + token);
 			UserInfo NewUser(string name, int? company = null) => UserUtils.AddNewUserGetInfo(name + token, "secret1", name + token + "@example.com", name, "", "", "", "", 0, sendWelcome: false, companyId: company);
-			var (tech, submitter, colleague, outsider) = (NewUser("t"), NewUser("s"), NewUser("c", companyId), NewUser("o"));
+			var (submitter, colleague, outsider) = (NewUser("s"), NewUser("c", companyId), NewUser("o"));
 			async Task<bool> CanSubmit(UserInfo user)
 			{
 				var userClient = await _factory.SignedInClient(user.Username, "secret1");
@@ -108,16 +108,16 @@ namespace HelpDesk.Tests
 			}
 			try
 			{
-				await client.GetAsync($"/Admin/AddCategoryPermission?id={categoryId}&userId={tech.UserID}");
-				Assert.True(TicketCategories.IsTechInCategory(tech.UserID, categoryId));
+				await client.GetAsync($"/Admin/AddCategoryPermission?id={categoryId}&userId={outsider.UserID}");
+				Assert.True(TicketCategories.IsTechInCategory(outsider.UserID, categoryId));
+				await client.GetAsync($"/Admin/DelCategoryPermission?id={categoryId}&userId={outsider.UserID}");
+				Assert.False(TicketCategories.IsTechInCategory(outsider.UserID, categoryId));
+
 				await client.GetAsync($"/Admin/AddCategorySubmitPermission?id={categoryId}&userId={submitter.UserID}");
 				await client.GetAsync($"/Admin/AddCategorySubmitPermissionByCompany?id={categoryId}&companyId={companyId}");
 				Assert.True(new EditCategoryModel(categoryId, 0).ForSpecificUsers);
 				Assert.Equal((true, true, false), (await CanSubmit(submitter), await CanSubmit(colleague), await CanSubmit(outsider)));
-
-				await client.GetAsync($"/Admin/DelCategoryPermission?id={categoryId}&userId={tech.UserID}");
 				await client.GetAsync($"/Admin/DelCategorySubmitPermissionByCompany?id={categoryId}&companyId={companyId}");
-				Assert.False(TicketCategories.IsTechInCategory(tech.UserID, categoryId));
 				Assert.False(await CanSubmit(colleague));
 
 				Assert.Equal("false", await client.GetStringAsync("/Admin/IsCategoryWithTickets/" + categoryId));
