@@ -23,6 +23,11 @@ function isDarkMode() {
 	return window.matchMedia && window.matchMedia("(prefers-color-scheme: dark)").matches;
 }
 
+// the text of an HTML-encoded string (the language strings come encoded)
+function DecodeHtml(html) {
+	return $("<textarea/>").html(html).text();
+}
+
 // KB article page: an image of the body that is an attached file hides that file's thumbnail (lnkFile<id>), and an image
 // not in a link yet opens full size.
 function HideInlineImgThunmbsAndAddLink() {
