@@ -2,7 +2,7 @@
 # Fetches the third-party static files the layout and views link from the npm registry into src/wwwroot (kept out of git).
 set -euo pipefail
 cd "$(dirname "$0")/src/wwwroot"
-pkgs="jquery@3.7.1 @microsoft/signalr@10.0.0 font-awesome@4.7.0 @fontsource/open-sans@5.3.0 jquery.cookie@1.4.1 jquery-ajax-unobtrusive@3.2.6 jquery-tooltipster@3.3.0 jquery-tags-input@1.3.5 jquery-validation@1.22.1 sortablejs@1.15.7 simplelightbox@2.14.3 jquery-ui@1.14.2 jquery-ui-multiselect-widget@3.0.1"
+pkgs="jquery@3.7.1 @microsoft/signalr@10.0.0 font-awesome@4.7.0 @fontsource/open-sans@5.3.0 jquery.cookie@1.4.1 jquery-ajax-unobtrusive@3.2.6 jquery-tooltipster@3.3.0 jquery-tags-input@1.3.5 jquery-validation@1.22.1 sortablejs@1.15.7 simplelightbox@2.14.3 jquery-ui@1.14.2 jquery-ui-multiselect-widget@3.0.1 sorttable@1.0.2 tablesorter@2.32.0 echarts@6.1.0"
 [ "$(cat .npm-fetched 2>/dev/null)" = "$pkgs" ] && exit 0
 tmp=$(mktemp -d); trap 'rm -rf "$tmp"' EXIT
 for p in $pkgs; do
@@ -19,7 +19,8 @@ cp "$tmp"/@fontsource/open-sans/files/open-sans-*-[46]00-normal.woff* fonts/file
 cp "$tmp/jquery.cookie/jquery.cookie.js" "$tmp/jquery-ajax-unobtrusive/dist/jquery.unobtrusive-ajax.min.js" \
 	"$tmp/jquery-tooltipster/js/jquery.tooltipster.min.js" "$tmp/jquery-tooltipster/css/tooltipster.css" \
 	"$tmp/jquery-tags-input/src/jquery.tagsinput.css" "$tmp/jquery-validation/dist/jquery.validate.min.js" js/
-cp "$tmp/sortablejs/Sortable.min.js" Scripts/
+cp "$tmp/sortablejs/Sortable.min.js" "$tmp/echarts/dist/echarts.common.min.js" Scripts/
+cp "$tmp/sorttable/sorttable.js" "$tmp/tablesorter/dist/js/jquery.tablesorter.js" js/
 cp "$tmp/simplelightbox/dist/simple-lightbox.jquery.min.js" js/simple-lightbox.min.js
 cp "$tmp/simplelightbox/dist/simple-lightbox.min.css" js/simplelightbox.min.css
 # jQuery UI: only the widget factory, :data selector and position utility that the multiselect widget needs (its full build would replace the
