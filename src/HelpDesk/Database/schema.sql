@@ -839,14 +839,15 @@ CREATE TABLE ZapierSubscriptions (
 )
 
 -- Seed rows of a fresh install: the single instance (id 0, a trial until its record says otherwise), its settings,
+-- notifications on, mailed through the SMTP stand-in of stubs/Mail/start-mail.sh from the help desk's own mailbox there,
 -- the built-in statuses (New 1, In progress 2, Closed 3) and priorities (Low -1, Normal 0, High 1, Critical 2),
 -- one category and the administrator (password "admin", stored in the legacy MD5 form that the first login upgrades).
 SET IDENTITY_INSERT Instances ON
 INSERT INTO Instances (InstanceID, InstanceName, IsTrial, ValidTill, IsActive, MaxTechs) VALUES (0, N'helpdesk', 1, GETDATE(), 1, 5)
 SET IDENTITY_INSERT Instances OFF
 
-INSERT INTO hdSettings (InstanceID, EmailNotificationsEnabled, AutoLoginSharedSecret, FromName, Title, HeaderBGColor, MenuBarBGColor, MenuBarTextColor, HeaderTextColor, ActiveTabTextColor)
-VALUES (0, 0, CONVERT(nvarchar(36), NEWID()), N'Support Team', N'Help Desk', N'34383E', N'4C5B6B', N'C7D4E2', N'FFFFFF', N'FFFFFF')
+INSERT INTO hdSettings (InstanceID, EmailNotificationsEnabled, FromAddress, SMTPServer, SMTPPort, AutoLoginSharedSecret, FromName, Title, HeaderBGColor, MenuBarBGColor, MenuBarTextColor, HeaderTextColor, ActiveTabTextColor)
+VALUES (0, 1, N'helpdesk@localhost', N'127.0.0.1', 2525, CONVERT(nvarchar(36), NEWID()), N'Support Team', N'Help Desk', N'34383E', N'4C5B6B', N'C7D4E2', N'FFFFFF', N'FFFFFF')
 
 SET IDENTITY_INSERT hdStatus ON
 INSERT INTO hdStatus (StatusID, InstanceID, Name, StopTimeSpent) VALUES (1, 0, N'New', 0), (2, 0, N'In progress', 0), (3, 0, N'Closed', 1)
