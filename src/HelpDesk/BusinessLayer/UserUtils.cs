@@ -118,8 +118,11 @@ namespace HelpDesk.BusinessLayer
 		public static UserInfo GetUserInfoById(int userId, int instanceId) =>
 			QueryUsers("SELECT * FROM hdUsers WHERE UserID=@userId AND InstanceID=@instanceId", new { userId, instanceId }).FirstOrDefault();
 
+		/// <summary>
+		/// No list gives null, which the notifications read as "the usual recipients".
+		/// </summary>
 		public static IEnumerable<UserInfo> GetUserInfoById(IEnumerable<int> userIds) =>
-			!userIds.Any() ? new List<UserInfo>() : QueryUsers("SELECT * FROM hdUsers WHERE UserID IN @userIds", new { userIds });
+			userIds == null ? null : !userIds.Any() ? new List<UserInfo>() : QueryUsers("SELECT * FROM hdUsers WHERE UserID IN @userIds", new { userIds });
 
 		public static List<UserInfo> GetUserInfoById(IEnumerable<int> userIds, int instanceId) =>
 			!userIds.Any() ? new List<UserInfo>() : QueryUsers("SELECT * FROM hdUsers WHERE UserID IN @userIds AND InstanceID=@instanceId", new { userIds, instanceId });
