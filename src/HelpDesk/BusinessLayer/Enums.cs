@@ -70,8 +70,8 @@ namespace HelpDesk.BusinessLayer
 	public enum NotificationType
 	{
 		NewTicketCreated,
-		NewReply,
 		CommentAdded,
+		NewReply = CommentAdded, //the name the replies send under
 		TechnicianAssigned,
 		TicketClosed,
 		EmailOtherTechsOnTakeover,
