@@ -850,7 +850,7 @@ namespace HelpDesk.BusinessLayer
 				var indexOfTagStart = m.IndexOf(".JitbitHelpdesk", StringComparison.Ordinal);
 				if (indexOfTagStart > 0) //positive case: no less than 1 character before the tag
 				{
-					var idCandidateStr = m.AsSpan()[..indexOfTagStart];
+					var idCandidateStr = m.AsSpan()[..indexOfTagStart].TrimStart('<');
 					if (StringUtils.IsNumericSpan(idCandidateStr))
 					{
 						isReplyToHdNotification = true;
