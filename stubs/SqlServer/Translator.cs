@@ -61,9 +61,23 @@ sealed partial class Translator
 			if (k.Type is T.Identifier or T.QuotedIdentifier) into.TryAdd(Unquote(k).ToLowerInvariant(), Unquote(k));
 	}
 
+	/// <summary>CREATE FUNCTION f(@a type, ..) RETURNS type AS BEGIN RETURN expr END: a SQL function of $1, $2, ..</summary>
+	public static string Function(CreateFunctionStatement f)
+	{
+		var ps = f.Parameters.Select(p => p.VariableName.Value).ToList();
+		var st = f.StatementList.Statements.Single();
+		var body = ((ReturnStatement)(st is BeginEndBlockStatement b ? b.StatementList.Statements.Single() : st)).Expression;
+		var expr = new Translator(f.ScriptTokenStream, body.FirstTokenIndex, body.LastTokenIndex, v => "$" + (ps.FindIndex(p => p.Equals(v, StringComparison.OrdinalIgnoreCase)) + 1)).Translate();
+		string Type(DataTypeReference d) => MapType(d.Name.BaseIdentifier.Value, "");
+		var type = Type(((ScalarFunctionReturnType)f.ReturnType).DataType);
+		return $"CREATE OR REPLACE FUNCTION {Ident(f.Name.BaseIdentifier.Value, false)}({string.Join(", ", f.Parameters.Select(p => Type(p.DataType)))}) "
+			+ $"RETURNS {type} LANGUAGE sql STABLE AS $fn$SELECT CAST(({expr}) AS {type})$fn$";
+	}
+
 	public string Translate()
 	{
 		RemoveHints();
+		GenerateSeries();
 		ForXmlPath();
 		Pivot();
 		Merge();
@@ -108,6 +122,18 @@ sealed partial class Translator
 			if (t[i].Type == T.Option && t[i + 1].Type == T.LeftParenthesis) { t.RemoveRange(i, Close(i + 1) - i + 1); break; }
 	}
 
+	/// <summary>FROM GENERATE_SERIES(..) [[AS] t]: its column is named value.</summary>
+	void GenerateSeries()
+	{
+		for (int i = 1; i + 1 < t.Count; i++)
+		{
+			if (!(t[i].Is("GENERATE_SERIES") && t[i - 1].Type is T.From or T.Join or T.Comma && t[i + 1].Type == T.LeftParenthesis)) continue;
+			int c = Close(i + 1), alias = c + 1 < t.Count && t[c + 1].Type == T.As ? c + 2 : c + 1;
+			if (alias < t.Count && t[alias].Type is T.Identifier or T.QuotedIdentifier) t.InsertRange(alias + 1, [W("(", T.LeftParenthesis), W("value"), W(")", T.RightParenthesis)]);
+			else t.InsertRange(c + 1, [W("AS", T.As), W("value")]);
+		}
+	}
+
 	/// <summary>(SELECT x FROM ... FOR XML PATH('')) concatenates the rows: string_agg.</summary>
 	void ForXmlPath()
 	{
@@ -135,7 +161,7 @@ sealed partial class Translator
 	{
 		int p = t.FindIndex(k => k.Is("PIVOT"));
 		if (p < 3 || ColumnsOf == null || t[p - 2].Type != T.RightParenthesis) return;
-		int o = t.FindLastIndex(p - 2, k => k.Type == T.LeftParenthesis && Close(t.IndexOf(k)) == p - 2);
+		int o = Enumerable.Range(0, p - 2).Last(i => t[i].Type == T.LeftParenthesis && Close(i) == p - 2);
 		int end = Close(p + 1);
 		var inner = new Translator([], 0, -1, variable);
 		inner.t.AddRange(t.GetRange(o + 1, p - 3 - o));

@@ -70,8 +70,8 @@ namespace HelpDesk.BusinessLayer
 	public enum NotificationType
 	{
 		NewTicketCreated,
-		CommentAdded,
-		NewReply = CommentAdded, //the name the replies send under
+		NewReply,
+		CommentAdded = NewReply, //the reply's notification: sent as NewReply, read as CommentAdded (recipients, template parts)
 		TechnicianAssigned,
 		TicketClosed,
 		EmailOtherTechsOnTakeover,
