@@ -1,7 +1,8 @@
 #!/usr/bin/env bash
 # Stands in for the help desk's mail servers, both from Debian's packages on 127.0.0.1:
-# - outgoing: an SMTP server (python3-aiosmtpd) on port ${MAILSTANDIN_SMTP_PORT:-2525} that keeps each message it takes
-#   in the Maildir ${MAILSTANDIN_DIR:-/tmp/helpdesk-mail}/smtp (new/ holds one file a message, envelope in X-MailFrom/X-RcptTo);
+# - outgoing: an SMTP server (python3-aiosmtpd, installed when missing) on port ${MAILSTANDIN_SMTP_PORT:-2525} that keeps
+#   each message it takes in the Maildir ${MAILSTANDIN_DIR:-/tmp/helpdesk-mail}/smtp (new/ holds one file a message, the
+#   envelope in X-MailFrom/X-RcptTo);
 # - incoming: POP3 on ${MAILSTANDIN_POP3_PORT:-1110} and IMAP on ${MAILSTANDIN_IMAP_PORT:-1143} (dovecot, installed when
 #   missing) with the help desk's mailbox: login helpdesk@localhost, password helpdesk, no TLS.
 # Each server already listening on its port is left as it is.
@@ -14,6 +15,9 @@ listening() { (exec 3<>/dev/tcp/127.0.0.1/"$1") 2>/dev/null; }
 mkdir -p "$DIR"
 
 if ! listening "$SMTP"; then
+	if ! /usr/bin/python3 -c 'import aiosmtpd' 2>/dev/null; then
+		apt-get update -qq && DEBIAN_FRONTEND=noninteractive apt-get install -y -qq python3-aiosmtpd >/dev/null
+	fi
 	nohup /usr/bin/python3 -m aiosmtpd -n -l "127.0.0.1:$SMTP" -c aiosmtpd.handlers.Mailbox "$DIR/smtp" >"$DIR/smtp.log" 2>&1 &
 fi
 
