@@ -110,31 +110,32 @@ namespace HelpDesk.Tests
 		}
 
 		[Fact]
-		public async Task TimeTriggeredRuleActsOnceOnATicketNotUpdatedForAnHour()
+		public async Task OverdueRuleFromTheJobActsOnceWithTheActionsAfterItsReply()
 		{
 			var token = Guid.NewGuid().ToString("N");
-			var rule = new AutomationRule { RuleName = token, Type = TriggerType.TicketNotUpdated };
-			rule.UpdateActionsAndContidionsFromJson($$"""[{"Type":"NotUpdatedCondition","NotUpdatedHours":1},{"Type":"SubjectContainsCondition","Text":"{{token}}"}]""",
+			var rule = new AutomationRule { RuleName = token, Type = TriggerType.TicketOverdue };
+			rule.UpdateActionsAndContidionsFromJson($$"""[{"Type":"OverdueCondition","OverdueHours":1},{"Type":"SubjectContainsCondition","Text":"{{token}}"}]""",
 				$$"""[{"Type":"AddReplyAction","NotificationText":"Any news?"},{"Type":"AddTagAction","Tag":"{{token}}"}]""", null);
 			rule.SaveToDb();
 			var (userId, categoryId) = TestApp.AdminAndCategory();
-			var ticketId = await TicketUtils.AddNewTicketAsync(userId, categoryId, "Heater " + token, "Cold", 0, 0, skipGettingKBSuggestions: true);
-			int Replies()
+			async Task<int> Ticket(double hoursOverdue)
+			{
+				var ticketId = await TicketUtils.AddNewTicketAsync(userId, categoryId, "Heater " + token, "Cold", 0, 0, skipGettingKBSuggestions: true);
+				await TicketUtils.ChangeTicketDueDate(ticketId, 0, DateTimeUtils.GetCurrTime(0).AddHours(-hoursOverdue), 0);
+				return ticketId;
+			}
+			var (late, barelyLate) = (await Ticket(2), await Ticket(0.5));
+			int Replies(int ticketId)
 			{
 				using var cn = DBUtils.GetNewOpenConnection();
 				return cn.ExecuteScalar<int>("SELECT COUNT(*) FROM hdComments WHERE IssueID=@ticketId AND Body LIKE '%Any news?%'", new { ticketId });
 			}
 			try
 			{
-				await AutomationJob.ProcessIssuesAsync(TriggerType.TicketNotUpdated, CancellationToken.None);
-				Assert.Equal(0, Replies()); //updated just now
-
-				using (var cn = DBUtils.GetNewOpenConnection())
-					cn.Execute("UPDATE hdIssues SET LastUpdated=@lastUpdated WHERE IssueID=@ticketId", new { lastUpdated = DateTimeUtils.GetCurrTime(0).AddHours(-2), ticketId });
-				await AutomationJob.ProcessIssuesAsync(TriggerType.TicketNotUpdated, CancellationToken.None);
-				await AutomationJob.ProcessIssuesAsync(TriggerType.TicketNotUpdated, CancellationToken.None);
-				Assert.Equal(1, Replies());
-				Assert.Contains(token, TagUtils.GetTicketTags(ticketId).Select(t => t.Name)); //the actions after the reply ran too
+				await AutomationJob.ProcessIssuesAsync(TriggerType.TicketOverdue, CancellationToken.None);
+				await AutomationJob.ProcessIssuesAsync(TriggerType.TicketOverdue, CancellationToken.None);
+				Assert.Equal((1, 0), (Replies(late), Replies(barelyLate)));
+				Assert.Contains(token, TagUtils.GetTicketTags(late).Select(t => t.Name)); //the actions after the reply ran too
 			}
 			finally
 			{
