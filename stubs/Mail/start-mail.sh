@@ -64,7 +64,7 @@ if ! listening "$POP3" || ! listening "$IMAP"; then
 		  }
 		}
 	EOF
-	dovecot -c "$DIR/dovecot/dovecot.conf"
+	dovecot -c "$DIR/dovecot/dovecot.conf" </dev/null >>"$DIR/dovecot.log" 2>&1
 fi
 
 for i in $(seq 30); do
