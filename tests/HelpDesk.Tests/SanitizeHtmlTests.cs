@@ -23,6 +23,7 @@ namespace HelpDesk.Tests
 			Assert.Equal("<!--html-->a &amp; b<br>\nc", StringUtils.SanitizeHtml("a &amp; b\nc", htmlDecode: true, encodeHTML: true));
 			Assert.Equal("<!--html--><strong>x</strong>", "<b>x</b><video src=\"v.mp4\"></video>".SanitizeHtml(allowVideos: false, useSemanticTags: true));
 			Assert.Equal("", StringUtils.SanitizeHtml(null));
+			Assert.Equal("SN-42 & [b]x[/b]\nnext", StringUtils.SanitizeHtml("SN-42 & [b]x[/b]\nnext")); //no markup: stored as it is, unmarked
 		}
 	}
 }

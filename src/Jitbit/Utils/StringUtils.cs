@@ -102,6 +102,7 @@ public static partial class StringUtils
 
     /// <summary>
     /// Cleans user HTML with <see cref="HtmlSanitizer"/> (scripts, event handlers and unknown tags go); the result starts with the HTML marker.
+    /// A text with no markup at all (plain text, BBCode, a custom field's value) has nothing to clean and is returned as it is, unmarked.
     /// </summary>
     /// <param name="htmlDecode">the input arrives HTML-encoded: decode it first</param>
     /// <param name="encodeHTML">an input with no tags is plain text: encode it as HTML first</param>
@@ -112,6 +113,8 @@ public static partial class StringUtils
     {
         if (htmlDecode && input != null)
             input = WebUtility.HtmlDecode(input);
+        if (!encodeHTML && input != null && !input.Contains('<'))
+            return input;
         if (encodeHTML && input != null && !input.Contains('<') && !input.Contains('>'))
             input = PlainTextToHtml(input);
         if (!allowVideos && input != null)
