@@ -1250,7 +1250,7 @@ public class TicketsController : BaseController
 					var signalrToken = CryptoUtils.GetUID();
 					APIController.SaveSignalrAccess(signalrToken, issueId);
 
-					return this.RedirectToAction("WidgetChat", "Widget", new { issueId, signalrToken });
+					return this.RedirectToAction("WidgetChat", "Widget", new { ticketId = issueId, widgetClientId = signalrToken });
 				}
 
 				return Redirect("~/Tickets/Thanks");
