@@ -263,13 +263,37 @@ function StartLiveRefresh() {
 	var hub = HDApp.Hub = new signalR.HubConnectionBuilder().withUrl(globalRootAppUrl + "hdHub").withAutomaticReconnect().build();
 	var subscribe = function () { return hub.invoke("SubscribeTicket", HDApp.TicketId, null, HDApp.IsTech); };
 	hub.on("newComment", RenderNewComment);
+	// the live-chat badge, the other techs viewing this ticket, the other side typing and the browser notifications
+	hub.on("setActiveChat", function (ticketId, active) { if (ticketId == HDApp.TicketId) $(".activeChat").toggle(active); });
+	hub.on("updateViewingTechs", function (ticketId, names) {
+		names = $.grep(names, function (n) { return n != HDApp.UserName; });
+		$(".techsViewingUsernames").text(names.join(", "));
+		$(".techsViewingContainer").toggle(names.length > 0);
+	});
+	hub.on("startTyping", function (name) { if (name != HDApp.UserName) $("#typingIndicator").text(name + " ..."); });
+	hub.on("stopTyping", function () { $("#typingIndicator").text(""); });
+	hub.on("browserPush", ShowBrowserPush);
 	hub.onreconnected(function () { subscribe().then(GetCommentsSince); });
 	hub.start().then(subscribe);
 }
 
+var typingTimer = null;
+
+function StopTyping() {
+	if (typingTimer && HDApp.Hub) HDApp.Hub.invoke("StopTyping", HDApp.TicketId, HDApp.UserName);
+	clearTimeout(typingTimer);
+	typingTimer = null;
+}
+
 $(function () {
+	$("#tbNewComment").on("input", function () {
+		if (!typingTimer && HDApp.Hub) HDApp.Hub.invoke("StartTyping", HDApp.TicketId, HDApp.UserName);
+		clearTimeout(typingTimer);
+		typingTimer = setTimeout(StopTyping, 3000);
+	});
 	// the reply goes by ajax (AddComment answers with the comment's JSON, or nothing for an empty reply)
 	$("#replyForm").submit(function () {
+		StopTyping();
 		$.post(this.action, $(this).serialize(), function (r) { if (r && r.CommentID) location.reload(); });
 		return false;
 	});

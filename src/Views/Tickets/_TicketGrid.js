@@ -74,3 +74,25 @@ $(function () {
 		$("#" + $(this).attr("data-dialogId")).show();
 	});
 });
+
+// live updates over the hub: a changed ticket's row is drawn anew (a deleted one leaves), the live-chat and viewing
+// badges follow the pushes, and the tech's browser notifications show
+$(function () {
+	if (!window.signalR) return;
+	if ("Notification" in window && Notification.permission == "default") Notification.requestPermission();
+	var hub = new signalR.HubConnectionBuilder().withUrl(globalRootAppUrl + "hdHub").withAutomaticReconnect().build();
+	var viewing = function (ticketId, names) { $("#ticketRow" + ticketId + " .techsViewing").toggle(names.length > 0).attr("title", names.join(", ")); };
+	hub.on("updateTicket", function (t) {
+		var row = $("#ticketRow" + t.TicketID);
+		if (t.StatusID == -1) row.remove();
+		else if (row.length) $.post(globalRootAppUrl + "Tickets/RenderTicket", { ticketId: t.TicketID }, function (html) { if ($.trim(html)) row.replaceWith(html); });
+	});
+	hub.on("setActiveChat", function (ticketId, active) { $("#ticketRow" + ticketId + " .live-badge").toggle(active); });
+	hub.on("updateViewingTechs", viewing);
+	hub.on("browserPush", ShowBrowserPush);
+	var subscribe = function () { return hub.invoke("SubscribeGrid"); };
+	hub.onreconnected(subscribe);
+	hub.start().then(subscribe).then(function () {
+		$.getJSON(globalRootAppUrl + "Tickets/GetViewingTechsForAllTickets", function (list) { $.each(list, function (i, v) { viewing(v.TicketID, v.ViewingTechs); }); });
+	});
+});

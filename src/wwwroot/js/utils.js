@@ -15,6 +15,12 @@ function areNotificationsDisabled() {
 	return "Notification" in window && Notification.permission != "granted";
 }
 
+// The hub's "browserPush" to a tech (grid and ticket page): a browser notification that opens the ticket when clicked.
+function ShowBrowserPush(title, body, ticketId) {
+	if (!("Notification" in window) || Notification.permission != "granted") return;
+	new Notification(title, { body: body }).onclick = function () { window.open(globalRootAppUrl + "Ticket/" + ticketId); };
+}
+
 function IsIE() {
 	return /MSIE |Trident\//.test(navigator.userAgent);
 }
