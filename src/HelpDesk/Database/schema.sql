@@ -689,7 +689,19 @@ CREATE TABLE Integrations (
 )
 
 CREATE TABLE IntegrationTicketData (
-	IssueID int NULL
+	IssueID int NULL,
+	AsanaTaskUrl nvarchar(max) NULL,
+	BasecampTodoUrl nvarchar(max) NULL,
+	BitbucketIssueUrl nvarchar(max) NULL,
+	ClickUpTaskUrl nvarchar(max) NULL,
+	GitHubIssueUrl nvarchar(max) NULL,
+	GitLabIssueUrl nvarchar(max) NULL,
+	HarvestProjectUrl nvarchar(max) NULL,
+	JiraIssueUrl nvarchar(max) NULL,
+	LansweeperIds nvarchar(max) NULL,
+	SnipeItIds nvarchar(max) NULL,
+	TrelloCardUrl nvarchar(max) NULL,
+	VSOWorkItemUrl nvarchar(max) NULL
 )
 
 CREATE TABLE IssueEmailMessageID (
@@ -828,7 +840,7 @@ CREATE TABLE UserSavedFilters (
 
 CREATE TABLE YearInReviewReport (
 	InstanceID int NOT NULL DEFAULT (0),
-	json int NULL
+	Json nvarchar(max) NULL
 )
 
 CREATE TABLE ZapierSubscriptions (
@@ -838,8 +850,30 @@ CREATE TABLE ZapierSubscriptions (
 	TargetURL nvarchar(max) NULL
 )
 
+GO
+-- Working minutes from @start to @end: the minutes inside the daily work hours (@hourFrom to @hourTo, as HHMM; a shift may
+-- cross midnight) of the shifts that begin Monday to Friday. Without work hours (NULL or equal) every minute counts.
+CREATE FUNCTION dbo.GetWorkingMinutesDiff(@start datetime, @end datetime, @hourFrom int, @hourTo int)
+RETURNS int
+AS
+BEGIN
+	RETURN CASE
+		WHEN @start IS NULL OR @end IS NULL THEN NULL
+		WHEN @end <= @start THEN 0
+		WHEN @hourFrom IS NULL OR @hourTo IS NULL OR @hourFrom = @hourTo THEN DATEDIFF(minute, @start, @end)
+		ELSE (SELECT SUM(CASE WHEN ShiftEnd > ShiftStart THEN DATEDIFF(minute, ShiftStart, ShiftEnd) ELSE 0 END)
+			FROM (SELECT CASE WHEN DayStart > @start THEN DayStart ELSE @start END AS ShiftStart,
+					CASE WHEN DayEnd < @end THEN DayEnd ELSE @end END AS ShiftEnd
+				FROM (SELECT DayStart, DATEADD(minute, (@hourTo / 100 * 60 + @hourTo % 100 - @hourFrom / 100 * 60 - @hourFrom % 100 + 1440) % 1440, DayStart) AS DayEnd
+					FROM (SELECT DATEADD(minute, @hourFrom / 100 * 60 + @hourFrom % 100, DATEADD(day, value, CAST(CAST(@start AS date) AS datetime))) AS DayStart
+						FROM GENERATE_SERIES(-1, DATEDIFF(day, @start, @end)) AS Days) AS Shifts
+					WHERE DATEDIFF(day, '19000101', DayStart) % 7 < 5) AS WorkShifts) AS Worked)
+	END
+END
+GO
+
 -- Seed rows of a fresh install: the single instance (id 0, a trial until its record says otherwise), its settings,
--- the built-in statuses (New 1, In progress 2, Closed 3) and priorities (Low -1, Normal 0, High 1, Critical 2),
+-- the built-in statuses (Deleted -1, New 1, In progress 2, Closed 3) and priorities (Low -1, Normal 0, High 1, Critical 2),
 -- one category and the administrator (password "admin", stored in the legacy MD5 form that the first login upgrades).
 SET IDENTITY_INSERT Instances ON
 INSERT INTO Instances (InstanceID, InstanceName, IsTrial, ValidTill, IsActive, MaxTechs) VALUES (0, N'helpdesk', 1, GETDATE(), 1, 5)
@@ -849,7 +883,7 @@ INSERT INTO hdSettings (InstanceID, EmailNotificationsEnabled, AutoLoginSharedSe
 VALUES (0, 0, CONVERT(nvarchar(36), NEWID()), N'Support Team', N'Help Desk', N'34383E', N'4C5B6B', N'C7D4E2', N'FFFFFF', N'FFFFFF')
 
 SET IDENTITY_INSERT hdStatus ON
-INSERT INTO hdStatus (StatusID, InstanceID, Name, StopTimeSpent) VALUES (1, 0, N'New', 0), (2, 0, N'In progress', 0), (3, 0, N'Closed', 1)
+INSERT INTO hdStatus (StatusID, InstanceID, Name, StopTimeSpent) VALUES (-1, 0, N'Deleted', 0), (1, 0, N'New', 0), (2, 0, N'In progress', 0), (3, 0, N'Closed', 1)
 SET IDENTITY_INSERT hdStatus OFF
 
 SET IDENTITY_INSERT Priorities ON

@@ -29,6 +29,30 @@ function isDarkMode() {
 	return window.matchMedia && window.matchMedia("(prefers-color-scheme: dark)").matches;
 }
 
+// the text of an HTML-encoded string (the language strings come encoded)
+function DecodeHtml(html) {
+	return $("<textarea/>").html(html).text();
+}
+
+// KB article page: an image of the body that is an attached file hides that file's thumbnail (lnkFile<id>), and an image
+// not in a link yet opens full size.
+function HideInlineImgThunmbsAndAddLink() {
+	$("#body img").each(function () {
+		var m = /File\/Get\/(\d+)/i.exec(this.src);
+		if (m) $("#lnkFile" + m[1]).hide();
+		if (!$(this).closest("a").length) $(this).wrap($("<a target='_blank'></a>").attr("href", this.src));
+	});
+}
+
+// Links to a YouTube or Vimeo video inside the container become the video's player.
+function ExpandYoutubeAndVimeo(container) {
+	$("a", container).each(function () {
+		var m = /(?:youtube\.com\/watch\?v=|youtu\.be\/)([\w-]+)/.exec(this.href), src = m && "https://www.youtube.com/embed/" + m[1];
+		if (!m && (m = /vimeo\.com\/(\d+)/.exec(this.href))) src = "https://player.vimeo.com/video/" + m[1];
+		if (src) $(this).replaceWith($("<iframe width='560' height='315' frameborder='0' allowfullscreen></iframe>").attr("src", src));
+	});
+}
+
 // UserBox and CompanyBox (HtmlHelpers): the text box offers url's "name|id" lines; picking one puts its id in the hidden
 // input and runs the box's onSelect script; emptying the text empties the id.
 function InitUserBox(id, onSelect, url) {
@@ -36,6 +60,19 @@ function InitUserBox(id, onSelect, url) {
 		$("#" + id).val(data[1]);
 		if (onSelect) new Function(onSelect)();
 	}).on("change", function () { if (!this.value) $("#" + id).val(""); });
+}
+
+// The Dropbox, OneDrive and Box pickers (_DropboxPicker...): a file of that drive is attached as its shared link, in the
+// gdFile and gdFileName fields that the upload form posts for the Google Drive picker too.
+function AddCloudFile(link, drive) {
+	var url = prompt(drive + " file link:");
+	if (!url) return;
+	var name = decodeURIComponent(url.split("?")[0].split("/").pop()) || url;
+	var el = $("<div><a href='javascript:void(0)' onclick='$(this).parent().remove()'><i class='fa fa-times'></i></a> <span></span><input type='hidden' name='gdFile' /><input type='hidden' name='gdFileName' /></div>");
+	el.find("span").text(name);
+	el.find("[name=gdFile]").val(url);
+	el.find("[name=gdFileName]").val(name);
+	$(link).after(el);
 }
 
 $(function () {
