@@ -174,3 +174,18 @@ $(function () {
 		ShowSavedFilters();
 	});
 });
+
+// live updates over the hub: a changed ticket's row is drawn anew, the live-chat and viewing badges follow the pushes,
+// and the tech's browser notifications show
+$(function () {
+	if (!window.signalR) return;
+	if ("Notification" in window && Notification.permission == "default") Notification.requestPermission();
+	var hub = new signalR.HubConnectionBuilder().withUrl(globalRootAppUrl + "hdHub").withAutomaticReconnect().build();
+	hub.on("updateTicket", function (t) { RenderTicketRow(t.TicketID); });
+	hub.on("setActiveChat", function (ticketId, active) { $("#ticketRow" + ticketId + " .live-badge").toggle(active); });
+	hub.on("updateViewingTechs", ShowViewingTechs);
+	hub.on("browserPush", ShowBrowserPush);
+	var subscribe = function () { return hub.invoke("SubscribeGrid"); };
+	hub.onreconnected(subscribe);
+	hub.start().then(subscribe);
+});
