@@ -3,6 +3,7 @@ using HelpDesk.BusinessLayer;
 using HelpDesk.Models;
 using Microsoft.AspNetCore.Mvc.Testing;
 using Xunit;
+using static HelpDesk.Tests.TestApp;
 
 namespace HelpDesk.Tests
 {
@@ -15,9 +16,6 @@ namespace HelpDesk.Tests
 		private readonly WebApplicationFactory<Program> _factory;
 
 		public AdminCustomizationTests(WebApplicationFactory<Program> factory) => _factory = factory;
-
-		private static FormUrlEncodedContent Form(params (string Key, string Value)[] fields) =>
-			new(fields.Select(f => KeyValuePair.Create(f.Key, f.Value)));
 
 		[Fact]
 		public async Task ComboFieldOptionsAreOfferedOnTheNewTicketFormInTheirOrder()

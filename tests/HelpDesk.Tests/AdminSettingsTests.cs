@@ -6,6 +6,7 @@ using Microsoft.AspNetCore.Hosting;
 using Microsoft.AspNetCore.Mvc.Testing;
 using Microsoft.Extensions.DependencyInjection;
 using Xunit;
+using static HelpDesk.Tests.TestApp;
 
 namespace HelpDesk.Tests
 {
@@ -40,8 +41,6 @@ namespace HelpDesk.Tests
 		private readonly ClientIpFactory _factory;
 
 		public AdminSettingsTests(ClientIpFactory factory) => _factory = factory;
-
-		private static FormUrlEncodedContent Form(params (string, string)[] fields) => new(fields.Select(f => KeyValuePair.Create(f.Item1, f.Item2)));
 
 		[Fact]
 		public async Task GeneralAndEmailSettingsKeepWhatTheFormPosted()

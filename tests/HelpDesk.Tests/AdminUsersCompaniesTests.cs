@@ -4,6 +4,7 @@ using HelpDesk.BusinessLayer;
 using HelpDesk.Models;
 using Microsoft.AspNetCore.Mvc.Testing;
 using Xunit;
+using static HelpDesk.Tests.TestApp;
 
 namespace HelpDesk.Tests
 {
@@ -15,8 +16,6 @@ namespace HelpDesk.Tests
 		private readonly WebApplicationFactory<Program> _factory;
 
 		public AdminUsersCompaniesTests(WebApplicationFactory<Program> factory) => _factory = factory;
-
-		private static FormUrlEncodedContent Form(params (string, string)[] fields) => new(fields.Select(f => KeyValuePair.Create(f.Item1, f.Item2)));
 
 		[Fact]
 		public async Task UsersImportedFromCsvAreMovedDisabledExportedAndDeletedButNotTheAdmin()
@@ -34,8 +33,8 @@ namespace HelpDesk.Tests
 			try
 			{
 				var antiforgery = await client.FormToken("/Admin/Users");
-				Task Bulk(string action, params (string, string)[] more) => client.PostAsync("/Admin/BulkActionUsers",
-					Form(new[] { ("__RequestVerificationToken", antiforgery), ("bulkaction", action), ("cbDel" + a, "1"), ("cbDel" + b, "1") }.Concat(more).ToArray()));
+				Task Bulk(string action, params (string, object)[] more) => client.PostAsync("/Admin/BulkActionUsers",
+					Form(new (string, object)[] { ("__RequestVerificationToken", antiforgery), ("bulkaction", action), ("cbDel" + a, "1"), ("cbDel" + b, "1") }.Concat(more).ToArray()));
 				await Bulk("moveToCompany", ("selCompanyId", companyId.ToString()));
 				await Bulk("disable");
 

@@ -8,6 +8,7 @@ using HelpDesk.BusinessLayer;
 using Jitbit.Utils;
 using Microsoft.AspNetCore.Mvc.Testing;
 using Xunit;
+using static HelpDesk.Tests.TestApp;
 
 namespace HelpDesk.Tests
 {
@@ -27,9 +28,6 @@ namespace HelpDesk.Tests
 			client.DefaultRequestHeaders.Authorization = new AuthenticationHeaderValue("Basic", Convert.ToBase64String(Encoding.UTF8.GetBytes(username + ":" + password)));
 			return client;
 		}
-
-		private static FormUrlEncodedContent Form(params (string, object)[] fields) =>
-			new(fields.Select(f => KeyValuePair.Create(f.Item1, f.Item2.ToString())));
 
 		private static StringContent Json(object value) => new(JsonSerializer.Serialize(value), Encoding.UTF8, "application/json");
 

@@ -4,6 +4,7 @@ using HelpDesk.BusinessLayer;
 using Jitbit.Utils;
 using Microsoft.AspNetCore.Mvc.Testing;
 using Xunit;
+using static HelpDesk.Tests.TestApp;
 
 namespace HelpDesk.Tests
 {
@@ -15,9 +16,6 @@ namespace HelpDesk.Tests
 		private readonly WebApplicationFactory<Program> _factory;
 
 		public AssetsTests(WebApplicationFactory<Program> factory) => _factory = factory;
-
-		private static FormUrlEncodedContent Form(params (string, string)[] fields) =>
-			new(fields.Select(f => System.Collections.Generic.KeyValuePair.Create(f.Item1, f.Item2)));
 
 		// Saves a new asset through the edit form; returns its id.
 		private static async Task<int> NewAsset(HttpClient client, string name, params (string, string)[] more)
@@ -85,7 +83,7 @@ namespace HelpDesk.Tests
 			var token = Guid.NewGuid().ToString("N");
 			var a = await NewAsset(client, "Phone " + token);
 			var b = await NewAsset(client, "Tablet " + token);
-			FormUrlEncodedContent Ids(params int[] ids) => Form(ids.Select(i => ("ids", i.ToString())).ToArray());
+			FormUrlEncodedContent Ids(params int[] ids) => Form(ids.Select(i => ("ids", (object)i)).ToArray());
 
 			await client.PostAsync("/Assets/CloneAssets", Ids(a, b));
 			var copy = Assets.GetAssetIDbyModelName("Phone " + token + " (copy)", 0);

@@ -4,6 +4,7 @@ using HelpDesk.BusinessLayer;
 using Jitbit.Utils;
 using Microsoft.AspNetCore.Mvc.Testing;
 using Xunit;
+using static HelpDesk.Tests.TestApp;
 
 namespace HelpDesk.Tests
 {
@@ -15,9 +16,6 @@ namespace HelpDesk.Tests
 		private readonly WebApplicationFactory<Program> _factory;
 
 		public IdeasTests(WebApplicationFactory<Program> factory) => _factory = factory;
-
-		private static FormUrlEncodedContent Form(params (string, string)[] fields) =>
-			new(fields.ToDictionary(f => f.Item1, f => f.Item2));
 
 		// A client signed in as a new user, who is no technician.
 		private Task<HttpClient> UserClient(string token) => _factory.SignedInClient(

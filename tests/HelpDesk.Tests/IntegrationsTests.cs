@@ -3,6 +3,7 @@ using System.Text.Json.Nodes;
 using HelpDesk.BusinessLayer;
 using Microsoft.AspNetCore.Mvc.Testing;
 using Xunit;
+using static HelpDesk.Tests.TestApp;
 
 namespace HelpDesk.Tests
 {
@@ -16,8 +17,6 @@ namespace HelpDesk.Tests
 		private readonly WebApplicationFactory<Program> _factory;
 
 		public IntegrationsTests(WebApplicationFactory<Program> factory) => _factory = factory;
-
-		private static FormUrlEncodedContent Form(params (string, string)[] fields) => new(fields.ToDictionary(f => f.Item1, f => f.Item2));
 
 		private static async Task<int> NewTicket(string subject)
 		{

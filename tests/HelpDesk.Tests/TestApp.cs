@@ -29,6 +29,12 @@ namespace HelpDesk.Tests
 		public static async Task<string> FormToken(this HttpClient client, string url) =>
 			System.Text.RegularExpressions.Regex.Match(await client.GetStringAsync(url), "name=\"__RequestVerificationToken\" type=\"hidden\" value=\"([^\"]+)\"").Groups[1].Value;
 
+		/// <summary>
+		/// A form post of these fields, in their order.
+		/// </summary>
+		public static FormUrlEncodedContent Form(params (string Name, object Value)[] fields) =>
+			new(fields.Select(f => KeyValuePair.Create(f.Name, f.Value?.ToString())));
+
 		public static (int UserId, int CategoryId) AdminAndCategory()
 		{
 			using var cn = DBUtils.GetNewOpenConnection();

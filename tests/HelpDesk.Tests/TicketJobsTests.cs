@@ -6,6 +6,7 @@ using HelpDesk.BusinessLayer;
 using Jitbit.Utils;
 using Microsoft.AspNetCore.Mvc.Testing;
 using Xunit;
+using static HelpDesk.Tests.TestApp;
 
 namespace HelpDesk.Tests
 {
@@ -24,9 +25,6 @@ namespace HelpDesk.Tests
 			var (userId, categoryId) = TestApp.AdminAndCategory();
 			return TicketUtils.AddNewTicketAsync(userId, categoryId, subject, "Body of " + subject, 0, 0, skipGettingKBSuggestions: true);
 		}
-
-		static FormUrlEncodedContent Form(params (string Name, object Value)[] values) =>
-			new(values.ToDictionary(v => v.Name, v => v.Value.ToString()));
 
 		static int Status(int ticketId) => TicketUtils.GetTicketBasicInfo(ticketId).StatusID;
 

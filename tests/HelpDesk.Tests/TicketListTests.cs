@@ -4,6 +4,7 @@ using HelpDesk.BusinessLayer;
 using Jitbit.Utils;
 using Microsoft.AspNetCore.Mvc.Testing;
 using Xunit;
+using static HelpDesk.Tests.TestApp;
 
 namespace HelpDesk.Tests
 {
@@ -16,8 +17,6 @@ namespace HelpDesk.Tests
 		private readonly WebApplicationFactory<Program> _factory;
 
 		public TicketListTests(WebApplicationFactory<Program> factory) => _factory = factory;
-
-		static FormUrlEncodedContent Form(params (string, string)[] fields) => new(fields.ToDictionary(f => f.Item1, f => f.Item2));
 
 		static async Task<int[]> NewTickets(int categoryId, params string[] subjects)
 		{

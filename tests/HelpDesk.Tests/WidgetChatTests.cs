@@ -7,6 +7,7 @@ using Microsoft.AspNetCore.Mvc.Testing;
 using Microsoft.AspNetCore.SignalR.Client;
 using Microsoft.AspNetCore.WebUtilities;
 using Xunit;
+using static HelpDesk.Tests.TestApp;
 
 namespace HelpDesk.Tests
 {
@@ -19,9 +20,6 @@ namespace HelpDesk.Tests
 		private readonly WebApplicationFactory<Program> _factory;
 
 		public WidgetChatTests(WebApplicationFactory<Program> factory) => _factory = factory;
-
-		static FormUrlEncodedContent Form(params (string Name, object Value)[] values) =>
-			new(values.ToDictionary(v => v.Name, v => v.Value.ToString()));
 
 		async Task<(HubConnection Hub, Task<string> Reply)> Subscribe(int ticketId, string widgetClientId)
 		{
