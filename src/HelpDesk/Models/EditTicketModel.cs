@@ -3,6 +3,7 @@ using HelpDesk.BusinessLayer;
 using System.ComponentModel.DataAnnotations;
 using Microsoft.Data.SqlClient;
 using Microsoft.AspNetCore.Http;
+using FastCache;
 
 namespace HelpDesk.Models
 {

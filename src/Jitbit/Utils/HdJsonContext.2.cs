@@ -4,7 +4,7 @@ using System.Collections.Generic;
 
 using HelpDesk.BusinessLayer;
 using HelpDesk.Models;
-using static Jitbit.Utils.Office365Utils;
+using Office365Utils;
 
 namespace Jitbit.Utils
 {

@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.Text.Json;
 using System.Net.Http.Headers;
+using Jitbit.Models;
 using Microsoft.AspNetCore.SignalR;
 using System.Text.Json.Serialization;
 using System.Text.Json.Serialization.Metadata;

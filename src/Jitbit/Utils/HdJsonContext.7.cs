@@ -5,7 +5,7 @@ using HelpDesk.Models;
 
 using Jitbit.Utils;
 
-using static Jitbit.Utils.Office365Utils;
+using Office365Utils;
 
 namespace Jitbit.Utils;
 

@@ -11,12 +11,13 @@ namespace Jitbit.Utils
     using System.Collections.Generic;
     using System.Text.Json;
     using System.Text.Json.Serialization;
+    using System.Text.Json.Serialization.Converters;
     using System.Text.Json.Serialization.Metadata;
     using System.Runtime.CompilerServices;
     using HelpDesk.BusinessLayer;
-    using static HelpDesk.BusinessLayer.AIUtils;
+    using HelpDesk.BusinessLayer.AIUtils;
     using HelpDesk.Models;
-    using static Office365Utils;
+    using Office365Utils;
 
     internal partial class HdJsonContext : JsonSerializerContext, IJsonTypeInfoResolver
     {

@@ -1,9 +1,9 @@
 using System.Collections.Generic;
 using System.Text.Json;
 using System.Text.Json.Serialization;
-using static Jitbit.Utils.Office365Utils;
+using Office365Utils;
 using HelpDesk.BusinessLayer;
-using static HelpDesk.BusinessLayer.AIUtils;
+using HelpDesk.BusinessLayer.AIUtils;
 using HelpDesk.Models;
 
 namespace Jitbit.Utils;
