@@ -177,7 +177,7 @@ WriteAttributeValue("", 1444, HelpDesk.Resources.LangStrings.Build, 1444, 18, fa
             WriteLiteral(":\r\n\t\t\t\t\t");
 #nullable restore
 #line 44 "D:\ProdWork\Helpdesk\Help Desk\hdfull_app\Views\Reporting\Summary.cshtml"
-               // repeat: 0 is passed through to StatusSelect as it stands. The rendered select
+               // The rendered select
                // gets the id "statusId", which the multiselect setup and the status chart click
                // handler both look up.
                Write(Html.StatusSelect(Model.Statuses, new Jitbit.Utils.Params() { { "style", "width:100%" } }));
