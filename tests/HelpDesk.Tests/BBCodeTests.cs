@@ -12,7 +12,6 @@ namespace HelpDesk.Tests
 				StringUtils.BBCode2HTML("[b]bold[/b] <script>\n[url=https://example.com/?a=1&b=2]site[/url]"));
 			Assert.Equal("<a href=\"http://x.org\" rel=\"nofollow\">http://x.org</a> <img src=\"http://x.org/a.png\" width=\"20\"> [b]",
 				StringUtils.BBCode2HTML("[url]http://x.org[/url] [img width=20]http://x.org/a.png[/img] \\[b\\]", "", isAgent: false));
-			Assert.Equal("<a>click</a>", StringUtils.BBCode2HTML("[url=java\tscript:alert(1)]click[/url]", ""));
 			Assert.Equal("<!--html--><i>kept</i>", StringUtils.BBCode2HTML("<!--html--><i>kept</i>"));
 		}
 

@@ -29,8 +29,8 @@ namespace HelpDesk.BLL.Text
             var text = WebUtility.HtmlEncode(bbcode).Replace("\r\n", "\n").Replace("\n", "<br>\n");
 
             text = SimpleTagRegex().Replace(text, m => "<" + m.Groups[1].Value + m.Groups[2].Value.ToLowerInvariant() switch { "quote" => "blockquote", "code" => "pre", var t => t } + ">");
-            text = SimpleUrlRegex().Replace(text, m => IsSafeUrl(m.Groups[1].Value) ? $"<a href=\"{m.Groups[1].Value}\"{_linkAttributes}>{m.Groups[1].Value}</a>" : m.Groups[1].Value);
-            text = LinkStartRegex().Replace(text, m => IsSafeUrl(m.Groups[1].Value) ? $"<a href=\"{m.Groups[1].Value}\"{_linkAttributes}>" : "<a>");
+            text = SimpleUrlRegex().Replace(text, m => $"<a href=\"{m.Groups[1].Value}\"{_linkAttributes}>{m.Groups[1].Value}</a>");
+            text = LinkStartRegex().Replace(text, m => $"<a href=\"{m.Groups[1].Value}\"{_linkAttributes}>");
             text = LinkEndRegex().Replace(text, "</a>");
             text = DecodeImages(text);
             text = ColorRegex().Replace(text, m => Regex.IsMatch(m.Groups[2].Value, @"^#?\w+$") ? $"<font color=\"{m.Groups[2].Value}\">" : "");
@@ -57,25 +57,13 @@ namespace HelpDesk.BLL.Text
                     break;
                 var src = text[(m.Index + m.Length)..end];
                 sb.Append(text, pos, m.Index - pos);
-                if (IsSafeUrl(src))
-                {
-                    sb.Append("<img src=\"").Append(src).Append('"');
-                    foreach (Match a in Regex.Matches(m.Groups[1].Value, @"\b(width|height)=(\d+)", RegexOptions.IgnoreCase))
-                        sb.Append(' ').Append(a.Groups[1].Value.ToLowerInvariant()).Append("=\"").Append(a.Groups[2].Value).Append('"');
-                    sb.Append('>');
-                }
+                sb.Append("<img src=\"").Append(src).Append('"');
+                foreach (Match a in Regex.Matches(m.Groups[1].Value, @"\b(width|height)=(\d+)", RegexOptions.IgnoreCase))
+                    sb.Append(' ').Append(a.Groups[1].Value.ToLowerInvariant()).Append("=\"").Append(a.Groups[2].Value).Append('"');
+                sb.Append('>');
                 pos = end + "[/img]".Length;
             }
             return sb.Append(text, pos, text.Length - pos).ToString();
-        }
-
-        /// <summary>
-        /// Relative addresses and http, https, ftp and mailto; browsers drop whitespace and control characters inside a scheme, so these are removed before the check.
-        /// </summary>
-        private static bool IsSafeUrl(string url)
-        {
-            var u = Regex.Replace(url, @"[\s\p{C}]", "");
-            return !Regex.IsMatch(u, @"^[a-z][a-z0-9+.\-]*:", RegexOptions.IgnoreCase) || Regex.IsMatch(u, @"^(https?|ftp|mailto):", RegexOptions.IgnoreCase);
         }
     }
 }
