@@ -15,16 +15,10 @@ namespace HelpDesk.Tests
 
 		public AdminCategoriesTests(WebApplicationFactory<Program> factory) => _factory = factory;
 
-		private async Task<HttpClient> SignIn()
-		{
-			var client = await _factory.AdminClient();
-			return client;
-		}
-
 		[Fact]
 		public async Task AdminHomeAnswers()
 		{
-			var client = await SignIn();
+			var client = await _factory.AdminClient();
 			var home = await client.GetAsync("/Admin/Index");
 			Assert.Equal(HttpStatusCode.OK, home.StatusCode);
 			Assert.Contains("/Admin/Categories", await home.Content.ReadAsStringAsync());
@@ -34,7 +28,7 @@ namespace HelpDesk.Tests
 		public async Task CategoryIsCreatedRenamedAndItsSectionRenamed()
 		{
 			var token = Guid.NewGuid().ToString("N");
-			var client = await SignIn();
+			var client = await _factory.AdminClient();
 			Assert.Contains("action=\"/Admin/CreateCategory\"", await client.GetStringAsync("/Admin/Categories"));
 
 			var create = await client.PostAsync("/Admin/CreateCategory", new FormUrlEncodedContent(new Dictionary<string, string>

@@ -76,8 +76,7 @@ namespace HelpDesk.Tests
 		{
 			var token = Guid.NewGuid().ToString("N");
 			var client = await _factory.AdminClient();
-			var (userId, categoryId) = TestApp.AdminAndCategory();
-			var ticketId = await TicketUtils.AddNewTicketAsync(userId, categoryId, "Desk " + token, "Wobbly", 0, 0, skipGettingKBSuggestions: true);
+			var ticketId = await NewTicket("Desk " + token);
 			var (a, b, c) = (await TagUtils.TagTicket(0, "a" + token, ticketId, 0), await TagUtils.TagTicket(0, "b" + token, ticketId, 0), await TagUtils.TagTicket(0, "c" + token, ticketId, 0));
 
 			await client.PostAsync("/Admin/RenameTag", Form(("tagId", a.ToString()), ("name", "renamed" + token)));
@@ -94,7 +93,7 @@ namespace HelpDesk.Tests
 		{
 			var token = Guid.NewGuid().ToString("N");
 			var client = await _factory.AdminClient();
-			var (adminId, otherCategoryId) = TestApp.AdminAndCategory();
+			var (_, otherCategoryId) = TestApp.AdminAndCategory();
 			var categoryId = TicketCategories.CreateCategory("Perm " + token, 0);
 			var companyId = UserUtils.CreateCompany(0, "Co " + token);
 			UserInfo NewUser(string name, int? company = null) => UserUtils.AddNewUserGetInfo(name + token, "secret1", name + token + "@example.com", name, "", "", "", "", 0, sendWelcome: false, companyId: company);
@@ -119,7 +118,7 @@ namespace HelpDesk.Tests
 				Assert.False(await CanSubmit(colleague));
 
 				Assert.Equal("false", await client.GetStringAsync("/Admin/IsCategoryWithTickets/" + categoryId));
-				var ticketId = await TicketUtils.AddNewTicketAsync(adminId, categoryId, "Chair " + token, "Squeaks", 0, 0, skipGettingKBSuggestions: true);
+				var ticketId = await NewTicket("Chair " + token, categoryId: categoryId);
 				Assert.Equal("true", await client.GetStringAsync("/Admin/IsCategoryWithTickets/" + categoryId));
 				Assert.Equal("error", await (await client.PostAsync("/Admin/DeleteCat", Form(("id", categoryId.ToString())))).Content.ReadAsStringAsync());
 				Assert.Equal("ok", await (await client.PostAsync("/Admin/DeleteCat", Form(("id", categoryId.ToString()), ("newCatId", otherCategoryId.ToString())))).Content.ReadAsStringAsync());

@@ -3,9 +3,7 @@ using System.Net.Http.Headers;
 using System.Net.Sockets;
 using System.Text;
 using System.Text.Json;
-using Dapper;
 using HelpDesk.BusinessLayer;
-using Jitbit.Utils;
 using Microsoft.AspNetCore.Mvc.Testing;
 using Xunit;
 using static HelpDesk.Tests.TestApp;
@@ -36,12 +34,6 @@ namespace HelpDesk.Tests
 		private static async Task<JsonElement> Get(HttpClient client, string url) => JsonDocument.Parse(await client.GetStringAsync(url)).RootElement;
 
 		private static int[] Ids(JsonElement list, string name = "IssueID") => list.EnumerateArray().Select(t => t.GetProperty(name).GetInt32()).ToArray();
-
-		private static T Scalar<T>(string sql, object param)
-		{
-			using var cn = DBUtils.GetNewOpenConnection();
-			return cn.ExecuteScalar<T>(sql, param);
-		}
 
 		private static async Task<int> NewTicket(HttpClient api, int categoryId, string subject, params (string, object)[] more) =>
 			int.Parse(await Text(api.PostAsync("/api/Ticket", Form([("categoryId", categoryId), ("subject", subject), ("body", "Body of " + subject), .. more]))));
@@ -82,18 +74,18 @@ namespace HelpDesk.Tests
 				{ new StringContent(cat.ToString()), "categoryId" }, { new StringContent("VPN " + token), "subject" }, { new StringContent("down"), "body" },
 				{ new StringContent("log " + token), "file", "vpn.log" }
 			})));
-			Assert.Equal("vpn.log", Scalar<string>("SELECT FileName FROM hdFileAttachments WHERE IssueID=@withFile", new { withFile }));
+			Assert.Equal("vpn.log", Sql<string>("SELECT FileName FROM hdFileAttachments WHERE IssueID=@withFile", new { withFile }));
 
 			var json = int.Parse(await Text(api.PostAsync("/api/Ticket", Json(new { categoryId = cat, subject = "Mail " + token, body = "bounces", submitterEmail = token + "@example.com" }))));
-			Assert.Equal(token + "@example.com", Scalar<string>("SELECT Email FROM hdUsers JOIN hdIssues ON hdIssues.UserID=hdUsers.UserID WHERE IssueID=@json", new { json }));
+			Assert.Equal(token + "@example.com", Sql<string>("SELECT Email FROM hdUsers JOIN hdIssues ON hdIssues.UserID=hdUsers.UserID WHERE IssueID=@json", new { json }));
 			Assert.Equal(HttpStatusCode.BadRequest, (await api.PostAsync("/api/Ticket", Form(("categoryId", cat), ("subject", "no body")))).StatusCode);
 
 			await api.PostAsync("/api/UpdateTicket", Json(new { id = json, priority = 1, dueDate = new DateTime(2031, 5, 6), tags = "u" + token }));
-			Assert.Equal((1, new DateTime(2031, 5, 6)), (Scalar<int>("SELECT Priority FROM hdIssues WHERE IssueID=@json", new { json }), Scalar<DateTime>("SELECT DueDate FROM hdIssues WHERE IssueID=@json", new { json })));
+			Assert.Equal((1, new DateTime(2031, 5, 6)), (Sql<int>("SELECT Priority FROM hdIssues WHERE IssueID=@json", new { json }), Sql<DateTime>("SELECT DueDate FROM hdIssues WHERE IssueID=@json", new { json })));
 			Assert.Equal(HttpStatusCode.NotFound, (await api.PostAsync("/api/UpdateTicket", Form(("id", 999999), ("priority", 1)))).StatusCode);
 
 			await api.PostAsync("/api/SetTicketStatus", Form(("id", withFile), ("statusId", 3)));
-			Assert.Equal(3, Scalar<int>("SELECT StatusID FROM hdIssues WHERE IssueID=@withFile", new { withFile }));
+			Assert.Equal(3, Sql<int>("SELECT StatusID FROM hdIssues WHERE IssueID=@withFile", new { withFile }));
 			Assert.Equal(HttpStatusCode.NotFound, (await api.PostAsync("/api/Close?id=999999", null)).StatusCode);
 		}
 
@@ -132,7 +124,7 @@ namespace HelpDesk.Tests
 
 			await api.PostAsync("/api/MergeUsers", Form(("fromUserId", json), ("toUserId", form)));
 			Assert.Equal(HttpStatusCode.NotFound, (await api.GetAsync("/api/User?userId=" + json)).StatusCode);
-			Assert.Equal(form, Scalar<int>("SELECT UserID FROM SecondaryEmails WHERE Email=@email", new { email = "j" + token + "@example.com" }));
+			Assert.Equal(form, Sql<int>("SELECT UserID FROM SecondaryEmails WHERE Email=@email", new { email = "j" + token + "@example.com" }));
 
 			await api.PostAsync("/api/DeleteUser", Form(("userId", form)));
 			Assert.Equal(HttpStatusCode.NotFound, (await api.GetAsync("/api/UserByUsername?username=f" + token)).StatusCode);
@@ -202,9 +194,9 @@ namespace HelpDesk.Tests
 			Assert.Equal([printer], Ids(await Get(api, "/api/Assets?assignedToTicketId=" + ticket), "ItemID"));
 
 			await api.PostAsync("/api/DisableAsset", Form(("assetId", printer)));
-			Assert.True(Scalar<bool>("SELECT Disabled FROM hdAssets WHERE ItemID=@printer", new { printer }));
+			Assert.True(Sql<bool>("SELECT Disabled FROM hdAssets WHERE ItemID=@printer", new { printer }));
 			await api.PostAsync("/api/EnableAsset", Form(("assetId", printer)));
-			Assert.False(Scalar<bool>("SELECT Disabled FROM hdAssets WHERE ItemID=@printer", new { printer }));
+			Assert.False(Sql<bool>("SELECT Disabled FROM hdAssets WHERE ItemID=@printer", new { printer }));
 		}
 
 		[Fact]
@@ -242,7 +234,7 @@ namespace HelpDesk.Tests
 				integration.ZapierEnabled = wasEnabled;
 				await api.PostAsync("/api/ZapierUnsubscribe?id=" + subscription, null);
 			}
-			Assert.Equal(0, Scalar<int>("SELECT COUNT(*) FROM ZapierSubscriptions WHERE SubscriptionID=@subscription", new { subscription }));
+			Assert.Equal(0, Sql<int>("SELECT COUNT(*) FROM ZapierSubscriptions WHERE SubscriptionID=@subscription", new { subscription }));
 		}
 
 		[Fact]

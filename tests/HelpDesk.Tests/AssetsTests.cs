@@ -1,7 +1,5 @@
 using System.Net;
-using Dapper;
 using HelpDesk.BusinessLayer;
-using Jitbit.Utils;
 using Microsoft.AspNetCore.Mvc.Testing;
 using Xunit;
 using static HelpDesk.Tests.TestApp;
@@ -25,11 +23,7 @@ namespace HelpDesk.Tests
 			return Assets.GetAssetIDbyModelName(name, 0);
 		}
 
-		private static bool Disabled(int id)
-		{
-			using var cn = DBUtils.GetNewOpenConnection();
-			return cn.ExecuteScalar<bool>("SELECT Disabled FROM hdAssets WHERE ItemID=@id", new { id });
-		}
+		private static bool Disabled(int id) => Sql<bool>("SELECT Disabled FROM hdAssets WHERE ItemID=@id", new { id });
 
 		[Fact]
 		public async Task AssetIsSavedEditedWithItsGridFieldAndAssigned()
@@ -113,7 +107,7 @@ namespace HelpDesk.Tests
 			var file = string.Join("\r\n", lines.Take(2).Append(lines.Single(l => l.Contains("Router " + token))));
 			await client.PostAsync("/Assets/DeleteAssets", Form(("ids", id.ToString())));
 
-			int Count() { using var cn = DBUtils.GetNewOpenConnection(); return cn.ExecuteScalar<int>("SELECT COUNT(*) FROM hdAssets WHERE InstanceID=0"); }
+			int Count() => Sql<int>("SELECT COUNT(*) FROM hdAssets WHERE InstanceID=0");
 			var before = Count();
 			var import = await client.PostAsync("/Assets/ImportCsv", new MultipartFormDataContent { { new StringContent(file), "file", "assets.csv" } });
 			Assert.EndsWith("importError=False", import.Headers.Location!.OriginalString);
@@ -133,8 +127,7 @@ namespace HelpDesk.Tests
 			var (_, categoryId) = TestApp.AdminAndCategory();
 			var tech = UserUtils.AddNewUserGetInfo("t" + token, "secret1", token + "@example.com", "Tom", "Tech", "", "", "", 0, sendWelcome: false);
 			TicketCategories.AddCategoryPermission(tech.UserID, categoryId);
-			var client = _factory.CreateClient(new WebApplicationFactoryClientOptions { AllowAutoRedirect = false });
-			await client.PostAsync("/User/Login", Form(("Username", tech.Username), ("Password", "secret1")));
+			var client = await _factory.SignedInClient(tech.Username, "secret1");
 			var admin = await _factory.AdminClient();
 
 			Assert.Contains("/Assets/Search", await client.GetStringAsync("/Assets"));

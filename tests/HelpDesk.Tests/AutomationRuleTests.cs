@@ -1,4 +1,3 @@
-using Dapper;
 using HelpDesk.BusinessLayer;
 using HelpDesk.Models;
 using Jitbit.Utils;
@@ -92,8 +91,7 @@ namespace HelpDesk.Tests
 				$$"""[{"Type":"LatestCommentContainsCondition","NOT":false,"Text":"{{token}}","SubmitterRepliesOnly":false}]""",
 				$$"""[{"Type":"SetPriorityAction","Priority":"2"},{"Type":"AddTagAction","Tag":"{{token}}","Remove":false}]"""));
 			var rule = RuleNamed(token);
-			var (userId, categoryId) = TestApp.AdminAndCategory();
-			var ticketId = await TicketUtils.AddNewTicketAsync(userId, categoryId, "Fan " + token, "Loud", 0, 0, skipGettingKBSuggestions: true);
+			var ticketId = await TestApp.NewTicket("Fan " + token);
 			try
 			{
 				Assert.Contains($"value=\"{token}\"", await client.GetStringAsync("/Admin/EditRule/" + rule.RuleID));
@@ -117,19 +115,14 @@ namespace HelpDesk.Tests
 			rule.UpdateActionsAndContidionsFromJson($$"""[{"Type":"OverdueCondition","OverdueHours":1},{"Type":"SubjectContainsCondition","Text":"{{token}}"}]""",
 				$$"""[{"Type":"AddReplyAction","NotificationText":"Any news?"},{"Type":"AddTagAction","Tag":"{{token}}"}]""", null);
 			rule.SaveToDb();
-			var (userId, categoryId) = TestApp.AdminAndCategory();
 			async Task<int> Ticket(double hoursOverdue)
 			{
-				var ticketId = await TicketUtils.AddNewTicketAsync(userId, categoryId, "Heater " + token, "Cold", 0, 0, skipGettingKBSuggestions: true);
+				var ticketId = await TestApp.NewTicket("Heater " + token);
 				await TicketUtils.ChangeTicketDueDate(ticketId, 0, DateTimeUtils.GetCurrTime(0).AddHours(-hoursOverdue), 0);
 				return ticketId;
 			}
 			var (late, barelyLate) = (await Ticket(2), await Ticket(0.5));
-			int Replies(int ticketId)
-			{
-				using var cn = DBUtils.GetNewOpenConnection();
-				return cn.ExecuteScalar<int>("SELECT COUNT(*) FROM hdComments WHERE IssueID=@ticketId AND Body LIKE '%Any news?%'", new { ticketId });
-			}
+			int Replies(int ticketId) => TestApp.Sql<int>("SELECT COUNT(*) FROM hdComments WHERE IssueID=@ticketId AND Body LIKE '%Any news?%'", new { ticketId });
 			try
 			{
 				await AutomationJob.ProcessIssuesAsync(TriggerType.TicketOverdue, CancellationToken.None);
@@ -148,8 +141,7 @@ namespace HelpDesk.Tests
 		{
 			var token = Guid.NewGuid().ToString("N");
 			var client = await _factory.AdminClient();
-			var (userId, categoryId) = TestApp.AdminAndCategory();
-			var ticketId = await TicketUtils.AddNewTicketAsync(userId, categoryId, "Door " + token, "Stuck", 0, 0, skipGettingKBSuggestions: true);
+			var ticketId = await TestApp.NewTicket("Door " + token);
 			var test = await client.PostAsync("/Admin/SaveRule", RuleForm(token, TriggerType.TriggerManually, "[]", """[{"Type":"SetPriorityAction","Priority":"-1"}]""",
 				("testTicketId", ticketId.ToString()), ("test", "Test")));
 			AutomationRule.DeleteRuleById(RuleNamed(token).RuleID, 0);
@@ -170,8 +162,7 @@ namespace HelpDesk.Tests
 			{
 				await client.GetAsync("/Admin/DisableSwitchRule/" + original);
 				await client.GetAsync("/Admin/DisableSwitchRule/" + clone);
-				var (userId, categoryId) = TestApp.AdminAndCategory();
-				var ticketId = await TicketUtils.AddNewTicketAsync(userId, categoryId, "Sink " + token, "Drips", 0, 0, skipGettingKBSuggestions: true);
+				var ticketId = await TestApp.NewTicket("Sink " + token);
 				Assert.Equal(0, TicketUtils.GetTicketBasicInfo(ticketId).Priority); //both disabled
 
 				await client.PostAsync("/Admin/ChangeRulesOrder", new FormUrlEncodedContent(new Dictionary<string, string> { ["rules[]"] = $"{clone},{original}" }));

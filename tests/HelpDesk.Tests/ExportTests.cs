@@ -18,7 +18,7 @@ namespace HelpDesk.Tests
 		public async Task UserListExportsAsCsvReadFromTheDatabase()
 		{
 			var client = _factory.CreateClient(new WebApplicationFactoryClientOptions { AllowAutoRedirect = false });
-			var login = await client.PostAsync("/User/Login", new FormUrlEncodedContent(new Dictionary<string, string> { ["Username"] = "admin", ["Password"] = "admin" }));
+			var login = await client.LogIn("admin", "admin");
 			Assert.Equal(HttpStatusCode.Redirect, login.StatusCode);
 
 			var bytes = await client.GetByteArrayAsync("/Admin/UsersCsv");

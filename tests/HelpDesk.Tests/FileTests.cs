@@ -20,8 +20,7 @@ namespace HelpDesk.Tests
 		public async Task AttachmentsAreServedOnlyToWhoMaySeeTheTicket()
 		{
 			var admin = await _factory.AdminClient();
-			var (adminId, categoryId) = TestApp.AdminAndCategory();
-			var id = await TicketUtils.AddNewTicketAsync(adminId, categoryId, "Files", "Files", 0, 0, skipGettingKBSuggestions: true);
+			var id = await TestApp.NewTicket("Files");
 			var key = Guid.NewGuid().ToString("N");
 			var eml = "Subject: Invoice " + key + "\r\nFrom: a@example.test\r\n\r\nWhere is it?";
 			await admin.PostAsync("/File/FileUpload?key=" + key, new MultipartFormDataContent

@@ -1,7 +1,5 @@
 using System.Net;
-using Dapper;
 using HelpDesk.BusinessLayer;
-using Jitbit.Utils;
 using Microsoft.AspNetCore.Mvc.Testing;
 using Xunit;
 using static HelpDesk.Tests.TestApp;
@@ -21,12 +19,6 @@ namespace HelpDesk.Tests
 		private Task<HttpClient> UserClient(string token) => _factory.SignedInClient(
 			UserUtils.AddNewUserGetInfo("u" + token, "secret1", token + "@example.com", "Ann", "Lee", "", "", "", 0, sendWelcome: false).Username, "secret1");
 
-		private static int IdeaId(string subject)
-		{
-			using var cn = DBUtils.GetNewOpenConnection();
-			return cn.ExecuteScalar<int>("SELECT IdeaID FROM Ideas WHERE Subject=@subject", new { subject });
-		}
-
 		[Fact]
 		public async Task IdeaSubmittedThroughTheFormIsVotedOnceAndMovedToAStatus()
 		{
@@ -38,7 +30,7 @@ namespace HelpDesk.Tests
 
 			var post = await admin.PostAsync("/Ideas/New", Form(("Subject", "Idea " + token), ("Body", "Details"), ("Tags", "i" + token)));
 			Assert.Equal(HttpStatusCode.Redirect, post.StatusCode);
-			var id = IdeaId("Idea " + token);
+			var id = Sql<int>("SELECT IdeaID FROM Ideas WHERE Subject=@subject", new { subject = "Idea " + token });
 			Assert.Contains("Idea " + token, await admin.GetStringAsync("/Ideas/Tag/" + TagUtils.GetTagID("i" + token, 0)));
 
 			// the author's own vote does not count; another user's counts once

@@ -18,12 +18,6 @@ namespace HelpDesk.Tests
 
 		public IntegrationsTests(WebApplicationFactory<Program> factory) => _factory = factory;
 
-		private static async Task<int> NewTicket(string subject)
-		{
-			var (userId, categoryId) = TestApp.AdminAndCategory();
-			return await TicketUtils.AddNewTicketAsync(userId, categoryId, subject, "Details of " + subject, 0, 0, skipGettingKBSuggestions: true);
-		}
-
 		[Fact]
 		public async Task JiraIssueIsCreatedShownClearedAndLinked()
 		{

@@ -1,9 +1,8 @@
-using Dapper;
 using HelpDesk.BusinessLayer;
 using HelpDesk.Models;
-using Jitbit.Utils;
 using Microsoft.AspNetCore.Mvc.Testing;
 using Xunit;
+using static HelpDesk.Tests.TestApp;
 
 namespace HelpDesk.Tests
 {
@@ -21,19 +20,12 @@ namespace HelpDesk.Tests
 			TestApp.UseMailStandIns();
 		}
 
-		private static T Sql<T>(string sql, object param)
-		{
-			using var cn = DBUtils.GetNewOpenConnection();
-			return cn.ExecuteScalar<T>(sql, param);
-		}
-
 		private static int Status(int ticketId) => Sql<int?>("SELECT StatusID FROM hdIssues WHERE IssueID=@ticketId", new { ticketId }) ?? -2;
 
 		//a ticket last updated that many days ago
 		private async Task<int> Ticket(string subject, int statusId, double daysAgo)
 		{
-			var (userId, categoryId) = TestApp.AdminAndCategory();
-			var ticketId = await TicketUtils.AddNewTicketAsync(userId, categoryId, subject + " " + _token, "Body", 0, 0, skipGettingKBSuggestions: true);
+			var ticketId = await NewTicket(subject + " " + _token);
 			Sql<int>("UPDATE hdIssues SET StatusID=@statusId, UpdatedByPerformer=1, UpdatedByUser=0, UpdatedForTechView=0, LastUpdated=DATEADD(minute, @minutes, GETDATE()) WHERE IssueID=@ticketId",
 				new { ticketId, statusId, minutes = (int)(-daysAgo * 24 * 60) });
 			return ticketId;

@@ -15,17 +15,11 @@ namespace HelpDesk.Tests
 
 		public KBTests(WebApplicationFactory<Program> factory) => _factory = factory;
 
-		private async Task<(HttpClient, int, int)> SignIn()
-		{
-			var client = await _factory.AdminClient();
-			var (userId, categoryId) = TestApp.AdminAndCategory();
-			return (client, categoryId, userId);
-		}
-
 		[Fact]
 		public async Task ArticleWrittenThroughTheFormIsListedOnTheKBHomeItsCategoryAndItsTag()
 		{
-			var (client, categoryId, _) = await SignIn();
+			var client = await _factory.AdminClient();
+			var (_, categoryId) = TestApp.AdminAndCategory();
 			var token = Guid.NewGuid().ToString("N");
 			var form = await client.GetStringAsync("/KB/New?categoryId=" + categoryId);
 			Assert.Contains("name=\"Subject\"", form);
@@ -46,7 +40,8 @@ namespace HelpDesk.Tests
 		[Fact]
 		public async Task SearchFindsAnArticleByAWordOfItsBody()
 		{
-			var (client, categoryId, userId) = await SignIn();
+			var client = await _factory.AdminClient();
+			var (userId, categoryId) = TestApp.AdminAndCategory();
 			var token = Guid.NewGuid().ToString("N");
 			await KBUtils.CreateKBArticleAsync(0, userId, categoryId, "Mail quota", "Raise the quota " + token);
 
@@ -57,7 +52,8 @@ namespace HelpDesk.Tests
 		[Fact]
 		public async Task ArticleEditedThroughTheFormKeepsItsCategoryTagsAndFreesTheEditLock()
 		{
-			var (client, categoryId, userId) = await SignIn();
+			var client = await _factory.AdminClient();
+			var (userId, categoryId) = TestApp.AdminAndCategory();
 			var token = Guid.NewGuid().ToString("N");
 			var id = await KBUtils.CreateKBArticleAsync(0, userId, categoryId, "Old subject", "Old body");
 
@@ -82,7 +78,8 @@ namespace HelpDesk.Tests
 		[Fact]
 		public async Task SubscribersOfTheCategoryAndOfTheArticleAreItsMailRecipients()
 		{
-			var (client, categoryId, userId) = await SignIn();
+			var client = await _factory.AdminClient();
+			var (userId, categoryId) = TestApp.AdminAndCategory();
 			var id = await KBUtils.CreateKBArticleAsync(0, userId, categoryId, "Subscribed", "Body");
 			bool Receives() => KBUtils.GetKBSubscribers(0, categoryId, id).Any(u => u.UserID == userId);
 
@@ -101,7 +98,8 @@ namespace HelpDesk.Tests
 		[Fact]
 		public async Task AnonymousReadersNeedThePublicKBAndNobodyGetsADisabledOne()
 		{
-			var (client, categoryId, userId) = await SignIn();
+			var client = await _factory.AdminClient();
+			var (userId, categoryId) = TestApp.AdminAndCategory();
 			var id = await KBUtils.CreateKBArticleAsync(0, userId, categoryId, "Public", "Body");
 			var anonymous = _factory.CreateClient(new WebApplicationFactoryClientOptions { AllowAutoRedirect = false });
 			var settings = Settings.Get(0);

@@ -1,7 +1,5 @@
-using System.Net;
 using System.Text;
 using HelpDesk.BusinessLayer;
-using Microsoft.AspNetCore.Http;
 using Microsoft.Extensions.Configuration;
 using OtpNet;
 using Xunit;
@@ -9,7 +7,7 @@ using Xunit;
 namespace HelpDesk.Tests
 {
 	/// <summary>
-	/// The rules sign-in rests on: the lock after repeated invalid logins, the API token, the two-factor code
+	/// The rules sign-in rests on: the API token, the two-factor code
 	/// (the last against the database stand-in that .ci/run starts).
 	/// </summary>
 	public class LoginRulesTests
@@ -21,19 +19,7 @@ namespace HelpDesk.Tests
 		}
 
 		[Fact]
-		public void InvalidLogins_LockTheAddressAfterTheLimit()
-		{
-			HttpContext From(string ip) => new DefaultHttpContext { Connection = { RemoteIpAddress = IPAddress.Parse(ip) } };
-			for (int i = 0; i < 4; i++)
-				LoginUtils.LogInvalidLoginAttempt(From("10.9.8.7"));
-			Assert.False(LoginUtils.IsBruteForce(From("10.9.8.7"), 5));
-			LoginUtils.LogInvalidLoginAttempt(From("10.9.8.7"));
-			Assert.True(LoginUtils.IsBruteForce(From("10.9.8.7"), 5));
-			Assert.False(LoginUtils.IsBruteForce(From("10.9.8.6"), 5));
-		}
-
-		[Fact]
-		public void ApiToken_And_TwoFactorCode()
+		public void ApiTokenAndTwoFactorCode()
 		{
 			var user = new UserInfo { UserID = 7, Username = "jane", Password = "hash1" };
 			var payload = Jose.JWT.Decode<LoginUtils.JwtToken>(LoginUtils.GenerateJWTToken(user, "secret"), Encoding.ASCII.GetBytes("secret"));

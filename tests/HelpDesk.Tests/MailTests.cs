@@ -123,8 +123,7 @@ namespace HelpDesk.Tests
 
 			Assert.StartsWith("Auth failed", await Push("wrong"));
 			Assert.Equal("OK", await Push(token));
-			using var cn = DBUtils.GetNewOpenConnection();
-			Assert.Equal(categoryId, cn.ExecuteScalar<int>("SELECT CategoryID FROM hdIssues WHERE Subject=@subject", new { subject = "Pushed " + token }));
+			Assert.Equal(categoryId, TestApp.Sql<int>("SELECT CategoryID FROM hdIssues WHERE Subject=@subject", new { subject = "Pushed " + token }));
 		}
 	}
 }

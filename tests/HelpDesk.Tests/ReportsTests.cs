@@ -1,11 +1,10 @@
 using System.IO.Compression;
 using System.Net;
 using System.Text.Json;
-using Dapper;
 using HelpDesk.BusinessLayer;
-using Jitbit.Utils;
 using Microsoft.AspNetCore.Mvc.Testing;
 using Xunit;
+using static HelpDesk.Tests.TestApp;
 
 namespace HelpDesk.Tests
 {
@@ -18,20 +17,8 @@ namespace HelpDesk.Tests
 
 		public ReportsTests(WebApplicationFactory<Program> factory) => _factory = factory;
 
-		private async Task<HttpClient> SignedInClient()
-		{
-			var client = await _factory.AdminClient();
-			return client;
-		}
-
 		// A category of the test's own, so that a report filtered by it counts only the test's tickets.
 		private static int NewCategory() => TicketCategories.CreateCategory("Reports " + Guid.NewGuid().ToString("N"), 0);
-
-		private static void Execute(string sql, object values)
-		{
-			using var cn = DBUtils.GetNewOpenConnection();
-			cn.Execute(sql, values);
-		}
 
 		// A user of a new company, named Ann Lee.
 		private static (int CompanyId, int UserId) NewCompanyUser(string token)
@@ -40,13 +27,10 @@ namespace HelpDesk.Tests
 			return (companyId, UserUtils.AddNewUser("u" + token, "secret1", token + "@example.com", "Ann", "Lee", "", "", "", 0, sendWelcome: false, companyId: companyId));
 		}
 
-		private static Task<int> NewTicket(int userId, int categoryId, string subject, int? assigneeUserId = null, DateTime? dueDate = null) =>
-			TicketUtils.AddNewTicketAsync(userId, categoryId, subject, "Details", 0, 0, assigneeUserId: assigneeUserId, dueDate: dueDate, skipGettingKBSuggestions: true);
-
 		[Fact]
 		public async Task HomeListsTheReportsAndThePermissionsForm()
 		{
-			var page = await (await SignedInClient()).GetAsync("/Reporting");
+			var page = await (await _factory.AdminClient()).GetAsync("/Reporting");
 			Assert.Equal(HttpStatusCode.OK, page.StatusCode);
 			var html = await page.Content.ReadAsStringAsync();
 			Assert.Contains("href=\"/Reporting/TechnicianStat\"", html);
@@ -57,9 +41,9 @@ namespace HelpDesk.Tests
 		[Fact]
 		public async Task TechnicianStatsCountTheAssigneesTickets()
 		{
-			var client = await SignedInClient();
-			var (userId, categoryId) = TestApp.AdminAndCategory();
-			await TicketUtils.AddNewTicketAsync(userId, categoryId, "Mouse " + Guid.NewGuid(), "It lags", 0, 0, assigneeUserId: userId, skipGettingKBSuggestions: true);
+			var client = await _factory.AdminClient();
+			var (userId, _) = TestApp.AdminAndCategory();
+			await NewTicket("Mouse " + Guid.NewGuid(), assigneeUserId: userId);
 
 			var page = await client.GetAsync("/Reporting/TechnicianStat");
 			Assert.Equal(HttpStatusCode.OK, page.StatusCode);
@@ -71,11 +55,11 @@ namespace HelpDesk.Tests
 		[Fact]
 		public async Task DynamicsCountsTodaysCreatedAndClosedTicketsOfTheCategory()
 		{
-			var client = await SignedInClient();
+			var client = await _factory.AdminClient();
 			var (userId, _) = TestApp.AdminAndCategory();
 			var categoryId = NewCategory();
-			await NewTicket(userId, categoryId, "Fan is noisy");
-			await TicketUtils.ChangeStatus(await NewTicket(userId, categoryId, "Cable is loose"), TicketStatus.Closed, userId);
+			await NewTicket("Fan is noisy", userId, categoryId);
+			await TicketUtils.ChangeStatus(await NewTicket("Cable is loose", userId, categoryId), TicketStatus.Closed, userId);
 
 			using var zip = new ZipArchive(await client.GetStreamAsync($"/Reporting/Dynamics?catSelect={categoryId}&btnExcel=CSV"));
 			string LastRow(string entry) => new StreamReader(zip.GetEntry(entry)!.Open()).ReadToEnd().TrimEnd().Split('\n')[^1];
@@ -86,10 +70,10 @@ namespace HelpDesk.Tests
 		[Fact]
 		public async Task DeletedTicketIsInTheRecycleBin()
 		{
-			var client = await SignedInClient();
+			var client = await _factory.AdminClient();
 			var (userId, categoryId) = TestApp.AdminAndCategory();
 			var subject = "Spam " + Guid.NewGuid();
-			await TicketUtils.DeleteTicketAsync(await NewTicket(userId, categoryId, subject));
+			await TicketUtils.DeleteTicketAsync(await NewTicket(subject, userId, categoryId));
 
 			Assert.Contains(subject, await client.GetStringAsync("/Reporting/Deleted"));
 		}
@@ -97,12 +81,12 @@ namespace HelpDesk.Tests
 		[Fact]
 		public async Task CompanyStatsCsvCountsTheCompanysTickets()
 		{
-			var client = await SignedInClient();
+			var client = await _factory.AdminClient();
 			var (adminId, categoryId) = TestApp.AdminAndCategory();
 			var token = Guid.NewGuid().ToString("N");
 			var (_, userId) = NewCompanyUser(token);
-			Execute("UPDATE hdIssues SET TimeSpentInSeconds=600 WHERE IssueID=@id", new { id = await NewTicket(userId, categoryId, "Mouse") });
-			await TicketUtils.ChangeStatus(await NewTicket(userId, categoryId, "Screen"), TicketStatus.Closed, adminId);
+			Sql<int>("UPDATE hdIssues SET TimeSpentInSeconds=600 WHERE IssueID=@id", new { id = await NewTicket("Mouse", userId, categoryId) });
+			await TicketUtils.ChangeStatus(await NewTicket("Screen", userId, categoryId), TicketStatus.Closed, adminId);
 
 			var csv = await client.GetStringAsync("/Reporting/CompanyStat?btnExcel=CSV");
 			Assert.Contains($"\nCo {token},2,1,1,0h 5m 0s,", csv); //submitted, closed, active, average time spent
@@ -111,12 +95,12 @@ namespace HelpDesk.Tests
 		[Fact]
 		public async Task SatisfactionCsvGivesTheCompanysRatedAndUnratedTickets()
 		{
-			var client = await SignedInClient();
+			var client = await _factory.AdminClient();
 			var (_, categoryId) = TestApp.AdminAndCategory();
 			var (companyId, userId) = NewCompanyUser(Guid.NewGuid().ToString("N"));
-			var rated = await NewTicket(userId, categoryId, "Rated");
+			var rated = await NewTicket("Rated", userId, categoryId);
 			await TicketUtils.RateTicket(rated, TicketRating.Good, 0);
-			var unrated = await NewTicket(userId, categoryId, "Unrated");
+			var unrated = await NewTicket("Unrated", userId, categoryId);
 
 			var csv = await client.GetStringAsync($"/Reporting/Satisfaction?fromCompanyId={companyId}&btnExcel=CSV");
 			Assert.Contains($"\n{rated},Rated,Ann Lee,good", csv);
@@ -126,11 +110,11 @@ namespace HelpDesk.Tests
 		[Fact]
 		public async Task TechnicianStatsCsvSumsTheTimeSpent()
 		{
-			var client = await SignedInClient();
+			var client = await _factory.AdminClient();
 			var (userId, _) = TestApp.AdminAndCategory();
 			var categoryId = NewCategory();
 			foreach (var seconds in new[] { 1800, 1200 })
-				Execute("UPDATE hdIssues SET TimeSpentInSeconds=@seconds WHERE IssueID=@id", new { seconds, id = await NewTicket(userId, categoryId, "Disk full", userId) });
+				Sql<int>("UPDATE hdIssues SET TimeSpentInSeconds=@seconds WHERE IssueID=@id", new { seconds, id = await NewTicket("Disk full", userId, categoryId, assigneeUserId: userId) });
 
 			var csv = await client.GetStringAsync($"/Reporting/TechnicianStat?catSelect={categoryId}&btnExcel=CSV");
 			Assert.Matches("\n" + UserUtils.GetUserFullName(userId) + ",0,2,0,[^,]*,[^,]*,[^,]*,00:50:00,", csv); //closed, active, overdue, ..., time spent
@@ -139,12 +123,12 @@ namespace HelpDesk.Tests
 		[Fact]
 		public async Task AssetReportCountsTheTypesAssetsQuantityAndTickets()
 		{
-			var client = await SignedInClient();
+			var client = await _factory.AdminClient();
 			var (userId, categoryId) = TestApp.AdminAndCategory();
 			var type = "Scanner " + Guid.NewGuid().ToString("N");
 			var typeId = Assets.AddType(type, 0);
 			Assets.AddAssetItem("S1", 0, typeId, 0, 2, "", "", "", 0, null);
-			Assets.AddAssetToTicket(Assets.AddAssetItem("S2", 0, typeId, 0, 3, "", "", "", 0, null), null, await NewTicket(userId, categoryId, "Scanner jams"), 0);
+			Assets.AddAssetToTicket(Assets.AddAssetItem("S2", 0, typeId, 0, 3, "", "", "", 0, null), null, await NewTicket("Scanner jams", userId, categoryId), 0);
 
 			var html = await client.GetStringAsync("/Reporting/Assets?GroupByValue=0&btnBuild=1");
 			Assert.Contains($"<tr><td>{type}</td><td>2</td><td>5</td><td>1</td></tr>", html); //assets, quantity, tickets
@@ -153,11 +137,11 @@ namespace HelpDesk.Tests
 		[Fact]
 		public async Task DueCalendarFeedByItsSharedLinkListsTheDueTicket()
 		{
-			var client = await SignedInClient();
+			var client = await _factory.AdminClient();
 			var (userId, _) = TestApp.AdminAndCategory();
 			var categoryId = NewCategory();
 			var due = DateTime.Today.AddDays(3).AddHours(10);
-			await NewTicket(userId, categoryId, "Renew the certificate", dueDate: due);
+			await NewTicket("Renew the certificate", userId, categoryId, dueDate: due);
 
 			var link = await client.GetStringAsync($"/Reporting/DueCalendar?getSharedLink=1&CategoryId={categoryId}");
 			var anonymous = _factory.CreateClient();
@@ -170,12 +154,12 @@ namespace HelpDesk.Tests
 		[Fact]
 		public async Task DashboardJsonGivesTheTicketsResponseTime()
 		{
-			var client = await SignedInClient();
+			var client = await _factory.AdminClient();
 			var (userId, _) = TestApp.AdminAndCategory();
 			var categoryId = NewCategory();
-			var ticketId = await NewTicket(userId, categoryId, "Phone is dead");
+			var ticketId = await NewTicket("Phone is dead", userId, categoryId);
 			var issued = DateTime.Now.Date.AddHours(DateTime.Now.Hour).AddHours(-2);
-			Execute("UPDATE hdIssues SET IssueDate=@issued, StartDate=@started WHERE IssueID=@ticketId", new { issued, started = issued.AddMinutes(75), ticketId });
+			Sql<int>("UPDATE hdIssues SET IssueDate=@issued, StartDate=@started WHERE IssueID=@ticketId", new { issued, started = issued.AddMinutes(75), ticketId });
 
 			using var json = JsonDocument.Parse(await client.GetStringAsync($"/Reporting/DashboardJson?categoryId={categoryId}"));
 			var ticket = json.RootElement.GetProperty("issuesData").EnumerateArray().Single();
@@ -185,7 +169,7 @@ namespace HelpDesk.Tests
 		[Fact]
 		public async Task PermissionsResetGivesBackTheDefaultLevels()
 		{
-			var client = await SignedInClient();
+			var client = await _factory.AdminClient();
 			await client.PostAsync("/Reporting/SavePermissions", new FormUrlEncodedContent(new Dictionary<string, string> { ["Summary"] = "0" }));
 			Assert.Equal(0, Settings.Get(0).ReportPermissions["Summary"]);
 

@@ -1,5 +1,4 @@
 using System.Net;
-using HelpDesk.BusinessLayer;
 using Microsoft.AspNetCore.Mvc.Testing;
 using Xunit;
 
@@ -18,9 +17,8 @@ namespace HelpDesk.Tests
 		public async Task SearchFindsTheTicketByTextAndOpensItByNumber()
 		{
 			var client = await _factory.AdminClient();
-			var (userId, categoryId) = TestApp.AdminAndCategory();
 			var token = Guid.NewGuid().ToString("N");
-			var ticketId = await TicketUtils.AddNewTicketAsync(userId, categoryId, "Monitor " + token, "It flickers", 0, 0, skipGettingKBSuggestions: true);
+			var ticketId = await TestApp.NewTicket("Monitor " + token);
 
 			Assert.Contains("name=\"q\"", await client.GetStringAsync("/Tickets/Search"));
 			var found = await client.GetAsync("/Tickets/Search?q=" + token + "&btnSearch=1");

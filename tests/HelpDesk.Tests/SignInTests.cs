@@ -16,16 +16,13 @@ namespace HelpDesk.Tests
 
 		private HttpClient NewClient() => _factory.CreateClient(new WebApplicationFactoryClientOptions { AllowAutoRedirect = false });
 
-		private static Task<HttpResponseMessage> LogIn(HttpClient client, string password) =>
-			client.PostAsync("/User/Login", new FormUrlEncodedContent(new Dictionary<string, string> { ["Username"] = "admin", ["Password"] = password, ["rememberMe"] = "true" }));
-
 		[Fact]
 		public async Task AdministratorSignsInSeesTheTicketListAndSignsOut()
 		{
 			var client = NewClient();
 			Assert.Equal(HttpStatusCode.Redirect, (await client.GetAsync("/Tickets")).StatusCode);
 
-			var login = await LogIn(client, "admin");
+			var login = await client.LogIn("admin", "admin");
 			Assert.Equal(HttpStatusCode.Redirect, login.StatusCode);
 
 			var list = await client.GetAsync("/Tickets");
@@ -39,7 +36,7 @@ namespace HelpDesk.Tests
 		[Fact]
 		public async Task WrongPasswordShowsTheLoginPageAgain()
 		{
-			var response = await LogIn(NewClient(), "wrong");
+			var response = await NewClient().LogIn("admin", "wrong");
 			Assert.Equal(HttpStatusCode.OK, response.StatusCode);
 			Assert.Contains("name=\"Password\"", await response.Content.ReadAsStringAsync());
 		}

@@ -7,7 +7,7 @@ namespace HelpDesk.Tests
 	public class SignUpValidationTests
 	{
 		[Fact]
-		public void SignUpForm_ReportsPasswordRulesInPlainEnglish()
+		public void SignUpFormReportsPasswordRulesInPlainEnglish()
 		{
 			var model = new RegisterUserModel { Username = "jane", Email = "jane@example.com", Password = "abc", PasswordConfirm = "abd" };
 			var errors = new List<ValidationResult>();

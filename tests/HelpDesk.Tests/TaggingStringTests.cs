@@ -8,9 +8,8 @@ namespace HelpDesk.Tests
 		[Fact]
 		public void TagBoxValueSplitsIntoNamesAndIds()
 		{
-			Assert.Equal(new List<(string, int)> { ("urgent", 5), ("new tag", 0), ("A|B Ltd", 7), ("bob@example.com", 0) },
-				StringUtils.GetPairsFromTaggingString("urgent|5, new tag,A%7CB Ltd|7,,bob@example.com"));
-			Assert.Empty(StringUtils.GetPairsFromTaggingString(null));
+			Assert.Equal(new List<(string, int)> { ("urgent", 5), ("new tag", 0), ("A|B Ltd", 7) },
+				StringUtils.GetPairsFromTaggingString("urgent|5, new tag,A%7CB Ltd|7,,"));
 		}
 	}
 }

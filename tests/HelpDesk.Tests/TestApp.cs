@@ -9,8 +9,8 @@ using MimeKit;
 namespace HelpDesk.Tests
 {
 	/// <summary>
-	/// What the tests share: clients signed in as the seeded administrator or another user, a form's antiforgery token, and the
-	/// administrator with the first category.
+	/// What the tests share: clients signed in as the seeded administrator or another user, a form's antiforgery token, the
+	/// administrator with the first category, a new ticket, a statement's value and the mail stand-ins.
 	/// </summary>
 	static class TestApp
 	{
@@ -19,9 +19,15 @@ namespace HelpDesk.Tests
 		public static async Task<HttpClient> SignedInClient(this WebApplicationFactory<Program> factory, string username, string password)
 		{
 			var client = factory.CreateClient(new WebApplicationFactoryClientOptions { AllowAutoRedirect = false });
-			await client.PostAsync("/User/Login", new FormUrlEncodedContent(new Dictionary<string, string> { ["Username"] = username, ["Password"] = password }));
+			await client.LogIn(username, password);
 			return client;
 		}
+
+		/// <summary>
+		/// The sign-in form's post; its answer.
+		/// </summary>
+		public static Task<HttpResponseMessage> LogIn(this HttpClient client, string username, string password) =>
+			client.PostAsync("/User/Login", Form(("Username", username), ("Password", password)));
 
 		/// <summary>
 		/// The antiforgery token of the form page at url.
@@ -40,6 +46,25 @@ namespace HelpDesk.Tests
 			using var cn = DBUtils.GetNewOpenConnection();
 			return (cn.ExecuteScalar<int>("SELECT TOP 1 UserID FROM hdUsers WHERE InstanceID=0 AND IsAdministrator=1"),
 				cn.ExecuteScalar<int>("SELECT TOP 1 CategoryID FROM hdCategories WHERE InstanceID=0"));
+		}
+
+		/// <summary>
+		/// A ticket with the body "Body of" its subject, submitted by the administrator in the first category unless given.
+		/// </summary>
+		public static Task<int> NewTicket(string subject, int? userId = null, int? categoryId = null, int? assigneeUserId = null, DateTime? dueDate = null)
+		{
+			var (adminId, firstCategoryId) = AdminAndCategory();
+			return TicketUtils.AddNewTicketAsync(userId ?? adminId, categoryId ?? firstCategoryId, subject, "Body of " + subject, 0, 0,
+				assigneeUserId: assigneeUserId, dueDate: dueDate, skipGettingKBSuggestions: true);
+		}
+
+		/// <summary>
+		/// The first value the statement returns (default for one that returns none).
+		/// </summary>
+		public static T Sql<T>(string sql, object param = null)
+		{
+			using var cn = DBUtils.GetNewOpenConnection();
+			return cn.ExecuteScalar<T>(sql, param);
 		}
 
 		//the mail stand-ins of stubs/Mail/start-mail.sh (.ci/run starts them), at the ports and folder it takes from the environment

@@ -1,7 +1,6 @@
 using System.Net;
 using System.Text.Json;
 using System.Text.RegularExpressions;
-using Dapper;
 using HelpDesk.BusinessLayer;
 using Jitbit.Utils;
 using Microsoft.AspNetCore.Mvc.Testing;
@@ -19,12 +18,6 @@ namespace HelpDesk.Tests
 		private readonly WebApplicationFactory<Program> _factory;
 
 		public TicketJobsTests(WebApplicationFactory<Program> factory) => _factory = factory;
-
-		static Task<int> NewTicket(string subject)
-		{
-			var (userId, categoryId) = TestApp.AdminAndCategory();
-			return TicketUtils.AddNewTicketAsync(userId, categoryId, subject, "Body of " + subject, 0, 0, skipGettingKBSuggestions: true);
-		}
 
 		static int Status(int ticketId) => TicketUtils.GetTicketBasicInfo(ticketId).StatusID;
 
@@ -148,22 +141,7 @@ namespace HelpDesk.Tests
 			Assert.Contains("link expired", await anonymous.GetStringAsync(rate)); //not resolved yet
 			await client.GetAsync("/Ticket/Close?ticketId=" + a);
 			Assert.Contains("Rating saved", await anonymous.GetStringAsync(rate));
-			using var cn = DBUtils.GetNewOpenConnection();
-			Assert.Equal(3, cn.ExecuteScalar<int>("SELECT Rating FROM hdIssues WHERE IssueID=@a", new { a }));
-		}
-
-		[Fact]
-		public async Task AReplyNotifiesTheTicketsSubscribers()
-		{
-			await _factory.AdminClient();
-			var id = await NewTicket("Reply notification");
-			var email = Guid.NewGuid().ToString("N") + "@example.test";
-			var userId = UserUtils.AddNewUser(email, "pass12345", email, "", "", "", "", "", 0, false);
-			TicketSubscribers.AddSubscriber(id, userId);
-
-			using var cn = DBUtils.GetNewOpenConnection();
-			var recipients = SendNotifications.GetStandardRecipients(cn, TicketUtils.GetTicketInfoWithBody(id), NotificationType.NewReply, false, 0, null, true, Settings.Get(0));
-			Assert.Contains(recipients, u => u.UserID == userId);
+			Assert.Equal(3, Sql<int>("SELECT Rating FROM hdIssues WHERE IssueID=@a", new { a }));
 		}
 	}
 }

@@ -1,7 +1,5 @@
 using System.Net;
-using Dapper;
 using HelpDesk.BusinessLayer;
-using Jitbit.Utils;
 using Microsoft.AspNetCore.Mvc.Testing;
 using Xunit;
 using static HelpDesk.Tests.TestApp;
@@ -18,15 +16,6 @@ namespace HelpDesk.Tests
 
 		public TicketListTests(WebApplicationFactory<Program> factory) => _factory = factory;
 
-		static async Task<int[]> NewTickets(int categoryId, params string[] subjects)
-		{
-			var (userId, _) = TestApp.AdminAndCategory();
-			var ids = new List<int>();
-			foreach (var s in subjects)
-				ids.Add(await TicketUtils.AddNewTicketAsync(userId, categoryId, s, "Body of " + s, 0, 0, skipGettingKBSuggestions: true));
-			return ids.ToArray();
-		}
-
 		static async Task<T> Eventually<T>(Func<T> read, Func<T, bool> done)
 		{
 			//the bulk actions run on after the request has answered
@@ -39,11 +28,10 @@ namespace HelpDesk.Tests
 		{
 			var client = await _factory.AdminClient();
 			var token = Guid.NewGuid().ToString("N");
-			var ids = await NewTickets(TestApp.AdminAndCategory().CategoryId, "A " + token, "B " + token, "C " + token);
+			var ids = new[] { await NewTicket("A " + token), await NewTicket("B " + token), await NewTicket("C " + token) };
 			var (a, b) = ("cbDel" + ids[0], "cbDel" + ids[1]);
-			using var cn = DBUtils.GetNewOpenConnection();
 			int[] Priorities() => ids.Select(id => TicketUtils.GetTicketBasicInfo(id).Priority).ToArray();
-			int[] Replies() => ids.Select(id => cn.ExecuteScalar<int>("SELECT COUNT(*) FROM hdComments WHERE IssueID=@id AND Body LIKE @body", new { id, body = "%Reply " + token + "%" })).ToArray();
+			int[] Replies() => ids.Select(id => Sql<int>("SELECT COUNT(*) FROM hdComments WHERE IssueID=@id AND Body LIKE @body", new { id, body = "%Reply " + token + "%" })).ToArray();
 
 			await client.PostAsync("/Tickets/BulkAction", Form(("actionName", "takeover")));
 			await client.PostAsync("/Tickets/BulkAction", Form(("actionName", "priority"), ("ddlPriority", "2"), (a, "1"), (b, "1")));
@@ -53,7 +41,7 @@ namespace HelpDesk.Tests
 			Assert.Equal(new[] { 2, 2, 0 }, await Eventually(Priorities, p => p.Sum() >= 4));
 
 			//the whole list of a filter, here the tag the two tickets now have
-			var tagId = cn.ExecuteScalar<int>("SELECT TagID FROM hdTags WHERE Name=@name", new { name = "tag" + token });
+			var tagId = Sql<int>("SELECT TagID FROM hdTags WHERE Name=@name", new { name = "tag" + token });
 			await client.PostAsync($"/Tickets/GetMore?mode=ShowAll&tagId={tagId}&sortBy=0&actionName=priority", Form(("ddlPriority", "-1")));
 			Assert.Equal(new[] { -1, -1, 0 }, await Eventually(Priorities, p => p.Sum() <= -2));
 			Assert.All(ids, id => Assert.Null(TicketUtils.GetTicketBasicInfo(id).AssignedToUserID));
@@ -65,8 +53,8 @@ namespace HelpDesk.Tests
 			var client = await _factory.AdminClient();
 			var token = Guid.NewGuid().ToString("N");
 			var categoryId = TicketCategories.CreateCategory("List " + token, 0);
-			var ids = await NewTickets(categoryId, "First " + token, "Second " + token, "Third " + token);
-			var other = (await NewTickets(TestApp.AdminAndCategory().CategoryId, "Other " + token))[0];
+			var ids = new[] { await NewTicket("First " + token, categoryId: categoryId), await NewTicket("Second " + token, categoryId: categoryId), await NewTicket("Third " + token, categoryId: categoryId) };
+			var other = await NewTicket("Other " + token);
 
 			var filtered = await client.GetStringAsync($"/Tickets?mode=ShowAll&categoryId={categoryId}");
 			Assert.Contains("ticketRow" + ids[0], filtered);
@@ -91,7 +79,7 @@ namespace HelpDesk.Tests
 			var client = await _factory.AdminClient();
 			var token = Guid.NewGuid().ToString("N");
 			var categoryId = TestApp.AdminAndCategory().CategoryId;
-			var parent = (await NewTickets(categoryId, "Parent " + token))[0];
+			var parent = await NewTicket("Parent " + token);
 			var userId = UserUtils.AddNewUser("u" + token, "pass1234", token + "@example.test", "Una", "User", "", "", "", 0, false);
 
 			var key = Guid.NewGuid().ToString("N");
@@ -104,8 +92,7 @@ namespace HelpDesk.Tests
 			var child = int.Parse(post.Headers.Location!.OriginalString.Split('/').Last());
 
 			Assert.Equal(userId, TicketUtils.GetTicketBasicInfo(child).UserID);
-			using var cn = DBUtils.GetNewOpenConnection();
-			Assert.Equal("error.log", cn.ExecuteScalar<string>("SELECT FileName FROM hdFileAttachments WHERE IssueID=@child", new { child }));
+			Assert.Equal("error.log", Sql<string>("SELECT FileName FROM hdFileAttachments WHERE IssueID=@child", new { child }));
 			Assert.Contains("ticketRow" + child, await client.GetStringAsync("/Tickets/GetSubtickets?ticketId=" + parent));
 		}
 	}

@@ -1,41 +1,27 @@
 using System.Net;
-using System.Net.Sockets;
-using System.Text;
 using System.Text.RegularExpressions;
-using System.Threading.Channels;
-using Dapper;
 using HelpDesk.BusinessLayer;
 using Jitbit.Utils;
 using Microsoft.AspNetCore.Mvc.Testing;
-using MimeKit;
 using Xunit;
 
 namespace HelpDesk.Tests
 {
 	/// <summary>
 	/// Accounts through the real Startup: self-registration, lost password, auto-login links, the admin's actions on users and the
-	/// technician allowance of the instance's plan. The mail they send goes to an SMTP listener of the test's own.
+	/// technician allowance of the instance's plan. The mail they send goes to the SMTP stand-in that .ci/run starts.
 	/// </summary>
-	public class UserAccountTests : IClassFixture<WebApplicationFactory<Program>>, IDisposable
+	public class UserAccountTests : IClassFixture<WebApplicationFactory<Program>>
 	{
 		private readonly WebApplicationFactory<Program> _factory;
-		private readonly MailSink _mail = new();
 		private readonly Settings.InstanceSettings _settings;
-		private readonly (string, int, string) _savedSmtp;
 
 		public UserAccountTests(WebApplicationFactory<Program> factory)
 		{
 			_factory = factory;
 			_ = factory.Services; //the host, with its connection string, starts before the settings are read
 			_settings = Settings.Get(0);
-			_savedSmtp = (_settings.SMTPServer, _settings.SMTPPort, _settings.FromAddress);
-			(_settings.SMTPServer, _settings.SMTPPort, _settings.FromAddress) = ("127.0.0.1", _mail.Port, "helpdesk@localhost");
-		}
-
-		public void Dispose()
-		{
-			(_settings.SMTPServer, _settings.SMTPPort, _settings.FromAddress) = _savedSmtp;
-			_mail.Dispose();
+			TestApp.UseMailStandIns();
 		}
 
 		private HttpClient AnonymousClient() => _factory.CreateClient(new WebApplicationFactoryClientOptions { AllowAutoRedirect = false });
@@ -69,7 +55,7 @@ namespace HelpDesk.Tests
 				Assert.True(user.Disabled);
 				Assert.Equal("false", await client.GetStringAsync("/User/CheckUserNameAvailability?Username=" + name));
 
-				var mail = await _mail.Next();
+				var mail = Assert.Single(await TestApp.SentMail(m => m.Headers["X-RcptTo"] == name + "@example.com"));
 				Assert.Equal(user.Email, mail.To.Mailboxes.Single().Address);
 				var link = PathOf(Link(mail.HtmlBody));
 				await client.GetAsync(Regex.Replace(link, "date=[0-9a-f]{4}", "date=0000"));
@@ -94,7 +80,7 @@ namespace HelpDesk.Tests
 			}));
 			Assert.Equal(HttpStatusCode.OK, sent.StatusCode);
 
-			var link = PathOf(Link((await _mail.Next()).HtmlBody));
+			var link = PathOf(Link(Assert.Single(await TestApp.SentMail(m => m.Headers["X-RcptTo"] == user.Email)).HtmlBody));
 			var profile = (await client.GetAsync(link)).Headers.Location!.OriginalString;
 			Assert.StartsWith("/User/Profile?psw=1&resetHash=", profile);
 			Assert.Contains("expired", await client.GetStringAsync("/User/Profile?resetHash=0123"));
@@ -131,8 +117,7 @@ namespace HelpDesk.Tests
 		{
 			var admin = await _factory.AdminClient();
 			var (ann, bob) = (NewUser(NewName()), NewUser(NewName()));
-			var (_, categoryId) = TestApp.AdminAndCategory();
-			var ticketId = await TicketUtils.AddNewTicketAsync(bob.UserID, categoryId, "Merged", "Body", 0, 0, skipGettingKBSuggestions: true);
+			var ticketId = await TestApp.NewTicket("Merged", bob.UserID);
 			async Task<HttpResponseMessage> Post(string url, int id) => await admin.PostAsync(url, new FormUrlEncodedContent(new Dictionary<string, string>
 			{
 				["__RequestVerificationToken"] = await admin.FormToken("/User/Edit/" + id), ["id"] = id.ToString(), ["mergeWithUserId"] = ann.UserID.ToString()
@@ -150,8 +135,7 @@ namespace HelpDesk.Tests
 
 			await Post("/User/Merge", bob.UserID);
 			Assert.Null(UserUtils.GetUserInfoById(bob.UserID));
-			using (var cn = DBUtils.GetNewOpenConnection())
-				Assert.Equal(ann.UserID, cn.ExecuteScalar<int>("SELECT UserID FROM hdIssues WHERE IssueID=@ticketId", new { ticketId }));
+			Assert.Equal(ann.UserID, TestApp.Sql<int>("SELECT UserID FROM hdIssues WHERE IssueID=@ticketId", new { ticketId }));
 			Assert.Contains(bob.Email, UserUtils.GetSecondaryEmails(ann.UserID));
 
 			await Post("/User/Delete", ann.UserID);
@@ -182,61 +166,6 @@ namespace HelpDesk.Tests
 					TicketCategories.DelCategoryPermission(u.UserID, categoryId, 0);
 				Instance.PlanInfo.InvalidateCache(0);
 			}
-		}
-
-		/// <summary>
-		/// A plain SMTP listener on a free port of this machine that keeps each message it is sent.
-		/// </summary>
-		private sealed class MailSink : IDisposable
-		{
-			private readonly TcpListener _listener = new(IPAddress.Loopback, 0);
-			private readonly Channel<MimeMessage> _messages = Channel.CreateUnbounded<MimeMessage>();
-
-			public int Port => ((IPEndPoint)_listener.LocalEndpoint).Port;
-
-			public MailSink()
-			{
-				_listener.Start();
-				_ = Task.Run(Accept);
-			}
-
-			private async Task Accept()
-			{
-				while (true)
-				{
-					using var client = await _listener.AcceptTcpClientAsync();
-					using var reader = new StreamReader(client.GetStream());
-					using var writer = new StreamWriter(client.GetStream()) { AutoFlush = true, NewLine = "\r\n" };
-					await writer.WriteLineAsync("220 sink");
-					StringBuilder data = null;
-					for (var line = await reader.ReadLineAsync(); line != null && !line.StartsWith("QUIT"); line = await reader.ReadLineAsync())
-					{
-						if (data == null)
-						{
-							if (line.StartsWith("DATA"))
-								data = new StringBuilder();
-							await writer.WriteLineAsync(data == null ? "250 ok" : "354 go on");
-						}
-						else if (line != ".")
-							data.Append(line.StartsWith("..") ? line[1..] : line).Append("\r\n");
-						else
-						{
-							await _messages.Writer.WriteAsync(MimeMessage.Load(new MemoryStream(Encoding.UTF8.GetBytes(data.ToString()))));
-							data = null;
-							await writer.WriteLineAsync("250 ok");
-						}
-					}
-					await writer.WriteLineAsync("221 bye");
-				}
-			}
-
-			public async Task<MimeMessage> Next()
-			{
-				using var timeout = new CancellationTokenSource(TimeSpan.FromSeconds(20));
-				return await _messages.Reader.ReadAsync(timeout.Token);
-			}
-
-			public void Dispose() => _listener.Stop();
 		}
 	}
 }

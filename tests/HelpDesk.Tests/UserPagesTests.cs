@@ -1,5 +1,4 @@
 using System.Net;
-using System.Text.RegularExpressions;
 using HelpDesk.BusinessLayer;
 using Microsoft.AspNetCore.Mvc.Testing;
 using Xunit;
@@ -15,33 +14,18 @@ namespace HelpDesk.Tests
 
 		public UserPagesTests(WebApplicationFactory<Program> factory) => _factory = factory;
 
-		private async Task<HttpClient> AdminClient()
-		{
-			var client = await _factory.AdminClient();
-			return client;
-		}
-
-		// The page answers 200; returns its antiforgery token.
-		private static async Task<string> FormToken(HttpClient client, string url, string field)
-		{
-			var page = await client.GetAsync(url);
-			Assert.Equal(HttpStatusCode.OK, page.StatusCode);
-			var html = await page.Content.ReadAsStringAsync();
-			Assert.Contains($"name=\"{field}\"", html);
-			return Regex.Match(html, "name=\"__RequestVerificationToken\" type=\"hidden\" value=\"([^\"]+)\"").Groups[1].Value;
-		}
-
 		private static UserInfo NewUser(string token) =>
 			UserUtils.AddNewUserGetInfo("u" + token, "secret1", token + "@example.com", "Ann", "Lee", "", "", "", 0, sendWelcome: false);
 
 		[Fact]
 		public async Task NewUserFormCreatesTheUser()
 		{
-			var client = await AdminClient();
+			var client = await _factory.AdminClient();
 			var token = Guid.NewGuid().ToString("N");
+			Assert.Contains("name=\"Username\"", await client.GetStringAsync("/User/New"));
 			var post = await client.PostAsync("/User/New", new FormUrlEncodedContent(new Dictionary<string, string>
 			{
-				["__RequestVerificationToken"] = await FormToken(client, "/User/New", "Username"),
+				["__RequestVerificationToken"] = await client.FormToken("/User/New"),
 				["Username"] = "u" + token, ["Email"] = token + "@example.com", ["Password"] = "secret1", ["FirstName"] = "Ann", ["SendWelcomeEmail"] = "false"
 			}));
 			Assert.Equal(HttpStatusCode.Redirect, post.StatusCode);
@@ -53,7 +37,7 @@ namespace HelpDesk.Tests
 		[Fact]
 		public async Task UserCardShowsTheUser()
 		{
-			var client = await AdminClient();
+			var client = await _factory.AdminClient();
 			var token = Guid.NewGuid().ToString("N");
 			var user = NewUser(token);
 			var page = await client.GetAsync("/User/View/" + user.UserID);
@@ -66,12 +50,13 @@ namespace HelpDesk.Tests
 		[Fact]
 		public async Task EditFormChangesTheFirstName()
 		{
-			var client = await AdminClient();
+			var client = await _factory.AdminClient();
 			var token = Guid.NewGuid().ToString("N");
 			var user = NewUser(token);
+			Assert.Contains("name=\"FirstName\"", await client.GetStringAsync("/User/Edit/" + user.UserID));
 			var post = await client.PostAsync("/User/Edit/" + user.UserID, new FormUrlEncodedContent(new Dictionary<string, string>
 			{
-				["__RequestVerificationToken"] = await FormToken(client, "/User/Edit/" + user.UserID, "FirstName"),
+				["__RequestVerificationToken"] = await client.FormToken("/User/Edit/" + user.UserID),
 				["Username"] = user.Username, ["Email"] = user.Email, ["FirstName"] = "Beth", ["LastName"] = "Lee", ["role"] = "user", ["SendEmail"] = "true"
 			}));
 			Assert.Equal(HttpStatusCode.Redirect, post.StatusCode);
