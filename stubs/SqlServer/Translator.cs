@@ -36,7 +36,9 @@ sealed partial class Translator
 	/// <summary>The columns a query returns; PIVOT needs them.</summary>
 	public Func<string, string[]> ColumnsOf;
 
-	public Translator(IList<TSqlParserToken> stream, int first, int last, Func<string, string> variable, ISet<int> skip = null)
+	/// <summary>sortEnds: the last token of each ORDER BY item, true when it sorts descending; NULLs come first ascending and last
+	/// descending, as in SQL Server.</summary>
+	public Translator(IList<TSqlParserToken> stream, int first, int last, Func<string, string> variable, ISet<int> skip = null, IDictionary<int, bool> sortEnds = null)
 	{
 		this.variable = variable;
 		t = [];
@@ -47,6 +49,7 @@ sealed partial class Translator
 			if (k.TokenType is T.WhiteSpace or T.SingleLineComment or T.MultilineComment || skip?.Contains(i) == true) { space = true; continue; }
 			if (k.TokenType is T.EndOfFile or T.Semicolon) continue;
 			t.Add(new Tok(k.TokenType, k.Text, space));
+			if (sortEnds != null && sortEnds.TryGetValue(i, out bool desc)) t.Add(W(desc ? "NULLS LAST" : "NULLS FIRST"));
 			space = false;
 		}
 		ddl = t.Count > 1 && (t[0].Type is T.Create or T.Alter) && t[1].Type == T.Table;
@@ -443,4 +446,11 @@ sealed partial class Translator
 		r.Add((start, to));
 		return r;
 	}
+}
+
+/// <summary>The ORDER BY items of a statement: their last token, and whether it sorts descending.</summary>
+sealed class SortItems : TSqlFragmentVisitor
+{
+	public readonly Dictionary<int, bool> Ends = [];
+	public override void Visit(ExpressionWithSortOrder e) => Ends[e.LastTokenIndex] = e.SortOrder == SortOrder.Descending;
 }

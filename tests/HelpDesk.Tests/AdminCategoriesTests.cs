@@ -31,6 +31,18 @@ namespace HelpDesk.Tests
 		}
 
 		[Fact]
+		public async Task CategoriesWithoutASectionAreListedFirst()
+		{
+			var token = Guid.NewGuid().ToString("N");
+			var client = await _factory.AdminClient();
+			await client.PostAsync("/Admin/CreateCategory", TestApp.Form(("categoryName", "Boxed " + token), ("sectionSelect", -1), ("newSectionName", "Sect " + token)));
+			await client.PostAsync("/Admin/CreateCategory", TestApp.Form(("categoryName", "Plain " + token), ("sectionSelect", -1)));
+
+			var page = await client.GetStringAsync("/Admin/Categories");
+			Assert.Matches($"Plain {token}[\\s\\S]*Boxed {token}", page[..page.IndexOf("</tbody>")]);
+		}
+
+		[Fact]
 		public async Task CategoryIsCreatedRenamedAndItsSectionRenamed()
 		{
 			var token = Guid.NewGuid().ToString("N");
