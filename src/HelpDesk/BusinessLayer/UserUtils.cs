@@ -682,10 +682,10 @@ namespace HelpDesk.BusinessLayer
 			return "https://www.gravatar.com/avatar/" + hash + "?s=80&d=" + (isTech ? "identicon" : "mp");
 		}
 
-		public static string GetAvatarImgTag(IUrlHelper url, int userId, string email, bool isTech)
+		public static Microsoft.AspNetCore.Html.HtmlString GetAvatarImgTag(IUrlHelper url, int userId, string email, bool isTech)
 		{
 			var src = url.Content("~/File/UserAvatar/" + userId) + "?email=" + Uri.EscapeDataString(email ?? "") + (isTech ? "&isTech=true" : "");
-			return $"<img class='avatar' src='{src}' alt='' />";
+			return new($"<img class='avatar' src='{src}' alt='' />");
 		}
 
 		public static AvatarImg GetAvatarImageFromDB(int userId)

@@ -80,6 +80,9 @@ $(function () {
 		if (e.which == 13 && $(this).val()) DoSearch();
 	});
 
+	// The "More..." menu of the KB article and idea pages opens and closes from its button.
+	$("#toolsbtn").click(function () { $("#toolsPopup").toggle(); });
+
 	// A dismissed bar stays hidden for its data-expiredays (a cookie per data-name).
 	$(".announcementbar").each(function () {
 		var bar = $(this), name = bar.data("name"), cond = bar.data("conditionfunction");
