@@ -44,6 +44,20 @@ namespace HelpDesk.Tests
 		}
 
 		[Fact]
+		public async Task ArticleWrittenWithAFileAndNoBodyKeepsTheFile()
+		{
+			var client = await _factory.AdminClient();
+			var (_, categoryId) = TestApp.AdminAndCategory();
+			var key = Guid.NewGuid().ToString("N");
+			await client.PostAsync("/File/FileUpload?key=" + key, new MultipartFormDataContent { { new StringContent("port 9100"), "file0", "driver.txt" } });
+
+			var post = await client.PostAsync("/KB/New", TestApp.Form(("CategoryID", categoryId), ("Subject", "Printer driver"), ("Body", ""), ("uploadKey", key)));
+			var id = int.Parse(post.Headers.Location!.OriginalString.Split('/').Last().Split('-')[0]);
+			var file = Assert.Single(KBArticleModel.CreateModel(id, 0).Attachments);
+			Assert.Equal("port 9100", await client.GetStringAsync("/File/Get/" + file.FileID));
+		}
+
+		[Fact]
 		public async Task SearchFindsAnArticleByAWordOfItsBody()
 		{
 			var (client, categoryId, userId) = await SignIn();

@@ -323,6 +323,9 @@ namespace HelpDesk.Models
 			if(!string.IsNullOrEmpty(Tags))
 				TagUtils.MultitagKbArticle(Tags, instanceId, articleid);
 
+			foreach (var a in Attachments)
+				await BusinessLayer.Attachments.AddAttachmentAsync(articleid, UserUtils.CurrentUserID, a);
+
 			return articleid;
 		}
 
