@@ -77,6 +77,21 @@ namespace HelpDesk.Tests
 		}
 
 		[Fact]
+		public async Task BothCsvsCarryAFieldTheGridDoesNotShow()
+		{
+			var client = await _factory.AdminClient();
+			var token = Guid.NewGuid().ToString("N");
+			var fieldId = CustomFields.AddField("Slot " + token, CustomFieldType.Text, 0, AccessType.ForAdminsOnly, false, false, CustomFieldUsageType.Asset);
+			await NewAsset(client, "Switch " + token, ("cf" + fieldId, "R9 " + token));
+
+			var export = await client.GetStringAsync("/Assets/ExportCsv");
+			var search = await (await client.PostAsync("/Assets/Search", Form(("ModelName", token), ("ResultsInCsv", "true")))).Content.ReadAsStringAsync();
+			foreach (var csv in new[] { export, search })
+				Assert.Contains(",R9 " + token, csv.Split("\r\n").Single(l => l.StartsWith("Switch " + token)));
+			CustomFields.DeleteField(fieldId);
+		}
+
+		[Fact]
 		public async Task BulkActionsCloneDisableEnableAndDelete()
 		{
 			var client = await _factory.AdminClient();

@@ -290,7 +290,7 @@ public class AssetsController : BaseController
 
 	public IActionResult ExportCsv()
 	{
-		var m = new AssetsModel(CurrentInstanceID);
+		var m = new AssetsModel(CurrentInstanceID, includeAllCustomFields: true);
 
 		var csv = m.Grid.GetCSV();
 		return File(csv, "text/csv; charset=UTF-8", "assets.csv");

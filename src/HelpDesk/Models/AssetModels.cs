@@ -168,7 +168,7 @@ public class SearchAssetsModel : AssetInfo
 			sql += ")";
 		}
 
-		Grid.GetAssetsFromDB(sql, "ModelName", p, false);
+		Grid.GetAssetsFromDB(sql, "ModelName", p, ResultsInCsv);
 	}
 }
 
