@@ -46,9 +46,9 @@ namespace HelpDesk.Models
 					GROUP BY ISNULL(Departments.Name, 'n/a')
 					ORDER BY IssuesSubmitted DESC";
 
-				// Dates are truncated to midnight, so BETWEEN leaves out tickets after 00:00 on
-				// DateTo.
-				Departments = con.Query(sql, new { InstanceID = instanceId, CompanyID, dateFrom = DateFrom.Date, dateTo = DateTo.Date }, commandTimeout: 200);
+				// The end date runs to the last second of its day, so BETWEEN counts the whole of
+				// DateTo, as the company report does.
+				Departments = con.Query(sql, new { InstanceID = instanceId, CompanyID, dateFrom = DateFrom.Date, dateTo = DateTo.Date.AddDays(1).AddSeconds(-1) }, commandTimeout: 200);
 			}
 
 			CompanyName = UserUtils.GetCompanyNameById(companyId,instanceId);

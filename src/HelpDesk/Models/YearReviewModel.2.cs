@@ -46,7 +46,7 @@ namespace HelpDesk.Models
                 // 2021-01-01 is also counted; the same bounds apply to every query below.
                 review.totalReplies = DBUtils.Query<int>(conn, @"select count(*) from hdComments  with (nolock)
 										join hdIssues on hdIssues.IssueID = hdComments.IssueID
-										where IsSystem = 0 and InstanceID = @InstanceId and hdComments.CommentDate between '2020-01-01' and '2021-01-01'", new { InstanceId = instanceId }).Single();
+										where IsSystem = 0 and hdIssues.InstanceID = @InstanceId and hdComments.CommentDate between '2020-01-01' and '2021-01-01'", new { InstanceId = instanceId }).Single();
 
                 // Months with no tickets produce no row, so the array can be shorter than 12 and
                 // its positions need not match calendar months; for example, tickets only in March
