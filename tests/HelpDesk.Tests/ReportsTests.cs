@@ -96,11 +96,10 @@ namespace HelpDesk.Tests
 		public async Task CompanyDepartmentBreakdownCountsTodaysTickets()
 		{
 			var client = await _factory.AdminClient();
-			var (_, categoryId) = TestApp.AdminAndCategory();
 			var token = Guid.NewGuid().ToString("N");
 			var companyId = UserUtils.CreateCompany(0, "Co " + token);
 			var userId = UserUtils.AddNewUser("d" + token, "secret1", token + "@example.com", "Dan", "Lee", "", "", "", 0, sendWelcome: false, companyId: companyId, departmentID: UserUtils.GetOrCreateDepartmentByName(0, "Dept " + token));
-			await TicketUtils.AddNewTicketAsync(userId, categoryId, "Keyboard", "Details", 0, 0, skipGettingKBSuggestions: true);
+			await NewTicket("Keyboard", userId);
 
 			//no dates: the last month up to today
 			Assert.Contains($"<tr><td>Dept {token}</td><td>1</td><td>1</td></tr>", await client.GetStringAsync("/Reporting/CompanyStatDepartment?companyId=" + companyId));
@@ -110,11 +109,9 @@ namespace HelpDesk.Tests
 		public async Task YearInReviewCountsTheRepliesOf2020()
 		{
 			var client = await _factory.AdminClient();
-			var (userId, categoryId) = TestApp.AdminAndCategory();
-			var ticketId = await TicketUtils.AddNewTicketAsync(userId, categoryId, "Old ticket", "Details", 0, 0, skipGettingKBSuggestions: true);
+			var ticketId = await NewTicket("Old ticket");
 			await client.PostAsync("/Ticket/AddComment", TestApp.Form(("ticketId", ticketId), ("tbNewComment", "Fixed")));
-			using (var cn = DBUtils.GetNewOpenConnection())
-				cn.Execute("UPDATE hdIssues SET IssueDate='2020-05-04' WHERE IssueID=@ticketId; UPDATE hdComments SET CommentDate='2020-05-04' WHERE IssueID=@ticketId; DELETE FROM YearInReviewReport WHERE InstanceID=0", new { ticketId });
+			Sql<int>("UPDATE hdIssues SET IssueDate='2020-05-04' WHERE IssueID=@ticketId; UPDATE hdComments SET CommentDate='2020-05-04' WHERE IssueID=@ticketId; DELETE FROM YearInReviewReport WHERE InstanceID=0", new { ticketId });
 
 			Assert.Matches(@"id=""totalReplies"">[1-9]\d*<", await client.GetStringAsync("/Reporting/2020"));
 		}
