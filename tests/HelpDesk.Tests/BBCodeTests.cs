@@ -19,7 +19,7 @@ namespace HelpDesk.Tests
 		[Fact]
 		public void PlainTextAndUnknownTextBecomeHtml()
 		{
-			Assert.Equal("a &lt;b&gt;<br>\nsee <a href=\"https://x.org/p\">https://x.org/p</a>.", "a <b>\r\nsee https://x.org/p.".PlainTextToHtml(true));
+			Assert.Equal("<!--html-->a &lt;b&gt;<br>\nsee <a href=\"https://x.org/p\">https://x.org/p</a>.", "a <b>\r\nsee https://x.org/p.".PlainTextToHtml(true));
 			Assert.Equal("<p>html</p>", "<p>html</p>".UnknownToHtml());
 			Assert.Equal("<u>bb</u><br>\ncode", "[u]bb[/u]\ncode".UnknownToHtml());
 			Assert.Equal("<a href=\"https://x.org\">x</a> and <a href=\"https://y.org\">https://y.org</a>",

@@ -67,7 +67,7 @@ public static partial class StringUtils
     }
 
     /// <summary>
-    /// Encodes plain text as HTML with line breaks; a text marked as HTML (a stored, sanitized idea comment) is returned as is.
+    /// Encodes plain text as HTML with line breaks, marked as HTML; a text marked as HTML (a stored, sanitized idea comment) is returned as is.
     /// </summary>
     public static string PlainTextToHtml(this string text, bool linkify = false)
     {
@@ -78,7 +78,7 @@ public static partial class StringUtils
         text = WebUtility.HtmlEncode(text);
         if (linkify)
             text = ReplaceHttpWithLink(text);
-        return text.Replace("\r\n", "\n").Replace("\n", "<br>\n");
+        return HtmlMarker + text.Replace("\r\n", "\n").Replace("\n", "<br>\n");
     }
 
     [GeneratedRegex(@"(<a\b.*?</a>|<[^>]*>)|https?://[^\s<>""']*[^\s<>""'.,;:!?)]", RegexOptions.IgnoreCase | RegexOptions.Singleline)]
