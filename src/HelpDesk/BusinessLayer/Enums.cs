@@ -127,6 +127,7 @@ namespace HelpDesk.BusinessLayer
 	public enum ListMode
 	{
 		Unanswered = 0,
+		New = Unanswered,
 		Unclosed = 1,
 		AssignedToUser = 2,
 		SubmittedByUser = 3,
@@ -134,7 +135,6 @@ namespace HelpDesk.BusinessLayer
 		Unassigned = 5,
 		Deleted = 6,
 		Standard,
-		New,
 		ForUser
 	}
 
