@@ -811,7 +811,7 @@ public class TicketsController : BaseController
 					var tagList = TagUtils.GetTagsFromTagString(form["Tags"], CurrentInstanceID);
 
 					tickets.ForEachWithPause(
-						ticketId => TagUtils.MultitagTicket(tagList, instanceId, ticketId),
+						ticketId => TagUtils.MultitagTicket(tagList, instanceId, ticketId, false),
 						500,
 						instanceId);
 
