@@ -99,9 +99,10 @@ function ShowOriginDetails() {
 
 // custom fields (_TicketCustomFields)
 
-function EditCustomField(fieldId, type, value) {
-	$.post(TicketUrl("CustomFieldInput"), { fieldId: fieldId, value: value, type: type }, function (html) {
+function EditCustomField(fieldId, type, value, parentFieldId) {
+	$.post(TicketUrl("CustomFieldInput"), { fieldId: fieldId, value: value, type: type, parentFieldId: parentFieldId }, function (html) {
 		$("#cfEditor" + fieldId).html(html).append(" <button type='button' class='graybutton' onclick='SaveCustomField(" + fieldId + ")'>OK</button>").show();
+		FilterChildFields();
 	});
 }
 

@@ -75,10 +75,29 @@ function AddCloudFile(link, drive) {
 	$(link).after(el);
 }
 
+// Cascading custom fields (CustomFields.RenderCustomFieldInput): a child list (data-parentid, its parent field's id) offers only
+// the options mapped (data-parentoptionid) to the parent's current choice: the parent's list, or where none is open the
+// parent's stored option (data-optionid of its editor on the ticket page). A choice no longer offered is cleared.
+function FilterChildFields() {
+	$("select[data-parentid]").each(function () {
+		var parentId = $(this).data("parentid"), list = $("#CustomFieldValue" + parentId), editor = $("#cfEditor" + parentId);
+		if (!list.length && !editor.length) return; //the parent is not on the page
+		var choice = String(list.length ? list.val() : editor.data("optionid"));
+		$(this).find("option[data-parentoptionid]").each(function () {
+			var offered = String($(this).data("parentoptionid")) == choice;
+			$(this).prop({ hidden: !offered, disabled: !offered });
+		});
+		if ($(this).find("option:selected").prop("disabled")) $(this).val("");
+	});
+}
+
 $(function () {
 	$("#tbQuery").keydown(function (e) {
 		if (e.which == 13 && $(this).val()) DoSearch();
 	});
+
+	FilterChildFields();
+	$(document).on("change", "select[id^=CustomFieldValue]", FilterChildFields);
 
 	// A dismissed bar stays hidden for its data-expiredays (a cookie per data-name).
 	$(".announcementbar").each(function () {
