@@ -109,6 +109,28 @@ namespace HelpDesk.Tests
 		}
 
 		[Fact]
+		public async Task NewTechnicianIsMailedAboutANewTicketInTheirCategory()
+		{
+			var token = Guid.NewGuid().ToString("N");
+			var (adminId, categoryId) = TestApp.AdminAndCategory();
+			var tech = UserUtils.AddNewUserGetInfo("t" + token, "secret1", token + "@example.com", "Tess", "", "", "", "", 0, sendWelcome: false);
+			TicketCategories.AddCategoryPermission(tech.UserID, categoryId);
+			var settings = Settings.Get(0);
+			var wasOn = settings.SendTechniciansEmailOnNewIssue;
+			settings.SendTechniciansEmailOnNewIssue = true;
+			try
+			{
+				await TicketUtils.AddNewTicketAsync(adminId, categoryId, "Scanner " + token, "It jams", 0, 0, skipGettingKBSuggestions: true);
+				Assert.Single(await TestApp.SentMail(m => m.Subject.Contains("Scanner " + token) && m.Headers["X-RcptTo"] == token + "@example.com"));
+			}
+			finally
+			{
+				settings.SendTechniciansEmailOnNewIssue = wasOn;
+				TicketCategories.DelCategoryPermission(tech.UserID, categoryId, 0);
+			}
+		}
+
+		[Fact]
 		public async Task RelayPushesRawMailIntoThePlusAddressedCategory()
 		{
 			var token = Guid.NewGuid().ToString("N");

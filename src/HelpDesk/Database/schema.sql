@@ -563,7 +563,7 @@ CREATE TABLE hdUsers (
 	LastLogoutDate datetime NULL,
 	DateCreated datetime NULL DEFAULT (GETDATE()),
 	Domain nvarchar(max) NULL,
-	SendNewTicketTechEmail bit NULL,
+	SendNewTicketTechEmail bit NULL DEFAULT (1),
 	IsManager bit NOT NULL DEFAULT (0),
 	IsDepartmentManager bit NOT NULL DEFAULT (0),
 	AdSid nvarchar(max) NULL
