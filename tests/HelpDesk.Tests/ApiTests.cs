@@ -219,11 +219,11 @@ namespace HelpDesk.Tests
 			using var listener = new HttpListener();
 			listener.Prefixes.Add(url);
 			listener.Start();
+			Settings.Get(0).Integration.ZapierEnabled = false; //as before the first subscription, which turns the hooks on
 
 			var subscription = JsonDocument.Parse(await Text(api.PostAsync("/api/ZapierSubscribe", Json(new { @event = "TicketCreated", target_url = url + "hook" })))).RootElement.GetProperty("id").GetInt32();
 			var integration = Settings.Get(0).Integration;
 			var wasEnabled = integration.ZapierEnabled;
-			integration.ZapierEnabled = true;
 			try
 			{
 				var id = await NewTicket(api, cat, "Zapier " + Guid.NewGuid().ToString("N"));

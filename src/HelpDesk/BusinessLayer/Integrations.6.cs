@@ -133,6 +133,7 @@ namespace HelpDesk.BusinessLayer
 				{
 					subscriptionId = (int)DBUtils.Query<decimal>(conn, "INSERT INTO ZapierSubscriptions (InstanceID, EventID, TargetURL) VALUES(@instanceId, @eventId, @targetUrl) SELECT @@IDENTITY", new { instanceId, eventId = (int)Enum.Parse(typeof(EventType), eventName), targetUrl }).Single();
 					conn.Execute("UPDATE Integrations SET ZapierEnabled = 1 WHERE InstanceID = @instanceId", new { instanceId });
+					Settings.Get(instanceId).Integration.ZapierEnabled = true;
 				}
 
 				return subscriptionId;
