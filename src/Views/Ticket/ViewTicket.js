@@ -218,6 +218,25 @@ function DeleteAttachment(fileId, el) {
 		$.post(TicketUrl("DeleteAttachment"), { fileId: fileId }, function () { $(el).parent().remove(); });
 }
 
+// recipients and mentions: typing @ in the reply opens the user box (#mention); a picked user goes in as cbSubs<userId>, an address
+// typed there (Enter) as cbSubs0; AddComment subscribes and mails them, and the reply reads "@name"
+
+var mentionAt = -1;
+
+function AddReplyRecipient(name, field, value) {
+	var reply = $("#tbNewComment"), text = reply.val();
+	if (mentionAt >= 0) reply.val(text.slice(0, mentionAt) + "@" + name + " " + text.slice(mentionAt + 1));
+	$("<span class='tag'></span>").text(name + " ").append($("<input type='hidden' />").attr("name", field).val(value))
+		.append($("<a href='javascript:void(0)'>x</a>").click(function () { $(this).parent().remove(); })).appendTo("#replyRecipients");
+	CloseMention();
+}
+
+function CloseMention() {
+	$("#mention").hide().find("input").val("");
+	$("#tbNewComment").focus();
+	mentionAt = -1;
+}
+
 function LangString(name, fallback) {
 	return (window._langStrings && _langStrings[name]) || fallback;
 }
@@ -291,6 +310,18 @@ $(function () {
 		if (!typingTimer && HDApp.Hub) HDApp.Hub.invoke("StartTyping", HDApp.TicketId, HDApp.UserName);
 		clearTimeout(typingTimer);
 		typingTimer = setTimeout(StopTyping, 3000);
+	});
+	$("#tbNewComment").on("input", function (e) {
+		var at = this.selectionStart - 1;
+		if (e.originalEvent && e.originalEvent.data == "@" && (at == 0 || /\s/.test(this.value.charAt(at - 1)))) {
+			mentionAt = at;
+			$("#mention").show().find("input:text").focus();
+		}
+	});
+	$("#mentionUserId_txt").keydown(function (e) {
+		if (e.which == 13 && this.value.trim()) AddReplyRecipient(this.value.trim(), "cbSubs0", this.value.trim());
+		else if (e.which == 27) CloseMention();
+		return e.which != 13;
 	});
 	// the reply goes by ajax (AddComment answers with the comment's JSON, or nothing for an empty reply)
 	$("#replyForm").submit(function () {
