@@ -153,6 +153,17 @@ namespace HelpDesk.Tests
 		}
 
 		[Fact]
+		public async Task OneLineReplyShowsAsTyped()
+		{
+			var client = await _factory.AdminClient();
+			var id = await NewTicket("One-line reply");
+			var reply = "Tom & Jerry say \"hi\" it's done " + Guid.NewGuid().ToString("N");
+
+			await client.PostAsync("/Ticket/AddComment", Form(("ticketId", id), ("tbNewComment", reply)));
+			Assert.Contains(reply, WebUtility.HtmlDecode(await client.GetStringAsync("/Ticket/" + id)));
+		}
+
+		[Fact]
 		public async Task AReplyNotifiesTheTicketsSubscribers()
 		{
 			await _factory.AdminClient();

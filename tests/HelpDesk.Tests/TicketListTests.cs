@@ -60,6 +60,34 @@ namespace HelpDesk.Tests
 		}
 
 		[Fact]
+		public async Task NewTabListsTheUnansweredTickets()
+		{
+			var client = await _factory.AdminClient();
+			var token = Guid.NewGuid().ToString("N");
+			var categoryId = TicketCategories.CreateCategory("New " + token, 0);
+			var ids = await NewTickets(categoryId, "Waiting " + token, "Answered " + token);
+			await client.PostAsync("/Ticket/TakeOver", Form(("ticketId", ids[1])));
+			await client.PostAsync("/Ticket/AddComment", Form(("ticketId", ids[1]), ("tbNewComment", "Done " + token)));
+
+			var list = await client.GetStringAsync($"/Tickets?mode=New&categoryId={categoryId}");
+			Assert.Contains("ticketRow" + ids[0], list);
+			Assert.DoesNotContain("ticketRow" + ids[1], list);
+		}
+
+		[Fact]
+		public async Task BulkTagAddKeepsTheTicketsOtherTags()
+		{
+			var client = await _factory.AdminClient();
+			var token = Guid.NewGuid().ToString("N");
+			var id = (await NewTickets(TestApp.AdminAndCategory().CategoryId, "Tagged " + token))[0];
+			await TagUtils.TagTicket(0, "old" + token, id, 0);
+
+			await client.PostAsync("/Tickets/BulkAction", Form(("actionName", "tagadd"), ("Tags", "new" + token), ("cbDel" + id, "1")));
+			var tags = await Eventually(() => TagUtils.GetTicketTags(id).Select(t => t.Name).Order().ToArray(), t => t.Length >= 2);
+			Assert.Equal(new[] { "new" + token, "old" + token }, tags);
+		}
+
+		[Fact]
 		public async Task FiltersAreKeptInCookiesAndMoreRowsFollowTheShownOnes()
 		{
 			var client = await _factory.AdminClient();
