@@ -99,6 +99,9 @@ $(function () {
 	FilterChildFields();
 	$(document).on("change", "select[id^=CustomFieldValue]", FilterChildFields);
 
+	// The "More..." menu of the KB article and idea pages opens and closes from its button.
+	$("#toolsbtn").click(function () { $("#toolsPopup").toggle(); });
+
 	// A dismissed bar stays hidden for its data-expiredays (a cookie per data-name).
 	$(".announcementbar").each(function () {
 		var bar = $(this), name = bar.data("name"), cond = bar.data("conditionfunction");
