@@ -143,5 +143,16 @@ namespace HelpDesk.Tests
 			Assert.Contains("Rating saved", await anonymous.GetStringAsync(rate));
 			Assert.Equal(3, Sql<int>("SELECT Rating FROM hdIssues WHERE IssueID=@a", new { a }));
 		}
+
+		[Fact]
+		public async Task OneLineReplyShowsAsTyped()
+		{
+			var client = await _factory.AdminClient();
+			var id = await NewTicket("One-line reply");
+			var reply = "Tom & Jerry say \"hi\" it's done " + Guid.NewGuid().ToString("N");
+
+			await client.PostAsync("/Ticket/AddComment", Form(("ticketId", id), ("tbNewComment", reply)));
+			Assert.Contains(reply, WebUtility.HtmlDecode(await client.GetStringAsync("/Ticket/" + id)));
+		}
 	}
 }
