@@ -32,7 +32,7 @@ namespace HelpDesk.Tests
 			Assert.Equal(HttpStatusCode.OK, list.StatusCode);
 			Assert.Contains("id=\"noTicketsMessage\"", await list.Content.ReadAsStringAsync()); //the grid, empty or not
 
-			await client.GetAsync("/User/Logout");
+			Assert.Equal("/User/Login", (await client.GetAsync("/User/Logout")).Headers.Location?.OriginalString);
 			Assert.Equal(HttpStatusCode.Redirect, (await client.GetAsync("/Tickets")).StatusCode);
 		}
 

@@ -70,6 +70,7 @@ namespace HelpDesk.BusinessLayer
 			httpContext.Features.Get<ISessionFeature>()?.Session?.Clear();
 			if (!ADUtils.IsWindowsAuthentication())
 				httpContext.SignOutAsync("Cookies").GetAwaiter().GetResult();
+			httpContext.Response.Redirect(httpContext.Request.PathBase + "/User/Login");
 		}
 
 		/// <summary>
