@@ -159,6 +159,19 @@ namespace HelpDesk.Tests
 		}
 
 		[Fact]
+		public async Task ImpersonatingAUserMadeAfterTheAdminSignedInKeepsTheAdminSignedIn()
+		{
+			var admin = await _factory.AdminClient();
+			await Task.Delay(2000); //the sign-in cookie keeps whole seconds
+			var ann = NewUser(NewName());
+
+			await admin.GetAsync("/User/Impersonate/" + ann.UserID);
+			Assert.Contains($"value=\"{ann.Username}\"", await admin.GetStringAsync("/User/Profile"));
+			await admin.GetAsync("/User/StopImpersonation");
+			Assert.Contains("value=\"admin\"", await admin.GetStringAsync("/User/Profile"));
+		}
+
+		[Fact]
 		public async Task CategoryMakesTechsUpToThePlansAllowance()
 		{
 			var admin = await _factory.AdminClient();

@@ -103,10 +103,13 @@ namespace HelpDesk.BusinessLayer
 		}
 
 		/// <summary>
-		/// True when the password was changed after the sign-in cookie was issued (the cookie keeps whole seconds only).
+		/// True when the password was changed after the sign-in cookie was issued (the cookie keeps whole seconds only). The cookie is
+		/// the impersonator's while impersonating, so then the impersonator's password counts, not the impersonated user's.
 		/// </summary>
 		public static bool PasswordChangedSinceLastLogin(UserInfo user, DateTimeOffset? issueDate)
 		{
+			if (HttpContextHelper.Current?.Session?.GetInt32("impersonatorId") is int impersonatorId)
+				user = UserUtils.GetUserInfoById(impersonatorId);
 			return user?.LastPasswordChange != null && issueDate.HasValue
 				&& issueDate.Value.UtcDateTime.AddSeconds(1) < user.LastPasswordChange.Value;
 		}
