@@ -1,6 +1,7 @@
 using System.Net;
 using System.Net.Sockets;
 using System.Text;
+using System.Text.Json;
 using System.Text.RegularExpressions;
 using System.Threading.Channels;
 using Dapper;
@@ -8,6 +9,7 @@ using HelpDesk.BusinessLayer;
 using Jitbit.Utils;
 using Microsoft.AspNetCore.Mvc.Testing;
 using MimeKit;
+using OtpNet;
 using Xunit;
 
 namespace HelpDesk.Tests
@@ -169,6 +171,24 @@ namespace HelpDesk.Tests
 			Assert.Contains($"value=\"{ann.Username}\"", await admin.GetStringAsync("/User/Profile"));
 			await admin.GetAsync("/User/StopImpersonation");
 			Assert.Contains("value=\"admin\"", await admin.GetStringAsync("/User/Profile"));
+		}
+
+		[Fact]
+		public async Task ProfileSetsUpTwoFactorWithTheShownKeyAndDisablesIt()
+		{
+			var user = NewUser(NewName());
+			var client = await _factory.SignedInClient(user.Username, "Secret123");
+			Assert.Contains("action=\"/User/EnableTwoFactorAuth\"", await client.GetStringAsync("/User/Profile"));
+			var key = JsonDocument.Parse(await client.GetStringAsync("/User/GetTwoFactorAuthSetupCode")).RootElement.GetProperty("ManualEntryKey").GetString();
+			var code = new Totp(Base32Encoding.ToBytes(key)).ComputeTotp();
+			async Task<string> Post(string action, string authCode) => await client.GetStringAsync((await client.PostAsync("/User/" + action,
+				TestApp.Form(("userId", user.UserID), ("username", user.Username), ("authCode", authCode)))).Headers.Location!.OriginalString);
+
+			Assert.Contains("The auth code is incorrect", await Post("EnableTwoFactorAuth", code == "000000" ? "111111" : "000000"));
+			Assert.Contains("action=\"/User/DisableTwoFactorAuth\"", await Post("EnableTwoFactorAuth", code));
+			Assert.True(UserUtils.GetUserInfoById(user.UserID).TwoFactorAuthEnabled);
+			Assert.Contains("action=\"/User/EnableTwoFactorAuth\"", await Post("DisableTwoFactorAuth", code));
+			Assert.False(UserUtils.GetUserInfoById(user.UserID).TwoFactorAuthEnabled);
 		}
 
 		[Fact]
