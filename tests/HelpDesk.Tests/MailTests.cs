@@ -112,7 +112,7 @@ namespace HelpDesk.Tests
 		public async Task NewTechnicianIsMailedAboutANewTicketInTheirCategory()
 		{
 			var token = Guid.NewGuid().ToString("N");
-			var (adminId, categoryId) = TestApp.AdminAndCategory();
+			var (_, categoryId) = TestApp.AdminAndCategory();
 			var tech = UserUtils.AddNewUserGetInfo("t" + token, "secret1", token + "@example.com", "Tess", "", "", "", "", 0, sendWelcome: false);
 			TicketCategories.AddCategoryPermission(tech.UserID, categoryId);
 			var settings = Settings.Get(0);
@@ -120,7 +120,7 @@ namespace HelpDesk.Tests
 			settings.SendTechniciansEmailOnNewIssue = true;
 			try
 			{
-				await TicketUtils.AddNewTicketAsync(adminId, categoryId, "Scanner " + token, "It jams", 0, 0, skipGettingKBSuggestions: true);
+				await TestApp.NewTicket("Scanner " + token);
 				Assert.Single(await TestApp.SentMail(m => m.Subject.Contains("Scanner " + token) && m.Headers["X-RcptTo"] == token + "@example.com"));
 			}
 			finally
@@ -145,8 +145,7 @@ namespace HelpDesk.Tests
 
 			Assert.StartsWith("Auth failed", await Push("wrong"));
 			Assert.Equal("OK", await Push(token));
-			using var cn = DBUtils.GetNewOpenConnection();
-			Assert.Equal(categoryId, cn.ExecuteScalar<int>("SELECT CategoryID FROM hdIssues WHERE Subject=@subject", new { subject = "Pushed " + token }));
+			Assert.Equal(categoryId, TestApp.Sql<int>("SELECT CategoryID FROM hdIssues WHERE Subject=@subject", new { subject = "Pushed " + token }));
 		}
 	}
 }
