@@ -1689,7 +1689,7 @@ WriteAttributeValue("", 14739, Jitbit.Utils.WebHelpers.ContentCDN(Url, "~/Script
 #line default
 #line hidden
 #nullable disable
-            WriteLiteral("\',\r\n\t\t\t\ttype: \"POST\",\r\n\t\t\t\tsuccess: function (data) {\r\n\t\t\t\t\tvar $selTechId = $(\'#selTechId\');\r\n\t\t\t\t\t$selTechId.empty();\r\n\t\t\t\t\t$.each(data, function (i, item) {\r\n\t\t\t\t\t\t$selTechId.append(\"<option value=\'\" + item.UserID + \"\'>\" + item.FullName + \"</option>\");\r\n\t\t\t\t\t});\r\n");
+            WriteLiteral("\',\r\n\t\t\t\ttype: \"POST\",\r\n\t\t\t\tsuccess: function (data) {\r\n\t\t\t\t\tvar $selTechId = $(\'#selTechId\');\r\n\t\t\t\t\t$selTechId.empty();\r\n\t\t\t\t\t$.each(data, function (i, item) {\r\n\t\t\t\t\t\t$selTechId.append($(\"<option>\").val(item.UserID).text(item.FullName));\r\n\t\t\t\t\t});\r\n");
 #nullable restore
 #line 458 "D:\ProdWork\Helpdesk\Help Desk\hdfull_app\Views\Reporting\Summary.cshtml"
 					 // The user ids are written as bare numbers into a JS array, e.g. ids 4 and 9
