@@ -195,7 +195,8 @@ WriteLiteral("\t<a href=\"javascript:void(0)\" onclick=\"launchGoogleDrive()\"><
 
 WriteLiteral(@"	<script>
 		function launchGoogleDrive() {
-			window.addEventListener(""message"", function handler (event) {
+			if (window.gdPickerHandler) window.removeEventListener(""message"", window.gdPickerHandler);
+			window.addEventListener(""message"", window.gdPickerHandler = function handler (event) {
 				if (event.origin != 'https://cdn.picker-host.example') return;
 				var element = $('<div/>').html(""<a href='javascript:void(0)' onclick='$(this).parent().remove()'><i class='fa fa-times' aria-hidden='true'></i></a> <span></span><input type='hidden' name='gdFile' /><input type='hidden' name='gdFileName' />"");
 				element.find(""span"").text(event.data.name);
