@@ -283,9 +283,10 @@ namespace HelpDesk
 				BusinessLayer.Settings.This.SMTPAuth = cbSmtpAuth.Checked;
 				BusinessLayer.Settings.This.SMTPUser = tbSMTPUser.Text.Trim();
 				BusinessLayer.Settings.This.SMTPPassword = tbSMTPPsw.Text.Trim();
-				// A blank or non-numeric port throws here. Settings assigned above are then left
-				// unsaved, because UpdateSettings is not reached.
-				BusinessLayer.Settings.This.SMTPPort = Int32.Parse(tbSMTPPort.Text);
+				// A blank or non-numeric port leaves the previously stored port in place.
+				int smtpPort;
+				if (Int32.TryParse(tbSMTPPort.Text, out smtpPort))
+					BusinessLayer.Settings.This.SMTPPort = smtpPort;
 				BusinessLayer.Settings.This.SMTPUseSSL = cbSMTPUseSSL.Checked;
 			}
 
@@ -362,7 +363,9 @@ namespace HelpDesk
 				BusinessLayer.Settings.This.SMTPAuth = cbSmtpAuth.Checked;
 				BusinessLayer.Settings.This.SMTPUser = tbSMTPUser.Text.Trim();
 				BusinessLayer.Settings.This.SMTPPassword = tbSMTPPsw.Text.Trim();
-				BusinessLayer.Settings.This.SMTPPort = int.Parse(tbSMTPPort.Text);
+				int smtpPort;
+				if (int.TryParse(tbSMTPPort.Text, out smtpPort))
+					BusinessLayer.Settings.This.SMTPPort = smtpPort;
 				BusinessLayer.Settings.This.SMTPUseSSL = cbSMTPUseSSL.Checked;
 			}
 
