@@ -983,9 +983,9 @@ namespace HelpDesk.BusinessLayer
 				// dropped.
 				var fileName = postedFile.FileName[(postedFile.FileName.LastIndexOf('\\') + 1)..];
 				var fileData = new byte[postedFile.Length];
-				// A single ReadAsync is not guaranteed to fill the buffer. Bytes not yet returned
-				// by the stream stay zero.
-				await postedFile.OpenReadStream().ReadAsync(fileData, 0, fileData.Length);
+				// A single ReadAsync is not guaranteed to fill the buffer, so ReadExactlyAsync
+				// keeps reading until every byte has been returned by the stream.
+				await postedFile.OpenReadStream().ReadExactlyAsync(fileData, 0, fileData.Length);
 				var attachment = new FileAttachment
 				{
 					FileName = fileName,
@@ -1267,7 +1267,9 @@ namespace HelpDesk.BusinessLayer
 						{
 							FileData = data,
 							InstanceID = instanceId,
-							FileName = string.Format("DataImage{0}.{1}", rng.Next(1, 100), ext)
+							// The hundreds keep this body's images apart; the random part makes a clash unlikely with a file of an
+							// earlier save, whose name a clone or a quoted mail also puts back as an "att:name" placeholder.
+							FileName = string.Format("DataImage{0}.{1}", 100 * resultAttachments.Count + rng.Next(1, 100), ext)
 						};
 						resultAttachments.Add(a);
 						return m.Value[0..(dataUrlGroup.Index - m.Index)] + "att:" + a.FileName +
