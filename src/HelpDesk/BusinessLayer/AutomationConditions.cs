@@ -23,7 +23,7 @@ namespace HelpDesk.BusinessLayer
 
                 // With working hours, only the whole-hours part of the difference is compared, so
                 // minutes are ignored.
-                return DateTimeUtils.TimeDiff(instanceSettings, ticket.DueDate.Value, DateTimeUtils.GetCurrTime(instanceSettings), OverdueHours).Hours > OverdueHours;
+                return (int)DateTimeUtils.TimeDiff(instanceSettings, ticket.DueDate.Value, DateTimeUtils.GetCurrTime(instanceSettings), OverdueHours).TotalHours > OverdueHours;
             }
 
             // Calendar check: with a due date of 10:00 and OverdueHours 2, the condition becomes
