@@ -38,6 +38,7 @@ namespace HelpDesk.BusinessLayer
         private List<FileAttachment> _attachments = new();
         private List<Action<Models.TicketComment>> _finishCallbacks = new();
         private SemaphoreSlim _lock = new(1);
+        private bool _sent;
 
         private CommentBuffer(TicketBasicInfoWithBody ticket, int fromUserId, bool forTechsOnly)
         {
@@ -66,6 +67,13 @@ namespace HelpDesk.BusinessLayer
             {
                 _lock.Wait();
 
+                // A buffer that has already been sent hands the note on to a fresh buffer.
+                if (_sent)
+                {
+                    AddSystemComment(_ticket, _fromUserID, comment, _forTechsOnly, suppressLastUpdatedWrite, attachments, finishCallback);
+                    return;
+                }
+
                 if (!string.IsNullOrEmpty(_comment))
                     _comment += "<br>";
                 _comment += comment;
@@ -92,6 +100,7 @@ namespace HelpDesk.BusinessLayer
             try
             {
                 await _lock.WaitAsync();
+                _sent = true;
 
                 // Removing the key under the lock means later calls start a fresh buffer instead
                 // of adding to one that is already being sent.
