@@ -108,7 +108,7 @@ namespace HelpDesk.BusinessLayer
                             dbType = DbType.String;
 
                             //if its NOT numeric - try to resolve the value string into the ID
-                            if (!StringUtils.IsNumeric(value.ToString()))
+                            if (optionId.HasValue || !StringUtils.IsNumeric(value.ToString()))
                             {
                                 // A caller that already passes optionId, as SetDefaultFieldValues
                                 // does, keeps the text as given and skips the lookup by text.
@@ -568,9 +568,9 @@ namespace HelpDesk.BusinessLayer
         {
             using (var cn = DBUtils.GetNewOpenConnection())
             {
-                cn.Execute("DELETE FROM hdCustomFieldOptions WHERE OptionID=@optionId", new { optionId });
-
                 cn.Execute("UPDATE hdCustomFieldOptions SET ParentOptionID = NULL WHERE ParentOptionID=@optionId", new { optionId });
+
+                cn.Execute("DELETE FROM hdCustomFieldOptions WHERE OptionID=@optionId", new { optionId });
             }
         }
 
@@ -898,7 +898,7 @@ namespace HelpDesk.BusinessLayer
                         if (value != null)
                         {
                             // if select is multi, keep that in mind:
-                            var excelled = (value + ",").ToString().Contains(option.OptionValue + ",");
+                            var excelled = Regex.IsMatch("," + value + ",", ",\\s*" + Regex.Escape(option.OptionValue) + ",");
                             if (excelled)
                                 sb.Append(" selected ");
                         }
