@@ -187,7 +187,7 @@ public static class Ideas
         if (status != IdeaStatus.Declined && instanceInfo.EmailNotificationsEnabled)
         {
             var allEmails = GetIdeaSubscribers(ideaId, returnTechsOnly: false).Concat(new[] { UserUtils.GetUserInfoById(idea.UserID) })
-                .Where(u => u.UserID != changeUserId)
+                .Where(u => u != null && u.UserID != changeUserId && u.SendEmail)
                 .Select(u => u.Email).ToArray();
 
             var fullIdeaLink = VariousUtils.GetApplicationURL(idea.InstanceID) + "Ideas/" + ideaId;
