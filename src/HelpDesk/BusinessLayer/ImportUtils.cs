@@ -15,29 +15,29 @@ namespace HelpDesk.BusinessLayer
     public class ImportUtils
     {
         /// <summary>
-        /// Holds the instance IDs whose import is running. Stays null until the first check, and an
-        /// entry is removed only by CompleteImport, so an import that returns early on cancellation
-        /// leaves its instance marked as in progress.
+        /// Holds the instance IDs whose import is running. It is created up front and guarded by its
+        /// own lock, and an entry is removed only by CompleteImport, so an import that returns early
+        /// on cancellation leaves its instance marked as in progress.
         /// </summary>
-        private static HashSet<int> _importInProgress { get; set; }
+        private static HashSet<int> _importInProgress { get; set; } = new HashSet<int>();
 
         /// <summary>
         /// Returns true when an import for this instance is already marked as running. Otherwise
         /// returns false and, when setInPorgress is true, marks the instance as running in the same
-        /// call. The check and the add are not done under the lock taken in CompleteImport.
+        /// call. The check and the add are done under the same lock taken in CompleteImport.
         /// </summary>
         public static bool IsAnotherImportInProgress(int instanceId, bool setInPorgress = true)
         {
-            if (_importInProgress == null)
-                _importInProgress = new HashSet<int>();
+            lock (_importInProgress)
+            {
+                if (_importInProgress.Contains(instanceId))
+                    return true;
 
-            if (_importInProgress.Contains(instanceId))
-                return true;
+                if (setInPorgress)
+                    _importInProgress.Add(instanceId);
 
-            if (setInPorgress)
-                _importInProgress.Add(instanceId);
-
-            return false;
+                return false;
+            }
         }
 
         /// <summary>
@@ -47,9 +47,9 @@ namespace HelpDesk.BusinessLayer
         /// </summary>
         public static async Task CompleteImport(int instanceId, string userEmail, List<string> errors)
         {
-            if (_importInProgress.Contains(instanceId))
+            lock (_importInProgress)
             {
-                lock (_importInProgress)
+                if (_importInProgress.Contains(instanceId))
                 {
                     _importInProgress.Remove(instanceId);
                 }
