@@ -49,6 +49,8 @@ namespace HelpDesk.BusinessLayer
 				var comments = Integrations.GPT.PrepareComments(TicketCommentsModel.GetComments(ticket.TicketID, false, 0).Where(c => !c.IsSystem).OrderBy(c => c.CommentDate)).ToList();
 
 				text = await Integrations.GPT.GetGPTResponseNonStreaming(Settings.Get(ticket.InstanceID), ticket.PlainTextBody, comments);
+				if (text == null) //no API key, no reply
+					return;
 			}
 
 			// 0 posts the reply as no user. This is replaced with the assignee when their

@@ -114,9 +114,11 @@ public static partial class Integrations
     {
         var prompt = await GetGPTResponsePrompt(instanceSettings, text);
         var result = await GPTRequestNonStreaming(prompt, text, comments);
+        if (result is null)
+          return null;
         var root = JsonDocument.Parse(result).RootElement;
-        // This assumes a successful response with at least one choice, so a null result or an
-        // error body will throw here.
+        // This assumes a successful response with at least one choice, so an error body will
+        // throw here.
         return root.GetProperty("choices")[0].GetProperty("message").GetProperty("content").GetString();
     }
 
@@ -375,6 +377,10 @@ public static partial class Integrations
         // per chunk. The summary call goes back through PrepareJSON and SummarizeLongTickets
         // again, but each chunk is far below the limit, so this does not recurse further.
         var summary = await GetGPTSummaryNonStreaming(chunk, Enumerable.Empty<(bool, string)>());
+        if (summary != null)
+          summary = JsonDocument.Parse(summary).RootElement.TryGetProperty("choices", out var choices)
+            ? choices[0].GetProperty("message").GetProperty("content").GetString()
+            : null;
         // A null summary, returned when no API key is set, is still added here, and string.Join
         // then treats it as an empty string.
         summaries.Add(summary);
