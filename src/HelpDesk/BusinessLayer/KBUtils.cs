@@ -28,6 +28,8 @@ namespace HelpDesk.BusinessLayer
 			if(string.IsNullOrEmpty(subject)) //fix for when editing not-loaded articles
 				return;
 
+			subject = subject.Replace("<", "&lt;").Replace(">", "&gt;");
+
 			//just in case...
 			var sanitizer = new HtmlSanitizer(true, false, ["button", "input", "textarea", "iframe"]);
 			body = sanitizer.Sanitize(body);
@@ -462,6 +464,8 @@ namespace HelpDesk.BusinessLayer
 					try
 					{
 						var aiArticlesResponse = JsonSerializer.Deserialize<AIUtils.AISimilarArticles>(aiResponse, _jsonSerializerOptions);
+						if (aiArticlesResponse.Result is { Length: 0 })
+							return new List<KBArticle>();
 
 						var resultsFromAi = GetArticlesForUser(articleIds: aiArticlesResponse.Result, isCurUsertech: isTech, instanceId: instanceId, userId: userId, tagId: null, categoryId: null).ToList();
 						
@@ -551,8 +555,7 @@ namespace HelpDesk.BusinessLayer
 			}
 
 			sql.Append(" WHERE KBArticles.InstanceID=@InstanceID");
-			// An empty or null ID array adds no filter, so an empty AI result returns every
-			// article the user may see.
+			// An empty or null ID array adds no filter.
 			if (articleIds is { Length: > 0 })
 			{
 				sql.Append(" AND KBArticles.ArticleID IN @articleIds ");
