@@ -23,9 +23,12 @@ namespace HelpDesk.BusinessLayer
 
         public void Clear()
         {
-            _head = null;
-            _tail = null;
-            _entries.Clear();
+            lock (_entries)
+            {
+                _head = null;
+                _tail = null;
+                _entries.Clear();
+            }
         }
 
         // Find the value, and move it to the head of the list. Optionally adds a new entry.

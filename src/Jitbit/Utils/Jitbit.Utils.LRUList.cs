@@ -21,14 +21,14 @@ namespace Jitbit.Utils
 			_head = null;
 		}
 
-		/// <summary>
-		/// Runs without the lock, so it must not overlap with Add, Contains or Remove.
-		/// </summary>
 		public void Clear()
 		{
-			_head = null;
-			_tail = null;
-			_entries.Clear();
+			lock (_entries)
+			{
+				_head = null;
+				_tail = null;
+				_entries.Clear();
+			}
 		}
 
 		public void Add(T value)
