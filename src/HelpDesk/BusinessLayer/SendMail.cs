@@ -423,14 +423,14 @@ public static class SendMail
     {
         if (!Instance.IsMultiInstanceApp) { return; }
 
-        // The send is awaited, with a 10-second limit. If it times out, one more try is made, and
-        // the alert fires only when both time out.
+        // The send is awaited, with a 10-second limit. If it times out or fails, one more try is made,
+        // and the alert fires only when both time out or fail.
         Task sendTask = SendAsync(new[] { "emailping@mailinator.com" }, "test", "test", 621, "test", false);
         var completedTask = await Task.WhenAny(sendTask, Task.Delay(10 * 1000, cancellationToken));
-        if (completedTask != sendTask)//time limit for sendAsync
+        if (completedTask != sendTask || sendTask.Exception != null)//time limit for sendAsync
         {
             sendTask = SendAsync(new[] { "emailping@mailinator.com" }, "test", "test", 621, "test", false);
-            if (await Task.WhenAny(sendTask, Task.Delay(10 * 1000, cancellationToken)) != sendTask)
+            if (await Task.WhenAny(sendTask, Task.Delay(10 * 1000, cancellationToken)) != sendTask || sendTask.Exception != null)
             {
                 if (!String.IsNullOrEmpty(Startup.StaticConfiguration["TelegramAlertBotKey"]))
                 {
