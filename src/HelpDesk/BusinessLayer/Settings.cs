@@ -374,6 +374,7 @@ Login here: <a href='#URL#'>#URL#</a>";
             }
 
             public string? Office365GccClientId { get; set; }
+            [JsonIgnore]
             public string? Office365GccClientSecret { get; set; }
             public bool DisableAutoTimerPause { get; set; }
             public bool AutoTimerOnlyWhenAssigned { get; set; }
@@ -386,7 +387,7 @@ Login here: <a href='#URL#'>#URL#</a>";
                 {
                     IPRestrictionsCidrs = (value ?? "")
                                             .Split('\n', StringSplitOptions.TrimEntries | StringSplitOptions.RemoveEmptyEntries)
-                                            .Select(ip => IPNetwork.TryParse(ip.Contains('/') ? ip : ip + "/32", out var net) ? net : default)
+                                            .Select(ip => IPNetwork.TryParse(ip.Contains('/') ? ip : ip + (ip.Contains(':') ? "/128" : "/32"), out var net) ? net : default)
                                             .Where(cidr => cidr != default)
                                             .ToArray();
 
