@@ -71,6 +71,8 @@ namespace HelpDesk.BusinessLayer
 
 			if (!HasAccess(Context.GetHttpContext(), ticketId, widgetClientId)) return;
 
+			isTechnician = isTechnician && Context.User is HDUserPrincipal currentUser && currentUser.IsTech;
+
 			await Groups.AddToGroupAsync(Context.ConnectionId, "tAllConnections" + ticketId);
 			if (isTechnician)
 				await Groups.AddToGroupAsync(Context.ConnectionId, "tTechConnections" + ticketId);
