@@ -60,11 +60,11 @@ namespace HelpDesk.BusinessLayer {
 		public static void DeleteCustomPriority(int instanceId, int priorityId) {
 			using var cn = DBUtils.GetNewOpenConnection();
 			// remove custom-priority values
-			cn.Execute("UPDATE hdIssues SET Priority=0 WHERE Priority=@priorityId AND InstanceID=@instanceId",
+			cn.Execute("UPDATE hdIssues SET Priority=0 WHERE Priority=@priorityId AND Priority>2 AND InstanceID=@instanceId",
 				new { priorityId, instanceId });
 
 			//now, just remove the priority
-			cn.Execute("DELETE FROM Priorities WHERE PriorityID=@priorityId", new { priorityId });
+			cn.Execute("DELETE FROM Priorities WHERE PriorityID=@priorityId AND PriorityID>2 AND InstanceID=@instanceId", new { priorityId, instanceId });
 
 			// Done after both statements so the next read reloads the list without the deleted
 			// priority.
