@@ -238,7 +238,9 @@ namespace HelpDesk.BusinessLayer {
 			if (period is TicketSchedulePeriod.Day or TicketSchedulePeriod.Workday) {
 				//if it's reccurent every day\workday - we need to cut the time from the scheduled time
 				//for the ability to find the next ticket streak over
-				result = (now.AddDays(-1).Date).Add(taskRepeatStart.TimeOfDay);
+				if (taskRepeatStart < now.Date) {
+					result = (now.AddDays(-1).Date).Add(taskRepeatStart.TimeOfDay);
+				}
 			}
 
 			// Compares against midnight today, so a slot earlier today stays as the result and is
