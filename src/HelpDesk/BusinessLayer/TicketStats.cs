@@ -160,9 +160,10 @@ public static class TicketStats
 		if (userId == 0) return;
 
 		_cache.AddOrUpdate($"{userId}userstats{(int)type}", count, TimeSpan.FromMinutes(20));
-		// Storing a fresh per-user value clears the instance-wide reset marker for this stat, so
-		// later checks in CheckIfCacheShouldBeReset skip until the next reset.
-		_cache.Remove($"resetSessionCache{(int)type}|{instanceId}");
+		// Storing a fresh per-user value records the instance-wide reset marker for this user and
+		// stat, so later checks in CheckIfCacheShouldBeReset skip until the next reset.
+		if (_cache.TryGet($"resetSessionCache{(int)type}|{instanceId}", out var reg))
+			_cache.AddOrUpdate($"{userId}resetSessionCache{(int)type}|{instanceId}", reg, TimeSpan.FromMinutes(20));
 		// Admins and users who see everyone's issues share the instance totals, so their count
 		// also refreshes the instance cache. NewTickets is not copied here.
 		if (UserUtils.IsCurrentUserAdmin() || Settings.Get(instanceId).SeeEveryonesIssues)
@@ -216,9 +217,8 @@ public static class TicketStats
 	}
 
 	/// <summary>
-	/// A user's cached stat is dropped only when that user already holds a reset marker that
-	/// differs from the instance-wide one. With no per-user marker yet, nothing is removed or
-	/// recorded.
+	/// A user's cached stat is dropped when that user holds no reset marker or one that differs
+	/// from the instance-wide one, and the instance-wide marker is then recorded for the user.
 	/// </summary>
 	private static void CheckIfCacheShouldBeReset(int userId, int instanceId, UserStat type)
 	{
@@ -229,7 +229,7 @@ public static class TicketStats
 		{
 			//local 
 			int session;
-			if(_cache.TryGet($"{userId}resetSessionCache{(int)type}|{instanceId}", out session) && session!=reg)
+			if(!_cache.TryGet($"{userId}resetSessionCache{(int)type}|{instanceId}", out session) || session!=reg)
 			{
 				_cache.Remove($"{userId}userstats{(int)type}");
 				_cache.AddOrUpdate($"{userId}resetSessionCache{(int)type}|{instanceId}", reg, TimeSpan.FromMinutes(20));
