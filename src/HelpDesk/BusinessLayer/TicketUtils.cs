@@ -299,7 +299,8 @@ public static class TicketUtils
 
 
 		// Text without any angle bracket is treated as plain text and converted to HTML before
-		// sanitizing. Note that the code assumes body is not null here.
+		// sanitizing. A null body is treated as empty here.
+		body ??= "";
 		if (!body.Contains('<') && !body.Contains('>'))
 			body = StringUtils.PlainTextToHtml(body, true);
 		body = StringUtils.SanitizeHtml(body); //security: malware, XSS
