@@ -99,10 +99,9 @@ public class AssetsController : BaseController
 		else if (!string.IsNullOrEmpty(Request.Form["Disable"]))
 			Assets.DisableAsset(model.ItemID, User.UserID);
 
-		// Delete and Disable are checked first, then Enable, Clone or Save run as a separate
-		// chain, so a Delete or Disable post with valid model state still falls through to
-		// SaveToDB.
-		if (!string.IsNullOrEmpty(Request.Form["Enable"]))
+		// Delete and Disable are checked first, then Enable, Clone or Save, as one chain, so
+		// only one of these actions runs per post.
+		else if (!string.IsNullOrEmpty(Request.Form["Enable"]))
 			Assets.EnableAsset(model.ItemID, User.UserID);
 		else if (!string.IsNullOrEmpty(Request.Form["Clone"]))
 		{
