@@ -897,7 +897,8 @@ namespace HelpDesk.BusinessLayer
 					}
 					else
 					{
-						imageUrl = "~/File/Thumbnail/" + attachment.FileID + "?i=" + attachment.InstanceID;
+						// Not through the CDN: Thumbnail checks who may see the file, by this instance's host and sign-in cookie.
+						return url.Content("~/File/Thumbnail/" + attachment.FileID);
 					}
 
 					break;

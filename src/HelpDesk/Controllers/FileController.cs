@@ -178,13 +178,23 @@ namespace HelpDesk.Controllers
 		[AllowAnonymous]
 		[LastModifiedNever]
 		//generates tiny thumbnail preview
-		public async Task<IActionResult> Thumbnail(int id = 0, int i = -1) //attachment ID
+		public async Task<IActionResult> Thumbnail(int id = 0) //attachment ID
 		{
 			if (id == 0) //old emails can have 0 as attachmentID
 				return Empty;
 
 			ThumbnailImage thumbnail = null;
-			var att = await Attachments.GetAttachmentAsync(id, i);
+			var att = await Attachments.GetAttachmentAsync(id, CurrentInstanceID);
+
+			if (att != null)
+			{
+				bool noAuthRequired = KBUtils.ArticleIdExists(att.IssueID, CurrentInstanceID, User);
+				string widgetClientId = Request.Cookies["widgetClientId"] ?? "";
+				bool widgetClientRequired = (att.AssetID.HasValue && UserUtils.IsCurrentUserTech()) || (HelpdeskSignalrHub.IsCurrentlyInChat(att.IssueID) && APIController.CheckSignalrAccess(widgetClientId, att.IssueID)) || TicketUtils.IsTicketShared(att.IssueID) || CheckTicketViewPermissionsForCurrentUserId(att.IssueID);
+
+				if (!noAuthRequired && !widgetClientRequired)
+					return Challenge(); //login
+			}
 
 			if (att != null && att.FileSize< 1*1000*1000) // Don't attempt to display images larger than 1 megabyte.
 			{
