@@ -44,8 +44,11 @@ public class IdeasController : BaseController
             // Prefill info if formed from ticket
             var ticket = TicketUtils.GetTicketInfoWithBody(ticketId);
 
-            model.Subject = ticket.Subject;
-            model.Body = VariousUtils.DecodeHtmlImgs(ticket.Body, CurrentInstanceID) + "\n\n" + TicketUtils.GetIssueUrl(ticketId, CurrentInstanceID);
+            if (ticket != null && ticket.InstanceID == CurrentInstanceID)
+            {
+                model.Subject = ticket.Subject;
+                model.Body = VariousUtils.DecodeHtmlImgs(ticket.Body, CurrentInstanceID) + "\n\n" + TicketUtils.GetIssueUrl(ticketId, CurrentInstanceID);
+            }
         }
 
         return View(model);
@@ -73,6 +76,13 @@ public class IdeasController : BaseController
     {
         if (ModelState.IsValid)
         {
+            if (model.TicketId != 0)
+            {
+                var ticketInfo = TicketUtils.GetTicketBasicInfo(model.TicketId);
+                if (!User.IsTech || ticketInfo == null || ticketInfo.InstanceID != CurrentInstanceID)
+                    return ErrorPage(LangStrings.NotFound, statusCode: 404);
+            }
+
             var ownerUserId = model.TicketId == 0 ? User.UserID : TicketUtils.GetTicketBasicInfo(model.TicketId).UserID;
 
             int ideaId = await Ideas.AddIdea(CurrentInstanceID, model.Subject!, model.Body!, ownerUserId, false);
