@@ -360,11 +360,21 @@ namespace HelpDesk.Controllers
         }
 
 
-        [Authorize]
+        [TechsOnly]
         public IActionResult ChangeArticlesOrder()
         {
-            KBUtils.ChangeArticlesOrderAfterDragAndDrop(Request.Form["article[]"].ToString()
-                .Split(',', StringSplitOptions.RemoveEmptyEntries).Select(a => int.Parse(a)).ToArray());
+            var articleIds = new List<int>();
+            foreach (var a in Request.Form["article[]"].ToString().Split(',', StringSplitOptions.RemoveEmptyEntries))
+            {
+                if (!int.TryParse(a, out var articleId) || !KBUtils.ArticleIdExists(articleId, CurrentInstanceID))
+                {
+                    return BadRequest();
+                }
+
+                articleIds.Add(articleId);
+            }
+
+            KBUtils.ChangeArticlesOrderAfterDragAndDrop(articleIds.ToArray());
             ClearKbOutputCache();
             return Content(string.Empty);
         }
