@@ -87,6 +87,9 @@ public class SamlController : BaseController
 
 				if (userInfo != null) //yes, there is
 				{
+					if (userInfo.Disabled)
+						return Content("This user was deactivated in Jitbit Helpdesk.");
+
 					// Only an account whose username equals its email, compared
 					// case-insensitively, is taken over by renaming it to the NameID. Any other
 					// account holding this email blocks sign-in instead of being merged.
