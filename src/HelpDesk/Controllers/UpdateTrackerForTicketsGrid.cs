@@ -11,7 +11,10 @@ namespace HelpDesk.Controllers
 
         public static void LogUpdate(int instanceId)
         {
-            _instanceUpdates[instanceId] = DateTime.Now;
+            lock (_instanceUpdates)
+            {
+                _instanceUpdates[instanceId] = DateTime.Now;
+            }
         }
 
         public static bool IsUpdated(int instanceId)
@@ -22,9 +25,12 @@ namespace HelpDesk.Controllers
 
             HttpContext.Current.Session["LastUpdateCheck"] = DateTime.Now;
 
-            if (!_instanceUpdates.ContainsKey(instanceId)) return false;
+            lock (_instanceUpdates)
+            {
+                if (!_instanceUpdates.ContainsKey(instanceId)) return false;
 
-            return _instanceUpdates[instanceId] > lastUpdateVisible;
+                return _instanceUpdates[instanceId] > lastUpdateVisible;
+            }
         }
 
         public static void ResetUpdateDateForCurrentSession()
