@@ -816,6 +816,9 @@ namespace HelpDesk.Controllers
 
 		public IActionResult RemoveAvatar(int id)
 		{
+			if (!UserUtils.IsCurrentUserAdmin() && UserUtils.CurrentUserID != id)
+				return RedirectToAction(UserUtils.IsCurrentUserAdmin() ? "Edit" : "Profile", new { id });
+
 			UserUtils.SaveAvatarImageToDB(id, null, null);
 
 			return RedirectToAction(UserUtils.IsCurrentUserAdmin() ? "Edit" : "Profile", new { id, _ = 1 }); //tricks cloudflare so new image is loaded
@@ -1141,6 +1144,7 @@ namespace HelpDesk.Controllers
 			if (UserUtils.ValidateTwoFactorCode(Request.HttpContext.Session.GetString("TwoFactorUsername"), authCode, HdSettings.AutoLoginSharedSecret))
 			{
 				await LoginUtils.FormsAuthLoginAndRedirectToReturnUrl(this, Request.HttpContext.Session.GetInt32("TwoFactorUserID").Value, Request.HttpContext.Session.GetString("TwoFactorUsername"), RememberMe, Url.Content("~/"), needAuthToken);
+				return Empty;
 			}
 			ModelState.AddModelError("Code", "The auth code is incorrect");
 
