@@ -48,7 +48,7 @@ namespace HelpDesk
 				context.Response.Cache.SetExpires(DateTime.Now.AddDays(TotalDays));
 				context.Response.Cache.SetLastModified(DateTime.Now.AddDays(-1));
 				context.Response.Cache.SetMaxAge(TimeSpan.FromDays(TotalDays));
-				context.Response.Cache.SetCacheability(HttpCacheability.Public);
+				context.Response.Cache.SetCacheability(HttpCacheability.Private);
 				context.Response.Cache.SetValidUntilExpires(false);
 				context.Response.ContentType = contentType;
 
