@@ -29,9 +29,8 @@ public class AdminCompanyEditModel
 	{
 		using (var conn = DBUtils.GetNewOpenConnection())
 		{
-			// The lookup is by company ID alone; the instance ID is passed only to the custom
-			// field lookup.
-			var company = conn.Query<CompanyInfo>("SELECT * FROM hdCompanies WHERE CompanyID=@companyId", new { companyId }).FirstOrDefault();
+			// The lookup is by company ID within the given instance.
+			var company = conn.Query<CompanyInfo>("SELECT * FROM hdCompanies WHERE CompanyID=@companyId AND InstanceID=@instanceId", new { companyId, instanceId }).FirstOrDefault();
 			if (company == null) return null; //company not found
 
 			return new AdminCompanyEditModel()
