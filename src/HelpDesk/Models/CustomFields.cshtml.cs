@@ -23,10 +23,10 @@ namespace HelpDesk.Models
 
             for (var i = 0; i < array.Length; i++)
             {
-                cmdtext += $"UPDATE hdCustomFields SET OrderByNumber = {(i + 1)} WHERE FieldId = {array[i]} ";
+                cmdtext += $"UPDATE hdCustomFields SET OrderByNumber = {(i + 1)} WHERE FieldId = {array[i]} AND InstanceID = @instanceId ";
             }
             using var conn = Jitbit.Utils.DBUtils.GetNewOpenConnection();
-            conn.Execute(cmdtext);
+            conn.Execute(cmdtext, new { instanceId });
 
             // Cleared after the write so the next read sees the new order.
             HelpDesk.BusinessLayer.CustomFields.ClearCache(instanceId);
