@@ -113,7 +113,6 @@ inner join hdStatus WITH (NOLOCK) on hdStatus.StatusID = hdIssues.StatusID ";
 				csvExport["Department Name"] = row.DepartmentName;
 				csvExport["Due date"] = row.DueDate;
 				csvExport["Tags"] = row.TagString;
-				csvExport["Priority"] = row.Priority;
 
 				foreach (var field in fields)
 				{
