@@ -2,7 +2,6 @@ using Dapper;
 using System;
 using System.Collections.Generic;
 using System.ComponentModel.DataAnnotations;
-using System.Globalization;
 using System.Linq;
 
 namespace HelpDesk.Models
@@ -149,15 +148,11 @@ namespace HelpDesk.Models
 
             if (GroupBy == 7)
             {
-                var cal = DateTimeFormatInfo.CurrentInfo.Calendar;
-
-
-                // Rows are matched by week-of-year number only, so in a period longer than a year,
-                // weeks with the same number in different years share the same rows.
+                // Rows are matched by the Monday that starts their week.
                 Results = weeks
                 .GroupJoin(aggregated,
-                    week => cal.GetWeekOfYear(week, CalendarWeekRule.FirstDay, DayOfWeek.Monday),
-                    row => cal.GetWeekOfYear(row.IssueDate, CalendarWeekRule.FirstDay, DayOfWeek.Monday),
+                    week => week.Date,
+                    row => Jitbit.Utils.DateTimeUtils.StartOfWeek(row.IssueDate, DayOfWeek.Monday).Date,
                     (week, leftJoin) => new { week, leftJoin })
                 .SelectMany(
                     a => a.leftJoin.DefaultIfEmpty(),
@@ -183,10 +178,10 @@ namespace HelpDesk.Models
                 .SelectMany(
                     a => a.leftJoin.DefaultIfEmpty(),
                     (a, row) => new { a.day, row })
-                .GroupBy(a => (a.day.Date.Month), a => a.row)
+                .GroupBy(a => new DateTime(a.day.Year, a.day.Month, 1), a => a.row)
                 .Select(g => new
                 {
-                    Day = $"Month {g.Key}",
+                    Day = $"Month {g.Key.Month}",
                     AvgResolutionTime = g.Average(r => (r?.ResolutionTime ?? 0)),
                     AvgFirstResponseTime = g.Average(r => (r?.ResponseTime ?? 0)),
                     AvgTimesReopened = g.Average(r => (r == null ? 0 : r.TimesReopened)),
