@@ -150,8 +150,8 @@ Count(case when IssueDate between @CurDate-2 and @CurDate-1 then 1 else null end
 Count(case when IssueDate between @CurDate-3 and @CurDate-2 then 1 else null end) as day2,
 Count(case when IssueDate between @CurDate-4 and @CurDate-3 then 1 else null end) as day3,
 Count(case when IssueDate between @CurDate-7 and @CurDate-4 then 1 else null end) as day4to7,
-Count(case when IssueDate between @CurDate-14 and @CurDate-8 then 1 else null end) as day8to14,
-Count(case when IssueDate < @CurDate-15 then 1 else null end) as day15andmore
+Count(case when IssueDate between @CurDate-14 and @CurDate-7 then 1 else null end) as day8to14,
+Count(case when IssueDate < @CurDate-14 then 1 else null end) as day15andmore
 from hdUsers
 inner join hdIssues WITH(NOLOCK) on hdIssues.AssignedToUserID=hdUsers.UserID
 where hdIssues.InstanceID=@instanceId AND hdIssues.StatusID>-1 and hdIssues.StatusID<>3 " + (Categories.Any() ? " AND hdIssues.CategoryID IN @Categories " : "") + @"
