@@ -141,7 +141,7 @@ namespace HelpDesk.Models
                ticketInfo: ticketInfo);
 
             var bodyForComment = $"<b>Forwarded to:</b> {to.StringJoin(',')}<br>\r\n" +
-                                $"<b>Subject:</b> {Subject}" + "<br>\r\n" +
+                                $"<b>Subject:</b> {System.Net.WebUtility.HtmlEncode(Subject)}" + "<br>\r\n" +
                                 $"Body:<br><br>\r\n" +
                                 $"{Body}";
             
