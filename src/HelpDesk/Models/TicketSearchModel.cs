@@ -382,8 +382,8 @@ namespace HelpDesk.Models
 							var language = System.Globalization.CultureInfo.CreateSpecificCulture(Settings.Get(this.InstanceID).Language).LCID;
 							q1 = FullTextUtils.ToFtsQuery(q1,language);
 							// ToFtsQuery may reduce the text to nothing, for example only noise
-							// words. In that case no full-text clause is added and the IN list may
-							// be left empty.
+							// words. In that case no full-text clause is added and a SELECT that
+							// matches no rows closes the IN list.
 							if (!string.IsNullOrWhiteSpace(q1))
 							{
 								query += @"
@@ -414,6 +414,10 @@ namespace HelpDesk.Models
 								{
 									parameters.Add("@ftTicketsQuery", q1 ?? "", DbType.String);
 								}
+							}
+							else
+							{
+								tablesCondition += " SELECT IssueID FROM hdIssues WHERE 1=0 ";
 							}
 						}
 						else
