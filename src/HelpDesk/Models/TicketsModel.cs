@@ -695,7 +695,7 @@ namespace HelpDesk.Models {
 					// If the result fits in one page without category, tag or section filters, the
 					// loaded rows already hold every match. In that case the counts are grouped in
 					// memory and no extra query is needed.
-					if (Grid.Tickets.Count < _shownRows + Limit &&
+					if (_shownRows == 0 && Grid.Tickets.Count < Limit &&
 						CategoryId.Length == 0 &&
 						TicketsByTagId.Length == 0 &&
 						SectionId == null) {
@@ -710,7 +710,7 @@ namespace HelpDesk.Models {
 					if (UserUtils.IsCurrentUserTech() || UserUtils.CurrentUserInfo.IsManager) {
 						// When the full result is loaded, tags are counted only over the loaded
 						// tickets.
-						if (Grid.Tickets.Count < _shownRows + Limit) {
+						if (_shownRows == 0 && Grid.Tickets.Count < Limit) {
 							//next code extracts tags on tickets that fit to the current filter, no need for an extra query :)
 							Tags = cn.Query<Tag>(
 								@"SELECT hdTags.TagID, hdTags.Name, COUNT(hdIssueTags.IssueID) as TicketCount
