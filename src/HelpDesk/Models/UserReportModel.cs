@@ -22,7 +22,7 @@ namespace HelpDesk.Models
 			using (var con = DBUtils.GetNewOpenReportsConnection())
 			{
 				// The inner query counts tickets submitted in the period. The outer join then
-				// counts every non-closed ticket of those users, whatever its date. Doing it in
+				// counts every non-closed, non-deleted ticket of those users, whatever its date. Doing it in
 				// two steps keeps the second join from multiplying the submitted count and the
 				// time sum.
 				const string sql = @"select Submitted.UserID, Submitted.UserName, Submitted.FirstName, Submitted.LastName, Submitted.IssuesSubmitted, Submitted.TotalTimeSpent,
@@ -32,7 +32,7 @@ namespace HelpDesk.Models
 						FROM	hdUsers WITH(NOLOCK) LEFT JOIN hdIssues WITH(NOLOCK) ON hdIssues.UserID=hdUsers.UserID
 						WHERE hdUsers.InstanceID=@instanceId and hdIssues.InstanceID=@instanceId AND hdIssues.StatusID>-1 AND hdIssues.IssueDate BETWEEN @dateFrom AND @dateTo
 						GROUP BY hdUsers.UserID, hdUsers.UserName, hdUsers.FirstName, hdUsers.LastName) as Submitted
-					left join hdIssues WITH(NOLOCK) on Submitted.UserID = hdIssues.UserID and hdIssues.StatusID<>3 and hdIssues.InstanceID=@instanceId
+					left join hdIssues WITH(NOLOCK) on Submitted.UserID = hdIssues.UserID and hdIssues.StatusID<>3 and hdIssues.StatusID>-1 and hdIssues.InstanceID=@instanceId
 					GROUP BY Submitted.UserID, Submitted.UserName, Submitted.FirstName, Submitted.LastName, Submitted.IssuesSubmitted, Submitted.TotalTimeSpent
 					ORDER BY IssuesSubmitted DESC";
 
