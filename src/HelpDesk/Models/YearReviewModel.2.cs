@@ -48,25 +48,27 @@ namespace HelpDesk.Models
 										join hdIssues on hdIssues.IssueID = hdComments.IssueID
 										where IsSystem = 0 and hdIssues.InstanceID = @InstanceId and hdComments.CommentDate between '2020-01-01' and '2021-01-01'", new { InstanceId = instanceId }).Single();
 
-                // Months with no tickets produce no row, so the array can be shorter than 12 and
-                // its positions need not match calendar months; for example, tickets only in March
-                // and May give two entries.
-                var ticketsPerMonth = DBUtils.Query<int>(conn, @"select count(*) as count
+                // Months with no tickets produce no row; they stay zero in the 12-entry array,
+                // whose positions match calendar months.
+                var ticketsPerMonth = DBUtils.Query<dynamic>(conn, @"select DATEPART(month, hdissues.IssueDate) as month, count(*) as count
 										from hdIssues  with (nolock)
 										where hdIssues.IssueDate between '2020-01-01' and  '2021-01-01' and InstanceID=@InstanceId
 										group by DATEPART(month, hdissues.IssueDate)
 										order by DATEPART(month, hdissues.IssueDate)", new { InstanceId = instanceId });
-                review.ticketsPerMonth = ticketsPerMonth.ToArray();
+                review.ticketsPerMonth = new int[12];
+                foreach (var row in ticketsPerMonth)
+                {
+                    review.ticketsPerMonth[(int)row.month - 1] = (int)row.count;
+                }
 
 
-                // Single() throws when the instance has no tickets in the range, so this query
-                // fails for an empty year, while the count queries above return zero.
+                // When the instance has no tickets in the range, the default date is used.
                 review.busiestDate = DBUtils.Query<DateTime>(conn, @"select top 1
 										CAST(hdissues.IssueDate as Date)
 										from hdIssues  with (nolock)
 										where hdIssues.IssueDate between '2020-01-01' and  '2021-01-01' and InstanceID=@InstanceId
 										group by CAST(hdissues.IssueDate as Date)
-										order by count(*) desc", new { InstanceId = instanceId }).Single();
+										order by count(*) desc", new { InstanceId = instanceId }).FirstOrDefault();
 
                 // Ties at fifth place are cut by TOP 5 with no secondary ordering, so which tied
                 // customer appears can vary between runs.
