@@ -72,7 +72,7 @@ namespace HelpDesk
 			set 
 			{
 				hiddenUserId.Value = value.ToString();
-                string userName = UserUtils.GetUserNameById(value.Value, null, true);
+                string userName = value.HasValue ? UserUtils.GetUserNameById(value.Value, null, true) : "";
 				tbUserName.Text = userName;
 			}
 		}
@@ -106,7 +106,8 @@ namespace HelpDesk
 
 		protected void Page_Load(object sender, EventArgs e)
 		{
-			Script = "$('#" + tbUserName.ClientID + "').autocomplete('ajaxusersearchautocomplete.ashx?techsOnly=" + (ShowTechsOnly ? "1" : "0") + "', {delay:200,onItemSelect:function (li) {var userId = li.extra[0];$('#" + hiddenUserId.ClientID + "').val(userId); " + OnSelectJavaScript + ";}});";
+			Script = "$('#" + tbUserName.ClientID + "').autocomplete('ajaxusersearchautocomplete.ashx?techsOnly=" + (ShowTechsOnly ? "1" : "0") + "', {delay:200,onItemSelect:function (li) {var userId = li.extra[0];$('#" + hiddenUserId.ClientID + "').val(userId); " + OnSelectJavaScript + ";}});"
+				+ "$('#" + tbUserName.ClientID + "').bind('input', function () {$('#" + hiddenUserId.ClientID + "').val('');});";
 			Page.ClientScript.RegisterClientScriptInclude("autocomplete", "js/jquery.autocomplete.js");
 			((HDPage)Page).AddCss("js/jquery.autocomplete.css", "autocomplete");
 

@@ -54,12 +54,12 @@ function ExpandYoutubeAndVimeo(container) {
 }
 
 // UserBox and CompanyBox (HtmlHelpers): the text box offers url's "name|id" lines; picking one puts its id in the hidden
-// input and runs the box's onSelect script; emptying the text empties the id.
+// input and runs the box's onSelect script; typing in the text empties the id.
 function InitUserBox(id, onSelect, url) {
 	$("#" + id + "_txt").autocomplete(url).on("result", function (e, data) {
 		$("#" + id).val(data[1]);
 		if (onSelect) new Function(onSelect)();
-	}).on("change", function () { if (!this.value) $("#" + id).val(""); });
+	}).on("input", function () { $("#" + id).val(""); });
 }
 
 // The Dropbox, OneDrive and Box pickers (_DropboxPicker...): a file of that drive is attached as its shared link, in the
