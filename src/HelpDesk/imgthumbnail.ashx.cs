@@ -10,10 +10,9 @@ namespace HelpDesk
 {
 	public class imgthumbnail : IHttpHandler
 	{
-		private int _fileID;
-
 		public void ProcessRequest(HttpContext context)
 		{
+			int _fileID;
 			HttpResponse r = context.Response;
 
 			//parse fileid
@@ -33,7 +32,9 @@ namespace HelpDesk
 
 			ThumbnailImage thumb;
 
-			if (HttpRuntime.Cache["Thumbnail" + _fileID] == null)
+			string cacheKey = "Thumbnail" + Jitbit.Utils.Instance.CurrentInstanceID + "_" + _fileID;
+
+			if (HttpRuntime.Cache[cacheKey] == null)
 			{
 				var attachment = Attachments.GetAttachment(_fileID, Jitbit.Utils.Instance.CurrentInstanceID);
 
@@ -51,11 +52,11 @@ namespace HelpDesk
 					return;
 				}
 
-				HttpRuntime.Cache.Add("Thumbnail" + _fileID, thumb, null, Cache.NoAbsoluteExpiration, new TimeSpan(0, 10, 0), CacheItemPriority.Normal, null);
+				HttpRuntime.Cache.Add(cacheKey, thumb, null, Cache.NoAbsoluteExpiration, new TimeSpan(0, 10, 0), CacheItemPriority.Normal, null);
 			}
 			else
 			{
-				thumb = (ThumbnailImage)HttpRuntime.Cache["Thumbnail" + _fileID];	
+				thumb = (ThumbnailImage)HttpRuntime.Cache[cacheKey];	
 			}	
 
 			r.Cache.SetExpires(DateTime.Now.AddDays(TotalDays));
