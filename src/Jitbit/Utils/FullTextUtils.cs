@@ -73,9 +73,9 @@ namespace Jitbit.Utils
             if (tokens.Count() > 6)
                 return "\"" + query.Replace("\"", "") + "\"";
 
-            // A single term is searched in all its inflected forms rather than as the exact word.
+            // A single unquoted term is searched in all its inflected forms rather than as the exact word.
             if (tokens.Length == 1)
-                    return "FORMSOF(INFLECTIONAL, \"" + tokens[0] + "\")";
+                    return tokens[0].StartsWith('"') ? tokens[0] : "FORMSOF(INFLECTIONAL, \"" + tokens[0] + "\")";
 
             //concatenate with NEAR
             return tokens.Aggregate((x, y) => x + " NEAR " + y);
