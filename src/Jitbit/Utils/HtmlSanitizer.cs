@@ -194,6 +194,7 @@ namespace Jitbit.Utils
                     //Outlook tends to create crap tags like <someone@email.com> out of employees' email signature. We need to preserve the text, but get lose of the tag. Maybe OL CRM processes such format
                     if (node.Name.Contains('@'))
                     {
+                        ProcessChildNodes(node);
                         node.PrependChild(_doc.CreateTextNode(node.Name));
                         node.ParentNode.RemoveChild(node, true); //unwrap this tag, but keep its value
                         continue;
