@@ -52,6 +52,10 @@ namespace HelpDesk.BusinessLayer
                         {
                             _tail.Next = null;
                         }
+                        else
+                        {
+                            _head = null;
+                        }
                     }
                     _entries.Add(value, entry);
                 }

@@ -49,6 +49,8 @@ namespace Jitbit.Utils
 						_tail = _tail.Previous;
 						if (_tail != null)
 							_tail.Next = null;
+						else
+							_head = null;
 					}
 
 					_entries.Add(value, entry);
