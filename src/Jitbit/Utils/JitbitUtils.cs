@@ -311,11 +311,12 @@ public class ConcurrentList<T>
     }
 
     /// <summary>
-    /// Returns the inner list itself, not a copy, so callers read it outside the lock.
+    /// Returns a copy of the inner list taken under the lock, so callers can read it outside the lock.
     /// </summary>
     public List<T> ToList()
     {
-        return _list;
+        lock (_list)
+            return new List<T>(_list);
     }
 }
 
