@@ -13,11 +13,15 @@ namespace PhotoSauce.MagicScaler
 		public static InterpolationSettings NearestNeighbor { get; } = new InterpolationSettings(new SKSamplingOptions(SKFilterMode.Nearest, SKMipmapMode.None));
 	}
 
+	/// <summary>Crop scales the image to cover the Width and Height box and crops it to the box; Max scales it to fit within the box.</summary>
+	public enum CropScaleMode { Crop, Max }
+
 	public class ProcessImageSettings
 	{
-		/// <summary>With both Width and Height the image is scaled to cover the box and cropped to it; 0 keeps the aspect ratio.</summary>
+		/// <summary>With both Width and Height the image is scaled as ResizeMode says; 0 keeps the aspect ratio.</summary>
 		public int Width { get; set; }
 		public int Height { get; set; }
+		public CropScaleMode ResizeMode { get; set; }
 		public InterpolationSettings Interpolation { get; set; }
 	}
 
@@ -47,6 +51,11 @@ namespace PhotoSauce.MagicScaler
 
 			using var src = SKBitmap.Decode(codec);
 			int w = settings.Width, h = settings.Height;
+			if (settings.ResizeMode == CropScaleMode.Max && w > 0 && h > 0)
+			{
+				double fit = Math.Min((double)w / src.Width, (double)h / src.Height);
+				w = (int)Math.Round(src.Width * fit); h = (int)Math.Round(src.Height * fit);
+			}
 			if (w == 0) w = (int)Math.Round((double)src.Width * h / src.Height);
 			if (h == 0) h = (int)Math.Round((double)src.Height * w / src.Width);
 			w = Math.Max(w, 1); h = Math.Max(h, 1);

@@ -36,7 +36,7 @@ namespace Jitbit.Utils
         }
 
         /// <summary>
-        /// Scales to the given width only; any failure returns null without logging.
+        /// Scales to fit within the given maximum width and height; any failure returns null without logging.
         /// </summary>
         public static ThumbnailImage ResizeAndCompress(MemoryStream imgData, int maxWidthOrHeight)
         {
@@ -46,6 +46,8 @@ namespace Jitbit.Utils
                 MagicImageProcessor.ProcessImage(imgData, resultMs, new ProcessImageSettings
                 {
                     Width = maxWidthOrHeight,
+                    Height = maxWidthOrHeight,
+                    ResizeMode = CropScaleMode.Max,
                     Interpolation = InterpolationSettings.NearestNeighbor
                 });
                 return new ThumbnailImage(resultMs, ImageUtils.IsJpeg(resultMs) ? "image/jpeg" : "image/png");
