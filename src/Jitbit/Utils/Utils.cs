@@ -256,7 +256,7 @@ public static partial class WAF
 
             var formPayload = await GetFormPayloadAsync(request);
 
-            payload = pathAndQuery + " " + formPayload;
+            payload = pathAndQuery + " " + formPayload.ToLower();
         }
         catch (InvalidDataException)
         {
