@@ -29,5 +29,19 @@ namespace HelpDesk.Tests
 			var admin = lines.Single(l => l.Contains(",admin,")).Split(',');
 			Assert.Equal(("admin@localhost", "Admin", "False", "True"), (admin[2], admin[3], admin[8], admin[9])); //bit columns mapped to bool
 		}
+
+		[Fact]
+		public async Task TicketExportNamesThePriority()
+		{
+			var client = _factory.CreateClient(new WebApplicationFactoryClientOptions { AllowAutoRedirect = false });
+			await client.LogIn("admin", "admin");
+			var subject = "Export " + Guid.NewGuid().ToString("N");
+			var ticketId = await TestApp.NewTicket(subject);
+			TestApp.Sql<int>("UPDATE hdIssues SET Priority=1 WHERE IssueID=@ticketId", new { ticketId });
+
+			var lines = Encoding.UTF8.GetString(await client.GetByteArrayAsync("/Admin/Export?exportMode=all")).Split("\r\n");
+			var priority = Array.IndexOf(lines[1].Split(','), "Priority");
+			Assert.Equal("High", lines.Single(l => l.StartsWith(subject + ",")).Split(',')[priority]);
+		}
 	}
 }
