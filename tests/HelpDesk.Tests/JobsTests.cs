@@ -116,6 +116,23 @@ namespace HelpDesk.Tests
 		}
 
 		[Fact]
+		public async Task SchedulerWaitsForTheFirstDayOfADailySchedule()
+		{
+			var original = await Ticket("Daily standup", 1, 0);
+			Sql<int>("INSERT INTO hdIssueSchedule (IssueID, FreqType, FirstRecurrenceDate, PrevRepeatsCount, ReopenOriginal) VALUES (@original, 1, DATEADD(day, 3, GETDATE()), 0, 0)", new { original });
+			try
+			{
+				await TicketScheduler.CreateScheduledTicketsAsync(CancellationToken.None);
+				await Task.Delay(2000);
+				Assert.Equal(0, Sql<int>("SELECT COUNT(*) FROM hdScheduledIssues WHERE OriginalIssueID=@original", new { original }));
+			}
+			finally
+			{
+				TicketScheduler.DeleteScheduleById(original);
+			}
+		}
+
+		[Fact]
 		public async Task ScheduledSummaryIsMailedToTheAdminsOnceAMonth()
 		{
 			var (adminId, _) = TestApp.AdminAndCategory();
