@@ -137,6 +137,27 @@ namespace HelpDesk.Tests
 		}
 
 		[Fact]
+		public async Task WorkingHoursOverdueRuleCountsTheWholeDays()
+		{
+			var token = Guid.NewGuid().ToString("N");
+			var rule = new AutomationRule { RuleName = token, Type = TriggerType.TicketOverdue };
+			rule.UpdateActionsAndContidionsFromJson($$"""[{"Type":"OverdueCondition","OverdueHours":1,"ConsiderWorkingHours":true},{"Type":"SubjectContainsCondition","Text":"{{token}}"}]""",
+				$$"""[{"Type":"AddTagAction","Tag":"{{token}}"}]""", null);
+			rule.SaveToDb();
+			var ticketId = await TestApp.NewTicket("Boiler " + token);
+			await TicketUtils.ChangeTicketDueDate(ticketId, 0, DateTimeUtils.GetCurrTime(0).AddHours(-24.5), 0);
+			try
+			{
+				await AutomationJob.ProcessIssuesAsync(TriggerType.TicketOverdue, CancellationToken.None);
+				Assert.Contains(token, TagUtils.GetTicketTags(ticketId).Select(t => t.Name));
+			}
+			finally
+			{
+				AutomationRule.DeleteRuleById(rule.RuleID, 0);
+			}
+		}
+
+		[Fact]
 		public async Task TestRunOfAManualRuleActsOnTheTicketAndOpensIt()
 		{
 			var token = Guid.NewGuid().ToString("N");
