@@ -7,7 +7,7 @@ using Xunit;
 namespace HelpDesk.Tests
 {
 	/// <summary>
-	/// Files of a ticket: uploaded before the reply is posted (one taken back), downloaded, zipped and an .eml shown, each only
+	/// Files of a ticket: uploaded before the reply is posted (one taken back), downloaded, zipped, an .eml and an image's thumbnail shown, each only
 	/// to who may see the ticket.
 	/// </summary>
 	public class FileTests : IClassFixture<WebApplicationFactory<Program>>
@@ -46,6 +46,24 @@ namespace HelpDesk.Tests
 				Assert.Equal(HttpStatusCode.Redirect, (await other.GetAsync("/File/EmlViewerIframe/" + files["mail.eml"])).StatusCode);
 				Assert.Empty(await other.GetByteArrayAsync("/File/GetAllTicketFiles/" + id));
 			}
+		}
+
+		[Fact]
+		public async Task ThumbnailIsShownOnlyToWhoMaySeeTheTicket()
+		{
+			var admin = await _factory.AdminClient();
+			var id = await TestApp.NewTicket("Thumbnail");
+			var key = Guid.NewGuid().ToString("N");
+			var png = Convert.FromBase64String("iVBORw0KGgoAAAANSUhEUgAAAAEAAAABCAYAAAAfFcSJAAAADUlEQVR42mNk+M9QDwADhgGAWjR9awAAAABJRU5ErkJggg==");
+			await admin.PostAsync("/File/FileUpload?key=" + key, new MultipartFormDataContent { { new ByteArrayContent(png), "file0", "shot.png" } });
+			await admin.PostAsync("/Ticket/AddComment", new FormUrlEncodedContent(new Dictionary<string, string> { ["ticketId"] = id.ToString(), ["tbNewComment"] = "Shot", ["uploadKey"] = key }));
+			var url = "/File/Thumbnail/" + Attachments.GetTicketAttachments(id).Single().FileID;
+			Assert.Equal("image/png", (await admin.GetAsync(url)).Content.Headers.ContentType!.MediaType);
+
+			var name = "u" + key.Substring(0, 12);
+			UserUtils.AddNewUser(name, "pass12345", name + "@example.test", "", "", "", "", "", 0, false);
+			foreach (var other in new[] { await _factory.SignedInClient(name, "pass12345"), _factory.CreateClient(new WebApplicationFactoryClientOptions { AllowAutoRedirect = false }) })
+				Assert.Equal(HttpStatusCode.Redirect, (await other.GetAsync(url)).StatusCode);
 		}
 	}
 }
