@@ -125,6 +125,24 @@ namespace HelpDesk.Tests
 		}
 
 		[Fact]
+		public async Task IpAllowListTakesASingleIpv6AddressAsThatOneHost()
+		{
+			var client = await _factory.AdminClient();
+			var request = new HttpRequestMessage(HttpMethod.Get, "/Admin/IpRestrictions");
+			request.Headers.Add("X-Test-IP", "2001:db8::2");
+			try
+			{
+				await client.PostAsync("/Admin/IpRestrictions", Form(("IpRestrictions", "127.0.0.1\n2001:db8::1")));
+				Assert.Equal("127.0.0.1/32\n2001:db8::1/128", Settings.Get(0).IPRestrictions);
+				Assert.Equal("Your IP is not allowed in this helpdesk", await (await client.SendAsync(request)).Content.ReadAsStringAsync());
+			}
+			finally
+			{
+				await client.PostAsync("/Admin/IpRestrictions", Form(("IpRestrictions", "")));
+			}
+		}
+
+		[Fact]
 		public async Task CustomHolidayIsSkippedByTheDueDateUntilDeleted()
 		{
 			var client = await _factory.AdminClient();
