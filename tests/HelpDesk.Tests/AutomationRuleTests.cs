@@ -158,6 +158,19 @@ namespace HelpDesk.Tests
 		}
 
 		[Fact]
+		public async Task GptReplyWithoutAnApiKeyAddsNoReplyAndTheNextActionsRun()
+		{
+			var token = Guid.NewGuid().ToString("N");
+			var ticketId = await TestApp.NewTicket("Fan " + token, assigneeUserId: TestApp.AdminAndCategory().UserId);
+			var rule = new AutomationRule { RuleName = token, Type = TriggerType.TicketCreated };
+			rule.UpdateActionsAndContidionsFromJson($$"""[{"Type":"SubjectContainsCondition","Text":"{{token}}"}]""",
+				$$"""[{"Type":"AddReplyAction","GenerateWithGPT":true,"IncludeAssigneeSignature":true},{"Type":"AddTagAction","Tag":"{{token}}"}]""", null);
+			Assert.True(await rule.ProcessRuleAsync(AutomationTicketInfo.Create(TicketUtils.GetTicketBasicInfo(ticketId))));
+			Assert.Equal(0, TestApp.Sql<int>("SELECT COUNT(*) FROM hdComments WHERE IssueID=@ticketId AND IsSystem=0", new { ticketId }));
+			Assert.Contains(token, TagUtils.GetTicketTags(ticketId).Select(t => t.Name));
+		}
+
+		[Fact]
 		public async Task TestRunOfAManualRuleActsOnTheTicketAndOpensIt()
 		{
 			var token = Guid.NewGuid().ToString("N");
