@@ -117,6 +117,15 @@ namespace HelpDesk.Tests
 		}
 
 		[Fact]
+		public async Task YearInReviewCountsATicketUnderItsMonth()
+		{
+			var client = await _factory.AdminClient();
+			Sql<int>("UPDATE hdIssues SET IssueDate='2020-11-10' WHERE IssueID=@ticketId; DELETE FROM YearInReviewReport WHERE InstanceID=0", new { ticketId = await NewTicket("November ticket") });
+
+			Assert.Matches(@"id=""ticketsPerMonth"">(\d+, ){10}[1-9]\d*, \d+<", await client.GetStringAsync("/Reporting/2020")); //November is the 11th of 12
+		}
+
+		[Fact]
 		public async Task SatisfactionCsvGivesTheCompanysRatedAndUnratedTickets()
 		{
 			var client = await _factory.AdminClient();
