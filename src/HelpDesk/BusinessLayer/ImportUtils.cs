@@ -23,17 +23,17 @@ namespace HelpDesk.BusinessLayer
 
         /// <summary>
         /// Returns true when an import for this instance is already marked as running. Otherwise
-        /// returns false and, when setInPorgress is true, marks the instance as running in the same
+        /// returns false and, when setInProgress is true, marks the instance as running in the same
         /// call. The check and the add are done under the same lock taken in CompleteImport.
         /// </summary>
-        public static bool IsAnotherImportInProgress(int instanceId, bool setInPorgress = true)
+        public static bool IsAnotherImportInProgress(int instanceId, bool setInProgress = true)
         {
             lock (_importInProgress)
             {
                 if (_importInProgress.Contains(instanceId))
                     return true;
 
-                if (setInPorgress)
+                if (setInProgress)
                     _importInProgress.Add(instanceId);
 
                 return false;
