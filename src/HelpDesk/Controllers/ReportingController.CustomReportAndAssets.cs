@@ -67,7 +67,7 @@ namespace HelpDesk.Controllers
                 return View(model);
             }
             CsvExport myExport = new CsvExport(",", true, true);
-            foreach (AssetReportModel.AssertReportRow i in model.Results)
+            foreach (AssetReportModel.AssetReportRow i in model.Results)
             {
                 myExport.AddRow();
                 myExport["Data"] = i.DataName;

@@ -404,7 +404,7 @@ public class AssetReportModel
 		[Description("Supplier")] SupplierID,
 	}
 
-	public class AssertReportRow
+	public class AssetReportRow
 	{
 		public string DataName;
 		public int DataID;
@@ -415,7 +415,7 @@ public class AssetReportModel
 
 	public GroupByType GroupBy { get; set; }
 
-	public List<AssertReportRow> Results { get; private set; } = new();
+	public List<AssetReportRow> Results { get; private set; } = new();
 
 	public void BuildReport(int instanceId)
 	{
@@ -455,7 +455,7 @@ public class AssetReportModel
 
 		using (var conn = DBUtils.GetNewOpenConnection())
 		{
-			Results = conn.Query<AssertReportRow>(sql, new { InstanceID = instanceId });
+			Results = conn.Query<AssetReportRow>(sql, new { InstanceID = instanceId });
 		}
 	}
 }
