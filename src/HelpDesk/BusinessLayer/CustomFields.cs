@@ -898,8 +898,8 @@ namespace HelpDesk.BusinessLayer
                         if (value != null)
                         {
                             // if select is multi, keep that in mind:
-                            var excelled = Regex.IsMatch("," + value + ",", ",\\s*" + Regex.Escape(option.OptionValue) + ",");
-                            if (excelled)
+                            var isSelected = Regex.IsMatch("," + value + ",", ",\\s*" + Regex.Escape(option.OptionValue) + ",");
+                            if (isSelected)
                                 sb.Append(" selected ");
                         }
 
