@@ -442,10 +442,10 @@ public static partial class Integrations
         httpMessage.BasicAuthorization = (config.GitHubUsername, config.GitHubPassword);
 
       string resultJson = await JitbitHttpClient.SendAsync(httpMessage);
-      var jsonObact = JsonSerializer.Deserialize<JsonObject>(resultJson);
+      var jsonObject = JsonSerializer.Deserialize<JsonObject>(resultJson);
       // The issue number is read from the response, so an error response without "number" throws
       // here.
-      var issueIdString = jsonObact["number"].ToString();
+      var issueIdString = jsonObject["number"].ToString();
 
       string issueUrl;
       // The public GitHub link trims slashes from the repo name, but the enterprise link uses the

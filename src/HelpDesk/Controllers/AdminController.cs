@@ -1770,12 +1770,12 @@ namespace HelpDesk.Controllers
             HdSettings.Integration.UserLookupEnabled = formValues["enabled"] == "1";
             if (HdSettings.Integration.UserLookupEnabled)
             {
-                var withdNewUrl = formValues["UserLookupURL"];
+                var newUrl = formValues["UserLookupURL"];
 
-                if (Instance.IsMultiInstanceApp && withdNewUrl.ToString().Contains("172.30."))
+                if (Instance.IsMultiInstanceApp && newUrl.ToString().Contains("172.30."))
                     return Content("Error");
 
-                HdSettings.Integration.UserLookupURL = withdNewUrl;
+                HdSettings.Integration.UserLookupURL = newUrl;
 
                 HdSettings.Integration.UserLookupBasicAuthEnabled = formValues["basicAuth"] == "1";
                 if (HdSettings.Integration.UserLookupBasicAuthEnabled)

@@ -331,7 +331,7 @@ public class AssetsController : BaseController
 					var serialNumber = row[2];
 					var comment = row[3];
 					var dateBought = row[4];
-					var manufactuter = row[5];
+					var manufacturer = row[5];
 					var supplier = row[6];
 					var type = row[7];
 					var userName = row[8];
@@ -343,7 +343,7 @@ public class AssetsController : BaseController
 						continue;
 
 					var typeId = Assets.GetOrCreateType(type, CurrentInstanceID);
-					var manufacturerID = Assets.GetOrCreateManufacturer(manufactuter, CurrentInstanceID);
+					var manufacturerID = Assets.GetOrCreateManufacturer(manufacturer, CurrentInstanceID);
 					var supplierId = Assets.GetOrCreateSupplier(supplier, CurrentInstanceID);
 					var userId = UserUtils.GetUserIDByUsername(userName, CurrentInstanceID);
 					// An unknown user whose name is a valid email is created with a random
@@ -376,7 +376,7 @@ public class AssetsController : BaseController
 						if (id != 0)
 							Assets.UpdateAssetItem(id,
 								modelName,
-								ignoreEmpty && string.IsNullOrEmpty(manufactuter) ? 0 : manufacturerID,
+								ignoreEmpty && string.IsNullOrEmpty(manufacturer) ? 0 : manufacturerID,
 								ignoreEmpty && string.IsNullOrEmpty(type) ? 0 : typeId,
 								ignoreEmpty && string.IsNullOrEmpty(supplier) ? 0 : supplierId,
 								inventoryNumber,

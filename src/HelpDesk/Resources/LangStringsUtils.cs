@@ -13,11 +13,11 @@ namespace HelpDesk.Resources
         {
             // The culture is resolved on every call, so a change to the instance's settings
             // applies to the next lookup.
-            var culter = Settings.Get(instanceId).GetCulture();
+            var culture = Settings.Get(instanceId).GetCulture();
 
             // ResourceManager falls back to parent and neutral cultures, returning null when no
             // resource set has the name.
-            return resManager.GetString(name, culter);
+            return resManager.GetString(name, culture);
         }
     }
 }
