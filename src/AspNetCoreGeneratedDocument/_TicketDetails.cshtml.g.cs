@@ -115,7 +115,7 @@ namespace AspNetCoreGeneratedDocument
             Write(HdService.GetPriorityDescription(Model.Priority));
             WriteLiteral("</span></div>\r\n");
             if (HdSettings.RestrictPriority == false
-                && Model.StatusID != 3
+                && Model.StatusID != TicketStatus.Closed
                 && (Model.UserID == User.GetUserID()
                 || User.GetUserInfo().IsManager)
                 || Model.IsCurrentUserTechInThisCategory)
@@ -578,7 +578,7 @@ namespace AspNetCoreGeneratedDocument
             Write(await Html.PartialAsync("_TicketCustomFields", new TicketCustomFieldsModel()
             {
                 TicketID = Model.TicketID,
-                DisableEditing = Model.StatusID == 3 && !User.IsTech(),
+                DisableEditing = Model.StatusID == TicketStatus.Closed && !User.IsTech(),
                 CategoryID = Model.CategoryID
             }));
             WriteLiteral("\r\n\t</tbody>\r\n</table>\r\n\r\n");

@@ -566,7 +566,7 @@ namespace HelpDesk.BusinessLayer
 				//if the user sends a reply by email, but the setting to reopen tickets by email is disabled >> forward the reply in the new ticket
 
 				if ((commentingTech && ticket.UserID != userInfo.UserID)
-				    || (instanceSettings.DaysToAllowReopen <= 0 || ticket.StatusID != 3 || TicketUtils.IsReopenByCustomerAllowed(ticket.ResolvedDate, instanceSettings))
+				    || (instanceSettings.DaysToAllowReopen <= 0 || ticket.StatusID != TicketStatus.Closed || TicketUtils.IsReopenByCustomerAllowed(ticket.ResolvedDate, instanceSettings))
 				   )
 				{
 					body = EmailProcessingHelpers.RemoveQuotedReplyFromHTMLEmail(body, msg.Subject);

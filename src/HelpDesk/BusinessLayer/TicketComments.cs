@@ -190,7 +190,7 @@ namespace HelpDesk.BusinessLayer
 
 					// Only a reply by staff on a ticket whose status is not 1 clears the shared
 					// stats cache.
-					if (!isSystem && isFromAssignedTech && ticket.StatusID != 1)
+					if (!isSystem && isFromAssignedTech && ticket.StatusID != TicketStatus.New)
 					{
 						//reset global stats cache for everyone
 						TicketStats.ResetSessionCacheForAllSessions(ticket.InstanceID);
@@ -285,7 +285,7 @@ namespace HelpDesk.BusinessLayer
 			if (!isSystem && !forTechsOnly)
 			{
 				//nothing to do if the ticket needs no takeover and its start date is already set
-				var alreadyStarted = (issueAssigneeId != 0 || !instanceSettings.AutoAssignFirstReplier) && (issueAssigneeId != fromUserId || ticket.StatusID != 1) && ticket.StartDate != null;
+				var alreadyStarted = (issueAssigneeId != 0 || !instanceSettings.AutoAssignFirstReplier) && (issueAssigneeId != fromUserId || ticket.StatusID != TicketStatus.New) && ticket.StartDate != null;
 
 				//take ticket over (for first time only or if it was closed!)
 				//do not do it for internal staff comments
@@ -293,7 +293,7 @@ namespace HelpDesk.BusinessLayer
 				{
 					//if assigneeID is 0, but AutoAssignFirstReplier is ON - take the ticket and assign to yourself
 					//if assigneeID is NOT 0, but TicketStatus is closed - steal & reopen
-					if (issueAssigneeId == 0 && instanceSettings.AutoAssignFirstReplier || issueAssigneeId == fromUserId && ticket.StatusID == 1)
+					if (issueAssigneeId == 0 && instanceSettings.AutoAssignFirstReplier || issueAssigneeId == fromUserId && ticket.StatusID == TicketStatus.New)
 						await TicketUtils.TakeoverTicket(issueID, fromUserInfo, ticket.InstanceID, ticket);
 
 					else if (ticket.StartDate is null)//SLA

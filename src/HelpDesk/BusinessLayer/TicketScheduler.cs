@@ -90,7 +90,7 @@ namespace HelpDesk.BusinessLayer {
 						}
 
 						// Tickets in status -1 are never recurred.
-						if (t.StatusID == -1) {
+						if (t.StatusID == TicketStatus.Deleted) {
 							continue;
 						}
 

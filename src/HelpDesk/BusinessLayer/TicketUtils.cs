@@ -850,21 +850,21 @@ public static class TicketUtils
 
 
 		//post-mark as deleted and exit, we'll delete it forever in a week
-		if (t.StatusID != -1)
+		if (t.StatusID != TicketStatus.Deleted)
 		{
 			HelpDesk.Controllers.TicketsController.ResetGridCache(t.InstanceID);
 			TicketStats.InstanceStats(t.InstanceID).Decrement(GlobalStat.TotalTicketsCount); //global cache reset
 
 			//update global caches
-			if (t.StatusID != 3)
+			if (t.StatusID != TicketStatus.Closed)
 			{
 				TicketStats.InstanceStats(t.InstanceID).Decrement(GlobalStat.Unclosed);
 
 				// This mirrors the rules in CloseIssue for which counters an open ticket holds.
-				if (t.StatusID == 1 || t.UpdatedByUser)
+				if (t.StatusID == TicketStatus.New || t.UpdatedByUser)
 					TicketStats.InstanceStats(t.InstanceID).Decrement(GlobalStat.Unanswered);
 
-				if (t.StatusID == 1)
+				if (t.StatusID == TicketStatus.New)
 					TicketStats.InstanceStats(t.InstanceID).Decrement(GlobalStat.NewTickets);
 
 				if (t.AssignedToUserID == null)
@@ -1487,9 +1487,9 @@ WHERE hdIssues.IssueID=@IssueIDNew and i2.IssueID = @IssueIDOld", new { bodyNew 
 			TicketStats.InstanceStats(t.InstanceID).Decrement(GlobalStat.Unclosed);
 			// Counters are lowered before the UPDATE runs. If the update fails, they stay low
 			// until the stats are reset.
-			if (t.StatusID == 1 || t.UpdatedByUser)
+			if (t.StatusID == TicketStatus.New || t.UpdatedByUser)
 				TicketStats.InstanceStats(t.InstanceID).Decrement(GlobalStat.Unanswered);
-			if (t.StatusID == 1)
+			if (t.StatusID == TicketStatus.New)
 				TicketStats.InstanceStats(t.InstanceID).Decrement(GlobalStat.NewTickets);
 			if (t.AssignedToUserID == null)
 				TicketStats.InstanceStats(t.InstanceID).Decrement(GlobalStat.Unassigned);
@@ -1588,7 +1588,7 @@ WHERE hdIssues.IssueID=@IssueIDNew and i2.IssueID = @IssueIDOld", new { bodyNew 
 			cn.Execute("UPDATE hdIssues SET " + (t.StatusID == 1 ? "StatusID = 2," : "") + " AssignedToUserID = @AssignedToUserID, StartDate=IsNull(StartDate,@curdate)" +
 				" WHERE IssueID = @IssueID", new { AssignedToUserID = user.UserID, curdate = DateTimeUtils.GetCurrTime(instanceId), IssueID = ticketId });
 
-			if (t.StatusID == 1)
+			if (t.StatusID == TicketStatus.New)
 			{
 				t.StatusID = 2;
 				statusChanged = true;

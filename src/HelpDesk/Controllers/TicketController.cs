@@ -35,7 +35,7 @@ namespace HelpDesk.Controllers
             
 
             //ticket not found or deleted - maybe it was merged into another one
-            if (model == null || model.StatusID == -1)
+            if (model == null || model.StatusID == TicketStatus.Deleted)
             {
                 var mergedInto = TicketUtils.FindMergedTicketId(ticketId);
                 if (mergedInto != ticketId)
@@ -47,7 +47,7 @@ namespace HelpDesk.Controllers
                     return ErrorPage(LangStrings.NoTicketsFound, null, 404);
             }
 
-            if (model.StatusID == -1 && !User.IsTech())
+            if (model.StatusID == TicketStatus.Deleted && !User.IsTech())
             {
                 return ErrorPage(LangStrings.NoTicketsFound, null, 404);
             }
@@ -283,7 +283,7 @@ namespace HelpDesk.Controllers
             if (model == null)
                 return JavaScript("window.location='" + Url.Content("~/") + "';");
 
-            if (model.StatusID == 1 || !model.AssignedToUserID.HasValue)
+            if (model.StatusID == TicketStatus.New || !model.AssignedToUserID.HasValue)
                 await TicketUtils.TakeoverTicket(model.TicketID, User.GetUserInfo(), CurrentInstanceID, model);
 
             return PartialView("_TicketToolbar", model);
@@ -384,7 +384,7 @@ namespace HelpDesk.Controllers
 
             var ticket = TicketUtils.GetTicketBasicInfo(id);
             //only resolved tickets, and only within 10 days after resolution
-            if (ticket == null || ticket.InstanceID != CurrentInstanceID || ticket.StatusID != 3
+            if (ticket == null || ticket.InstanceID != CurrentInstanceID || ticket.StatusID != TicketStatus.Closed
                 || !ticket.ResolvedDate.HasValue || ticket.ResolvedDate.Value < DateTime.Now.AddDays(-10))
             {
                 return ErrorPage("Ticket not found or link expired", null, 200);

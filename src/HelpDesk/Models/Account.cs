@@ -339,7 +339,7 @@ public class ViewTicketModel : TicketBasicInfoWithBody
 
 	public bool IsReplyAllowed()
 	{
-		return this.StatusID != 3 || UserUtils.IsCurrentUserTech() || TicketUtils.IsReopenByCustomerAllowed(this.ResolvedDate, Settings.Get(this.InstanceID));
+		return this.StatusID != TicketStatus.Closed || UserUtils.IsCurrentUserTech() || TicketUtils.IsReopenByCustomerAllowed(this.ResolvedDate, Settings.Get(this.InstanceID));
 	}
 
 	public List<FileAttachment> Attachments { get; set; } = new List<FileAttachment>();

@@ -58,11 +58,11 @@ public class CompanyReportModel : ReportByPeriod
 				       		g.Key.CompanyID,
 				       		g.Key.Name,
 
-				       		ActiveIssues = g.Count(x => x.StatusID != 3),
+				       		ActiveIssues = g.Count(x => x.StatusID != TicketStatus.Closed),
 
 				       		IssuesSubmitted = g.Count(x => (x.IssueDate > (DateTime)DateFrom.Value.Date) && (x.IssueDate < DateTo.Value)),
 
-				       		IssuesClosed = g.Count(x => (x.StatusID == 3) && (x.ResolvedDate > DateFrom.Value.Date) && (x.ResolvedDate < DateTo.Value)),
+				       		IssuesClosed = g.Count(x => (x.StatusID == TicketStatus.Closed) && (x.ResolvedDate > DateFrom.Value.Date) && (x.ResolvedDate < DateTo.Value)),
 
 							AverageTimeSpent = g.DefaultIfEmpty().Average(x => (int)x.TimeSpentInSeconds),
 

@@ -70,7 +70,7 @@ public class DynamicsReportModel : ReportByPeriod
             tickets = conn.Query<(DateTime, DateTime?, int)>(sql, new { InstanceID = instanceId, DateFrom, DateTo, Categories, Companies, AssignedToUserId, TagIds = tagIds }, commandTimeout: 200).AsList();
         }
 
-        DateTime? Closed((DateTime IssueDate, DateTime? ResolvedDate, int StatusID) t) => t.StatusID == 3 ? t.ResolvedDate : null;
+        DateTime? Closed((DateTime IssueDate, DateTime? ResolvedDate, int StatusID) t) => t.StatusID == TicketStatus.Closed ? t.ResolvedDate : null;
 
         foreach (var (start, end, name) in GetPeriods())
         {

@@ -314,7 +314,7 @@ namespace HelpDesk.Models
 				}
 				else
 				{
-					if (x.StatusID == 3) //closed
+					if (x.StatusID == TicketStatus.Closed) //closed
 					{
 						// A closed ticket is overdue when it was resolved after its due date; open
 						// tickets are compared against the instance's current time.

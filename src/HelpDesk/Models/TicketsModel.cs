@@ -787,7 +787,7 @@ namespace HelpDesk.Models {
 				// Converts the stored number to its enum value in place on the dynamic row.
 				t.Origin = (TicketOrigin)t.Origin;
 
-				if (t.StatusID == 1) {
+				if (t.StatusID == TicketStatus.New) {
 					NewTicketsCount++;
 				}
 
