@@ -739,7 +739,7 @@ if (Context.Request.Query.ContainsKey("btnSearch") || Context.Request.Method == 
 		// These three counts feed both the text totals and the "Total" chart, so they are computed
 		// once here.
 		var numOfTickets = Model.Tickets.Count();
-		var closedTickets = Model.Tickets.Where(t => t.StatusID == (int)TicketStatus.Closed).Count();
+		var closedTickets = Model.Tickets.Where(t => t.StatusID == TicketStatus.Closed).Count();
 		var reopened = Model.Tickets.Where(t => t.TimesReopened > 0).Count();
 
         // Base date for the numeric data-sort-value of date columns: minutes since 2010-01-01. For
@@ -1171,7 +1171,7 @@ WriteAttributeValue("", 12354, Url.Content("~/Ticket/" + ticket.IssueID), 12354,
 #nullable restore
 #line 247 "D:\ProdWork\Helpdesk\Help Desk\hdfull_app\Views\Reporting\Summary.cshtml"
 					// Only tickets in New status get the "new" badge.
-					if (ticket.StatusID == (int)TicketStatus.New)
+					if (ticket.StatusID == TicketStatus.New)
 					{
 
 #line default

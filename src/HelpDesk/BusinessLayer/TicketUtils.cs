@@ -90,7 +90,7 @@ public static class TicketUtils
 			return;
 		// Closing has its own path, which handles counters, the resolved date, notifications and
 		// close rules, so it is delegated in full and nothing below runs.
-		if (newStatusId == (int)TicketStatus.Closed)
+		if (newStatusId == TicketStatus.Closed)
 		{
 			await CloseIssue(ticketId, UserUtils.GetUserInfoById(changerUserId), false, false, null, false, false, ticket);
 			return;
@@ -1394,7 +1394,7 @@ WHERE hdIssues.IssueID=@IssueIDNew and i2.IssueID = @IssueIDOld", new { bodyNew 
 				return;
 		}
 		// Only closed tickets can be reopened. Any other status returns silently.
-		if (ticket.StatusID != (int)TicketStatus.Closed)
+		if (ticket.StatusID != TicketStatus.Closed)
 			return;
 
 		var message = TicketEventDescription.GetEventDescription(TicketEvents.ReopenTicket, ticket.InstanceID) + additionalCommentText;
@@ -1407,7 +1407,7 @@ WHERE hdIssues.IssueID=@IssueIDNew and i2.IssueID = @IssueIDOld", new { bodyNew 
 			return;
 		//-----
 
-		ticket.StatusID = (int)TicketStatus.InProgress;
+		ticket.StatusID = TicketStatus.InProgress;
 		ticket.LastUpdated = DateTimeUtils.GetCurrTime(ticket.InstanceID);
 		if (userIsTech)
 		{
@@ -1464,7 +1464,7 @@ WHERE hdIssues.IssueID=@IssueIDNew and i2.IssueID = @IssueIDOld", new { bodyNew 
 			}
 
 			//already closed
-			if (t.StatusID == (int)TicketStatus.Closed)
+			if (t.StatusID == TicketStatus.Closed)
 				return true;
 
 			s = Settings.Get(t.InstanceID);
@@ -1515,7 +1515,7 @@ WHERE hdIssues.IssueID=@IssueIDNew and i2.IssueID = @IssueIDOld", new { bodyNew 
 				AssignedToUserID = t.AssignedToUserID,
 				IssueID = ticketId
 			});
-			t.StatusID = (int)TicketStatus.Closed;
+			t.StatusID = TicketStatus.Closed;
 			t.ResolvedDate = currTime;
 			if (!suppressLastUpdated)
 				t.LastUpdated = currTime;
@@ -1857,7 +1857,7 @@ WHERE hdIssues.IssueID=@IssueIDNew and i2.IssueID = @IssueIDOld", new { bodyNew 
 			cn.Execute("DELETE FROM OverdueAutomationLog WHERE IssueID=@IssueID", new { IssueID = issueId });
 
 			//-----Overdue Check-----
-			if (ticket.DueDate != null && ticket.StatusID != (int)TicketStatus.Closed && ticket.DueDate < DateTimeUtils.GetCurrTime(instanceId))
+			if (ticket.DueDate != null && ticket.StatusID != TicketStatus.Closed && ticket.DueDate < DateTimeUtils.GetCurrTime(instanceId))
 			{
 				//Ticket is already overdue, the overdue automation is probably enabled, so update overdue logs to overdue again,
 				//otherwise it would not effect the automation anyways.
