@@ -225,7 +225,7 @@ namespace HelpDesk.BusinessLayer
                     await SendMail.SendAsync(recipientsEmails.ToArray(), mailsubj, mailbody, ticketInfo.InstanceID, fromName,
                         sendInBackground: true, attachments: attachments,
                         category.FromAddress, category.FromAddressInReplyTo,
-                        ticketInfo, ticketInfo.Priority == 2,
+                        ticketInfo, ticketInfo.Priority == TicketPriority.Critical,
                         false, extraErrorHandler, extraMailHeaders);
 
                     return recipientsEmails;
@@ -237,7 +237,7 @@ namespace HelpDesk.BusinessLayer
                 await SendMail.SendAsync(recipientsEmails.Distinct().Except(new[] { issueUserEmail }).ToArray(), mailsubj, mailbody, ticketInfo.InstanceID, fromName,
                     sendInBackground: true, attachments: attachments,
                     category.FromAddress, category.FromAddressInReplyTo,
-                    ticketInfo, ticketInfo.Priority == 2,
+                    ticketInfo, ticketInfo.Priority == TicketPriority.Critical,
                     false, extraErrorHandler, extraMailHeaders);
 
                 // The shared URL is only swapped for an autologin link for non-tech submitters
@@ -256,7 +256,7 @@ namespace HelpDesk.BusinessLayer
                     await SendMail.SendAsync(new string[] { issueUserEmail }, mailsubj, mailbody, ticketInfo.InstanceID, fromName,
                         sendInBackground: true, attachments: attachments,
                         category.FromAddress, category.FromAddressInReplyTo,
-                        ticketInfo, ticketInfo.Priority == 2,
+                        ticketInfo, ticketInfo.Priority == TicketPriority.Critical,
                         false, extraErrorHandler, extraMailHeaders);
                 }
             }
@@ -269,7 +269,7 @@ namespace HelpDesk.BusinessLayer
                     await SendMail.SendAsync(recipientsEmails.Distinct().Except(new[] { issueUserEmail }).ToArray(), mailsubj, mailbody, ticketInfo.InstanceID, fromName,
                             sendInBackground: true, attachments: attachments,
                             category.FromAddress, category.FromAddressInReplyTo,
-                            ticketInfo, ticketInfo.Priority == 2,
+                            ticketInfo, ticketInfo.Priority == TicketPriority.Critical,
                             false, extraErrorHandler, extraMailHeaders);
 
                 else
@@ -305,7 +305,7 @@ namespace HelpDesk.BusinessLayer
                     await SendMail.SendAsync(new string[] { issueUserEmail }, mailsubj, mailbody, ticketInfo.InstanceID, (string.IsNullOrWhiteSpace(category.FromName)) ? settings.FromName : category.FromName,
                             sendInBackground: true, attachments: attachments,
                             category.FromAddress, category.FromAddressInReplyTo,
-                            ticketInfo, ticketInfo.Priority == 2,
+                            ticketInfo, ticketInfo.Priority == TicketPriority.Critical,
                             true, extraErrorHandler, extraMailHeaders);
                 }
                 else
