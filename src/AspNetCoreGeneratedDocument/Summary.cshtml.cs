@@ -739,7 +739,7 @@ if (Context.Request.Query.ContainsKey("btnSearch") || Context.Request.Method == 
 		// These three counts feed both the text totals and the "Total" chart, so they are computed
 		// once here.
 		var numOfTickets = Model.Tickets.Count();
-		var closedTickets = Model.Tickets.Where(t => t.StatusID == (int)TicketStatus.Closed).Count();
+		var closedTickets = Model.Tickets.Where(t => t.StatusID == TicketStatus.Closed).Count();
 		var reopened = Model.Tickets.Where(t => t.TimesReopened > 0).Count();
 
         // Base date for the numeric data-sort-value of date columns: minutes since 2010-01-01. For
@@ -1171,7 +1171,7 @@ WriteAttributeValue("", 12354, Url.Content("~/Ticket/" + ticket.IssueID), 12354,
 #nullable restore
 #line 247 "D:\ProdWork\Helpdesk\Help Desk\hdfull_app\Views\Reporting\Summary.cshtml"
 					// Only tickets in New status get the "new" badge.
-					if (ticket.StatusID == (int)TicketStatus.New)
+					if (ticket.StatusID == TicketStatus.New)
 					{
 
 #line default
@@ -1689,7 +1689,7 @@ WriteAttributeValue("", 14739, Jitbit.Utils.WebHelpers.ContentCDN(Url, "~/Script
 #line default
 #line hidden
 #nullable disable
-            WriteLiteral("\',\r\n\t\t\t\ttype: \"POST\",\r\n\t\t\t\tsuccess: function (data) {\r\n\t\t\t\t\tvar $selTechId = $(\'#selTechId\');\r\n\t\t\t\t\t$selTechId.empty();\r\n\t\t\t\t\t$.each(data, function (i, item) {\r\n\t\t\t\t\t\t$selTechId.append(\"<option value=\'\" + item.UserID + \"\'>\" + item.FullName + \"</option>\");\r\n\t\t\t\t\t});\r\n");
+            WriteLiteral("\',\r\n\t\t\t\ttype: \"POST\",\r\n\t\t\t\tsuccess: function (data) {\r\n\t\t\t\t\tvar $selTechId = $(\'#selTechId\');\r\n\t\t\t\t\t$selTechId.empty();\r\n\t\t\t\t\t$.each(data, function (i, item) {\r\n\t\t\t\t\t\t$selTechId.append($(\"<option>\").val(item.UserID).text(item.FullName));\r\n\t\t\t\t\t});\r\n");
 #nullable restore
 #line 458 "D:\ProdWork\Helpdesk\Help Desk\hdfull_app\Views\Reporting\Summary.cshtml"
 					 // The user ids are written as bare numbers into a JS array, e.g. ids 4 and 9

@@ -23,9 +23,12 @@ namespace HelpDesk.BusinessLayer
 
         public void Clear()
         {
-            _head = null;
-            _tail = null;
-            _entries.Clear();
+            lock (_entries)
+            {
+                _head = null;
+                _tail = null;
+                _entries.Clear();
+            }
         }
 
         // Find the value, and move it to the head of the list. Optionally adds a new entry.
@@ -48,6 +51,10 @@ namespace HelpDesk.BusinessLayer
                         if (_tail != null)
                         {
                             _tail.Next = null;
+                        }
+                        else
+                        {
+                            _head = null;
                         }
                     }
                     _entries.Add(value, entry);

@@ -90,7 +90,7 @@ public static class TicketUtils
 			return;
 		// Closing has its own path, which handles counters, the resolved date, notifications and
 		// close rules, so it is delegated in full and nothing below runs.
-		if (newStatusId == (int)TicketStatus.Closed)
+		if (newStatusId == TicketStatus.Closed)
 		{
 			await CloseIssue(ticketId, UserUtils.GetUserInfoById(changerUserId), false, false, null, false, false, ticket);
 			return;
@@ -299,7 +299,8 @@ public static class TicketUtils
 
 
 		// Text without any angle bracket is treated as plain text and converted to HTML before
-		// sanitizing. Note that the code assumes body is not null here.
+		// sanitizing. A null body is treated as empty here.
+		body ??= "";
 		if (!body.Contains('<') && !body.Contains('>'))
 			body = StringUtils.PlainTextToHtml(body, true);
 		body = StringUtils.SanitizeHtml(body); //security: malware, XSS
@@ -849,21 +850,21 @@ public static class TicketUtils
 
 
 		//post-mark as deleted and exit, we'll delete it forever in a week
-		if (t.StatusID != -1)
+		if (t.StatusID != TicketStatus.Deleted)
 		{
 			HelpDesk.Controllers.TicketsController.ResetGridCache(t.InstanceID);
 			TicketStats.InstanceStats(t.InstanceID).Decrement(GlobalStat.TotalTicketsCount); //global cache reset
 
 			//update global caches
-			if (t.StatusID != 3)
+			if (t.StatusID != TicketStatus.Closed)
 			{
 				TicketStats.InstanceStats(t.InstanceID).Decrement(GlobalStat.Unclosed);
 
 				// This mirrors the rules in CloseIssue for which counters an open ticket holds.
-				if (t.StatusID == 1 || t.UpdatedByUser)
+				if (t.StatusID == TicketStatus.New || t.UpdatedByUser)
 					TicketStats.InstanceStats(t.InstanceID).Decrement(GlobalStat.Unanswered);
 
-				if (t.StatusID == 1)
+				if (t.StatusID == TicketStatus.New)
 					TicketStats.InstanceStats(t.InstanceID).Decrement(GlobalStat.NewTickets);
 
 				if (t.AssignedToUserID == null)
@@ -1393,7 +1394,7 @@ WHERE hdIssues.IssueID=@IssueIDNew and i2.IssueID = @IssueIDOld", new { bodyNew 
 				return;
 		}
 		// Only closed tickets can be reopened. Any other status returns silently.
-		if (ticket.StatusID != (int)TicketStatus.Closed)
+		if (ticket.StatusID != TicketStatus.Closed)
 			return;
 
 		var message = TicketEventDescription.GetEventDescription(TicketEvents.ReopenTicket, ticket.InstanceID) + additionalCommentText;
@@ -1406,7 +1407,7 @@ WHERE hdIssues.IssueID=@IssueIDNew and i2.IssueID = @IssueIDOld", new { bodyNew 
 			return;
 		//-----
 
-		ticket.StatusID = (int)TicketStatus.InProgress;
+		ticket.StatusID = TicketStatus.InProgress;
 		ticket.LastUpdated = DateTimeUtils.GetCurrTime(ticket.InstanceID);
 		if (userIsTech)
 		{
@@ -1463,7 +1464,7 @@ WHERE hdIssues.IssueID=@IssueIDNew and i2.IssueID = @IssueIDOld", new { bodyNew 
 			}
 
 			//already closed
-			if (t.StatusID == (int)TicketStatus.Closed)
+			if (t.StatusID == TicketStatus.Closed)
 				return true;
 
 			s = Settings.Get(t.InstanceID);
@@ -1486,9 +1487,9 @@ WHERE hdIssues.IssueID=@IssueIDNew and i2.IssueID = @IssueIDOld", new { bodyNew 
 			TicketStats.InstanceStats(t.InstanceID).Decrement(GlobalStat.Unclosed);
 			// Counters are lowered before the UPDATE runs. If the update fails, they stay low
 			// until the stats are reset.
-			if (t.StatusID == 1 || t.UpdatedByUser)
+			if (t.StatusID == TicketStatus.New || t.UpdatedByUser)
 				TicketStats.InstanceStats(t.InstanceID).Decrement(GlobalStat.Unanswered);
-			if (t.StatusID == 1)
+			if (t.StatusID == TicketStatus.New)
 				TicketStats.InstanceStats(t.InstanceID).Decrement(GlobalStat.NewTickets);
 			if (t.AssignedToUserID == null)
 				TicketStats.InstanceStats(t.InstanceID).Decrement(GlobalStat.Unassigned);
@@ -1514,7 +1515,7 @@ WHERE hdIssues.IssueID=@IssueIDNew and i2.IssueID = @IssueIDOld", new { bodyNew 
 				AssignedToUserID = t.AssignedToUserID,
 				IssueID = ticketId
 			});
-			t.StatusID = (int)TicketStatus.Closed;
+			t.StatusID = TicketStatus.Closed;
 			t.ResolvedDate = currTime;
 			if (!suppressLastUpdated)
 				t.LastUpdated = currTime;
@@ -1587,7 +1588,7 @@ WHERE hdIssues.IssueID=@IssueIDNew and i2.IssueID = @IssueIDOld", new { bodyNew 
 			cn.Execute("UPDATE hdIssues SET " + (t.StatusID == 1 ? "StatusID = 2," : "") + " AssignedToUserID = @AssignedToUserID, StartDate=IsNull(StartDate,@curdate)" +
 				" WHERE IssueID = @IssueID", new { AssignedToUserID = user.UserID, curdate = DateTimeUtils.GetCurrTime(instanceId), IssueID = ticketId });
 
-			if (t.StatusID == 1)
+			if (t.StatusID == TicketStatus.New)
 			{
 				t.StatusID = 2;
 				statusChanged = true;
@@ -1856,7 +1857,7 @@ WHERE hdIssues.IssueID=@IssueIDNew and i2.IssueID = @IssueIDOld", new { bodyNew 
 			cn.Execute("DELETE FROM OverdueAutomationLog WHERE IssueID=@IssueID", new { IssueID = issueId });
 
 			//-----Overdue Check-----
-			if (ticket.DueDate != null && ticket.StatusID != (int)TicketStatus.Closed && ticket.DueDate < DateTimeUtils.GetCurrTime(instanceId))
+			if (ticket.DueDate != null && ticket.StatusID != TicketStatus.Closed && ticket.DueDate < DateTimeUtils.GetCurrTime(instanceId))
 			{
 				//Ticket is already overdue, the overdue automation is probably enabled, so update overdue logs to overdue again,
 				//otherwise it would not effect the automation anyways.

@@ -99,10 +99,9 @@ public class AssetsController : BaseController
 		else if (!string.IsNullOrEmpty(Request.Form["Disable"]))
 			Assets.DisableAsset(model.ItemID, User.UserID);
 
-		// Delete and Disable are checked first, then Enable, Clone or Save run as a separate
-		// chain, so a Delete or Disable post with valid model state still falls through to
-		// SaveToDB.
-		if (!string.IsNullOrEmpty(Request.Form["Enable"]))
+		// Delete and Disable are checked first, then Enable, Clone or Save, as one chain, so
+		// only one of these actions runs per post.
+		else if (!string.IsNullOrEmpty(Request.Form["Enable"]))
 			Assets.EnableAsset(model.ItemID, User.UserID);
 		else if (!string.IsNullOrEmpty(Request.Form["Clone"]))
 		{
@@ -332,7 +331,7 @@ public class AssetsController : BaseController
 					var serialNumber = row[2];
 					var comment = row[3];
 					var dateBought = row[4];
-					var manufactuter = row[5];
+					var manufacturer = row[5];
 					var supplier = row[6];
 					var type = row[7];
 					var userName = row[8];
@@ -344,7 +343,7 @@ public class AssetsController : BaseController
 						continue;
 
 					var typeId = Assets.GetOrCreateType(type, CurrentInstanceID);
-					var manufacturerID = Assets.GetOrCreateManufacturer(manufactuter, CurrentInstanceID);
+					var manufacturerID = Assets.GetOrCreateManufacturer(manufacturer, CurrentInstanceID);
 					var supplierId = Assets.GetOrCreateSupplier(supplier, CurrentInstanceID);
 					var userId = UserUtils.GetUserIDByUsername(userName, CurrentInstanceID);
 					// An unknown user whose name is a valid email is created with a random
@@ -377,7 +376,7 @@ public class AssetsController : BaseController
 						if (id != 0)
 							Assets.UpdateAssetItem(id,
 								modelName,
-								ignoreEmpty && string.IsNullOrEmpty(manufactuter) ? 0 : manufacturerID,
+								ignoreEmpty && string.IsNullOrEmpty(manufacturer) ? 0 : manufacturerID,
 								ignoreEmpty && string.IsNullOrEmpty(type) ? 0 : typeId,
 								ignoreEmpty && string.IsNullOrEmpty(supplier) ? 0 : supplierId,
 								inventoryNumber,
