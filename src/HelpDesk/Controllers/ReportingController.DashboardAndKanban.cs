@@ -69,7 +69,7 @@ public partial class ReportingController : BaseController
         var totalTickets = await tmpStats.Get(GlobalStat.TotalTicketsCount);
 
         var closedTickets = await tmpStats.Get(GlobalStat.TotalTicketsCount) - await tmpStats.Get(GlobalStat.Unclosed);
-        var newTodayTickets = await tmpStats.Get(GlobalStat.Unclosed) - await tmpStats.Get(GlobalStat.NewTickets);
+        var inProgressTickets = await tmpStats.Get(GlobalStat.Unclosed) - await tmpStats.Get(GlobalStat.NewTickets);
 
         var issuesData = ticketsSinceYesterday;
 
@@ -77,17 +77,17 @@ public partial class ReportingController : BaseController
 
         var techsOutOfOffice = UserUtils.GetTechUsers(CurrentInstanceID).Where(u => u.OutOfOffice).Select(u => u.Username).ToList();
 
-        var unclosedTickets = await tmpStats.Get(GlobalStat.NewTickets);
+        var newTickets = await tmpStats.Get(GlobalStat.NewTickets);
 
         var statsJson = new
         {
             Total = totalTickets,
             ClosedLast24H = closedTickets,
-            NewTodayTickets = newTodayTickets,
+            NewTodayTickets = inProgressTickets,
             issuesData,
             onlineTechs,
             techsOutOfOffice,
-            Unclosed = unclosedTickets
+            Unclosed = newTickets
         };
 
         return Content(JsonSerializer.Serialize(statsJson, _jsonISODateFormat), "application/json");
