@@ -33,7 +33,7 @@ namespace HelpDesk.BusinessLayer
 
 					foreach (var i in ticketsToWipe)
 					{
-						await TicketUtils.DeleteTicketAsync(i, false, false, 0, new TicketBasicInfoWithBody { TicketID = i, InstanceID = iteratingInstanceId, StatusID = -1 });
+						await TicketUtils.DeleteTicketAsync(i, false, false, 0, new TicketBasicInfoWithBody { TicketID = i, InstanceID = iteratingInstanceId, StatusID = TicketStatus.Deleted });
 						if (cancellationToken.IsCancellationRequested)
 							return;
 

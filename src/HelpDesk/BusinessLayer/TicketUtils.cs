@@ -879,7 +879,7 @@ public static class TicketUtils
 				var currTime = DateTimeUtils.GetCurrTime(t.InstanceID);
 				cn.Execute("UPDATE hdIssues SET StatusID=-1, LastUpdated=@LastUpdated WHERE IssueID=@ticketId", new { ticketId, LastUpdated = currTime });
 
-				t.StatusID = -1;
+				t.StatusID = TicketStatus.Deleted;
 				t.LastUpdated = currTime;
 
 				//log to the audit log
@@ -1585,12 +1585,12 @@ WHERE hdIssues.IssueID=@IssueIDNew and i2.IssueID = @IssueIDOld", new { bodyNew 
 					return;
 			}
 			// New tickets (status 1) move to status 2. StartDate is set only when it was empty.
-			cn.Execute("UPDATE hdIssues SET " + (t.StatusID == 1 ? "StatusID = 2," : "") + " AssignedToUserID = @AssignedToUserID, StartDate=IsNull(StartDate,@curdate)" +
+			cn.Execute("UPDATE hdIssues SET " + (t.StatusID == TicketStatus.New ? "StatusID = 2," : "") + " AssignedToUserID = @AssignedToUserID, StartDate=IsNull(StartDate,@curdate)" +
 				" WHERE IssueID = @IssueID", new { AssignedToUserID = user.UserID, curdate = DateTimeUtils.GetCurrTime(instanceId), IssueID = ticketId });
 
 			if (t.StatusID == TicketStatus.New)
 			{
-				t.StatusID = 2;
+				t.StatusID = TicketStatus.InProgress;
 				statusChanged = true;
 			}
 			if (t.AssignedToUserID != user.UserID)

@@ -375,7 +375,7 @@ public class ViewTicketModel : TicketBasicInfoWithBody
 		{
 			ticketInfo.IsCurrentUserTechInThisCategory = UserUtils.IsCurrentUserAdmin() || TicketCategories.IsTechInCategory(UserUtils.CurrentUserID, ticketInfo.CategoryID);
 			ticketInfo.SubmittedByCurrentUser = ticketInfo.UserID == UserUtils.CurrentUserID;
-			var ticketStatus = TicketStatuses.GetStatus(ticketInfo.StatusID, instanceId) ?? new TicketStatus() { StatusID = 2, Name = LangStrings.StatusInProgress };
+			var ticketStatus = TicketStatuses.GetStatus(ticketInfo.StatusID, instanceId) ?? new TicketStatus() { StatusID = TicketStatus.InProgress, Name = LangStrings.StatusInProgress };
 			ticketInfo.StatusName = ticketStatus.Name;
 			ticketInfo.StatusStopTimeSpent = ticketStatus.StopTimeSpent;
 
