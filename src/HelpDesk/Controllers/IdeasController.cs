@@ -76,14 +76,14 @@ public class IdeasController : BaseController
     {
         if (ModelState.IsValid)
         {
+            var ownerUserId = User.UserID;
             if (model.TicketId != 0)
             {
                 var ticketInfo = TicketUtils.GetTicketBasicInfo(model.TicketId);
                 if (!User.IsTech || ticketInfo == null || ticketInfo.InstanceID != CurrentInstanceID)
                     return ErrorPage(LangStrings.NotFound, statusCode: 404);
+                ownerUserId = ticketInfo.UserID;
             }
-
-            var ownerUserId = model.TicketId == 0 ? User.UserID : TicketUtils.GetTicketBasicInfo(model.TicketId).UserID;
 
             int ideaId = await Ideas.AddIdea(CurrentInstanceID, model.Subject!, model.Body!, ownerUserId, false);
 
