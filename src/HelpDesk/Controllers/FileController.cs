@@ -29,6 +29,14 @@ namespace HelpDesk.Controllers
 			0x00, 0x02, 0x02, 0x44, 0x01, 0x00, 0x3b
 		];
 
+		// A file outside the public KB: an asset's file for a tech, a file of the live chat the widget's client is in,
+		// a file of a shared ticket, or of a ticket the current user may view.
+		private bool MayGetTicketOrAssetFile(FileAttachment att)
+		{
+			string widgetClientId = Request.Cookies["widgetClientId"] ?? "";
+			return (att.AssetID.HasValue && UserUtils.IsCurrentUserTech()) || (HelpdeskSignalrHub.IsCurrentlyInChat(att.IssueID) && APIController.CheckSignalrAccess(widgetClientId, att.IssueID)) || TicketUtils.IsTicketShared(att.IssueID) || CheckTicketViewPermissionsForCurrentUserId(att.IssueID);
+		}
+
 		[AllowAnonymous]
 		[LastModifiedNever]
 		public async Task<IActionResult> Get(int id = 0) //attachment ID
@@ -42,10 +50,8 @@ namespace HelpDesk.Controllers
 				return NotFound();
 
 			bool noAuthRequired = KBUtils.ArticleIdExists(att.IssueID, CurrentInstanceID, User);
-			string widgetClientId = Request.Cookies["widgetClientId"] ?? "";
-			bool widgetClientRequired = (att.AssetID.HasValue && UserUtils.IsCurrentUserTech()) || (HelpdeskSignalrHub.IsCurrentlyInChat(att.IssueID) && APIController.CheckSignalrAccess(widgetClientId, att.IssueID)) || TicketUtils.IsTicketShared(att.IssueID) || CheckTicketViewPermissionsForCurrentUserId(att.IssueID);
 
-			if (!noAuthRequired && !widgetClientRequired)
+			if (!noAuthRequired && !MayGetTicketOrAssetFile(att))
 			{
 				return Challenge(); //login
 			}
@@ -186,15 +192,8 @@ namespace HelpDesk.Controllers
 			ThumbnailImage thumbnail = null;
 			var att = await Attachments.GetAttachmentAsync(id, CurrentInstanceID);
 
-			if (att != null)
-			{
-				bool noAuthRequired = KBUtils.ArticleIdExists(att.IssueID, CurrentInstanceID, User);
-				string widgetClientId = Request.Cookies["widgetClientId"] ?? "";
-				bool widgetClientRequired = (att.AssetID.HasValue && UserUtils.IsCurrentUserTech()) || (HelpdeskSignalrHub.IsCurrentlyInChat(att.IssueID) && APIController.CheckSignalrAccess(widgetClientId, att.IssueID)) || TicketUtils.IsTicketShared(att.IssueID) || CheckTicketViewPermissionsForCurrentUserId(att.IssueID);
-
-				if (!noAuthRequired && !widgetClientRequired)
-					return Challenge(); //login
-			}
+			if (att != null && !KBUtils.ArticleIdExists(att.IssueID, CurrentInstanceID, User) && !MayGetTicketOrAssetFile(att))
+				return Challenge(); //login
 
 			if (att != null && att.FileSize< 1*1000*1000) // Don't attempt to display images larger than 1 megabyte.
 			{
