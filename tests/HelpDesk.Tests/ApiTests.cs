@@ -64,6 +64,16 @@ namespace HelpDesk.Tests
 		}
 
 		[Fact]
+		public async Task TicketUrlIsOfTheAddressTheCallerUsed()
+		{
+			var api = Api();
+			var (_, cat) = TestApp.AdminAndCategory();
+			var id = await NewTicket(api, cat, "Address " + Guid.NewGuid().ToString("N"));
+			foreach (var address in new[] { "http://localhost/", "http://helpdesk.test/" })
+				Assert.Equal(address + "Ticket/" + id, JsonDocument.Parse(await api.GetStringAsync(address + "api/Ticket?id=" + id)).RootElement.GetProperty("Url").GetString());
+		}
+
+		[Fact]
 		public async Task TicketIsCreatedFromFormFileAndJsonAndUpdated()
 		{
 			var api = Api();

@@ -238,7 +238,7 @@ public static partial class VariousUtils
 
 		lock (_urlsCache)
 		{
-			if (_urlsCache.TryGetValue(instanceId, out string appUrl))
+			if (_urlsCache.TryGetValue(instanceId, out string appUrl) && (instanceId != 0 || HttpContextHelper.Current == null))
 				return appUrl;
 
 			//if this is a multi-instance app (SaaS HelpDesk) - construct appURL from custom domain or from instance code
@@ -260,9 +260,9 @@ public static partial class VariousUtils
 
 			if (HttpContextHelper.Current != null)
 			{
-				//on-premise apps are always single-instance - we calculate url from httpcontext
+				//on-premise apps are always single-instance - we calculate url from the current request; the last one is kept for work outside requests
 				appUrl = GetApplicationURL(HttpContextHelper.Current.Request);
-				_urlsCache.Add(instanceId, appUrl);
+				_urlsCache[instanceId] = appUrl;
 				return appUrl;
 			}
 
