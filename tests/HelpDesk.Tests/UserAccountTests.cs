@@ -98,6 +98,27 @@ namespace HelpDesk.Tests
 		}
 
 		[Fact]
+		public async Task LostPasswordMailLinksToTheHelpDeskUrlOfTheSettings()
+		{
+			var user = NewUser(NewName());
+			var client = AnonymousClient();
+			var appUrl = _settings.AppURL;
+			_settings.AppURL = "http://helpdesk.test/";
+			try
+			{
+				await client.PostAsync("/User/LostPassword", new FormUrlEncodedContent(new Dictionary<string, string>
+				{
+					["__RequestVerificationToken"] = await client.FormToken("/User/LostPassword"), ["Email"] = user.Email
+				}));
+			}
+			finally
+			{
+				_settings.AppURL = appUrl;
+			}
+			Assert.StartsWith("http://helpdesk.test/User/AutoLogin?", Link(Assert.Single(await TestApp.SentMail(m => m.Headers["X-RcptTo"] == user.Email)).HtmlBody));
+		}
+
+		[Fact]
 		public async Task AutoLoginLinkSignsInAndCreatesAnUnknownUser()
 		{
 			var name = NewName();

@@ -114,8 +114,7 @@ public class LostPasswordModel
 
 	public Task SendAutoLoginLink(IUrlHelper urlHelper)
 	{
-		var httpRequest = urlHelper.ActionContext.HttpContext.Request;
-		var siteUrl = $"{httpRequest.Scheme}://{httpRequest.Host}{httpRequest.PathBase}";
+		var siteUrl = VariousUtils.GetApplicationURL(this.UserDetails.InstanceID);
 
 		var partOfUrl = urlHelper.Content("~/User/Profile?psw=1&resetHash=" + GeneratePswResetHash(this.Email.ToLower(), this.UserDetails.InstanceID));
 		var returnUrl = Uri.EscapeDataString(partOfUrl);
