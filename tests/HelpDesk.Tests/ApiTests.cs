@@ -248,6 +248,22 @@ namespace HelpDesk.Tests
 		}
 
 		[Fact]
+		public async Task ZapierUnsubscribeLeavesTheSubscriptionOfAnotherInstance()
+		{
+			var api = Api();
+			var other = (int)Sql<decimal>("INSERT INTO ZapierSubscriptions (InstanceID, EventID, TargetURL) VALUES(1, 1, 'http://127.0.0.1:9/hook') SELECT @@IDENTITY");
+			try
+			{
+				await api.PostAsync("/api/ZapierUnsubscribe?id=" + other, null);
+				Assert.Equal(1, Sql<int>("SELECT COUNT(*) FROM ZapierSubscriptions WHERE SubscriptionID=@other", new { other }));
+			}
+			finally
+			{
+				Sql<int>("DELETE FROM ZapierSubscriptions WHERE SubscriptionID=@other", new { other });
+			}
+		}
+
+		[Fact]
 		public async Task WrongCredentialsAndWhatATechnicianMayNotSeeAreRefused()
 		{
 			// the brute-force lock counts per address: these requests come from one of their own

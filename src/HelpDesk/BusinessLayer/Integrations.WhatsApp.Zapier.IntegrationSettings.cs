@@ -164,11 +164,11 @@ namespace HelpDesk.BusinessLayer
 				}
 			}
 
-			public static void DeleteSubscription(int subscriptionId)
+			public static void DeleteSubscription(int instanceId, int subscriptionId)
 			{
 				using (var conn = DBUtils.GetNewOpenConnection())
 				{
-					conn.Execute("DELETE FROM ZapierSubscriptions WHERE SubscriptionID = @subscriptionId", new { subscriptionId });
+					conn.Execute("DELETE FROM ZapierSubscriptions WHERE SubscriptionID = @subscriptionId AND InstanceID = @instanceId", new { instanceId, subscriptionId });
 				}
 			}
 
@@ -199,7 +199,7 @@ namespace HelpDesk.BusinessLayer
 					}
 					catch (HttpRequestException ex) when (ex.StatusCode == HttpStatusCode.Gone)
 					{
-						DeleteSubscription((int)hook.SubscriptionID);
+						DeleteSubscription(ticket.InstanceID, (int)hook.SubscriptionID);
 					}
 					catch (Exception ex)
 					{

@@ -1367,7 +1367,7 @@ namespace HelpDesk.Controllers
         [APIAuthorize]
         public void ZapierUnsubscribe(int id)
         {
-            BusinessLayer.Integrations.ZapierIntegration.DeleteSubscription(id);
+            BusinessLayer.Integrations.ZapierIntegration.DeleteSubscription(CurrentInstanceID, id);
         }
 
         [APIAuthorize]
