@@ -166,6 +166,13 @@ namespace HelpDesk.Tests
 		}
 
 		[Fact]
+		public async Task MailboxSignInErrorIsShownAsText()
+		{
+			var client = await _factory.AdminClient();
+			Assert.Contains("access_denied The user declined &lt;consent&gt;", await client.GetStringAsync("/Admin/O365Callback?error=access_denied&error_description=The+user+declined+%3Cconsent%3E"));
+		}
+
+		[Fact]
 		public async Task MailboxIsAddedEditedWithoutItsPasswordDisabledTestedAndDeleted()
 		{
 			var client = await _factory.AdminClient();

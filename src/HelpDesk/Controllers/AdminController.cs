@@ -2108,7 +2108,7 @@ namespace HelpDesk.Controllers
 
             if (!string.IsNullOrEmpty(error))
             {
-                return ErrorPage("Failed to connect an Office 365 mailbox", error + " " + error_description);
+                return ErrorPage("Failed to connect an Office 365 mailbox", HttpUtility.HtmlEncode(error + " " + error_description));
             }
 
             return Content("No code passed");
