@@ -122,6 +122,19 @@ namespace HelpDesk.Tests
 		}
 
 		[Fact]
+		public async Task ReplyOfADeletedTicketIsNotOpenedForEditingThroughAnotherTicket()
+		{
+			var client = await _factory.AdminClient();
+			var (deleted, live) = (await NewTicket("Deleted with a reply"), await NewTicket("Live beside it"));
+			var email = Guid.NewGuid().ToString("N") + "@example.test";
+			var userId = UserUtils.AddNewUser(email, "pass12345", email, "", "", "", "", "", 0, false);
+			var reply = await TicketComments.AddCommentToTicketAsync(deleted, userId, "Reply on the deleted ticket", false, true, null, false);
+			await TicketUtils.DeleteTicketAsync(deleted);
+
+			Assert.DoesNotContain("Reply on the deleted ticket", await client.GetStringAsync($"/Ticket/EditComment?id={reply.CommentID}&ticketId={live}"));
+		}
+
+		[Fact]
 		public async Task PrintedSharedOpenedSignedOutAndRated()
 		{
 			var client = await _factory.AdminClient();

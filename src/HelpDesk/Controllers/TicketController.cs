@@ -164,10 +164,11 @@ namespace HelpDesk.Controllers
         [AllowNonTechs]
         public IActionResult EditComment(int id, int ticketId)
         {
-            var canEdit = TicketUtils.TicketExists(ticketId, CurrentInstanceID, false) && UserUtils.IsCurrentUserTech();
             var comment = TicketComment.GetCommentById(id);
             if (comment == null)
                 return Content("Not found");
+
+            var canEdit = TicketUtils.TicketExists(comment.IssueID, CurrentInstanceID, false) && UserUtils.IsCurrentUserTech();
 
             if (!canEdit)
                 canEdit = comment.UserID == UserUtils.CurrentUserID; //authors can edit their own replies
