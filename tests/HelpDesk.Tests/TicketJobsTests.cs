@@ -93,7 +93,10 @@ namespace HelpDesk.Tests
 			TicketSubscribers.AddSubscriber(id, adminId);
 			Assert.Equal("", await client.GetStringAsync($"/Ticket/Unsubscribe/{id}?h=wrong"));
 			Assert.True(TicketSubscribers.IsUserSubscriber(id, adminId));
-			Assert.Equal("Unsubscribed", await client.GetStringAsync($"/Ticket/Unsubscribe/{id}?h=" + CryptoUtils.SHA1Hash(Settings.Get(0).AutoLoginSharedSecret + id)));
+			var link = $"/Ticket/Unsubscribe/{id}?h=" + CryptoUtils.SHA1Hash(Settings.Get(0).AutoLoginSharedSecret + id);
+			Assert.NotEqual("Unsubscribed", await _factory.CreateClient().GetStringAsync(link)); //not signed in: the link names no user
+			Assert.True(TicketSubscribers.IsUserSubscriber(id, adminId));
+			Assert.Equal("Unsubscribed", await client.GetStringAsync(link));
 			Assert.False(TicketSubscribers.IsUserSubscriber(id, adminId));
 		}
 

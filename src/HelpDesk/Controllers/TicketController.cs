@@ -596,6 +596,9 @@ namespace HelpDesk.Controllers
             if (CryptoUtils.SHA1Hash(HdSettings.AutoLoginSharedSecret + id) != h)
                 return Empty; //hash mismatch
 
+            if (User.UserID == 0)
+                return Challenge(); //login, the link names no user
+
             TicketSubscribers.RemoveSubscriber(id, User.UserID);
             return Content("Unsubscribed");
         }
