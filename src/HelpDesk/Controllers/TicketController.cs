@@ -1513,11 +1513,18 @@ namespace HelpDesk.Controllers
         
         private async Task FetchGPTData(ChannelWriter<string> writer, IAsyncEnumerable<string> gptStream)
         {
-            await foreach (var data in gptStream)
+            try
             {
-                await writer.WriteAsync(data);
+                await foreach (var data in gptStream)
+                {
+                    await writer.WriteAsync(data);
+                }
+                writer.Complete();
             }
-            writer.Complete();
+            catch (Exception ex)
+            {
+                writer.Complete(ex); //ends the reading loop with the error
+            }
         }
 
         [GeneratedRegex("/File/Get/(\\d+)\"\\s?/?>")]
