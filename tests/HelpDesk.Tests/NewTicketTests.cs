@@ -42,5 +42,15 @@ namespace HelpDesk.Tests
 				CustomFields.DeleteField(fieldId);
 			}
 		}
+
+		[Fact]
+		public async Task RepeatedTicketOpensItsOwnSchedule()
+		{
+			var client = await _factory.AdminClient();
+			var post = await client.PostAsync("/Tickets/New", TestApp.Form(("CategoryID", TestApp.AdminAndCategory().CategoryId), ("Subject", "Weekly backup check"),
+				("Body", "Check the backup"), ("Repeat", true)));
+			var ticketId = TestApp.Sql<int>("SELECT MAX(IssueID) FROM hdIssues WHERE Subject='Weekly backup check'");
+			Assert.Contains($"name=\"TicketId\" type=\"hidden\" value=\"{ticketId}\"", await client.GetStringAsync(post.Headers.Location!.OriginalString));
+		}
 	}
 }

@@ -1265,7 +1265,7 @@ public class TicketsController : BaseController
 
 			if (model.Repeat == true)
 			{
-				return this.RedirectToAction("Schedule", "Ticket", new { issueId });
+				return this.RedirectToAction("Schedule", "Ticket", new { id = issueId });
 			}
 			return Redirect("~/Ticket/" + issueId);
 		}
