@@ -147,5 +147,25 @@ namespace HelpDesk.Tests
 			Assert.Equal("OK", await Push(token));
 			Assert.Equal(categoryId, TestApp.Sql<int>("SELECT CategoryID FROM hdIssues WHERE Subject=@subject", new { subject = "Pushed " + token }));
 		}
+
+		[Fact]
+		public void MailboxPasswordStoredUnderAnotherKeyIsKeptAsItIs()
+		{
+			var server = new MailServerSettings { InstanceID = 0, HostName = "127.0.0.1", Port = 1, Login = "kept@localhost", Protocol = ServerType.POP3, Disabled = true };
+			server.SaveToDB();
+			var stored = CryptoUtils.Encrypt("mailbox password", "abcdefgh"); //written while another key was set
+			try
+			{
+				TestApp.Sql<int>("UPDATE hdPOPServers SET POPPassword=@stored WHERE ServerID=@ServerID", new { stored, server.ServerID });
+				var loaded = new MailServerSettings { ServerID = server.ServerID, InstanceID = 0, HostName = "127.0.0.1", Port = 1, Login = "kept@localhost", Protocol = ServerType.POP3, Disabled = true, PasswordFromDb = stored };
+				var password = loaded.Password;
+				Assert.Equal(stored, TestApp.Sql<string>("SELECT POPPassword FROM hdPOPServers WHERE ServerID=@ServerID", new { server.ServerID }));
+				Assert.Null(password); //not the ciphertext, which a save would encrypt as the password
+			}
+			finally
+			{
+				server.DeleteFromDB();
+			}
+		}
 	}
 }

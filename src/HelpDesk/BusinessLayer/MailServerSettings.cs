@@ -34,9 +34,15 @@ namespace HelpDesk.BusinessLayer
 					// touch the database.
 					_password = CryptoUtils.Decrypt(PasswordFromDb, DBEncryptionKey);
 				}
+				catch (System.Security.Cryptography.CryptographicException) when (Convert.FromBase64String(PasswordFromDb).Length % 16 == 0)
+				{
+					// Whole blocks, as Encrypt writes them: ciphertext made under another key. No
+					// password is known, and the stored value is kept rather than encrypted again as
+					// if it were the password.
+				}
 				catch //not encrypted? ehm..
 				{
-					// If decryption throws, the stored value is taken as plaintext, encrypted in
+					// If the stored value is not ciphertext, it is taken as plaintext, encrypted in
 					// place and saved right away, so this getter can write to the database as a
 					// side effect.
 					_password = PasswordFromDb;
