@@ -6,6 +6,7 @@ using MimeKit.Cryptography;
 using MimeKit.Utils;
 using System;
 using System.Collections;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
@@ -88,7 +89,7 @@ namespace HelpDesk.BusinessLayer
 
 
 		private static readonly HashSet<int> _throttledServers = new HashSet<int>();
-		private static readonly Dictionary<MailServerSettings, int> _mailServerFailures = new Dictionary<MailServerSettings, int>();
+		private static readonly ConcurrentDictionary<MailServerSettings, int> _mailServerFailures = new ConcurrentDictionary<MailServerSettings, int>();
 		private static async Task CheckEmails(CancellationToken cancellationToken)
 		{
 			try
@@ -127,7 +128,7 @@ namespace HelpDesk.BusinessLayer
 							{
 								msgs = await EmailProcessingHelpers.GetNext5Emails(mailServer, true, cancellationToken);
 
-								_mailServerFailures.Remove(mailServer);
+								_mailServerFailures.TryRemove(mailServer, out _);
 								mailServer.SaveLastConnectResult("OK, fetched emails.");
 							}
 							catch (OperationCanceledException) { /* shutdown requested, ignoring error */  }
@@ -170,7 +171,7 @@ namespace HelpDesk.BusinessLayer
 											_mailServerFailures[mailServer] = cnt + 1;
 									}
 									else
-										_mailServerFailures.Add(mailServer, 1);
+										_mailServerFailures.TryAdd(mailServer, 1);
 								}
 								else
 									ExceptionHandler.LogException($"Error getting inbound email from {mailServer.HostName} instance {instanceId}", ex);
