@@ -113,7 +113,10 @@ namespace HelpDesk.BusinessLayer
 						var activeMailServers = instanceSettings.MailServers.Where(x => x.Disabled == false).ToList();
 						foreach (var mailServer in activeMailServers)
 						{
-							if ((mailServer.ServerID is int id && _throttledServers.Contains(id))) //corruption control: skip ticket creation from this mailserver if it corrupted lately
+							bool throttled;
+							lock (_throttledServers)
+								throttled = mailServer.ServerID is int id && _throttledServers.Contains(id);
+							if (throttled) //corruption control: skip ticket creation from this mailserver if it corrupted lately
 								continue;
 
 							//skip disabled servers
