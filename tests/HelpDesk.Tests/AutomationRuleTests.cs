@@ -171,6 +171,21 @@ namespace HelpDesk.Tests
 		}
 
 		[Fact]
+		public async Task TicketMarkedUpdatedForTechsIsNotAnsweredForTheNextRule()
+		{
+			var token = Guid.NewGuid().ToString("N");
+			var ticketId = await TestApp.NewTicket("Monitor " + token);
+			var ticket = AutomationTicketInfo.Create(TicketUtils.GetTicketBasicInfo(ticketId));
+			var mark = new AutomationRule { RuleName = token, Type = TriggerType.TicketUpdated };
+			mark.UpdateActionsAndContidionsFromJson("[]", """[{"Type":"MarkUpdForTech"}]""", null);
+			var answered = new AutomationRule { RuleName = token, Type = TriggerType.TicketUpdated };
+			answered.UpdateActionsAndContidionsFromJson("""[{"Type":"TicketUpdByTechCondition"}]""", null, null);
+			Assert.True(await mark.ProcessRuleAsync(ticket));
+			Assert.False(TicketUtils.GetTicketBasicInfo(ticketId).UpdatedByPerformer);
+			Assert.False(await answered.ProcessRuleAsync(ticket)); //the next rule of the run sees the ticket as stored
+		}
+
+		[Fact]
 		public async Task TestRunOfAManualRuleActsOnTheTicketAndOpensIt()
 		{
 			var token = Guid.NewGuid().ToString("N");

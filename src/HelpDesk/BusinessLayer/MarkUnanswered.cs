@@ -37,7 +37,7 @@ namespace HelpDesk.BusinessLayer
         {
             // This sets the in-memory flags that the badge call below stores.
             ticket.UpdatedByUser = false;
-            ticket.UpdatedByPerformer = true;
+            ticket.UpdatedByPerformer = false;
 			ticket.UpdatedForTechView = true;
             TicketUtils.SetUpdatedForTechsViewBadge(ticket.TicketID);
 
