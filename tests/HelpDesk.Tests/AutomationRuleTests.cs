@@ -186,6 +186,22 @@ namespace HelpDesk.Tests
 		}
 
 		[Fact]
+		public async Task TicketMarkedAnsweredIsNoLongerUpdatedForTechsForTheNextRule()
+		{
+			var token = Guid.NewGuid().ToString("N");
+			var ticketId = await TestApp.NewTicket("Dock " + token);
+			TicketUtils.SetUpdatedForTechsViewBadge(ticketId);
+			var ticket = AutomationTicketInfo.Create(TicketUtils.GetTicketBasicInfo(ticketId));
+			var mark = new AutomationRule { RuleName = token, Type = TriggerType.TicketUpdated };
+			mark.UpdateActionsAndContidionsFromJson("[]", """[{"Type":"MarkAnswered"}]""", null);
+			var forTechs = new AutomationRule { RuleName = token, Type = TriggerType.TicketUpdated };
+			forTechs.UpdateActionsAndContidionsFromJson("""[{"Type":"TicketUpdForTechCondition"}]""", null, null);
+			Assert.True(await mark.ProcessRuleAsync(ticket));
+			Assert.False(TicketUtils.GetTicketBasicInfo(ticketId).UpdatedForTechView);
+			Assert.False(await forTechs.ProcessRuleAsync(ticket)); //the next rule of the run sees the ticket as stored
+		}
+
+		[Fact]
 		public async Task TestRunOfAManualRuleActsOnTheTicketAndOpensIt()
 		{
 			var token = Guid.NewGuid().ToString("N");

@@ -75,10 +75,11 @@ namespace HelpDesk.BusinessLayer
 		protected override Task ExecuteAsync(AutomationTicketInfo ticket, int originatorUserId)
 		{
             // This is the reverse of MarkUnanswered: the answered flag is set and the
-            // customer-update flag is cleared.
+            // customer-update and tech-view flags are cleared.
             TicketUtils.SetUpdatedByTechBadge(ticket.TicketID);
             ticket.UpdatedByPerformer = true;
             ticket.UpdatedByUser = false;
+            ticket.UpdatedForTechView = false;
 
             CommentBuffer.AddSystemComment(ticket, 0, "Marked as answered by an automation rule", true);
 			return Task.CompletedTask;
