@@ -342,13 +342,19 @@ namespace HelpDesk
 			cn.Close();
 		}
 
+		//the password a test send used, which the password field keeps showing
+		private string testPassword;
+
 		/// <summary>
-		/// Copies form values into the settings object so the test send uses them. UpdateSettings
-		/// is not called here.
+		/// Copies form values into the settings object so the test send uses them, and puts the
+		/// stored values back after it. UpdateSettings is not called here.
 		/// </summary>
 		protected void btnTestSMTP_Click(object sender, System.EventArgs e)
 		{
 			var testAddr = hiddenTestEmail.Value;
+			var storedSettings = (BusinessLayer.Settings.This.ReplyToAddress, BusinessLayer.Settings.This.FromName, BusinessLayer.Settings.This.UseDefaultSmtp, BusinessLayer.Settings.This.FromAddress,
+				BusinessLayer.Settings.This.SMTPServer, BusinessLayer.Settings.This.SMTPAuth, BusinessLayer.Settings.This.SMTPUser, BusinessLayer.Settings.This.SMTPPassword,
+				BusinessLayer.Settings.This.SMTPPort, BusinessLayer.Settings.This.SMTPUseSSL);
 
 			//assign form values to settings to test
 			BusinessLayer.Settings.This.ReplyToAddress = tbReplyTo.Text;
@@ -362,7 +368,7 @@ namespace HelpDesk
 				BusinessLayer.Settings.This.SMTPServer = tbSMTPServer.Text.Trim();
 				BusinessLayer.Settings.This.SMTPAuth = cbSmtpAuth.Checked;
 				BusinessLayer.Settings.This.SMTPUser = tbSMTPUser.Text.Trim();
-				BusinessLayer.Settings.This.SMTPPassword = tbSMTPPsw.Text.Trim();
+				BusinessLayer.Settings.This.SMTPPassword = testPassword = tbSMTPPsw.Text.Trim();
 				int smtpPort;
 				if (int.TryParse(tbSMTPPort.Text, out smtpPort))
 					BusinessLayer.Settings.This.SMTPPort = smtpPort;
@@ -386,16 +392,23 @@ namespace HelpDesk
 				divTestEmail.InnerHtml += HttpUtility.HtmlEncode(ex.ToString());
 				divTestEmail.Style["color"] = "Red";
 			}
+			finally
+			{
+				(BusinessLayer.Settings.This.ReplyToAddress, BusinessLayer.Settings.This.FromName, BusinessLayer.Settings.This.UseDefaultSmtp, BusinessLayer.Settings.This.FromAddress,
+					BusinessLayer.Settings.This.SMTPServer, BusinessLayer.Settings.This.SMTPAuth, BusinessLayer.Settings.This.SMTPUser, BusinessLayer.Settings.This.SMTPPassword,
+					BusinessLayer.Settings.This.SMTPPort, BusinessLayer.Settings.This.SMTPUseSSL) = storedSettings;
+			}
 		}
 
 		/// <summary>
 		/// Runs after click handlers. The value attribute therefore holds whatever the settings
-		/// contain at render time, so the password field is not emptied after a postback.
+		/// contain at render time, or the password a test send used, so the password field is not
+		/// emptied after a postback.
 		/// </summary>
 		protected void Page_PreRender(object sender, EventArgs e)
 		{
 			//protect smtp password (show asteriks)
-			tbSMTPPsw.Attributes["value"] = BusinessLayer.Settings.This.SMTPPassword;
+			tbSMTPPsw.Attributes["value"] = testPassword ?? BusinessLayer.Settings.This.SMTPPassword;
 		}
 
 		protected void btnResetTemplate_Click(object sender, EventArgs e)
