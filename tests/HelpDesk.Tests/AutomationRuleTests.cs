@@ -202,6 +202,20 @@ namespace HelpDesk.Tests
 		}
 
 		[Fact]
+		public async Task AnsweredTicketMarkedUnansweredIsNotAnsweredInTheDatabaseEither()
+		{
+			var token = Guid.NewGuid().ToString("N");
+			var ticketId = await TestApp.NewTicket("Mouse " + token);
+			TicketUtils.SetUpdatedByTechBadge(ticketId);
+			var ticket = AutomationTicketInfo.Create(TicketUtils.GetTicketBasicInfo(ticketId));
+			var mark = new AutomationRule { RuleName = token, Type = TriggerType.TicketUpdated };
+			mark.UpdateActionsAndContidionsFromJson("[]", """[{"Type":"MarkUnanswered"}]""", null);
+			Assert.True(await mark.ProcessRuleAsync(ticket));
+			var stored = TicketUtils.GetTicketBasicInfo(ticketId);
+			Assert.Equal((ticket.UpdatedByUser, ticket.UpdatedByPerformer), (stored.UpdatedByUser, stored.UpdatedByPerformer));
+		}
+
+		[Fact]
 		public async Task TestRunOfAManualRuleActsOnTheTicketAndOpensIt()
 		{
 			var token = Guid.NewGuid().ToString("N");

@@ -2151,7 +2151,7 @@ WHERE hdIssues.IssueID=@IssueIDNew and i2.IssueID = @IssueIDOld", new { bodyNew 
 	public static void SetUpdatedByCustomerBadge(int ticketId)
 	{
 		using var cn = DBUtils.GetNewOpenConnection();
-		cn.Execute("UPDATE hdIssues SET UpdatedByUser=1 WHERE IssueID = @ticketId", new { ticketId });
+		cn.Execute("UPDATE hdIssues SET UpdatedByUser=1, UpdatedByPerformer=0 WHERE IssueID = @ticketId", new { ticketId });
 	}
 	public static void SetUpdatedByTechBadge(int ticketId)
 	{
