@@ -63,5 +63,26 @@ namespace HelpDesk.Tests
 			var saved = UserUtils.GetUserInfoById(user.UserID);
 			Assert.Equal(("Beth", "Lee", user.Email), (saved.FirstName, saved.LastName, saved.Email));
 		}
+
+		[Fact]
+		public async Task EndUserSeesTheirOwnDepartmentPageButNotAnother()
+		{
+			var token = Guid.NewGuid().ToString("N");
+			var own = UserUtils.GetOrCreateDepartmentByName(0, "Dept " + token)!.Value;
+			var other = UserUtils.GetOrCreateDepartmentByName(0, "Other " + token)!.Value;
+			var user = UserUtils.AddNewUserGetInfo("u" + token, "secret1", token + "@example.com", "Ann", "Lee", "", "", "", 0, sendWelcome: false, departmentID: own);
+			var before = Settings.Get(0).SameCompanyUserPermission;
+			Settings.Get(0).SameCompanyUserPermission = true;
+			try
+			{
+				var client = await _factory.SignedInClient(user.Username, "secret1");
+				Assert.Contains("Dept " + token, await client.GetStringAsync("/User/Department/" + own));
+				Assert.DoesNotContain("Other " + token, await client.GetStringAsync("/User/Department/" + other));
+			}
+			finally
+			{
+				Settings.Get(0).SameCompanyUserPermission = before;
+			}
+		}
 	}
 }

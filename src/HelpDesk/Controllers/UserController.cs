@@ -969,7 +969,7 @@ namespace HelpDesk.Controllers
 			if (id == 0)
 				return NotFound();
 
-			if (UserUtils.IsCurrentUserTech() || (UserUtils.CurrentUserInfo.CompanyId == UserUtils.CurrentUserInfo.CompanyId && HdSettings.SameCompanyUserPermission))
+			if (UserUtils.IsCurrentUserTech() || (UserUtils.CurrentUserInfo.DepartmentID == id && HdSettings.SameCompanyUserPermission))
 			{
 				var model = new ViewDepartmentModel(id, CurrentInstanceID);
 				return View(model);
