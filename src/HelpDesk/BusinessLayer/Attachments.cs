@@ -635,7 +635,7 @@ namespace HelpDesk.BusinessLayer
 			{
 				var oldDir = GetUploadDirPath(instanceId, userIdFrom);
 				var newDir = GetUploadDirPath(instanceId, userIdTo);
-				MoveDirectory(oldDir, newDir);
+				await MoveDirectory(oldDir, newDir, userIdFrom);
 			}
 
 			//update db
@@ -649,7 +649,7 @@ namespace HelpDesk.BusinessLayer
 			}
 		}
 
-		private static void MoveDirectory(string source, string target)
+		private static async Task MoveDirectory(string source, string target, int userIdFrom)
 		{
 			// Trailing backslashes are trimmed so that the Replace below maps prefixes
 			// consistently.
@@ -670,12 +670,17 @@ namespace HelpDesk.BusinessLayer
 				foreach (var file in folder)
 				{
 					var dest = Path.Combine(targetFolder, Path.GetFileName(file));
-					// A file that already exists at the target is not overwritten. The recursive
-					// Delete below then removes the source copy.
-					if (!File.Exists(dest))
+					// A file that already exists at the target is not overwritten: the moved file
+					// takes a free name, and its row (still the source user's) that name too.
+					if (File.Exists(dest))
 					{
-						File.Move(file, dest);
+						var newFilename = await ChangeFileNameIfAlreadyExistsAsync(Path.GetFileName(file), targetFolder);
+						await using (var cn = DBUtils.GetNewOpenConnection())
+							cn.Execute("UPDATE hdFileAttachments SET FileName=@newFilename WHERE UserID=@userIdFrom AND IssueID=@issueId AND FileName=@fileName",
+								new { newFilename, userIdFrom, issueId = int.TryParse(Path.GetFileName(folder.Key), out var issueId) ? issueId : -1, fileName = Path.GetFileName(file) });
+						dest = Path.Combine(targetFolder, newFilename);
 					}
+					File.Move(file, dest);
 				}
 			}
 
