@@ -160,10 +160,9 @@ namespace Jitbit.Utils
 				{
 					deleteObjectsRequest.AddKey(s3Object.Key);
 
-					// Replace swaps every occurrence, not only the leading prefix, so a key that
-					// repeats the source folder name deeper in its path gets that part rewritten
-					// too.
-					string newKey = s3Object.Key.Replace(sourceKey, destinationKey);
+					// Every listed key starts with sourceKey (the listing's prefix); only that
+					// leading part is swapped for destinationKey.
+					string newKey = destinationKey + s3Object.Key.Substring(sourceKey.Length);
 
 					// An object already at the destination is not copied over, yet its source key
 					// was still added to the delete batch, so the source copy is removed anyway.
