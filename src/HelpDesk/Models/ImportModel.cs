@@ -20,7 +20,7 @@ namespace HelpDesk.Models
 		/// Instance IDs with an import running. An ID is added when an import is queued and removed
 		/// only when the background work reaches CompleteImport.
 		/// </summary>
-		private static List<int> _importInProgress { get; set; }		
+		private static List<int> _importInProgress { get; set; } = new List<int>();
 
 		/// <summary>
 		/// Returns true if the instance already has an import running; otherwise it records the
@@ -29,19 +29,14 @@ namespace HelpDesk.Models
 		/// </summary>
 		private static bool IsAnotherImportInProgress(int instanceId)
 		{
-			if(_importInProgress == null)
+			// The Contains check and the add run under the same lock as CompleteImport.
+			lock (_importInProgress)
 			{
-				_importInProgress = new List<int>();
-			}
-
-			// The Contains check and the lazy creation above run outside the lock.
-			if(_importInProgress.Contains(instanceId))
-			{
-				return true;
-			}
-			else
-			{
-				lock (_importInProgress)
+				if(_importInProgress.Contains(instanceId))
+				{
+					return true;
+				}
+				else
 				{
 					_importInProgress.Add(instanceId);
 				}
@@ -56,12 +51,12 @@ namespace HelpDesk.Models
 		/// </summary>
 		private static void CompleteImport(int instanceId)
 		{
-			if(_importInProgress.Contains(instanceId))
+			lock (_importInProgress)
 			{
-				lock (_importInProgress)
+				if(_importInProgress.Contains(instanceId))
 				{
 					_importInProgress.Remove(instanceId);
-				}				
+				}
 			}
 		}
 
