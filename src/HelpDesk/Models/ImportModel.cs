@@ -98,7 +98,17 @@ namespace HelpDesk.Models
 				throw new Exception("Another import is in progress. Please wait until it's completed and try again");
 			}
 
-			BackgroundLauncherService.QueueBackgroundWorkItem(cancellationToken=> BackgroundImportFromCSV(csv, instanceId, currentUserEmail));
+			BackgroundLauncherService.QueueBackgroundWorkItem(async cancellationToken =>
+			{
+				try
+				{
+					await BackgroundImportFromCSV(csv, instanceId, currentUserEmail);
+				}
+				finally
+				{
+					CompleteImport(instanceId);
+				}
+			});
 		}
 
 		/// <summary>
@@ -291,10 +301,6 @@ namespace HelpDesk.Models
 				}
 
 			}
-
-			// This is not in a finally block, so an exception earlier in this method leaves the
-			// instance marked busy.
-			CompleteImport(instanceId);
 		}
 
 
