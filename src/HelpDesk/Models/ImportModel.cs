@@ -320,78 +320,83 @@ namespace HelpDesk.Models
 
 			BackgroundLauncherService.QueueBackgroundWorkItem(async cancellationToken =>
 			{
-				var allCategories = new CategoriesModel(currentInstanceId).Categories.ToList();
-				var errorMessages = new List<string>();
-
-				using (var parser = new TextFieldParser(new StringReader(csv)))
+				try
 				{
-					parser.TextFieldType = FieldType.Delimited;
-					parser.SetDelimiters(",");
-					while (!parser.EndOfData)
+					var allCategories = new CategoriesModel(currentInstanceId).Categories.ToList();
+					var errorMessages = new List<string>();
+
+					using (var parser = new TextFieldParser(new StringReader(csv)))
 					{
-						try
+						parser.TextFieldType = FieldType.Delimited;
+						parser.SetDelimiters(",");
+						while (!parser.EndOfData)
 						{
-							//Processing row
-							var fields = parser.ReadFields();
-
-							if (fields.Length < 3)
+							try
 							{
-								throw new ArgumentOutOfRangeException(
-									"Number of fields in the csv file supplied does not match the expected value. Make sure the file is in the correct format.");
+								//Processing row
+								var fields = parser.ReadFields();
+
+								if (fields.Length < 3)
+								{
+									throw new ArgumentOutOfRangeException(
+										"Number of fields in the csv file supplied does not match the expected value. Make sure the file is in the correct format.");
+								}
+
+								var title = fields[0];
+								var body = fields[1];
+								var categoryName = fields[2];
+								// Category lookup here is case-sensitive, unlike the ticket import.
+								var existingCategory = allCategories.FirstOrDefault(c => c.Name == categoryName);
+								var categoryID = 0;
+
+								if (existingCategory == null)
+								{
+									categoryID = TicketCategories.CreateCategory(categoryName, currentInstanceId);
+									allCategories.Add(new TicketCategory {Name = categoryName, CategoryID = categoryID});
+								}
+								else
+								{
+									categoryID = existingCategory.CategoryID;
+								}
+
+
+								// Angle brackets are escaped in the title and body before storage.
+								await KBUtils.CreateKBArticleAsync(Instance.CurrentInstanceID,
+									UserUtils.CurrentUserID,
+									categoryID,
+									title.Replace("<", "&lt;").Replace(">", "&gt;"),
+									body.Replace("<", "&lt;").Replace(">", "&gt;"), false);
 							}
-
-							var title = fields[0];
-							var body = fields[1];
-							var categoryName = fields[2];
-							// Category lookup here is case-sensitive, unlike the ticket import.
-							var existingCategory = allCategories.FirstOrDefault(c => c.Name == categoryName);
-							var categoryID = 0;
-
-							if (existingCategory == null)
+							catch (Exception ex)
 							{
-								categoryID = TicketCategories.CreateCategory(categoryName, currentInstanceId);
-								allCategories.Add(new TicketCategory {Name = categoryName, CategoryID = categoryID});
+								//do not cancel import on invalid lines - just send an email afterwards
+								errorMessages.Add("Line " + parser.LineNumber + ": " + ex.Message);
 							}
-							else
-							{
-								categoryID = existingCategory.CategoryID;
-							}
-
-
-							// Angle brackets are escaped in the title and body before storage.
-							await KBUtils.CreateKBArticleAsync(Instance.CurrentInstanceID,
-								UserUtils.CurrentUserID,
-								categoryID,
-								title.Replace("<", "&lt;").Replace(">", "&gt;"),
-								body.Replace("<", "&lt;").Replace(">", "&gt;"), false);
-						}
-						catch (Exception ex)
-						{
-							//do not cancel import on invalid lines - just send an email afterwards
-							errorMessages.Add("Line " + parser.LineNumber + ": " + ex.Message);
-						}
-					}
-
-					parser.Close();
-
-					if (errorMessages.Any())
-					{
-						var errorMessage = "KB import has been completed with some errors:\n\n";
-
-						foreach (var message in errorMessages)
-						{
-							errorMessage = errorMessage + message+"\n";
 						}
 
-						await SendMail.SendAsync(new[] {currentUserEmail}, "KB import completed with errors", errorMessage, currentInstanceId, null);
-					}
-					else
-					{
-						await SendMail.SendAsync(new[] {currentUserEmail}, "KB import completed", "KB import has been successfully completed", currentInstanceId, null);
+						parser.Close();
+
+						if (errorMessages.Any())
+						{
+							var errorMessage = "KB import has been completed with some errors:\n\n";
+
+							foreach (var message in errorMessages)
+							{
+								errorMessage = errorMessage + message+"\n";
+							}
+
+							await SendMail.SendAsync(new[] {currentUserEmail}, "KB import completed with errors", errorMessage, currentInstanceId, null);
+						}
+						else
+						{
+							await SendMail.SendAsync(new[] {currentUserEmail}, "KB import completed", "KB import has been successfully completed", currentInstanceId, null);
+						}
 					}
 				}
-
-				CompleteImport(currentInstanceId);
+				finally
+				{
+					CompleteImport(currentInstanceId);
+				}
 			});
 		}
 
