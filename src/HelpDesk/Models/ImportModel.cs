@@ -421,86 +421,91 @@ namespace HelpDesk.Models
 				
 			BackgroundLauncherService.QueueBackgroundWorkItem(async cancellationToken =>
 			{
-				var importErrors = new List<string>();
-
-				using (var parser = new TextFieldParser(new StringReader(csvStr)))
+				try
 				{
-					parser.TextFieldType = FieldType.Delimited;
-					parser.SetDelimiters(",");
-					while (!parser.EndOfData)
+					var importErrors = new List<string>();
+
+					using (var parser = new TextFieldParser(new StringReader(csvStr)))
 					{
-						// Columns are first name, surname, email, title, location, company, mobile
-						// phone, office phone. A line with fewer than 8 fields fails on index
-						// access and is reported as a line error.
-						var fields = parser.ReadFields();
-
-						try
+						parser.TextFieldType = FieldType.Delimited;
+						parser.SetDelimiters(",");
+						while (!parser.EndOfData)
 						{
-							var name = fields[0] == null ? null : Jitbit.Utils.StringUtils.Truncate(fields[0], 200);
-							var surename = fields[1];
-							var email = fields[2] == null ? null : Jitbit.Utils.StringUtils.Truncate(fields[2], 200);
-							var title = fields[3] == null ? null : Jitbit.Utils.StringUtils.Truncate(fields[3], 255);
-							var location = fields[4] == null ? null : Jitbit.Utils.StringUtils.Truncate(fields[4], 255);
-							var companyName = fields[5] == null ? null : Jitbit.Utils.StringUtils.Truncate(fields[5], 255);
-							var mobilePhone = fields[6] == null ? null : Jitbit.Utils.StringUtils.Truncate(fields[6], 50);
+							// Columns are first name, surname, email, title, location, company, mobile
+							// phone, office phone. A line with fewer than 8 fields fails on index
+							// access and is reported as a line error.
+							var fields = parser.ReadFields();
 
-							var officePhone = fields[7] == null ? null : Jitbit.Utils.StringUtils.Truncate(fields[7], 1000);
-
-							// process the company name
-							Dictionary<string, int?> companyLookup = new Dictionary<string, int?>();
-							// The lookup is recreated for every line, so it never caches a company
-							// from one line to the next.
-							int? tryGetValue = null;
-							if(!String.IsNullOrEmpty(companyName) && !companyLookup.TryGetValue(companyName, out tryGetValue))
+							try
 							{
-								tryGetValue = UserUtils.GetOrCreateCompanyByName(instanceId, companyName);
-								companyLookup.Add(companyName, tryGetValue);
-							}
-							int? companyId = tryGetValue;
+								var name = fields[0] == null ? null : Jitbit.Utils.StringUtils.Truncate(fields[0], 200);
+								var surename = fields[1];
+								var email = fields[2] == null ? null : Jitbit.Utils.StringUtils.Truncate(fields[2], 200);
+								var title = fields[3] == null ? null : Jitbit.Utils.StringUtils.Truncate(fields[3], 255);
+								var location = fields[4] == null ? null : Jitbit.Utils.StringUtils.Truncate(fields[4], 255);
+								var companyName = fields[5] == null ? null : Jitbit.Utils.StringUtils.Truncate(fields[5], 255);
+								var mobilePhone = fields[6] == null ? null : Jitbit.Utils.StringUtils.Truncate(fields[6], 50);
+
+								var officePhone = fields[7] == null ? null : Jitbit.Utils.StringUtils.Truncate(fields[7], 1000);
+
+								// process the company name
+								Dictionary<string, int?> companyLookup = new Dictionary<string, int?>();
+								// The lookup is recreated for every line, so it never caches a company
+								// from one line to the next.
+								int? tryGetValue = null;
+								if(!String.IsNullOrEmpty(companyName) && !companyLookup.TryGetValue(companyName, out tryGetValue))
+								{
+									tryGetValue = UserUtils.GetOrCreateCompanyByName(instanceId, companyName);
+									companyLookup.Add(companyName, tryGetValue);
+								}
+								int? companyId = tryGetValue;
 							
-							// A return value of 0 means no user has this email, so a new user is
-							// created. Otherwise the existing user is updated.
-							var userId = UserUtils.GetUserIDByEmail(email, instanceId);
+								// A return value of 0 means no user has this email, so a new user is
+								// created. Otherwise the existing user is updated.
+								var userId = UserUtils.GetUserIDByEmail(email, instanceId);
 
-							if (userId == 0)
-							{
-								UserUtils.AddNewUser(name, surename, email, title, location, mobilePhone, officePhone, "", instanceId, sendWelcome, companyId);
+								if (userId == 0)
+								{
+									UserUtils.AddNewUser(name, surename, email, title, location, mobilePhone, officePhone, "", instanceId, sendWelcome, companyId);
+								}
+								else
+								{
+									UserUtils.UpdateUser(userId, name, email, title, location, "", mobilePhone, officePhone, "", (bool?) null, companyId, null);
+								}
 							}
-							else
+							catch (Exception ex)
 							{
-								UserUtils.UpdateUser(userId, name, email, title, location, "", mobilePhone, officePhone, "", (bool?) null, companyId, null);
+								//do not cancel import on invalid lines - just send an email afterwards
+								importErrors.Add("Line " + parser.LineNumber + ": " + ex.Message);
 							}
+
+							//prevents flooding the DB with writes
+							Thread.Sleep(500);
 						}
-						catch (Exception ex)
+
+						parser.Close();
+
+						if (importErrors.Any())
 						{
-							//do not cancel import on invalid lines - just send an email afterwards
-							importErrors.Add("Line " + parser.LineNumber + ": " + ex.Message);
+							var errorMessage = "User import has been completed with some errors:\n\n";
+
+							foreach (var message in importErrors)
+							{
+								errorMessage = errorMessage + message+"\n";
+							}
+
+							await SendMail.SendAsync(new[] {currentUserEmail}, "User import completed with errors", errorMessage, instanceId, null);
 						}
-
-						//prevents flooding the DB with writes
-						Thread.Sleep(500);
-					}
-
-					parser.Close();
-
-					if (importErrors.Any())
-					{
-						var errorMessage = "User import has been completed with some errors:\n\n";
-
-						foreach (var message in importErrors)
+						else
 						{
-							errorMessage = errorMessage + message+"\n";
+							await SendMail.SendAsync(new[] {currentUserEmail}, "User import completed", "User import has been successfully completed", instanceId, null);
 						}
-
-						await SendMail.SendAsync(new[] {currentUserEmail}, "User import completed with errors", errorMessage, instanceId, null);
-					}
-					else
-					{
-						await SendMail.SendAsync(new[] {currentUserEmail}, "User import completed", "User import has been successfully completed", instanceId, null);
-					}
-				} // parser
-
-				CompleteImport(instanceId);
+					} // parser
+				}
+				finally
+				{
+					CompleteImport(instanceId);
+				}
 			});
 		}
 	}
