@@ -34,10 +34,10 @@ namespace HelpDesk.BusinessLayer
 				return tickets;
 			}
 		}
-		public static void DeleteSubscription(int subscriptionId)
+		public static void DeleteSubscription(int instanceId, int subscriptionId)
 		{
 			using (var conn = DBUtils.GetNewOpenConnection())
-				conn.Execute("DELETE FROM ZapierSubscriptions WHERE SubscriptionID = @subscriptionId", new { subscriptionId });
+				conn.Execute("DELETE FROM ZapierSubscriptions WHERE SubscriptionID = @subscriptionId AND InstanceID = @instanceId", new { instanceId, subscriptionId });
 		}
 		// When event is triggered, we must find all webhook subscriptions for this instance and do POST to each
 		public static void ProcessHooksForEvent(TicketBasicInfo ticketDetails, EventType eventType)
@@ -83,7 +83,7 @@ namespace HelpDesk.BusinessLayer
 							{
 								var resp = webex.Response as HttpWebResponse;
 								if (resp != null && resp.StatusCode == HttpStatusCode.Gone)
-									DeleteSubscription((int)hook.SubscriptionID); //remove expired subscription
+									DeleteSubscription(ticket.InstanceID, (int)hook.SubscriptionID); //remove expired subscription
 							}
 							else ExceptionHandler.SendErrorReport(webex);
 						}
