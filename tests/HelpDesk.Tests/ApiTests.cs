@@ -64,6 +64,16 @@ namespace HelpDesk.Tests
 		}
 
 		[Fact]
+		public async Task TicketUrlIsOfTheAddressTheCallerUsed()
+		{
+			var api = Api();
+			var (_, cat) = TestApp.AdminAndCategory();
+			var id = await NewTicket(api, cat, "Address " + Guid.NewGuid().ToString("N"));
+			foreach (var address in new[] { "http://localhost/", "http://helpdesk.test/" })
+				Assert.Equal(address + "Ticket/" + id, JsonDocument.Parse(await api.GetStringAsync(address + "api/Ticket?id=" + id)).RootElement.GetProperty("Url").GetString());
+		}
+
+		[Fact]
 		public async Task TicketIsCreatedFromFormFileAndJsonAndUpdated()
 		{
 			var api = Api();
@@ -235,6 +245,22 @@ namespace HelpDesk.Tests
 				await api.PostAsync("/api/ZapierUnsubscribe?id=" + subscription, null);
 			}
 			Assert.Equal(0, Sql<int>("SELECT COUNT(*) FROM ZapierSubscriptions WHERE SubscriptionID=@subscription", new { subscription }));
+		}
+
+		[Fact]
+		public async Task ZapierUnsubscribeLeavesTheSubscriptionOfAnotherInstance()
+		{
+			var api = Api();
+			var other = (int)Sql<decimal>("INSERT INTO ZapierSubscriptions (InstanceID, EventID, TargetURL) VALUES(1, 1, 'http://127.0.0.1:9/hook') SELECT @@IDENTITY");
+			try
+			{
+				await api.PostAsync("/api/ZapierUnsubscribe?id=" + other, null);
+				Assert.Equal(1, Sql<int>("SELECT COUNT(*) FROM ZapierSubscriptions WHERE SubscriptionID=@other", new { other }));
+			}
+			finally
+			{
+				Sql<int>("DELETE FROM ZapierSubscriptions WHERE SubscriptionID=@other", new { other });
+			}
 		}
 
 		[Fact]

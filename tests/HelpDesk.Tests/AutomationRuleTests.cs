@@ -171,6 +171,51 @@ namespace HelpDesk.Tests
 		}
 
 		[Fact]
+		public async Task TicketMarkedUpdatedForTechsIsNotAnsweredForTheNextRule()
+		{
+			var token = Guid.NewGuid().ToString("N");
+			var ticketId = await TestApp.NewTicket("Monitor " + token);
+			var ticket = AutomationTicketInfo.Create(TicketUtils.GetTicketBasicInfo(ticketId));
+			var mark = new AutomationRule { RuleName = token, Type = TriggerType.TicketUpdated };
+			mark.UpdateActionsAndContidionsFromJson("[]", """[{"Type":"MarkUpdForTech"}]""", null);
+			var answered = new AutomationRule { RuleName = token, Type = TriggerType.TicketUpdated };
+			answered.UpdateActionsAndContidionsFromJson("""[{"Type":"TicketUpdByTechCondition"}]""", null, null);
+			Assert.True(await mark.ProcessRuleAsync(ticket));
+			Assert.False(TicketUtils.GetTicketBasicInfo(ticketId).UpdatedByPerformer);
+			Assert.False(await answered.ProcessRuleAsync(ticket)); //the next rule of the run sees the ticket as stored
+		}
+
+		[Fact]
+		public async Task TicketMarkedAnsweredIsNoLongerUpdatedForTechsForTheNextRule()
+		{
+			var token = Guid.NewGuid().ToString("N");
+			var ticketId = await TestApp.NewTicket("Dock " + token);
+			TicketUtils.SetUpdatedForTechsViewBadge(ticketId);
+			var ticket = AutomationTicketInfo.Create(TicketUtils.GetTicketBasicInfo(ticketId));
+			var mark = new AutomationRule { RuleName = token, Type = TriggerType.TicketUpdated };
+			mark.UpdateActionsAndContidionsFromJson("[]", """[{"Type":"MarkAnswered"}]""", null);
+			var forTechs = new AutomationRule { RuleName = token, Type = TriggerType.TicketUpdated };
+			forTechs.UpdateActionsAndContidionsFromJson("""[{"Type":"TicketUpdForTechCondition"}]""", null, null);
+			Assert.True(await mark.ProcessRuleAsync(ticket));
+			Assert.False(TicketUtils.GetTicketBasicInfo(ticketId).UpdatedForTechView);
+			Assert.False(await forTechs.ProcessRuleAsync(ticket)); //the next rule of the run sees the ticket as stored
+		}
+
+		[Fact]
+		public async Task AnsweredTicketMarkedUnansweredIsNotAnsweredInTheDatabaseEither()
+		{
+			var token = Guid.NewGuid().ToString("N");
+			var ticketId = await TestApp.NewTicket("Mouse " + token);
+			TicketUtils.SetUpdatedByTechBadge(ticketId);
+			var ticket = AutomationTicketInfo.Create(TicketUtils.GetTicketBasicInfo(ticketId));
+			var mark = new AutomationRule { RuleName = token, Type = TriggerType.TicketUpdated };
+			mark.UpdateActionsAndContidionsFromJson("[]", """[{"Type":"MarkUnanswered"}]""", null);
+			Assert.True(await mark.ProcessRuleAsync(ticket));
+			var stored = TicketUtils.GetTicketBasicInfo(ticketId);
+			Assert.Equal((ticket.UpdatedByUser, ticket.UpdatedByPerformer), (stored.UpdatedByUser, stored.UpdatedByPerformer));
+		}
+
+		[Fact]
 		public async Task TestRunOfAManualRuleActsOnTheTicketAndOpensIt()
 		{
 			var token = Guid.NewGuid().ToString("N");

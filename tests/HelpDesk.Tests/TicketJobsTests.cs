@@ -93,7 +93,10 @@ namespace HelpDesk.Tests
 			TicketSubscribers.AddSubscriber(id, adminId);
 			Assert.Equal("", await client.GetStringAsync($"/Ticket/Unsubscribe/{id}?h=wrong"));
 			Assert.True(TicketSubscribers.IsUserSubscriber(id, adminId));
-			Assert.Equal("Unsubscribed", await client.GetStringAsync($"/Ticket/Unsubscribe/{id}?h=" + CryptoUtils.SHA1Hash(Settings.Get(0).AutoLoginSharedSecret + id)));
+			var link = $"/Ticket/Unsubscribe/{id}?h=" + CryptoUtils.SHA1Hash(Settings.Get(0).AutoLoginSharedSecret + id);
+			Assert.NotEqual("Unsubscribed", await _factory.CreateClient().GetStringAsync(link)); //not signed in: the link names no user
+			Assert.True(TicketSubscribers.IsUserSubscriber(id, adminId));
+			Assert.Equal("Unsubscribed", await client.GetStringAsync(link));
 			Assert.False(TicketSubscribers.IsUserSubscriber(id, adminId));
 		}
 
@@ -119,6 +122,19 @@ namespace HelpDesk.Tests
 
 			await client.PostAsync("/Ticket/EditTicket/" + id, Form(("Subject", "Reply with two files"), ("Body", "New body")));
 			Assert.Equal("Reply with two files", TicketUtils.GetTicketBasicInfo(id).Subject);
+		}
+
+		[Fact]
+		public async Task ReplyOfADeletedTicketIsNotOpenedForEditingThroughAnotherTicket()
+		{
+			var client = await _factory.AdminClient();
+			var (deleted, live) = (await NewTicket("Deleted with a reply"), await NewTicket("Live beside it"));
+			var email = Guid.NewGuid().ToString("N") + "@example.test";
+			var userId = UserUtils.AddNewUser(email, "pass12345", email, "", "", "", "", "", 0, false);
+			var reply = await TicketComments.AddCommentToTicketAsync(deleted, userId, "Reply on the deleted ticket", false, true, null, false);
+			await TicketUtils.DeleteTicketAsync(deleted);
+
+			Assert.DoesNotContain("Reply on the deleted ticket", await client.GetStringAsync($"/Ticket/EditComment?id={reply.CommentID}&ticketId={live}"));
 		}
 
 		[Fact]

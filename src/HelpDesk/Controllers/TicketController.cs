@@ -164,10 +164,11 @@ namespace HelpDesk.Controllers
         [AllowNonTechs]
         public IActionResult EditComment(int id, int ticketId)
         {
-            var canEdit = TicketUtils.TicketExists(ticketId, CurrentInstanceID, false) && UserUtils.IsCurrentUserTech();
             var comment = TicketComment.GetCommentById(id);
             if (comment == null)
                 return Content("Not found");
+
+            var canEdit = TicketUtils.TicketExists(comment.IssueID, CurrentInstanceID, false) && UserUtils.IsCurrentUserTech();
 
             if (!canEdit)
                 canEdit = comment.UserID == UserUtils.CurrentUserID; //authors can edit their own replies
@@ -594,6 +595,9 @@ namespace HelpDesk.Controllers
 
             if (CryptoUtils.SHA1Hash(HdSettings.AutoLoginSharedSecret + id) != h)
                 return Empty; //hash mismatch
+
+            if (User.UserID == 0)
+                return Challenge(); //login, the link names no user
 
             TicketSubscribers.RemoveSubscriber(id, User.UserID);
             return Content("Unsubscribed");
@@ -1509,11 +1513,18 @@ namespace HelpDesk.Controllers
         
         private async Task FetchGPTData(ChannelWriter<string> writer, IAsyncEnumerable<string> gptStream)
         {
-            await foreach (var data in gptStream)
+            try
             {
-                await writer.WriteAsync(data);
+                await foreach (var data in gptStream)
+                {
+                    await writer.WriteAsync(data);
+                }
+                writer.Complete();
             }
-            writer.Complete();
+            catch (Exception ex)
+            {
+                writer.Complete(ex); //ends the reading loop with the error
+            }
         }
 
         [GeneratedRegex("/File/Get/(\\d+)\"\\s?/?>")]

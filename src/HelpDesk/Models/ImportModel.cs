@@ -20,7 +20,7 @@ namespace HelpDesk.Models
 		/// Instance IDs with an import running. An ID is added when an import is queued and removed
 		/// only when the background work reaches CompleteImport.
 		/// </summary>
-		private static List<int> _importInProgress { get; set; }		
+		private static List<int> _importInProgress { get; set; } = new List<int>();
 
 		/// <summary>
 		/// Returns true if the instance already has an import running; otherwise it records the
@@ -29,19 +29,14 @@ namespace HelpDesk.Models
 		/// </summary>
 		private static bool IsAnotherImportInProgress(int instanceId)
 		{
-			if(_importInProgress == null)
+			// The Contains check and the add run under the same lock as CompleteImport.
+			lock (_importInProgress)
 			{
-				_importInProgress = new List<int>();
-			}
-
-			// The Contains check and the lazy creation above run outside the lock.
-			if(_importInProgress.Contains(instanceId))
-			{
-				return true;
-			}
-			else
-			{
-				lock (_importInProgress)
+				if(_importInProgress.Contains(instanceId))
+				{
+					return true;
+				}
+				else
 				{
 					_importInProgress.Add(instanceId);
 				}
@@ -56,12 +51,12 @@ namespace HelpDesk.Models
 		/// </summary>
 		private static void CompleteImport(int instanceId)
 		{
-			if(_importInProgress.Contains(instanceId))
+			lock (_importInProgress)
 			{
-				lock (_importInProgress)
+				if(_importInProgress.Contains(instanceId))
 				{
 					_importInProgress.Remove(instanceId);
-				}				
+				}
 			}
 		}
 
@@ -103,7 +98,17 @@ namespace HelpDesk.Models
 				throw new Exception("Another import is in progress. Please wait until it's completed and try again");
 			}
 
-			BackgroundLauncherService.QueueBackgroundWorkItem(cancellationToken=> BackgroundImportFromCSV(csv, instanceId, currentUserEmail));
+			BackgroundLauncherService.QueueBackgroundWorkItem(async cancellationToken =>
+			{
+				try
+				{
+					await BackgroundImportFromCSV(csv, instanceId, currentUserEmail);
+				}
+				finally
+				{
+					CompleteImport(instanceId);
+				}
+			});
 		}
 
 		/// <summary>
@@ -296,10 +301,6 @@ namespace HelpDesk.Models
 				}
 
 			}
-
-			// This is not in a finally block, so an exception earlier in this method leaves the
-			// instance marked busy.
-			CompleteImport(instanceId);
 		}
 
 
@@ -319,78 +320,83 @@ namespace HelpDesk.Models
 
 			BackgroundLauncherService.QueueBackgroundWorkItem(async cancellationToken =>
 			{
-				var allCategories = new CategoriesModel(currentInstanceId).Categories.ToList();
-				var errorMessages = new List<string>();
-
-				using (var parser = new TextFieldParser(new StringReader(csv)))
+				try
 				{
-					parser.TextFieldType = FieldType.Delimited;
-					parser.SetDelimiters(",");
-					while (!parser.EndOfData)
+					var allCategories = new CategoriesModel(currentInstanceId).Categories.ToList();
+					var errorMessages = new List<string>();
+
+					using (var parser = new TextFieldParser(new StringReader(csv)))
 					{
-						try
+						parser.TextFieldType = FieldType.Delimited;
+						parser.SetDelimiters(",");
+						while (!parser.EndOfData)
 						{
-							//Processing row
-							var fields = parser.ReadFields();
-
-							if (fields.Length < 3)
+							try
 							{
-								throw new ArgumentOutOfRangeException(
-									"Number of fields in the csv file supplied does not match the expected value. Make sure the file is in the correct format.");
+								//Processing row
+								var fields = parser.ReadFields();
+
+								if (fields.Length < 3)
+								{
+									throw new ArgumentOutOfRangeException(
+										"Number of fields in the csv file supplied does not match the expected value. Make sure the file is in the correct format.");
+								}
+
+								var title = fields[0];
+								var body = fields[1];
+								var categoryName = fields[2];
+								// Category lookup here is case-sensitive, unlike the ticket import.
+								var existingCategory = allCategories.FirstOrDefault(c => c.Name == categoryName);
+								var categoryID = 0;
+
+								if (existingCategory == null)
+								{
+									categoryID = TicketCategories.CreateCategory(categoryName, currentInstanceId);
+									allCategories.Add(new TicketCategory {Name = categoryName, CategoryID = categoryID});
+								}
+								else
+								{
+									categoryID = existingCategory.CategoryID;
+								}
+
+
+								// Angle brackets are escaped in the title and body before storage.
+								await KBUtils.CreateKBArticleAsync(Instance.CurrentInstanceID,
+									UserUtils.CurrentUserID,
+									categoryID,
+									title.Replace("<", "&lt;").Replace(">", "&gt;"),
+									body.Replace("<", "&lt;").Replace(">", "&gt;"), false);
 							}
-
-							var title = fields[0];
-							var body = fields[1];
-							var categoryName = fields[2];
-							// Category lookup here is case-sensitive, unlike the ticket import.
-							var existingCategory = allCategories.FirstOrDefault(c => c.Name == categoryName);
-							var categoryID = 0;
-
-							if (existingCategory == null)
+							catch (Exception ex)
 							{
-								categoryID = TicketCategories.CreateCategory(categoryName, currentInstanceId);
-								allCategories.Add(new TicketCategory {Name = categoryName, CategoryID = categoryID});
+								//do not cancel import on invalid lines - just send an email afterwards
+								errorMessages.Add("Line " + parser.LineNumber + ": " + ex.Message);
 							}
-							else
-							{
-								categoryID = existingCategory.CategoryID;
-							}
-
-
-							// Angle brackets are escaped in the title and body before storage.
-							await KBUtils.CreateKBArticleAsync(Instance.CurrentInstanceID,
-								UserUtils.CurrentUserID,
-								categoryID,
-								title.Replace("<", "&lt;").Replace(">", "&gt;"),
-								body.Replace("<", "&lt;").Replace(">", "&gt;"), false);
-						}
-						catch (Exception ex)
-						{
-							//do not cancel import on invalid lines - just send an email afterwards
-							errorMessages.Add("Line " + parser.LineNumber + ": " + ex.Message);
-						}
-					}
-
-					parser.Close();
-
-					if (errorMessages.Any())
-					{
-						var errorMessage = "KB import has been completed with some errors:\n\n";
-
-						foreach (var message in errorMessages)
-						{
-							errorMessage = errorMessage + message+"\n";
 						}
 
-						await SendMail.SendAsync(new[] {currentUserEmail}, "KB import completed with errors", errorMessage, currentInstanceId, null);
-					}
-					else
-					{
-						await SendMail.SendAsync(new[] {currentUserEmail}, "KB import completed", "KB import has been successfully completed", currentInstanceId, null);
+						parser.Close();
+
+						if (errorMessages.Any())
+						{
+							var errorMessage = "KB import has been completed with some errors:\n\n";
+
+							foreach (var message in errorMessages)
+							{
+								errorMessage = errorMessage + message+"\n";
+							}
+
+							await SendMail.SendAsync(new[] {currentUserEmail}, "KB import completed with errors", errorMessage, currentInstanceId, null);
+						}
+						else
+						{
+							await SendMail.SendAsync(new[] {currentUserEmail}, "KB import completed", "KB import has been successfully completed", currentInstanceId, null);
+						}
 					}
 				}
-
-				CompleteImport(currentInstanceId);
+				finally
+				{
+					CompleteImport(currentInstanceId);
+				}
 			});
 		}
 
@@ -415,86 +421,91 @@ namespace HelpDesk.Models
 				
 			BackgroundLauncherService.QueueBackgroundWorkItem(async cancellationToken =>
 			{
-				var importErrors = new List<string>();
-
-				using (var parser = new TextFieldParser(new StringReader(csvStr)))
+				try
 				{
-					parser.TextFieldType = FieldType.Delimited;
-					parser.SetDelimiters(",");
-					while (!parser.EndOfData)
+					var importErrors = new List<string>();
+
+					using (var parser = new TextFieldParser(new StringReader(csvStr)))
 					{
-						// Columns are first name, surname, email, title, location, company, mobile
-						// phone, office phone. A line with fewer than 8 fields fails on index
-						// access and is reported as a line error.
-						var fields = parser.ReadFields();
-
-						try
+						parser.TextFieldType = FieldType.Delimited;
+						parser.SetDelimiters(",");
+						while (!parser.EndOfData)
 						{
-							var name = fields[0] == null ? null : Jitbit.Utils.StringUtils.Truncate(fields[0], 200);
-							var surename = fields[1];
-							var email = fields[2] == null ? null : Jitbit.Utils.StringUtils.Truncate(fields[2], 200);
-							var title = fields[3] == null ? null : Jitbit.Utils.StringUtils.Truncate(fields[3], 255);
-							var location = fields[4] == null ? null : Jitbit.Utils.StringUtils.Truncate(fields[4], 255);
-							var companyName = fields[5] == null ? null : Jitbit.Utils.StringUtils.Truncate(fields[5], 255);
-							var mobilePhone = fields[6] == null ? null : Jitbit.Utils.StringUtils.Truncate(fields[6], 50);
+							// Columns are first name, surname, email, title, location, company, mobile
+							// phone, office phone. A line with fewer than 8 fields fails on index
+							// access and is reported as a line error.
+							var fields = parser.ReadFields();
 
-							var officePhone = fields[7] == null ? null : Jitbit.Utils.StringUtils.Truncate(fields[7], 1000);
-
-							// process the company name
-							Dictionary<string, int?> companyLookup = new Dictionary<string, int?>();
-							// The lookup is recreated for every line, so it never caches a company
-							// from one line to the next.
-							int? tryGetValue = null;
-							if(!String.IsNullOrEmpty(companyName) && !companyLookup.TryGetValue(companyName, out tryGetValue))
+							try
 							{
-								tryGetValue = UserUtils.GetOrCreateCompanyByName(instanceId, companyName);
-								companyLookup.Add(companyName, tryGetValue);
-							}
-							int? companyId = tryGetValue;
+								var name = fields[0] == null ? null : Jitbit.Utils.StringUtils.Truncate(fields[0], 200);
+								var surename = fields[1];
+								var email = fields[2] == null ? null : Jitbit.Utils.StringUtils.Truncate(fields[2], 200);
+								var title = fields[3] == null ? null : Jitbit.Utils.StringUtils.Truncate(fields[3], 255);
+								var location = fields[4] == null ? null : Jitbit.Utils.StringUtils.Truncate(fields[4], 255);
+								var companyName = fields[5] == null ? null : Jitbit.Utils.StringUtils.Truncate(fields[5], 255);
+								var mobilePhone = fields[6] == null ? null : Jitbit.Utils.StringUtils.Truncate(fields[6], 50);
+
+								var officePhone = fields[7] == null ? null : Jitbit.Utils.StringUtils.Truncate(fields[7], 1000);
+
+								// process the company name
+								Dictionary<string, int?> companyLookup = new Dictionary<string, int?>();
+								// The lookup is recreated for every line, so it never caches a company
+								// from one line to the next.
+								int? tryGetValue = null;
+								if(!String.IsNullOrEmpty(companyName) && !companyLookup.TryGetValue(companyName, out tryGetValue))
+								{
+									tryGetValue = UserUtils.GetOrCreateCompanyByName(instanceId, companyName);
+									companyLookup.Add(companyName, tryGetValue);
+								}
+								int? companyId = tryGetValue;
 							
-							// A return value of 0 means no user has this email, so a new user is
-							// created. Otherwise the existing user is updated.
-							var userId = UserUtils.GetUserIDByEmail(email, instanceId);
+								// A return value of 0 means no user has this email, so a new user is
+								// created. Otherwise the existing user is updated.
+								var userId = UserUtils.GetUserIDByEmail(email, instanceId);
 
-							if (userId == 0)
-							{
-								UserUtils.AddNewUser(name, surename, email, title, location, mobilePhone, officePhone, "", instanceId, sendWelcome, companyId);
+								if (userId == 0)
+								{
+									UserUtils.AddNewUser(name, surename, email, title, location, mobilePhone, officePhone, "", instanceId, sendWelcome, companyId);
+								}
+								else
+								{
+									UserUtils.UpdateUser(userId, name, email, title, location, "", mobilePhone, officePhone, "", (bool?) null, companyId, null);
+								}
 							}
-							else
+							catch (Exception ex)
 							{
-								UserUtils.UpdateUser(userId, name, email, title, location, "", mobilePhone, officePhone, "", (bool?) null, companyId, null);
+								//do not cancel import on invalid lines - just send an email afterwards
+								importErrors.Add("Line " + parser.LineNumber + ": " + ex.Message);
 							}
+
+							//prevents flooding the DB with writes
+							Thread.Sleep(500);
 						}
-						catch (Exception ex)
+
+						parser.Close();
+
+						if (importErrors.Any())
 						{
-							//do not cancel import on invalid lines - just send an email afterwards
-							importErrors.Add("Line " + parser.LineNumber + ": " + ex.Message);
+							var errorMessage = "User import has been completed with some errors:\n\n";
+
+							foreach (var message in importErrors)
+							{
+								errorMessage = errorMessage + message+"\n";
+							}
+
+							await SendMail.SendAsync(new[] {currentUserEmail}, "User import completed with errors", errorMessage, instanceId, null);
 						}
-
-						//prevents flooding the DB with writes
-						Thread.Sleep(500);
-					}
-
-					parser.Close();
-
-					if (importErrors.Any())
-					{
-						var errorMessage = "User import has been completed with some errors:\n\n";
-
-						foreach (var message in importErrors)
+						else
 						{
-							errorMessage = errorMessage + message+"\n";
+							await SendMail.SendAsync(new[] {currentUserEmail}, "User import completed", "User import has been successfully completed", instanceId, null);
 						}
-
-						await SendMail.SendAsync(new[] {currentUserEmail}, "User import completed with errors", errorMessage, instanceId, null);
-					}
-					else
-					{
-						await SendMail.SendAsync(new[] {currentUserEmail}, "User import completed", "User import has been successfully completed", instanceId, null);
-					}
-				} // parser
-
-				CompleteImport(instanceId);
+					} // parser
+				}
+				finally
+				{
+					CompleteImport(instanceId);
+				}
 			});
 		}
 	}
