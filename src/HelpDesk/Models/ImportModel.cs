@@ -24,8 +24,8 @@ namespace HelpDesk.Models
 
 		/// <summary>
 		/// Returns true if the instance already has an import running; otherwise it records the
-		/// instance as busy and returns false. Callers must call CompleteImport afterwards, or
-		/// every later import for that instance is refused.
+		/// instance as busy and returns false. Callers queue their work with QueueImport, which
+		/// calls CompleteImport when it ends; else every later import for that instance is refused.
 		/// </summary>
 		private static bool IsAnotherImportInProgress(int instanceId)
 		{
@@ -58,6 +58,24 @@ namespace HelpDesk.Models
 					_importInProgress.Remove(instanceId);
 				}
 			}
+		}
+
+		/// <summary>
+		/// Queues an import's background work and frees the instance when it ends, also when it throws.
+		/// </summary>
+		private static void QueueImport(int instanceId, Func<Task> import)
+		{
+			BackgroundLauncherService.QueueBackgroundWorkItem(async cancellationToken =>
+			{
+				try
+				{
+					await import();
+				}
+				finally
+				{
+					CompleteImport(instanceId);
+				}
+			});
 		}
 
 		/// <summary>
@@ -98,17 +116,7 @@ namespace HelpDesk.Models
 				throw new Exception("Another import is in progress. Please wait until it's completed and try again");
 			}
 
-			BackgroundLauncherService.QueueBackgroundWorkItem(async cancellationToken =>
-			{
-				try
-				{
-					await BackgroundImportFromCSV(csv, instanceId, currentUserEmail);
-				}
-				finally
-				{
-					CompleteImport(instanceId);
-				}
-			});
+			QueueImport(instanceId, () => BackgroundImportFromCSV(csv, instanceId, currentUserEmail));
 		}
 
 		/// <summary>
@@ -318,84 +326,77 @@ namespace HelpDesk.Models
 				throw new Exception("Another import is in progress. Please wait until it's completed and try again");
 			}
 
-			BackgroundLauncherService.QueueBackgroundWorkItem(async cancellationToken =>
+			QueueImport(currentInstanceId, async () =>
 			{
-				try
+				var allCategories = new CategoriesModel(currentInstanceId).Categories.ToList();
+				var errorMessages = new List<string>();
+
+				using (var parser = new TextFieldParser(new StringReader(csv)))
 				{
-					var allCategories = new CategoriesModel(currentInstanceId).Categories.ToList();
-					var errorMessages = new List<string>();
-
-					using (var parser = new TextFieldParser(new StringReader(csv)))
+					parser.TextFieldType = FieldType.Delimited;
+					parser.SetDelimiters(",");
+					while (!parser.EndOfData)
 					{
-						parser.TextFieldType = FieldType.Delimited;
-						parser.SetDelimiters(",");
-						while (!parser.EndOfData)
+						try
 						{
-							try
+							//Processing row
+							var fields = parser.ReadFields();
+
+							if (fields.Length < 3)
 							{
-								//Processing row
-								var fields = parser.ReadFields();
-
-								if (fields.Length < 3)
-								{
-									throw new ArgumentOutOfRangeException(
-										"Number of fields in the csv file supplied does not match the expected value. Make sure the file is in the correct format.");
-								}
-
-								var title = fields[0];
-								var body = fields[1];
-								var categoryName = fields[2];
-								// Category lookup here is case-sensitive, unlike the ticket import.
-								var existingCategory = allCategories.FirstOrDefault(c => c.Name == categoryName);
-								var categoryID = 0;
-
-								if (existingCategory == null)
-								{
-									categoryID = TicketCategories.CreateCategory(categoryName, currentInstanceId);
-									allCategories.Add(new TicketCategory {Name = categoryName, CategoryID = categoryID});
-								}
-								else
-								{
-									categoryID = existingCategory.CategoryID;
-								}
-
-
-								// Angle brackets are escaped in the title and body before storage.
-								await KBUtils.CreateKBArticleAsync(Instance.CurrentInstanceID,
-									UserUtils.CurrentUserID,
-									categoryID,
-									title.Replace("<", "&lt;").Replace(">", "&gt;"),
-									body.Replace("<", "&lt;").Replace(">", "&gt;"), false);
+								throw new ArgumentOutOfRangeException(
+									"Number of fields in the csv file supplied does not match the expected value. Make sure the file is in the correct format.");
 							}
-							catch (Exception ex)
+
+							var title = fields[0];
+							var body = fields[1];
+							var categoryName = fields[2];
+							// Category lookup here is case-sensitive, unlike the ticket import.
+							var existingCategory = allCategories.FirstOrDefault(c => c.Name == categoryName);
+							var categoryID = 0;
+
+							if (existingCategory == null)
 							{
-								//do not cancel import on invalid lines - just send an email afterwards
-								errorMessages.Add("Line " + parser.LineNumber + ": " + ex.Message);
+								categoryID = TicketCategories.CreateCategory(categoryName, currentInstanceId);
+								allCategories.Add(new TicketCategory {Name = categoryName, CategoryID = categoryID});
 							}
+							else
+							{
+								categoryID = existingCategory.CategoryID;
+							}
+
+
+							// Angle brackets are escaped in the title and body before storage.
+							await KBUtils.CreateKBArticleAsync(Instance.CurrentInstanceID,
+								UserUtils.CurrentUserID,
+								categoryID,
+								title.Replace("<", "&lt;").Replace(">", "&gt;"),
+								body.Replace("<", "&lt;").Replace(">", "&gt;"), false);
 						}
-
-						parser.Close();
-
-						if (errorMessages.Any())
+						catch (Exception ex)
 						{
-							var errorMessage = "KB import has been completed with some errors:\n\n";
-
-							foreach (var message in errorMessages)
-							{
-								errorMessage = errorMessage + message+"\n";
-							}
-
-							await SendMail.SendAsync(new[] {currentUserEmail}, "KB import completed with errors", errorMessage, currentInstanceId, null);
-						}
-						else
-						{
-							await SendMail.SendAsync(new[] {currentUserEmail}, "KB import completed", "KB import has been successfully completed", currentInstanceId, null);
+							//do not cancel import on invalid lines - just send an email afterwards
+							errorMessages.Add("Line " + parser.LineNumber + ": " + ex.Message);
 						}
 					}
-				}
-				finally
-				{
-					CompleteImport(currentInstanceId);
+
+					parser.Close();
+
+					if (errorMessages.Any())
+					{
+						var errorMessage = "KB import has been completed with some errors:\n\n";
+
+						foreach (var message in errorMessages)
+						{
+							errorMessage = errorMessage + message+"\n";
+						}
+
+						await SendMail.SendAsync(new[] {currentUserEmail}, "KB import completed with errors", errorMessage, currentInstanceId, null);
+					}
+					else
+					{
+						await SendMail.SendAsync(new[] {currentUserEmail}, "KB import completed", "KB import has been successfully completed", currentInstanceId, null);
+					}
 				}
 			});
 		}
@@ -419,93 +420,86 @@ namespace HelpDesk.Models
 				throw new Exception("Another import is in progress. Please wait until it's completed and try again");
 			}
 				
-			BackgroundLauncherService.QueueBackgroundWorkItem(async cancellationToken =>
+			QueueImport(instanceId, async () =>
 			{
-				try
-				{
-					var importErrors = new List<string>();
+				var importErrors = new List<string>();
 
-					using (var parser = new TextFieldParser(new StringReader(csvStr)))
+				using (var parser = new TextFieldParser(new StringReader(csvStr)))
+				{
+					parser.TextFieldType = FieldType.Delimited;
+					parser.SetDelimiters(",");
+					while (!parser.EndOfData)
 					{
-						parser.TextFieldType = FieldType.Delimited;
-						parser.SetDelimiters(",");
-						while (!parser.EndOfData)
+						// Columns are first name, surname, email, title, location, company, mobile
+						// phone, office phone. A line with fewer than 8 fields fails on index
+						// access and is reported as a line error.
+						var fields = parser.ReadFields();
+
+						try
 						{
-							// Columns are first name, surname, email, title, location, company, mobile
-							// phone, office phone. A line with fewer than 8 fields fails on index
-							// access and is reported as a line error.
-							var fields = parser.ReadFields();
+							var name = fields[0] == null ? null : Jitbit.Utils.StringUtils.Truncate(fields[0], 200);
+							var surename = fields[1];
+							var email = fields[2] == null ? null : Jitbit.Utils.StringUtils.Truncate(fields[2], 200);
+							var title = fields[3] == null ? null : Jitbit.Utils.StringUtils.Truncate(fields[3], 255);
+							var location = fields[4] == null ? null : Jitbit.Utils.StringUtils.Truncate(fields[4], 255);
+							var companyName = fields[5] == null ? null : Jitbit.Utils.StringUtils.Truncate(fields[5], 255);
+							var mobilePhone = fields[6] == null ? null : Jitbit.Utils.StringUtils.Truncate(fields[6], 50);
 
-							try
+							var officePhone = fields[7] == null ? null : Jitbit.Utils.StringUtils.Truncate(fields[7], 1000);
+
+							// process the company name
+							Dictionary<string, int?> companyLookup = new Dictionary<string, int?>();
+							// The lookup is recreated for every line, so it never caches a company
+							// from one line to the next.
+							int? tryGetValue = null;
+							if(!String.IsNullOrEmpty(companyName) && !companyLookup.TryGetValue(companyName, out tryGetValue))
 							{
-								var name = fields[0] == null ? null : Jitbit.Utils.StringUtils.Truncate(fields[0], 200);
-								var surename = fields[1];
-								var email = fields[2] == null ? null : Jitbit.Utils.StringUtils.Truncate(fields[2], 200);
-								var title = fields[3] == null ? null : Jitbit.Utils.StringUtils.Truncate(fields[3], 255);
-								var location = fields[4] == null ? null : Jitbit.Utils.StringUtils.Truncate(fields[4], 255);
-								var companyName = fields[5] == null ? null : Jitbit.Utils.StringUtils.Truncate(fields[5], 255);
-								var mobilePhone = fields[6] == null ? null : Jitbit.Utils.StringUtils.Truncate(fields[6], 50);
-
-								var officePhone = fields[7] == null ? null : Jitbit.Utils.StringUtils.Truncate(fields[7], 1000);
-
-								// process the company name
-								Dictionary<string, int?> companyLookup = new Dictionary<string, int?>();
-								// The lookup is recreated for every line, so it never caches a company
-								// from one line to the next.
-								int? tryGetValue = null;
-								if(!String.IsNullOrEmpty(companyName) && !companyLookup.TryGetValue(companyName, out tryGetValue))
-								{
-									tryGetValue = UserUtils.GetOrCreateCompanyByName(instanceId, companyName);
-									companyLookup.Add(companyName, tryGetValue);
-								}
-								int? companyId = tryGetValue;
+								tryGetValue = UserUtils.GetOrCreateCompanyByName(instanceId, companyName);
+								companyLookup.Add(companyName, tryGetValue);
+							}
+							int? companyId = tryGetValue;
 							
-								// A return value of 0 means no user has this email, so a new user is
-								// created. Otherwise the existing user is updated.
-								var userId = UserUtils.GetUserIDByEmail(email, instanceId);
+							// A return value of 0 means no user has this email, so a new user is
+							// created. Otherwise the existing user is updated.
+							var userId = UserUtils.GetUserIDByEmail(email, instanceId);
 
-								if (userId == 0)
-								{
-									UserUtils.AddNewUser(name, surename, email, title, location, mobilePhone, officePhone, "", instanceId, sendWelcome, companyId);
-								}
-								else
-								{
-									UserUtils.UpdateUser(userId, name, email, title, location, "", mobilePhone, officePhone, "", (bool?) null, companyId, null);
-								}
-							}
-							catch (Exception ex)
+							if (userId == 0)
 							{
-								//do not cancel import on invalid lines - just send an email afterwards
-								importErrors.Add("Line " + parser.LineNumber + ": " + ex.Message);
+								UserUtils.AddNewUser(name, surename, email, title, location, mobilePhone, officePhone, "", instanceId, sendWelcome, companyId);
 							}
-
-							//prevents flooding the DB with writes
-							Thread.Sleep(500);
-						}
-
-						parser.Close();
-
-						if (importErrors.Any())
-						{
-							var errorMessage = "User import has been completed with some errors:\n\n";
-
-							foreach (var message in importErrors)
+							else
 							{
-								errorMessage = errorMessage + message+"\n";
+								UserUtils.UpdateUser(userId, name, email, title, location, "", mobilePhone, officePhone, "", (bool?) null, companyId, null);
 							}
-
-							await SendMail.SendAsync(new[] {currentUserEmail}, "User import completed with errors", errorMessage, instanceId, null);
 						}
-						else
+						catch (Exception ex)
 						{
-							await SendMail.SendAsync(new[] {currentUserEmail}, "User import completed", "User import has been successfully completed", instanceId, null);
+							//do not cancel import on invalid lines - just send an email afterwards
+							importErrors.Add("Line " + parser.LineNumber + ": " + ex.Message);
 						}
-					} // parser
-				}
-				finally
-				{
-					CompleteImport(instanceId);
-				}
+
+						//prevents flooding the DB with writes
+						Thread.Sleep(500);
+					}
+
+					parser.Close();
+
+					if (importErrors.Any())
+					{
+						var errorMessage = "User import has been completed with some errors:\n\n";
+
+						foreach (var message in importErrors)
+						{
+							errorMessage = errorMessage + message+"\n";
+						}
+
+						await SendMail.SendAsync(new[] {currentUserEmail}, "User import completed with errors", errorMessage, instanceId, null);
+					}
+					else
+					{
+						await SendMail.SendAsync(new[] {currentUserEmail}, "User import completed", "User import has been successfully completed", instanceId, null);
+					}
+				} // parser
 			});
 		}
 	}
